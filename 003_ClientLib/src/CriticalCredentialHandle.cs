@@ -1,0 +1,44 @@
+using System;
+using Microsoft.Win32.SafeHandles;
+using System.Runtime.InteropServices;
+
+/// <summary>
+/// A Windows credential handle
+/// </summary>
+sealed class CriticalCredentialHandle : CriticalHandleZeroOrMinusOneIsInvalid
+{
+	internal CriticalCredentialHandle(IntPtr preexistingHandle)
+	{
+		SetHandle(preexistingHandle);
+	}
+	/// <summary>
+	/// Returns the credential
+	/// </summary>
+	internal Credential GetCredential()
+	{
+		if (!IsInvalid)
+		{
+			NativeCode.NativeCredential ncred = (NativeCode.NativeCredential)Marshal.PtrToStructure(handle, typeof(NativeCode.NativeCredential));
+			Credential cred = new Credential(ncred);
+			return cred;
+		}
+		else
+		{
+			throw new InvalidOperationException("Invalid CriticalHandle!");
+		}
+	}
+
+	/// <summary>
+	/// Automatically called when the object is disposed
+	/// </summary>
+	protected override bool ReleaseHandle()
+	{
+		if (!IsInvalid)
+		{
+			NativeCode.CredFree(handle);
+			SetHandleAsInvalid();
+			return true;
+		}
+		return false;
+	}
+}
