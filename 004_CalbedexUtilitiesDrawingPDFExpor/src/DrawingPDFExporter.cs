@@ -1,5 +1,5 @@
 using Calbedex.Shared.DWG;
-using Calbedex.Shared.DWG.LoadDWG;
+using static Calbedex.Shared.DWG.LoadDWG;
 using Calbedex.Shared.Geometry2D;
 using Calbedex.Shared.Geometry3D;
 using Calbedex.Utilities.DrawingPDFExporter.Drawing;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Text;
 using System.Xml;
 using System.Xml.Linq;
-using LoadDWG;
+using static Calbedex.Shared.DWG.LoadDWG;
 using System.IO;
 
 namespace Calbedex.Shared.DWG
