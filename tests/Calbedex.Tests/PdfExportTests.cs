@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Text;
+using Calbedex.Shared.DWG;
+using Calbedex.Shared.DWG.Elements;
+using Calbedex.Shared.Geometry2D;
+using Calbedex.Utilities.DrawingPDFExporter;
+using iTextSharp.text.pdf;
+using Xunit;
+using Exporter = Calbedex.Utilities.DrawingPDFExporter.DrawingPDFExporter;
+
+namespace Calbedex.Tests
+{
+    public class PdfExportTests
+    {
+        // Layers A and B are on, C is off; a red line and "Hi" on A, "Bee" on B, "Off" on C.
+        private const string Dvg = "<CalbedexVectorGraphics Version=\"2\"><Layer name=\"A\" off=\"False\"/><Layer name=\"B\" off=\"False\"/><Layer name=\"C\" off=\"True\"/>"
+            + "<Line start=\"0 0\" end=\"10 10\" rgb=\"16711680\" layer=\"0\"/><Text p=\"1 1\" rot=\"0\" scale=\"1\" alignment=\"-1\" txt=\"Hi\" layer=\"0\"/>"
+            + "<Text p=\"2 2\" rot=\"0\" scale=\"1\" alignment=\"-1\" txt=\"Bee\" layer=\"1\"/><Text p=\"3 3\" rot=\"0\" scale=\"1\" alignment=\"-1\" txt=\"Off\" layer=\"2\"/></CalbedexVectorGraphics>";
+
+        private static string ExportDvg(PDFExporterOptions options)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            try
+            {
+                string dvg = Path.Combine(dir, "plan.dvg"), pdf = Path.Combine(dir, "plan.pdf");
+                File.WriteAllText(dvg, Dvg);
+                if (options == null)
+                    Exporter.ExportPDF(dvg, pdf);
+                else
+                    Exporter.ExportPDF(dvg, pdf, options);
+                return PageContent(File.ReadAllBytes(pdf));
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
+        private static string PageContent(byte[] pdf)
+        {
+            return Encoding.ASCII.GetString(new PdfReader(pdf).GetPageContent(1));
+        }
+
+        [Fact]
+        public void ExportPDF_DvgFile_PageHoldsLinesAndTextOfShownLayers()
+        {
+            string content = ExportDvg(null);
+
+            Assert.Contains("1 0 0 RG", content);
+            Assert.Contains(" l", content);
+            Assert.Contains("(Hi)Tj", content);
+            Assert.Contains("(Bee)Tj", content);
+            Assert.DoesNotContain("(Off)Tj", content);
+        }
+
+        [Fact]
+        public void ExportPDF_Options_HideLayerClipAndBlack()
+        {
+            var options = new PDFExporterOptions { HideLayer = (name, off) => name == "B", SetAllColorsBlack = true };
+            options.Clip(new Double2(0, 0), 5, 5);
+
+            string content = ExportDvg(options);
+
+            Assert.Contains("(Hi)Tj", content);
+            Assert.Contains("(Off)Tj", content);
+            Assert.DoesNotContain("(Bee)Tj", content);
+            Assert.Contains("W\nn", content);
+            Assert.Contains("0 0 0 RG", content);
+            Assert.DoesNotContain("1 0 0 RG", content);
+        }
+
+        [Fact]
+        public void WriteDrawing2PDF_DrawsIntoCallersPageArea()
+        {
+            var elements = new List<DWGElement> { new Line(new Double2(0, 0), new Double2(10, 10), 0, 0) };
+            var stream = new MemoryStream();
+            var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4);
+            var writer = PdfWriter.GetInstance(document, stream);
+            document.Open();
+
+            Exporter.WriteDrawing2PDF(elements, null, writer.DirectContent, writer, new AABS(new Double2(100, 100), new Double2(200, 200)));
+            document.Close();
+
+            string content = PageContent(stream.ToArray());
+            Assert.Contains("100 100 m\n200 200 l\nS", content);
+        }
+
+        [Theory]
+        [InlineData(ZoomBehavior.Letterbox, 50, ScaleOrGrow.None, "500 0 l")]
+        [InlineData(ZoomBehavior.FixedScale, 50, ScaleOrGrow.None, "56.69 0 l")]
+        [InlineData(ZoomBehavior.FixedScale, 1, ScaleOrGrow.None, "2834.65 0 l")]
+        [InlineData(ZoomBehavior.FixedScale, 1, ScaleOrGrow.Scale, "500 0 l")]
+        public void WriteDrawing2PDF_ZoomBehaviorSetsScale(ZoomBehavior zoom, int fixedScale, ScaleOrGrow scaleOrGrow, string end)
+        {
+            // A 1000 mm line into a 500 pt square, placed bottom left.
+            var elements = new List<DWGElement> { new Line(new Double2(0, 0), new Double2(1000, 0), 0, 0) };
+            var options = new PDFExporterOptions { ZoomBehavior = zoom, fixedScale = fixedScale, ScaleOrGrow = scaleOrGrow, Placement = Placement.BottomLeft };
+            var stream = new MemoryStream();
+            var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4);
+            var writer = PdfWriter.GetInstance(document, stream);
+            document.Open();
+
+            Exporter.WriteDrawing2PDF(elements, null, writer.DirectContent, writer, new AABS(Double2.Zero, new Double2(500, 500)), options);
+            document.Close();
+
+            Assert.Contains("0 0 m\n" + end, PageContent(stream.ToArray()));
+        }
+    }
+}
