@@ -39,10 +39,10 @@ namespace LibTessDotNet
             var ring = new List<int>();
             foreach (var v in contour)
             {
-                // Repeated neighbours (and a closing copy of the first vertex) add nothing to the outline.
-                if (ring.Count == 0 || !Same(ring[ring.Count - 1], vertices.Count))
-                    ring.Add(vertices.Count);
                 vertices.Add(v);
+                // Repeated neighbours (and a closing copy of the first vertex) add nothing to the outline.
+                if (ring.Count == 0 || !Same(ring[ring.Count - 1], vertices.Count - 1))
+                    ring.Add(vertices.Count - 1);
             }
             while (ring.Count > 1 && Same(ring[0], ring[ring.Count - 1]))
                 ring.RemoveAt(ring.Count - 1);
