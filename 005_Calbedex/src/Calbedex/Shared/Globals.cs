@@ -9,7 +9,7 @@ namespace Calbedex.Shared
         /// <summary>
         /// Number format with "." as decimal separator, used for every number in drawing text and XML.
         /// </summary>
-        public static readonly NumberFormatInfo nfi = new NumberFormatInfo { NumberDecimalSeparator = ".", NumberGroupSeparator = "" };
+        public static readonly NumberFormatInfo nfi = new NumberFormatInfo { NumberDecimalSeparator = "." };
 
         /// <summary>
         /// Returns a new unique path in the temporary folder ending with the given extension (without dot).

@@ -48,6 +48,13 @@ namespace Calbedex.Shared.DWG
                 return new Double2(M11 * p.X + M21 * p.Y + Dx, -(M12 * p.X + M22 * p.Y + Dy));
             }
 
+            /// <summary>The local XPS point of a page point (y up); the inverse of Apply.</summary>
+            public Double2 Invert(Double2 p)
+            {
+                double x = p.X - Dx, y = -p.Y - Dy, det = M11 * M22 - M12 * M21;
+                return new Double2((M22 * x - M21 * y) / det, (-M12 * x + M11 * y) / det);
+            }
+
             /// <summary>The mean length scale of the matrix.</summary>
             public double Scale { get { return Math.Sqrt(Math.Abs(M11 * M22 - M12 * M21)); } }
         }
@@ -77,7 +84,8 @@ namespace Calbedex.Shared.DWG
             public double? StrokeWidth;
             public int? Fill;
             public byte[] Texture;
-            public List<Double2> TextureUV;
+            /// <summary>The texture coordinate of a page point, when Texture is set.</summary>
+            public Func<Double2, Double2> TextureUV;
 
             public override IEnumerable<DWGElement> ToDWGElements(int layer, bool idColoring)
             {
@@ -89,7 +97,7 @@ namespace Calbedex.Shared.DWG
                     var closed = Figures.Where((f, i) => Closed[i] || f.Count > 2).Select(f => f.ToList()).ToList();
                     mesh.AddEvenOddPolygons(closed, Stroke != null, true);
                     if (Texture != null)
-                        mesh.UV.AddRange(TextureUV);
+                        mesh.UV.AddRange(mesh.Vertices.Select(TextureUV));
                 }
                 else
                 {
@@ -220,12 +228,12 @@ namespace Calbedex.Shared.DWG
                 string key = fill.Substring(15).TrimEnd('}').Trim();
                 DWFxParser.GraphicsDictionary.Resource r;
                 if (resources != null && resources.Resources.TryGetValue(key, out r))
-                    SetTexture(path, local, t, r.Data ?? File.ReadAllBytes(r.Path), r.Transform, null);
+                    SetTexture(path, t, r.Data ?? File.ReadAllBytes(r.Path), r.Transform, null);
             }
             else if (brush != null && basePath != null)
             {
                 string source = Attr(brush, "ImageSource");
-                SetTexture(path, local, t, File.ReadAllBytes(Path.Combine(basePath, source.TrimStart('/', '\\'))), Attr(brush, "Transform"), Attr(brush, "Viewport"));
+                SetTexture(path, t, File.ReadAllBytes(Path.Combine(basePath, source.TrimStart('/', '\\'))), Attr(brush, "Transform"), Attr(brush, "Viewport"));
             }
             else
             {
@@ -235,23 +243,20 @@ namespace Calbedex.Shared.DWG
         }
 
         /// <summary>
-        /// Fills the path with an image: one texture coordinate per outline point, from the point in
-        /// brush space (the brush transform undone) relative to the viewport (the unit square if none).
+        /// Fills the path with an image: the texture coordinate of a point is the point in brush space
+        /// (element and brush transforms undone) relative to the viewport (the unit square if none).
         /// </summary>
-        private static void SetTexture(XpsPath path, List<List<Double2>> local, RenderTransform t, byte[] image, string brushTransform, string viewport)
+        private static void SetTexture(XpsPath path, RenderTransform t, byte[] image, string brushTransform, string viewport)
         {
             var bt = new RenderTransform(brushTransform ?? "1,0,0,1,0,0", null, null);
             var vp = (viewport ?? "0,0,1,1").Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(Num).ToArray();
-            double det = bt.M11 * bt.M22 - bt.M12 * bt.M21;
             path.Texture = image;
-            path.TextureUV = new List<Double2>();
-            foreach (var f in local)
-                foreach (var p in f)
-                {
-                    double x = p.X - bt.Dx, y = p.Y - bt.Dy;
-                    double u = (bt.M22 * x - bt.M21 * y) / det, v = (-bt.M12 * x + bt.M11 * y) / det;
-                    path.TextureUV.Add(new Double2((u - vp[0]) / vp[2], (v - vp[1]) / vp[3]));
-                }
+            path.TextureUV = p =>
+            {
+                var b = t.Invert(p);
+                b = bt.Invert(new Double2(b.X, -b.Y));
+                return new Double2((b.X - vp[0]) / vp[2], (b.Y - vp[1]) / vp[3]);
+            };
         }
 
         private static XpsGlyphs ParseGlyphs(XElement element, RenderTransform t, string name, DWFxParser.GraphicsExtensions2D extensions, Dictionary<string, DWFxParser.FontReference> fonts)
