@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using System.Security.Cryptography;
 using NordeBex.ClientLib.UserService;
-using NordeBex.ClientLib.DesktopService;
 using Microsoft.Win32;
 
 namespace NordeBex.ClientLib
@@ -210,7 +209,7 @@ namespace NordeBex.ClientLib
 			{
 				var salt2 = srv.GetSalt(superid);
 
-				if (salt2.Result != UserService.EResponseSalt.Ok)
+				if (salt2.Result != RemoteResponseExecutionResultEnum.Success)
 				{
 					throw new LoginNetworkException(salt2.Message);
 				}

@@ -1,7 +1,6 @@
 using System.Security.Authentication;
 using System.Security.Cryptography;
 using NordeBex.ClientLib.UserService;
-using NordeBex.ClientLib.DesktopService;
 using Microsoft.Win32;
 
 
