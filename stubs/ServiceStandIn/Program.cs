@@ -1,4 +1,4 @@
-// Console host of the service stand-in (see ServiceStandIn.cs for what it replaces).
+// Console host of the service stand-in (see StandInServer.cs for what it replaces).
 // Usage: ServiceStandIn.exe <port> [data.xml]
 using System;
 using System.IO;
@@ -17,7 +17,7 @@ namespace ServiceStandIn
                 return 1;
             }
             string dataFile = args.Length > 1 ? args[1] : Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml");
-            var server = new ServiceStandIn(dataFile);
+            var server = new StandInServer(dataFile);
             server.Start(port);
             Console.WriteLine("Serving CAD.aspx, BoxCADService.aspx, service.aspx and BinaryUpload.aspx at " + server.BaseUrl + " (Ctrl+C stops)");
             var stop = new ManualResetEvent(false);

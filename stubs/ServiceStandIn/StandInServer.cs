@@ -20,7 +20,7 @@ using System.Xml.Linq;
 
 namespace ServiceStandIn
 {
-    public class ServiceStandIn
+    public class StandInServer
     {
         /// <summary>
         /// A result code other than Success, sent back with its message
@@ -58,7 +58,7 @@ namespace ServiceStandIn
 
         public string BaseUrl { get; private set; }
 
-        public ServiceStandIn(string dataFile)
+        public StandInServer(string dataFile)
         {
             data = XElement.Load(dataFile);
         }
