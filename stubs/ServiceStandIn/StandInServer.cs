@@ -4,7 +4,8 @@
 // by the last segment of the path, so every URL of EndPoints works with its host replaced. It keeps
 // everything in memory, seeded from data.xml: users (salt, hash count and password hash as
 // Login computes them), sites, buildings, models and Box projects. Uploads, selections, Box files
-// and comment projects are stored and returned by later calls.
+// and comment projects are stored and returned by later calls. The external sign-in page is
+// /externallogin. Start: ServiceStandIn.exe <port> [data.xml] (Program.cs), or Start(port) in-process.
 // Wire format (CalbedexShared.RPC.BaseClient): a posted <Command Name Version> with one element per
 // argument, answered by <Response> with Result, Message and Value (or the reply's members).
 using System;
@@ -47,7 +48,6 @@ namespace ServiceStandIn
         readonly Dictionary<string, byte[]> slots = new Dictionary<string, byte[]>();
         readonly Dictionary<string, string> slotSites = new Dictionary<string, string>();
         readonly Dictionary<string, XElement> selections = new Dictionary<string, XElement>();
-        readonly List<string> log = new List<string>();
         HttpListener listener;
         int nextID = 100000;
 
@@ -132,8 +132,6 @@ namespace ServiceStandIn
                 object[] members;
                 if (service == "service.aspx")
                     members = UserCommand(name, command);
-                else if (name == "AwaitAuthFromTemporarySessionToken")
-                    throw new Fault("InvalidInput", "Unknown command " + name);
                 else if (service == "binaryupload.aspx")
                     members = new object[] { "Value", UploadCommand(name, command) };
                 else if (service == "cad.aspx")
@@ -236,7 +234,7 @@ namespace ServiceStandIn
 
         #region User service
 
-        public static string Hash(string value, int count = 1)
+        static string Hash(string value, int count = 1)
         {
             using (var sha = SHA256.Create())
             {
@@ -331,8 +329,6 @@ namespace ServiceStandIn
                 case "ResendValidation":
                     if (FindUser(email) == null)
                         throw new Fault("UnknownUser", "Unknown user");
-                    lock (sync)
-                        log.Add(name + " " + email);
                     Console.WriteLine("{0}: mail to {1} (not sent by the stand-in)", name, email);
                     return new object[0];
             }
@@ -459,7 +455,7 @@ namespace ServiceStandIn
                         return new Version(Str(command, "clientversion")) >= new Version((string)data.Attribute("MinClientVersion"));
                     case "LogError":
                     case "LogFW":
-                        log.Add(name + " " + user.Attribute("EMail").Value + ": " + Str(command, "msg"));
+                        Console.WriteLine(name + " " + user.Attribute("EMail").Value + ": " + Str(command, "msg"));
                         return null;
                     case "GetUserSites":
                         return Sites(user).Select(s =>
@@ -687,12 +683,12 @@ namespace ServiceStandIn
                 switch (name)
                 {
                     case "BoxCADErrorReport":
-                        log.Add("BoxCADErrorReport " + Arg(command, "logEntry"));
+                        Console.WriteLine("BoxCADErrorReport " + Arg(command, "logEntry"));
                         return null;
                     case "CreateNewLogEntry":
                         {
                             int id = NewID();
-                            log.Add("Log " + id + " " + Str(command, "message"));
+                            Console.WriteLine("Log " + id + " " + Str(command, "message"));
                             return id;
                         }
                     case "GetBoxCommentInitialProjects":
