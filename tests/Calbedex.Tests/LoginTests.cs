@@ -22,7 +22,7 @@ namespace Calbedex.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = new StandInServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
+            server = new StandInServer(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
             server.Start(port);
             ServiceConnection.UserServiceAddress = server.BaseUrl + "id/service.aspx";
         }
