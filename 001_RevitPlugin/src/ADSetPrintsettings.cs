@@ -7,7 +7,7 @@ namespace RevitPlugin {
     [Regeneration(RegenerationOption.Manual)]
     [Transaction(TransactionMode.Manual)]
     public class ADSetPrintsettings : IExternalCommand {
-        private void ADExample(Document doc) {
+        internal static PrintSetting ADExample(Document doc) {
             // The random suffix keeps the saved name from clashing with a print setting that
             // already exists in the document.
             var myPrintName 		= "new_printsettings" + new Random().Next() ;
@@ -39,6 +39,7 @@ namespace RevitPlugin {
                 pm.PrintSetup.Save();
                 tx.Commit();
             }
+            return newPs;
         }
 
         public Result Execute(ExternalCommandData cmdData, ref string msg, ElementSet elems) {

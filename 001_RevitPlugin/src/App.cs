@@ -51,8 +51,8 @@ namespace RevitPlugin
 			pdUpload.Image = BuildingExplorerExport.Icon;
 			pdUpload.LargeImage = BuildingExplorerExport.LargeIcon;
 			PushButtonData pdComments = new PushButtonData("Comments", "Comments", ExecutingAssemblyPath, "RevitPlugin.BoxComments");
-			pdComments.Image = BoxComments.CommentIcon;
-			pdComments.LargeImage = BoxComments.CommentLargeIcon;
+			pdComments.Image = BoxComment.BoxComments.CommentIcon;
+			pdComments.LargeImage = BoxComment.BoxComments.CommentLargeIcon;
 			PushButtonData pdLogout = new PushButtonData("Log out", "Log Out", ExecutingAssemblyPath, "RevitPlugin.Logout");
 			pdLogout.Image = BuildingExplorerExport.LogoutIcon;
 			pdLogout.LargeImage = BuildingExplorerExport.LogoutLargeIcon;
@@ -82,15 +82,15 @@ namespace RevitPlugin
 
 		private void BoxCommentAddDockable(UIControlledApplication application)
 		{
-			BoxComments.Application = application;
-			BoxComments.OnApplicationInitialized();
+			BoxComment.BoxComments.Application = application;
+			BoxComment.BoxComments.OnApplicationInitialized();
 			// The pane reacts to every view switch from this point until shutdown.
-			application.ViewActivated += BoxComments.OnViewActivated;
+			application.ViewActivated += BoxComment.BoxComments.OnViewActivated;
 		}
 
 		private void BoxCommentOnShutdown()
 		{
-			BoxComments.OnShutDown();
+			BoxComment.BoxComments.OnShutDown();
 		}
 	}
 }

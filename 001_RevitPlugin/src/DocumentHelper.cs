@@ -17,7 +17,7 @@ namespace RevitPlugin
     /// Static helpers over a Revit document for views, sheets, parameters, linked models and salted
     /// ID hashes; all members are static and hold no per-document state.
     /// </summary>
-    public class DocumentHelper
+    public static class DocumentHelper
     {
         /// <summary>
         /// View types treated as printable "views"; sheets are handled apart as
@@ -46,7 +46,7 @@ namespace RevitPlugin
         /// With both flags false the result is empty; Union also removes a sheet that is already in
         /// the view list.
         /// </summary>
-        public static IEnumerable<View> GetAllViews(Document document, bool sheets, bool views)
+        public static IEnumerable<View> GetAllViews(this Document document, bool sheets, bool views)
         {
             IEnumerable<View> result = new List<View>();
             if (views)
@@ -92,7 +92,7 @@ namespace RevitPlugin
         /// Returns only printable, non-template views; a null viewType accepts every type that
         /// passes those two checks.
         /// </summary>
-        public static List<T> GetViews<T>(Document doc, ViewType? viewType) where T : View
+        public static List<T> GetViews<T>(this Document doc, ViewType? viewType) where T : View
         {
             FilteredElementCollector collector = new FilteredElementCollector(doc);
             collector.OfClass(typeof(View));
@@ -122,7 +122,7 @@ namespace RevitPlugin
         /// Unlike GetViews, this keeps non-printable 3D views and drops only templates and 3D views
         /// of other kinds.
         /// </summary>
-        public static List<View3D> Get3DViews(Document document)
+        public static List<View3D> Get3DViews(this Document document)
         {
             FilteredElementCollector collector = new FilteredElementCollector(document);
             collector.OfCategory(BuiltInCategory.OST_Views);
@@ -757,7 +757,7 @@ namespace RevitPlugin
         /// Salt bytes come first, then the UTF-8 ID; the 16-byte MD5 hash becomes 24 Base64
         /// characters, and trimming "==" leaves 22. A null salt returns the ID unhashed.
         /// </summary>
-        public static string HashGuid(string uniqueid, byte[] salt)
+        public static string HashGuid(this string uniqueid, byte[] salt)
         {
             if (salt == null) return uniqueid;
 
@@ -802,7 +802,7 @@ namespace RevitPlugin
         /// Returns the offset of the chosen view-range plane for plan views; every other view type
         /// gives null.
         /// </summary>
-        public static double? GetZPointFromView(View view, PlanViewPlane cutplane)
+        public static double? GetZPointFromView(this View view, PlanViewPlane cutplane)
         {
             if (view is ViewPlan vp)
             {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Calbedex.Shared.Geometry3D;
-using Calbedex.Shared.IO.DBE;
 using Calbedex.Shared.Util;
 using System.IO;
 using System.Linq;

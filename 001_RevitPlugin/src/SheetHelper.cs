@@ -1,5 +1,3 @@
-using Calbedex.Shared.IO.DBE;
-using Calbedex.Shared.IO.Drawing.PDF.VectorPDF;
 using Calbedex.Shared.Util;
 using System;
 using System.Collections.Generic;

@@ -122,7 +122,7 @@ namespace RevitPlugin
             builder.AppendBuilderAttribute("Origin", "Revit");
 
             // Calculate 2D/3D transformation
-            var transform = new DbeDwgFile("", "", new BoundingBoxUV(), new XYZ(0, 0, 0), new XYZ(1, 0, 0), new XYZ(0, 0, -1));
+            var transform = new DbeDwgFile("", "", new BoundingBoxUV(), new XYZ(0, 0, 0), new XYZ(1, 0, 0), new XYZ(0, 0, -1), null);
             var vertexOffset = offset ?? XYZ.Zero;
 
             // Collect all spatial elements

@@ -142,7 +142,7 @@ namespace RevitPlugin.BoxComment
             return _AngularClient + _AngularPath + "/" + WebLoader_Method + "/";
         }
 
-        internal void HandleError(string customMessage, bool showUserError, string aditionalUserMsg = "", Exception e = null, bool isCritical = true)
+        internal void HandleError(string customMessage, bool showUserError = true, string aditionalUserMsg = "", Exception e = null, bool isCritical = true)
         {
             string userMsg = "";
             if (showUserError)

@@ -426,7 +426,7 @@ namespace RevitPlugin.BoxComment
     {
         public string Command;
 
-        public object Arguments;
+        public dynamic Arguments;
 
         public CommandHandle()
         {

@@ -101,7 +101,7 @@ namespace RevitPlugin.BoxComment
                     // its Closed handler shows the pane.
                     if (settings == null)
                     {
-                        var projectChooser = new FormBoxCommentProjectChooser(BoxCommentShared);
+                        var projectChooser = new FormBoxCommentProjectChooser(BoxCommentShared, null);
                         projectChooser.Closed += ProjectChooser_OnClosed;
                         ModalWindowHelper.Instance.ShowDialogCentered(projectChooser);
                         return;

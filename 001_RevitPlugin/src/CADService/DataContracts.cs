@@ -6,45 +6,6 @@ using System.Runtime.Serialization;
 namespace RevitPlugin.CADService
 {
     [Obfuscation(Feature = "renaming", Exclude = true, ApplyToMembers = true)]
-    public class BuildingModelSelection
-    {
-        public string BuildingModelExternalId { get; set; }
-        public bool ShowMsgBox { get; set; }
-        public string DisplayMessage { get; set; }
-        public string Title { get; set; }
-    }
-
-    [Obfuscation(Feature = "renaming", Exclude = true, ApplyToMembers = true)]
-    public class BuildingStatus
-    {
-        public string Name { get; set; }
-        public BuildingStatusEnum Status { get; set; }
-        public string StatusDetail { get; set; }
-        public bool PropertiesReady { get; set; }
-        public int SiteRightsID { get; set; }
-    }
-
-    [Obfuscation(Feature = "renaming", Exclude = true, ApplyToMembers = true)]
-    public class DrawingExportSettings
-    {
-        public ViewBuildingModel BuildingModel { get; set; }
-
-        /// <summary>
-        /// Neither list is initialised; both are null until a caller assigns them.
-        /// </summary>
-        public List<ViewFragment> Sheets { get; set; }
-        public List<ViewFragment> Views { get; set; }
-    }
-
-    [Obfuscation(Feature = "renaming", Exclude = true, ApplyToMembers = true)]
-    public class UploadResultDrawingInfo
-    {
-        public string ExternalID { get; set; }
-
-        public int ID { get; set; }
-    }
-
-    [Obfuscation(Feature = "renaming", Exclude = true, ApplyToMembers = true)]
     public class DrawingInfo
     {
         public string ExternalID { get; set; }                 

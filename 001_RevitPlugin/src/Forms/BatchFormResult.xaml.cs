@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Threading;
-using RevitPlugin.Properties;
 using RevitPlugin.Annotations;
 using RevitPlugin.BuildingExplorer;
 using RevitPlugin.CADService;

@@ -96,7 +96,7 @@ namespace RevitPlugin.Forms
             this._WebViewInitialized = false;
             this._WebView.Dispose();
 
-            BoxComments.HideDockableWindow();
+            BoxComment.BoxComments.HideDockableWindow();
         }
 
         public void OnShutdown()

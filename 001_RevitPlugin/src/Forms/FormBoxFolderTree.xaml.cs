@@ -5,7 +5,7 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using RevitPlugin.Box;
-using RevitPlugin.Bim.Wizard.BoxUpload;
+using static RevitPlugin.Bim.Wizard.BoxUpload;
 
 namespace RevitPlugin.Forms
 {
@@ -40,6 +40,13 @@ namespace RevitPlugin.Forms
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
+            DialogResult = true;
+            Close();
+        }
+
+        private void Cancel_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = false;
             Close();
         }
 

@@ -4,11 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using RevitPlugin.Misc;
-using RevitPlugin.Selection.ExportSelection;
-using RevitPlugin.Services;
-using RevitPlugin.WebServiceClient.BimApi;
-using RevitPlugin.WebServiceClient.BimService_Config;
 using Binding = System.ServiceModel.Channels.Binding;
 
 namespace RevitPlugin.Forms

@@ -774,7 +774,7 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					// Add throws if the same drawing ID appears twice across Sheets and Views.
 					DUIDtoFEID.Add(sheet.DrawingUniqueID, sheet.FragmentExternalID);
-					if (sheet.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.Add ||
+					if (sheet.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.New ||
 						sheet.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.Update)
 					{						
 						eez.Add(new KeyValueStringString

@@ -567,7 +567,7 @@ namespace RevitPlugin.Bim.Wizard {
         }
 
         // This call is outside the try block, so a server failure here escapes the worker thread.
-        Options.LevelsAllowed = svc.GetSiteRestrictions(building.BuildingID).LevelsAllowed;
+        Options.LevelsAllowed = svc.GetSiteRestrictions(building.BuildingID, null).LevelsAllowed;
 
         var items = new List<object>();
         object noNameItem = null;

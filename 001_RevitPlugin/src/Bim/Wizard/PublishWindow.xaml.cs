@@ -11,7 +11,7 @@ namespace RevitPlugin.Bim.Wizard
         public event EventHandler CommitComplete;
         public event EventHandler ValuesChanged;
 
-        private IPage[] Pages;
+        internal IPage[] Pages;
 
         // State
         private PublishingOptions po = new PublishingOptions();

@@ -1,7 +1,6 @@
 using Autodesk.Revit.DB;
 using System;
 using RevitPlugin.BuildingExplorer;
-using RevitPlugin.DatabaseAdapter;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;

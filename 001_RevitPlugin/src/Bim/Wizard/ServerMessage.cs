@@ -1,0 +1,21 @@
+namespace RevitPlugin.Bim.Wizard
+{
+    /// <summary>
+    /// A placeholder entry in a selection list, such as "&lt;select site&gt;". It is not a
+    /// server item, so selecting it selects nothing.
+    /// </summary>
+    public class ServerMessage
+    {
+        public string Message;
+
+        public ServerMessage(string message)
+        {
+            Message = message;
+        }
+
+        public override string ToString()
+        {
+            return Message;
+        }
+    }
+}
