@@ -1,0 +1,186 @@
+// Stand-in for the Revit API (Autodesk.Revit.UI, .UI.Events): plain types holding what is put in them; nothing is shown.
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Media;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.UI.Events;
+
+namespace Autodesk.Revit.UI
+{
+    public enum Result { Failed = -1, Succeeded = 0, Cancelled = 1 }
+
+    public interface IExternalCommand
+    {
+        Result Execute(ExternalCommandData commandData, ref string message, ElementSet elements);
+    }
+
+    public interface IExternalApplication
+    {
+        Result OnStartup(UIControlledApplication application);
+        Result OnShutdown(UIControlledApplication application);
+    }
+
+    public interface IExternalCommandAvailability
+    {
+        bool IsCommandAvailable(UIApplication applicationData, CategorySet selectedCategories);
+    }
+
+    public class ExternalCommandData
+    {
+        public UIApplication Application { get; set; }
+    }
+
+    public class UIApplication
+    {
+        public UIApplication(Autodesk.Revit.ApplicationServices.Application application) { Application = application; }
+        public Autodesk.Revit.ApplicationServices.Application Application { get; }
+        public UIDocument ActiveUIDocument { get; set; }
+        public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
+        public DockablePane GetDockablePane(DockablePaneId id) => DockablePane.Get(id);
+    }
+
+    public class UIDocument
+    {
+        public UIDocument(Document document) { Document = document; }
+        public Document Document { get; }
+        public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+    }
+
+    public class UIControlledApplication
+    {
+        readonly Dictionary<string, List<RibbonPanel>> tabs = new Dictionary<string, List<RibbonPanel>>();
+        public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; } = new Autodesk.Revit.ApplicationServices.ControlledApplication();
+        public event EventHandler<ViewActivatedEventArgs> ViewActivated;
+        public event EventHandler<DockableFrameVisibilityChangedEventArgs> DockableFrameVisibilityChanged;
+
+        public void CreateRibbonTab(string tabName)
+        {
+            if (tabs.ContainsKey(tabName)) throw new Autodesk.Revit.Exceptions.ArgumentException("The tab already exists.");
+            tabs[tabName] = new List<RibbonPanel>();
+        }
+
+        public List<RibbonPanel> GetRibbonPanels(string tabName) => new List<RibbonPanel>(tabs[tabName]);
+        public RibbonPanel CreateRibbonPanel(string tabName, string panelName) { var p = new RibbonPanel(panelName); tabs[tabName].Add(p); return p; }
+        public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => DockablePane.Register(id, title, provider);
+        public DockablePane GetDockablePane(DockablePaneId id) => DockablePane.Get(id);
+    }
+
+    public class RibbonPanel
+    {
+        internal RibbonPanel(string name) { Name = name; }
+        public string Name { get; }
+        public List<RibbonItemData> Items { get; } = new List<RibbonItemData>();
+        public RibbonItem AddItem(RibbonItemData itemData) { Items.Add(itemData); return new RibbonItem(); }
+    }
+
+    public class RibbonItem { }
+    public abstract class RibbonItemData { }
+
+    public class PushButtonData : RibbonItemData
+    {
+        public PushButtonData(string name, string text, string assemblyName, string className) { Name = name; Text = text; AssemblyName = assemblyName; ClassName = className; }
+        public string Name { get; }
+        public string Text { get; }
+        public string AssemblyName { get; }
+        public string ClassName { get; }
+        public ImageSource Image { get; set; }
+        public ImageSource LargeImage { get; set; }
+        public string AvailabilityClassName { get; set; }
+    }
+
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
+    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
+
+    public class TaskDialog
+    {
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) => TaskDialogResult.Ok;
+    }
+
+    public class DockablePaneId
+    {
+        public DockablePaneId(Guid value) { Guid = value; }
+        public Guid Guid { get; }
+        public override bool Equals(object obj) => obj is DockablePaneId o && o.Guid == Guid;
+        public override int GetHashCode() => Guid.GetHashCode();
+        public static bool operator ==(DockablePaneId a, DockablePaneId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(DockablePaneId a, DockablePaneId b) => !(a == b);
+    }
+
+    // Registered panes are kept per id; showing one only sets its state.
+    public class DockablePane : IDisposable
+    {
+        static readonly Dictionary<DockablePaneId, DockablePane> panes = new Dictionary<DockablePaneId, DockablePane>();
+        bool shown;
+        DockablePane(DockablePaneId id, string title) { Id = id; Title = title; }
+        public DockablePaneId Id { get; }
+        public string Title { get; }
+
+        internal static void Register(DockablePaneId id, string title, IDockablePaneProvider provider)
+        {
+            if (panes.ContainsKey(id)) throw new Autodesk.Revit.Exceptions.ArgumentException("The pane is already registered.");
+            var data = new DockablePaneProviderData();
+            provider.SetupDockablePane(data);
+            panes[id] = new DockablePane(id, title) { shown = data.VisibleByDefault };
+        }
+
+        internal static DockablePane Get(DockablePaneId id)
+            => panes.TryGetValue(id, out var p) ? p : throw new Autodesk.Revit.Exceptions.ArgumentException("No pane is registered with this id.");
+
+        public static bool PaneExists(DockablePaneId id) => panes.ContainsKey(id);
+        public bool IsShown() => shown;
+        public void Show() { shown = true; }
+        public void Hide() { shown = false; }
+        public void Dispose() { }
+    }
+
+    public interface IDockablePaneProvider
+    {
+        void SetupDockablePane(DockablePaneProviderData data);
+    }
+
+    public class DockablePaneProviderData
+    {
+        public bool VisibleByDefault { get; set; } = true;
+        public FrameworkElement FrameworkElement { get; set; }
+        public DockablePaneState InitialState { get; set; }
+    }
+
+    public class DockablePaneState
+    {
+        public DockPosition DockPosition { get; set; }
+    }
+
+    public enum DockPosition { Top, Left, Right, Bottom, Floating, Tabbed }
+
+    public class PreviewControl : System.Windows.Controls.UserControl, IDisposable
+    {
+        public PreviewControl(Document document, ElementId viewId) { Document = document; ViewId = viewId; }
+        public Document Document { get; }
+        public ElementId ViewId { get; }
+        public void Dispose() { }
+    }
+}
+
+namespace Autodesk.Revit.UI.Events
+{
+    public class ApplicationClosingEventArgs : EventArgs { }
+
+    public class ViewActivatedEventArgs : EventArgs
+    {
+        public View CurrentActiveView { get; set; }
+        public View PreviousActiveView { get; set; }
+    }
+
+    public class DockableFrameVisibilityChangedEventArgs : EventArgs
+    {
+        public DockablePaneId PaneId { get; set; }
+        public bool DockableFrameShown { get; set; }
+    }
+
+    public class IdlingEventArgs : EventArgs
+    {
+        public bool RaiseWithoutDelay { get; private set; }
+        public void SetRaiseWithoutDelay() { RaiseWithoutDelay = true; }
+    }
+}
