@@ -38,8 +38,8 @@ namespace RevitPlugin {
                 // it the edits stay in the session only.
                 pm.PrintSetup.Save();
                 tx.Commit();
+                return newPs;
             }
-            return newPs;
         }
 
         public Result Execute(ExternalCommandData cmdData, ref string msg, ElementSet elems) {

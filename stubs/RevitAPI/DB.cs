@@ -72,6 +72,7 @@ namespace Autodesk.Revit.DB
         {
             Application = application ?? new Autodesk.Revit.ApplicationServices.Application();
             Application.Documents.Insert(this);
+            PrintManager = new PrintManager(this);
         }
 
         // Stand-in only: puts an element into the document, giving it the next free id (unless it has one) and a UniqueId.
@@ -99,7 +100,7 @@ namespace Autodesk.Revit.DB
         public ProjectInfo ProjectInformation => elements.Values.OfType<ProjectInfo>().FirstOrDefault();
         public Settings Settings { get; } = new Settings();
         public BindingMap ParameterBindings { get; } = new BindingMap();
-        public PrintManager PrintManager { get; } = new PrintManager();
+        public PrintManager PrintManager { get; }
         public Units Units { get; set; } = new Units();
         public FamilyManager FamilyManager { get; } = new FamilyManager();
 

@@ -25,6 +25,12 @@ namespace Autodesk.Revit.DB
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => new OverrideGraphicSettings();
         public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) => new OverrideGraphicSettings();
         public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) => new OverrideGraphicSettings();
+        // Temporary hide/isolate: null while no isolation is on.
+        HashSet<ElementId> isolated;
+        public void IsolateElementsTemporary(ICollection<ElementId> elementIds) { isolated = new HashSet<ElementId>(elementIds); }
+        public void DisableTemporaryViewMode(TemporaryViewMode mode) { if (mode == TemporaryViewMode.TemporaryHideIsolate) isolated = null; }
+        public bool IsElementVisibleInTemporaryViewMode(TemporaryViewMode mode, ElementId elementId)
+            => mode != TemporaryViewMode.TemporaryHideIsolate || isolated == null || isolated.Contains(elementId);
     }
 
     public class ViewPlan : View
@@ -40,7 +46,24 @@ namespace Autodesk.Revit.DB
         public void SetOffset(PlanViewPlane planViewPlane, double offset) { offsets[planViewPlane] = offset; }
     }
 
-    public class View3D : View { }
+    public class View3D : View
+    {
+        ViewOrientation3D orientation = new ViewOrientation3D(XYZ.Zero, XYZ.BasisZ, XYZ.BasisY);
+        public static View3D CreateIsometric(Document document, ElementId viewFamilyTypeId)
+            => document.Add(new View3D { ViewType = ViewType.ThreeD, TypeId = viewFamilyTypeId });
+        public ViewOrientation3D GetOrientation() => orientation;
+        public void SetOrientation(ViewOrientation3D newViewOrientation3D) { orientation = newViewOrientation3D; }
+    }
+
+    public class ViewOrientation3D
+    {
+        public ViewOrientation3D(XYZ eyePosition, XYZ upDirection, XYZ forwardDirection) { EyePosition = eyePosition; UpDirection = upDirection; ForwardDirection = forwardDirection; }
+        public XYZ EyePosition { get; }
+        public XYZ UpDirection { get; }
+        public XYZ ForwardDirection { get; }
+    }
+
+    public class ViewFamilyType : ElementType { public ViewFamily ViewFamily { get; set; } }
     public class ViewSchedule : View { }
 
     public class ViewSheet : View
@@ -63,21 +86,38 @@ namespace Autodesk.Revit.DB
 
     public class PrintManager
     {
+        internal PrintManager(Document document) { PrintSetup = new PrintSetup(document); }
         public PrintRange PrintRange { get; set; }
-        public PrintSetup PrintSetup { get; } = new PrintSetup();
+        public PrintSetup PrintSetup { get; }
         public ViewSheetSetting ViewSheetSetting { get; } = new ViewSheetSetting();
         public void Apply() { }
     }
 
+    // The parameters of a print setting are edited in place, so Save has nothing left to write.
     public class PrintSetup
     {
-        public PrintSetting InSession { get; } = new PrintSetting();
-        public PrintSetting CurrentPrintSetting { get; set; }
-        public bool SaveAs(string newName) => true;
+        readonly Document document;
+        internal PrintSetup(Document document) { this.document = document; }
+        public InSessionPrintSetting InSession { get; } = new InSessionPrintSetting();
+        public IPrintSetting CurrentPrintSetting { get; set; }
+
+        // Saves a copy of the current setting as a new PrintSetting element, which becomes current.
+        public bool SaveAs(string newName)
+        {
+            var from = (CurrentPrintSetting ?? InSession).PrintParameters;
+            var saved = document.Add(new PrintSetting { Name = newName });
+            saved.PrintParameters.PaperPlacement = from.PaperPlacement;
+            saved.PrintParameters.ZoomType = from.ZoomType;
+            CurrentPrintSetting = saved;
+            return true;
+        }
+
         public bool Save() => true;
     }
 
-    public class PrintSetting : Element { public PrintParameters PrintParameters { get; } = new PrintParameters(); }
+    public interface IPrintSetting { PrintParameters PrintParameters { get; } }
+    public class InSessionPrintSetting : IPrintSetting { public PrintParameters PrintParameters { get; } = new PrintParameters(); }
+    public class PrintSetting : Element, IPrintSetting { public PrintParameters PrintParameters { get; } = new PrintParameters(); }
 
     public class PrintParameters
     {
@@ -206,6 +246,8 @@ namespace Autodesk.Revit.DB
 
     public enum ViewType { Undefined, FloorPlan, EngineeringPlan, AreaPlan, CeilingPlan, Elevation, Section, Detail, ThreeD, Schedule, DraftingView, DrawingSheet, Legend, Report, ProjectBrowser, SystemBrowser, CostReport, LoadsReport, PresureLossReport, PanelSchedule, ColumnSchedule, Walkthrough, Rendering, Internal = 214 }
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
+    public enum ViewFamily { Invalid, ThreeDimensional, FloorPlan }
+    public enum TemporaryViewMode { RevealHiddenElements, TemporaryHideIsolate, WorksharingDisplay, RevealConstraints, TemporaryViewProperties }
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
     public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }

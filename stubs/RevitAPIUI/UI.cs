@@ -45,6 +45,43 @@ namespace Autodesk.Revit.UI
         public UIDocument(Document document) { Document = document; }
         public Document Document { get; }
         public View ActiveView { get => Document.ActiveView; set => Document.ActiveView = value; }
+        public Autodesk.Revit.UI.Selection.Selection Selection { get; } = new Autodesk.Revit.UI.Selection.Selection();
+    }
+
+    public interface IExternalEventHandler
+    {
+        void Execute(UIApplication app);
+        string GetName();
+    }
+
+    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+
+    // A raised event waits until Revit is ready for API calls; here the host program or a test says when, with RunPending.
+    public class ExternalEvent
+    {
+        static readonly List<ExternalEvent> pending = new List<ExternalEvent>();
+        readonly IExternalEventHandler handler;
+        ExternalEvent(IExternalEventHandler handler) { this.handler = handler; }
+        public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
+        public bool IsPending { get { lock (pending) return pending.Contains(this); } }
+
+        public ExternalEventRequest Raise()
+        {
+            lock (pending)
+            {
+                if (pending.Contains(this)) return ExternalEventRequest.Pending;
+                pending.Add(this);
+                return ExternalEventRequest.Accepted;
+            }
+        }
+
+        // Stand-in only: runs the handlers of the raised events once each, in the order they were raised.
+        public static void RunPending(UIApplication app)
+        {
+            List<ExternalEvent> run;
+            lock (pending) { run = new List<ExternalEvent>(pending); pending.Clear(); }
+            foreach (var e in run) e.handler.Execute(app);
+        }
     }
 
     public class UIControlledApplication
@@ -159,6 +196,16 @@ namespace Autodesk.Revit.UI
         public Document Document { get; }
         public ElementId ViewId { get; }
         public void Dispose() { }
+    }
+}
+
+namespace Autodesk.Revit.UI.Selection
+{
+    public class Selection
+    {
+        ICollection<ElementId> ids = new List<ElementId>();
+        public ICollection<ElementId> GetElementIds() => new List<ElementId>(ids);
+        public void SetElementIds(ICollection<ElementId> elementIds) { ids = new List<ElementId>(elementIds); }
     }
 }
 

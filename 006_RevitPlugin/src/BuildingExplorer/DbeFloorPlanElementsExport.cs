@@ -4,7 +4,6 @@ using System.Linq;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Calbedex.Shared.DWG.Elements;
-using Calbedex.Shared.DWG.General;
 using Calbedex.Shared.Geometry2D;
 using Calbedex.Shared.Geometry3D;
 using Calbedex.Shared.Xml;
