@@ -25,7 +25,7 @@ namespace Autodesk.Revit.ApplicationServices
 
     public class DocumentSet : APIObjectSet<Document> { }
 
-    public enum ProductType { Unknown, Revit, MEP, Structure, Architecture, LT, Insight, AutoCAD }
+    public enum ProductType { Unknown, Revit, Insight, AutoCAD }
 }
 
 namespace Autodesk.Revit.Creation

@@ -52,7 +52,6 @@ namespace Autodesk.Revit.DB
         }
         public Parameter get_Parameter(BuiltInParameter parameterId)
             => Parameters.Cast<Parameter>().FirstOrDefault(p => (p.Definition as InternalDefinition)?.BuiltInParameter == parameterId);
-        public Parameter LookupParameter(string name) => Parameters.Cast<Parameter>().FirstOrDefault(p => p.Definition.Name == name);
         public ElementId GetTypeId() => TypeId;
         public GeometryElement get_Geometry(Options options) => Geometry;
         public BoundingBoxXYZ get_BoundingBox(View view) => BoundingBox;
@@ -94,7 +93,6 @@ namespace Autodesk.Revit.DB
         public string Title { get; set; } = "";
         public string PathName { get; set; } = "";
         public bool IsFamilyDocument { get; set; }
-        public bool IsModifiable => OpenTransaction != null;
         public View ActiveView { get; set; }
         public ProjectInfo ProjectInformation => elements.Values.OfType<ProjectInfo>().FirstOrDefault();
         public Settings Settings { get; } = new Settings();
@@ -104,7 +102,6 @@ namespace Autodesk.Revit.DB
         public FamilyManager FamilyManager { get; } = new FamilyManager();
 
         public Element GetElement(ElementId id) => id != null && elements.TryGetValue(id, out var e) ? e : null;
-        public Element GetElement(string uniqueId) => elements.Values.FirstOrDefault(e => e.UniqueId == uniqueId);
         public ICollection<ElementId> Delete(ElementId elementId) => elements.Remove(elementId) ? new List<ElementId> { elementId } : new List<ElementId>();
         public Units GetUnits() => Units;
         public void Regenerate() { }
@@ -220,8 +217,6 @@ namespace Autodesk.Revit.DB
         public Transaction(Document document, string name) { this.document = document; Name = name; }
         public string Name { get; }
         public TransactionStatus GetStatus() => status;
-        public bool HasStarted() => status != TransactionStatus.Uninitialized;
-        public bool HasEnded() => status == TransactionStatus.Committed || status == TransactionStatus.RolledBack;
 
         public TransactionStatus Start()
         {
@@ -245,7 +240,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { if (status == TransactionStatus.Started) RollBack(); }
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed, Pending, Error }
+    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
 
     public class Parameter
     {
@@ -344,7 +339,7 @@ namespace Autodesk.Revit.DB
         public Definitions Definitions { get; } = new Definitions();
     }
 
-    public class Definitions : IEnumerable<Definition>
+    public class Definitions
     {
         readonly List<Definition> list = new List<Definition>();
         public Definition Create(ExternalDefinitionCreationOptions options)
@@ -353,8 +348,6 @@ namespace Autodesk.Revit.DB
             list.Add(d);
             return d;
         }
-        public IEnumerator<Definition> GetEnumerator() => list.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public abstract class Binding { }
@@ -522,7 +515,7 @@ namespace Autodesk.Revit.DB
         public FamilyParameter get_Parameter(string name) => parameters.FirstOrDefault(p => p.Definition.Name == name);
         public FamilyParameter AddParameter(string parameterName, BuiltInParameterGroup parameterGroup, ParameterType parameterType, bool isInstance)
         {
-            var p = new FamilyParameter(new InternalDefinition { Name = parameterName, ParameterType = parameterType }, isInstance);
+            var p = new FamilyParameter(new InternalDefinition { Name = parameterName, ParameterType = parameterType });
             parameters.Add(p);
             return p;
         }
@@ -530,9 +523,8 @@ namespace Autodesk.Revit.DB
 
     public class FamilyParameter
     {
-        internal FamilyParameter(Definition definition, bool isInstance) { Definition = definition; IsInstance = isInstance; }
+        internal FamilyParameter(Definition definition) { Definition = definition; }
         public Definition Definition { get; }
-        public bool IsInstance { get; }
     }
 
     public class CurveElement : Element { public Curve GeometryCurve { get; set; } }
@@ -541,7 +533,6 @@ namespace Autodesk.Revit.DB
     public class ReferencePlane : Element
     {
         public XYZ BubbleEnd { get; set; }
-        public XYZ FreeEnd { get; set; }
         public XYZ Normal { get; set; }
         public Plane GetPlane() => Plane.CreateByNormalAndOrigin(Normal, BubbleEnd);
     }

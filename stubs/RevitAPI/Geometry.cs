@@ -17,7 +17,6 @@ namespace Autodesk.Revit.DB
         public static XYZ BasisX => new XYZ(1, 0, 0);
         public static XYZ BasisY => new XYZ(0, 1, 0);
         public static XYZ BasisZ => new XYZ(0, 0, 1);
-        public double this[int i] => i == 0 ? X : i == 1 ? Y : i == 2 ? Z : throw new ArgumentOutOfRangeException(nameof(i));
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static XYZ operator -(XYZ a, XYZ b) => new XYZ(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
         public static XYZ operator -(XYZ a) => new XYZ(-a.X, -a.Y, -a.Z);
@@ -27,10 +26,9 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ b) => X * b.X + Y * b.Y + Z * b.Z;
         public XYZ CrossProduct(XYZ b) => new XYZ(Y * b.Z - Z * b.Y, Z * b.X - X * b.Z, X * b.Y - Y * b.X);
         public double GetLength() => Math.Sqrt(DotProduct(this));
-        public double DistanceTo(XYZ b) => (this - b).GetLength();
         public XYZ Normalize() { var l = GetLength(); return l == 0 ? new XYZ() : this / l; }
         public bool IsAlmostEqualTo(XYZ b) => IsAlmostEqualTo(b, 1e-9);
-        public bool IsAlmostEqualTo(XYZ b, double tolerance) => b != null && DistanceTo(b) <= tolerance;
+        public bool IsAlmostEqualTo(XYZ b, double tolerance) => b != null && (this - b).GetLength() <= tolerance;
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "({0:0.000000000}, {1:0.000000000}, {2:0.000000000})", X, Y, Z);
     }
 
@@ -62,7 +60,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; } = new XYZ();
         public XYZ Max { get; set; } = new XYZ();
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class Outline
@@ -103,7 +100,7 @@ namespace Autodesk.Revit.DB
 
     public abstract class Curve : GeometryObject
     {
-        public bool IsBound { get; protected set; } = true;
+        public bool IsBound => true;
         public abstract XYZ GetEndPoint(int index);
         public abstract IList<XYZ> Tessellate();
     }
@@ -112,10 +109,8 @@ namespace Autodesk.Revit.DB
     {
         XYZ p0, p1;
         public static Line CreateBound(XYZ endpoint1, XYZ endpoint2) => new Line { p0 = endpoint1, p1 = endpoint2 };
-        public static Line CreateUnbound(XYZ origin, XYZ direction) => new Line { p0 = origin, p1 = origin + direction, IsBound = false };
         public XYZ Origin => p0;
         public XYZ Direction => (p1 - p0).Normalize();
-        public double Length => (p1 - p0).GetLength();
         public override XYZ GetEndPoint(int index) => index == 0 ? p0 : index == 1 ? p1 : throw new ArgumentOutOfRangeException(nameof(index));
         public override IList<XYZ> Tessellate() => new List<XYZ> { p0, p1 };
     }
@@ -173,7 +168,6 @@ namespace Autodesk.Revit.DB
     public class PlanarFace : Face
     {
         public XYZ Origin { get; set; }
-        public XYZ FaceNormal { get; set; }
     }
 
     public class CylindricalFace : Face

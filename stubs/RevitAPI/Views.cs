@@ -53,7 +53,6 @@ namespace Autodesk.Revit.DB
     public class Viewport : Element
     {
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
         public ViewportRotation Rotation { get; set; }
         public Outline BoxOutline { get; set; } = new Outline(XYZ.Zero, XYZ.Zero);
         public Outline GetBoxOutline() => BoxOutline;
@@ -204,25 +203,24 @@ namespace Autodesk.Revit.DB
         public PolymeshFacet GetFacet(int index) => Facets[index];
     }
 
-    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, AreaPlan, CeilingPlan, Elevation, Section, Detail, ThreeD, Schedule, DraftingView, DrawingSheet, Legend, Report, ProjectBrowser, SystemBrowser, CostReport, LoadsReport, PresureLossReport, PanelSchedule, ColumnSchedule, Walkthrough, Rendering, Internal = 214 }
+    public enum ViewType { Undefined, FloorPlan, EngineeringPlan, AreaPlan, CeilingPlan, Elevation, Section, Detail, ThreeD, DrawingSheet, Walkthrough, Rendering }
     public enum ViewDetailLevel { Undefined, Coarse, Medium, Fine }
     public enum ViewDiscipline { Architectural = 1, Structural = 2, Mechanical = 4, Electrical = 8, Plumbing = 16, Coordination = 4095 }
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
-    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, UnderlayBottom, ViewDepthPlane }
-    public enum PrintRange { Current, Visible, Select }
-    public enum PaperPlacementType { Center, LowerLeft, Margins }
+    public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, ViewDepthPlane }
+    public enum PrintRange { Current, Select }
+    public enum PaperPlacementType { Center }
     public enum ZoomType { FitToPage, Zoom }
     public enum ExportPaperFormat { Default, Custom, E0, E1 }
     public enum DWFImageFormat { Lossless, JPEG }
-    public enum ImageFileType { BMP, JPEGLossless, JPEGMedium, JPEGSmallest, PNG, TARGA, TIFF }
+    public enum ImageFileType { PNG }
     public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
-    public enum ExportRange { CurrentView, VisibleRegionOfCurrentView, SetOfViews }
+    public enum ExportRange { CurrentView }
     public enum ZoomFitType { FitToPage, Zoom }
     public enum FitDirectionType { Horizontal, Vertical }
 
     public enum BuiltInCategory
     {
-        INVALID = -1,
         OST_Doors = -2000023, OST_Views = -2000279, OST_TitleBlocks = -2000280, OST_ProjectInformation = -2003101,
         OST_RvtLinks = -2001352, OST_LightingFixtures = -2001120, OST_LightingDevices = -2008087, OST_LightingFixtureSource = -2001140,
     }
@@ -238,8 +236,8 @@ namespace Autodesk.Revit.DB
 
     // Values above 100 are the discipline-specific types that carry display units.
     public enum ParameterType { Invalid, Text, Integer, Number, Length, Area, Volume, Angle, URL, Material, YesNo, Force, LinearForce, AreaForce, Moment }
-    public enum UnitType { UT_Undefined = -2, UT_Custom = -1, UT_Length = 0, UT_Area, UT_Volume, UT_Angle, UT_Number }
-    public enum DisplayUnitType { DUT_UNDEFINED = -2, DUT_CUSTOM = -1, DUT_METERS = 0, DUT_CENTIMETERS, DUT_MILLIMETERS, DUT_DECIMAL_FEET, DUT_SQUARE_METERS = 13, DUT_CUBIC_METERS = 20 }
+    public enum UnitType { UT_Undefined = -2, UT_Length = 0, UT_Area, UT_Volume }
+    public enum DisplayUnitType { DUT_UNDEFINED = -2, DUT_METERS = 0, DUT_SQUARE_METERS = 13, DUT_CUBIC_METERS = 20 }
 }
 
 namespace Autodesk.Revit

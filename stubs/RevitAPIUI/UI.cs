@@ -89,8 +89,8 @@ namespace Autodesk.Revit.UI
         public string AvailabilityClassName { get; set; }
     }
 
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Yes = 2, No = 4, Cancel = 8, Retry = 16, Close = 32 }
-    public enum TaskDialogResult { None = 0, Ok = 1, Cancel = 2, Retry = 4, Yes = 6, No = 7, Close = 8 }
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1 }
+    public enum TaskDialogResult { None = 0, Ok = 1 }
 
     public class TaskDialog
     {
@@ -166,16 +166,11 @@ namespace Autodesk.Revit.UI.Events
 {
     public class ApplicationClosingEventArgs : EventArgs { }
 
-    public class ViewActivatedEventArgs : EventArgs
-    {
-        public View CurrentActiveView { get; set; }
-        public View PreviousActiveView { get; set; }
-    }
+    public class ViewActivatedEventArgs : EventArgs { }
 
     public class DockableFrameVisibilityChangedEventArgs : EventArgs
     {
         public DockablePaneId PaneId { get; set; }
-        public bool DockableFrameShown { get; set; }
     }
 
     public class IdlingEventArgs : EventArgs
