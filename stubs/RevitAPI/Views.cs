@@ -6,6 +6,7 @@ namespace Autodesk.Revit.DB
 {
     public class View : Element
     {
+        public View() { Category = new Category(BuiltInCategory.OST_Views); }
         public ViewType ViewType { get; set; }
         public bool IsTemplate { get; set; }
         public bool CanBePrinted { get; set; } = true;
