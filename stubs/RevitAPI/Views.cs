@@ -252,7 +252,7 @@ namespace Autodesk.Revit.DB
     public enum ViewportRotation { None, Clockwise, Counterclockwise }
     public enum PlanViewPlane { TopClipPlane, CutPlane, BottomClipPlane, ViewDepthPlane }
     public enum PrintRange { Current, Select }
-    public enum PaperPlacementType { Center }
+    public enum PaperPlacementType { Center, LowerLeft }
     public enum ZoomType { FitToPage, Zoom }
     public enum ExportPaperFormat { Default, Custom, E0, E1 }
     public enum DWFImageFormat { Lossless, JPEG }

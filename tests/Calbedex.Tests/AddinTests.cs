@@ -21,7 +21,7 @@ namespace Calbedex.Tests
     public class AddinClientTests : IDisposable
     {
         // auth = email:Hash(PasswordHash + Salt), with the seed values of data.xml
-        static readonly string Auth = "anna.berg@example.com:" + StandInServer.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
+        static readonly string Auth = "anna.berg@example.com:" + NordeBex.ClientLib.Login.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
 
         readonly StandInServer server;
 
