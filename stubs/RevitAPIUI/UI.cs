@@ -89,7 +89,7 @@ namespace Autodesk.Revit.UI
         public string AvailabilityClassName { get; set; }
     }
 
-    public enum TaskDialogCommonButtons { None = 0, Ok = 1 }
+    public enum TaskDialogCommonButtons { None = 0, Ok = 1, Close = 32 }
     public enum TaskDialogResult { None = 0, Ok = 1 }
 
     public class TaskDialog
