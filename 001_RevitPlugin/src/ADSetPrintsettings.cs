@@ -7,7 +7,7 @@ namespace RevitPlugin {
     [Regeneration(RegenerationOption.Manual)]
     [Transaction(TransactionMode.Manual)]
     public class ADSetPrintsettings : IExternalCommand {
-        private void ADExample(Document doc) {
+        internal static PrintSetting ADExample(Document doc) {
             // The random suffix keeps the saved name from clashing with a print setting that
             // already exists in the document.
             var myPrintName 		= "new_printsettings" + new Random().Next() ;
@@ -38,6 +38,7 @@ namespace RevitPlugin {
                 // it the edits stay in the session only.
                 pm.PrintSetup.Save();
                 tx.Commit();
+                return newPs;
             }
         }
 
