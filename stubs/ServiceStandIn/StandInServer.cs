@@ -69,20 +69,21 @@ namespace ServiceStandIn
             listener = new HttpListener();
             listener.Prefixes.Add(BaseUrl);
             listener.Start();
-            new Thread(() =>
+            listener.BeginGetContext(Accept, null);
+        }
+
+        void Accept(IAsyncResult result)
+        {
+            try
             {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        HttpListenerContext context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(state => Answer(context));
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            }) { IsBackground = true }.Start();
+                HttpListenerContext context = listener.EndGetContext(result);
+                listener.BeginGetContext(Accept, null);
+                Answer(context);
+            }
+            catch (Exception)
+            {
+                // Stop closed the listener.
+            }
         }
 
         public void Stop()
@@ -116,11 +117,19 @@ namespace ServiceStandIn
                 reply = e.Message;
                 contentType = "text/plain";
             }
-            byte[] body = Encoding.UTF8.GetBytes(reply);
-            context.Response.ContentType = contentType;
-            context.Response.ContentLength64 = body.Length;
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            try
+            {
+                byte[] body = Encoding.UTF8.GetBytes(reply);
+                context.Response.KeepAlive = false;
+                context.Response.ContentType = contentType;
+                context.Response.ContentLength64 = body.Length;
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+            catch (Exception)
+            {
+                // The caller went away, or Stop closed the listener meanwhile.
+            }
         }
 
         XElement Execute(string service, XElement command)
