@@ -52,7 +52,7 @@ namespace Calbedex.Shared.Xml
                 element.Value = (bool)value ? "true" : "false";
             else if (value is double || value is float)
                 element.Value = ((IFormattable)value).ToString("R", CultureInfo.InvariantCulture);
-            else if (value is string || type.IsPrimitive || type.IsEnum || value is decimal || value is Guid)
+            else if (value is string || type.IsPrimitive || type.IsEnum || value is decimal)
                 element.Value = Convert.ToString(value, CultureInfo.InvariantCulture);
             else if (value is DateTime)
                 element.Value = ((DateTime)value).ToString("o", CultureInfo.InvariantCulture);
@@ -87,24 +87,10 @@ namespace Calbedex.Shared.Xml
                 return Enum.Parse(type, text, true);
             if (type == typeof(DateTime))
                 return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
-            if (type == typeof(Guid))
-                return new Guid(text);
             if (type.IsPrimitive || type == typeof(decimal))
                 return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
             if (type == typeof(byte[]))
                 return Convert.FromBase64String(text);
-            if (type == typeof(object))
-                return text;
-            if (type.IsArray)
-            {
-                var items = new List<object>();
-                foreach (XElement item in element.Elements(ItemName))
-                    items.Add(Read(type.GetElementType(), item));
-                Array array = Array.CreateInstance(type.GetElementType(), items.Count);
-                for (int i = 0; i < items.Count; i++)
-                    array.SetValue(items[i], i);
-                return array;
-            }
             object result = Activator.CreateInstance(type);
             if (result is IList)
             {
@@ -128,8 +114,6 @@ namespace Calbedex.Shared.Xml
 
         private static Type ItemType(Type listType)
         {
-            if (listType.IsArray)
-                return listType.GetElementType();
             foreach (Type i in listType.GetInterfaces())
                 if (i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>))
                     return i.GetGenericArguments()[0];
