@@ -69,12 +69,12 @@ namespace RevitPlugin
                     vpcleansimple.PaperArea = diag.X * diag.X + diag.Y * diag.Y;
                 }
 
-                // Largest PaperArea first.
+                // Mappable viewports first, then largest PaperArea first.
                 vpcleansimplelist.Sort(
                     (x, y) =>
                     {
-                        y.Mappable.CompareTo(x.Mappable);
-                        return 0 + y.PaperArea.CompareTo(x.PaperArea);
+                        int mappable = y.Mappable.CompareTo(x.Mappable);
+                        return mappable != 0 ? mappable : y.PaperArea.CompareTo(x.PaperArea);
                     }
                     );
             }

@@ -95,11 +95,9 @@ namespace RevitPlugin
                                 double minelev, maxelev;
                                 List<TriangleX> triangles = GetTriangulation(doc, areaplan, area, transform, vertexOffset, builder, out minelev, out maxelev);
 
-                                // The level is read but not passed on; AppendGrossArea receives an
-                                // empty name, level id 0 and elevation 0.
-                                Element level = area.Level;
+                                Level level = area.Level;
 
-                                builder.AppendGrossArea( area.UniqueId, "", 0, 0, properties, triangles);
+                                builder.AppendGrossArea( area.UniqueId, area.Name, level?.Id.IntegerValue ?? 0, level == null ? 0 : MathUtils.ToMeter(level.ProjectElevation), properties, triangles);
                                 break;
 
                             case ExportMode.POLYLINE:
@@ -386,7 +384,7 @@ namespace RevitPlugin
         private static List<PropertyX> GetProperties(Element e, Dictionary<string, object> parameterFilter)
         {
             List<PropertyX> lst = new List<PropertyX>();
-            foreach (var para in e.Parameters.OrderParametersSet(p => p.Id.IntegerValue))
+            foreach (var para in e.Parameters.OrderParametersSet(p => p.Id.IntegerValue) ?? Enumerable.Empty<Parameter>())
             {
                 if (para.Definition == null)
                     continue;
@@ -623,7 +621,7 @@ namespace RevitPlugin
             {
                 xdoc.Save(Path.Combine(path, fileName));
                 // The file is written to path combined with fileName, replacing any existing file.
-                return new DbeRoomFile(fileName, 1);
+                return new DbeRoomFile(fileName, Count);
             }
         }
 

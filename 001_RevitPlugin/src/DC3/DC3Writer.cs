@@ -153,11 +153,9 @@ namespace RevitPlugin.DC3
             var materials = new List<MeshNode>();
             int show = 0;
 
-            var famerge = new FilteredElementCollector(document);
-            
-            var lights = famerge.OfCategory(BuiltInCategory.OST_LightingFixtures)
-                           .UnionWith(famerge.OfCategory(BuiltInCategory.OST_LightingDevices)
-                           .UnionWith(famerge.OfCategory(BuiltInCategory.OST_LightingFixtureSource)));
+            var lights = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_LightingFixtures)
+                           .UnionWith(new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_LightingDevices)
+                           .UnionWith(new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_LightingFixtureSource)));
             
             foreach (Element e in lights)
                 WriteLightSource(rootNode, e);

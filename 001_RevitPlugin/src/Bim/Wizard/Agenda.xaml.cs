@@ -446,6 +446,7 @@ namespace RevitPlugin.Bim.Wizard
                 Options.SheetSets = null;
                 if (Context.SelectedRoomPhaseIndex != 0)
                 {
+                    Options.ExportRooms = true;
                     // Index 1, "<All>", gives a null RoomPhase with rooms still exported, and only
                     // indexes of 2 or more name a specific phase.
                     Options.RoomPhase = ((Context.RoomPhases != null) && (Context.RoomPhases.Count > 2) && (Context.SelectedRoomPhaseIndex > 1)) ? Context.RoomPhases[Context.SelectedRoomPhaseIndex] : null;

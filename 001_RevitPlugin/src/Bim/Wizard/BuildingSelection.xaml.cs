@@ -102,6 +102,8 @@ namespace RevitPlugin.Bim.Wizard {
         var idbytes = utf8encoder.GetBytes(externalID);
 
         var exportSettings = svc.GetDrawingExportSettings(buildingID, modelID);
+        exportSettings.Sheets = exportSettings.Sheets ?? new List<ViewFragment>();
+        exportSettings.Views = exportSettings.Views ?? new List<ViewFragment>();
         var geom3d = "";
         if (exportSettings.BuildingModel?.MainUpload?.GeometrySelection != null) {
           geom3d = ViewSelection.StripExternalID(exportSettings.BuildingModel.MainUpload.GeometrySelection);

@@ -48,6 +48,8 @@ namespace RevitPlugin.Bim.Wizard
         /// <see cref="VoidEventHandler"/> for <see cref="Button"/> Publish click
         /// </summary>
         public event VoidEventHandler PublishClicked;
+        public event VoidEventHandler CommitComplete;
+        public event EventHandler ReadyChanged;
 
         /// <summary>
         /// Helper function for adding lines of text to a textblock

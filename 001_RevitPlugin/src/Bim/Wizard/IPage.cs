@@ -39,5 +39,15 @@ namespace RevitPlugin.Bim.Wizard
         /// A method for doing anything which needs to happen when the page is activated. In practice, when is Next is pressed to get to the method.
         /// </summary>
         void Activate();
+
+        /// <summary>
+        /// Raised by Commit once the page has written its options; the container then moves on.
+        /// </summary>
+        event VoidEventHandler CommitComplete;
+
+        /// <summary>
+        /// Raised when NextEnabled may have changed, e.g. after the page loaded its data.
+        /// </summary>
+        event System.EventHandler ReadyChanged;
     }
 }

@@ -203,9 +203,8 @@ namespace RevitPlugin.Bim.Wizard
 					list.OnPropertyChanged("DefaultDrawingIndex");
 				}
 				list.CalbedexLevelIndex = index;
-				// Index 0 also lands here and keeps its value; only negative indices are reset to
-				// 0.
-				if(list.CalbedexLevelIndex > 0)
+				// Only negative indices are reset to 0.
+				if(list.CalbedexLevelIndex >= 0)
 				{
 					list.CalbedexLevelText  = list.CalbedexLevelList[list.CalbedexLevelIndex].Name;
 				}
@@ -466,7 +465,7 @@ namespace RevitPlugin.Bim.Wizard
 				{ 
 					existing = data.Levels.ToArray();
 				}
-				foreach (ResponseLevelsElevationMapping eM in data.ElevationMappings)
+				foreach (ResponseLevelsElevationMapping eM in data.ElevationMappings ?? new List<ResponseLevelsElevationMapping>())
 				{
 					dict[eM.Elevation] = eM.ExternalID;
 				}

@@ -35,9 +35,13 @@ namespace RevitPlugin.Bim.Wizard
             // ValuesChanged, so the host can read NextEnabled, Title and ExportEnabled again.
             Context.DisplayUpdated += DisplayUpdated;
 
-            // Every page gets the same options instance.
+            // Every page gets the same options instance, and moves the wizard on when committed.
             foreach (var page in Pages)
+            {
                 page.Options = po;
+                page.CommitComplete += OnCommitComplete;
+                page.ReadyChanged += ReadyChanged;
+            }
         }
 
         private void DisplayUpdated(object a, object b)

@@ -713,11 +713,14 @@ namespace RevitPlugin.Bim.Wizard
                 #region Propagating changes
                 {
                     var response = Options.GetService().GetDrawingExportSettings(Options.BuildingID,Options.BuildingModelID);
+                    // The reply may leave either list null, for a model with nothing uploaded.
+                    response.Sheets = response.Sheets ?? new List<ViewFragment>();
+                    response.Views = response.Views ?? new List<ViewFragment>();
                     // Only uploads of the current kind (sheets or views) count as existing, keyed
-                    // by ExternalID; a duplicate ExternalID in the reply would make Add throw.
+                    // by ExternalID.
                     foreach (var r in SheetMode ? response.Sheets : response.Views)
                     {
-                        existing_uploads.Add(r.ExternalID, r.SheetName);
+                        existing_uploads[r.ExternalID] = r.SheetName;
                     }
                     foreach (var r in response.Sheets)
                     {
@@ -926,8 +929,9 @@ namespace RevitPlugin.Bim.Wizard
                     // Server uploads whose element is no longer in the document stay in the list
                     // as Delete-only rows, preselected, with ElementID 0 so Preview stays
                     // disabled.
-                    var le = new ListElement() { ElementID = 0, Name = v.SheetName, IsSelected = true, Discipline = null, ExternalID = v.ExternalID, LastUpload = v.UploadedDate.ToLocalTime().ToString("yyyy-MM-dd HH:mm") };
+                    var le = new ListElement() { ElementID = 0, Name = v.SheetName, Discipline = null, ExternalID = v.ExternalID, LastUpload = v.UploadedDate.ToLocalTime().ToString("yyyy-MM-dd HH:mm") };
                     le.ActionList = new List<PublishingOptions.SheetSelectionObject.UpdateOperation>() { PublishingOptions.SheetSelectionObject.UpdateOperation.Delete };
+                    le.IsSelected = true;
                     le.Action = le.ActionList[0];
                     views.Add(le);
                 }
