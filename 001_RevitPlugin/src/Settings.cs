@@ -48,6 +48,12 @@ namespace RevitPlugin
 
         public string tempDir;
 
+        /// <summary>
+        /// Base address of a server on this machine that EndPoints uses instead of its own
+        /// addresses, e.g. http://127.0.0.1:8080/; empty keeps them.
+        /// </summary>
+        public string LocalServer;
+
         protected Settings()
         {
         }

@@ -182,11 +182,12 @@ namespace RevitPlugin.BuildingExplorer
         }
 
         /// <summary>
-        /// The binary upload goes to the site's proxy when it has one, else to the CAD service.
+        /// The binary upload service, beside the site's proxy when it has one, else beside the CAD
+        /// service.
         /// </summary>
         private string UploadEndpoint
         {
-            get { return string.IsNullOrEmpty(o.SiteProxyUrl) ? o.CadEndpoint : o.SiteProxyUrl; }
+            get { return new Uri(new Uri(string.IsNullOrEmpty(o.SiteProxyUrl) ? o.CadEndpoint : o.SiteProxyUrl), "BinaryUpload.aspx").ToString(); }
         }
 
         /// <summary>

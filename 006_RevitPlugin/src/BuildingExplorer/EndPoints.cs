@@ -43,6 +43,15 @@ namespace RevitPlugin.BuildingExplorer
 					Redirection = "http://field.service.example/service/Redirection.aspx";
 					break;
 			}
+			// The LocalServer setting (e.g. http://127.0.0.1:8080/) points the services at a server
+			// on this machine instead, such as the service stand-in.
+			string local = Settings.Instance?.LocalServer;
+			if (!string.IsNullOrEmpty(local))
+			{
+				BIMServiceEndpoint = new System.Uri(new System.Uri(local), "CAD.aspx").ToString();
+				UserServiceEndpoint = new System.Uri(new System.Uri(local), "service.aspx").ToString();
+				BoxServiceEndpoint = new System.Uri(new System.Uri(local), "BoxCADService.aspx").ToString();
+			}
 		}
 	}
 }
