@@ -13,6 +13,14 @@ namespace RevitPlugin
         private readonly Dictionary<int, int> _ModelIDs = new Dictionary<int, int>();
 
         /// <summary>
+        /// How many model ids were given out, ids being 0 to Count - 1.
+        /// </summary>
+        public int Count
+        {
+            get { return _ModelIDs.Count; }
+        }
+
+        /// <summary>
         /// The element's model id. An element seen for the first time gets the next free id when
         /// create is true, and -1 otherwise.
         /// </summary>

@@ -117,7 +117,19 @@ namespace Autodesk.Revit.DB
             return doc;
         }
 
-        public bool Export(string folder, string name, ViewSet views, DWFXExportOptions options) => true;
+        public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
+
+        // Writes <folder>/<name>.dwfx as a plain package: one entry per view, holding its name, number and id.
+        public bool Export(string folder, string name, ViewSet views, DWFXExportOptions options)
+        {
+            string path = System.IO.Path.Combine(folder, name.EndsWith(".dwfx", StringComparison.OrdinalIgnoreCase) ? name : name + ".dwfx");
+            using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+                foreach (View v in views)
+                    using (var w = new System.IO.StreamWriter(zip.CreateEntry("view" + v.Id.IntegerValue + ".xml").Open()))
+                        new System.Xml.Linq.XElement("View", new System.Xml.Linq.XAttribute("Name", v.Name), new System.Xml.Linq.XAttribute("Number", (v as ViewSheet)?.SheetNumber ?? ""),
+                            new System.Xml.Linq.XAttribute("UniqueId", v.UniqueId), new System.Xml.Linq.XAttribute("Type", v.ViewType)).Save(w);
+            return true;
+        }
         public void ExportImage(ImageExportOptions options) { }
         public void SaveAs(string filepath, SaveAsOptions options) { PathName = filepath; }
     }
@@ -476,6 +488,22 @@ namespace Autodesk.Revit.DB
     public class LocationCurve : Location { public Curve Curve { get; set; } }
 
     public class ProjectInfo : Element { }
+
+    public class ProjectLocation : Element
+    {
+        // Stand-in only: the position of the project's origin; GetProjectPosition gives it for any point.
+        public ProjectPosition Position { get; set; } = new ProjectPosition(0, 0, 0, 0);
+        public ProjectPosition GetProjectPosition(XYZ point) => Position;
+    }
+
+    public class ProjectPosition
+    {
+        public ProjectPosition(double eastWest, double northSouth, double elevation, double angle) { EastWest = eastWest; NorthSouth = northSouth; Elevation = elevation; Angle = angle; }
+        public double EastWest { get; }
+        public double NorthSouth { get; }
+        public double Elevation { get; }
+        public double Angle { get; }
+    }
     public class Level : Element { public double Elevation { get; set; } public double ProjectElevation { get; set; } }
     public class Phase : Element { }
     public class DesignOption : Element { }

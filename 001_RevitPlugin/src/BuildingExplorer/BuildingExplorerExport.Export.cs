@@ -22,9 +22,7 @@ namespace RevitPlugin.BuildingExplorer
             var info = UserLogin.LoginUser(new EndPoints().UserServiceEndpoint, EnvToUserServiceEndpoint(), Process.GetCurrentProcess().MainWindowHandle);
             if (info == null)
                 return;
-            var endPoints = new EndPoints(info.Environment);
-            CADServiceEndpoint = endPoints.BIMServiceEndpoint;
-            UserServiceEndpoint = endPoints.UserServiceEndpoint;
+            var endPoints = EndPoints = new EndPoints(info.Environment);
 
             var wizard = new ExportWizard();
             wizard.SetDocument(doc);

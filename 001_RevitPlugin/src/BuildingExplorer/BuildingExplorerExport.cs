@@ -14,7 +14,7 @@ namespace RevitPlugin.BuildingExplorer
     /// The Upload command's state and helpers: the document's units, a temporary print setting for
     /// the export, the service addresses of the environment in use and the ribbon icons.
     /// </summary>
-    public static class BuildingExplorerExport
+    public static partial class BuildingExplorerExport
     {
         /// <summary>
         /// The exported document's units, used to format parameter values as Revit shows them.

@@ -30,6 +30,7 @@ namespace RevitPlugin.BuildingExplorer
         private readonly List<FragmentInfo> drawings = new List<FragmentInfo>();
         private readonly Dictionary<FragmentInfo, string> drawingFiles = new Dictionary<FragmentInfo, string>();
         private readonly List<string> deleted = new List<string>();
+        private readonly List<ViewPlan> plans = new List<ViewPlan>();
         private List<LevelInfo> levels;
         private int roomCount, polyCount;
         private string boundingVolume;
@@ -96,18 +97,9 @@ namespace RevitPlugin.BuildingExplorer
                 Steps.Add(ExportSteps.EXPORTVIEWS);
                 foreach (var so in o.Views)
                 {
-                    // Each plan gets its own folder, since every door export is named
-                    // floorplaninfo.xml.
                     var plan = ExportDrawing(so, o.ViewMapping) as ViewPlan;
-                    if (plan == null)
-                        continue;
-                    int failed;
-                    var folder = Directory.CreateDirectory(Path.Combine(OutputPath, "plan" + plan.Id.IntegerValue));
-                    var info = DbeFloorPlanElementsExport.ExportFloorPlanElements(doc, salt, folder.FullName, modelIds, plan, o.SharedOrigin, footprints, out failed);
-                    if (info == null)
-                        continue;
-                    info.FilePath = folder.Name + "/" + info.FilePath;
-                    contents.Add(info);
+                    if (plan != null)
+                        plans.Add(plan);
                 }
             }
             View3D view3D = o.View3DID.HasValue ? doc.GetElement(new ElementId(o.View3DID.Value)) as View3D : null;
@@ -127,6 +119,18 @@ namespace RevitPlugin.BuildingExplorer
                 int allowed = limits.MaxBuildingPolygons - limits.UsedBuildingPolygons;
                 if (polyCount > allowed || polyCount > SettingsBIM.Instance?.QA_MaxPolys)
                     throw new DbeTooLargeException("Export exceeds account model complexity by " + (100 * (polyCount - allowed) / Math.Max(1, limits.MaxBuildingPolygons)) + "%");
+            }
+            // The doors of the plans refer to the 3D model's ids, so they follow the 3D export. Each
+            // plan gets its own folder, since every door export is named floorplaninfo.xml.
+            foreach (var plan in plans)
+            {
+                int failed;
+                var folder = Directory.CreateDirectory(Path.Combine(OutputPath, "plan" + plan.Id.IntegerValue));
+                var info = DbeFloorPlanElementsExport.ExportFloorPlanElements(doc, salt, folder.FullName, modelIds, plan, o.SharedOrigin, footprints, out failed);
+                if (info == null)
+                    continue;
+                info.FilePath = folder.Name + "/" + info.FilePath;
+                contents.Add(info);
             }
             if (o.ExportSheets && o.Sheets.Count > 0)
             {

@@ -49,7 +49,7 @@ namespace RevitPlugin.Bim.Wizard
         /// </summary>
         public event VoidEventHandler PublishClicked;
         public event VoidEventHandler CommitComplete;
-        public event EventHandler ReadyChanged;
+        public event System.EventHandler ReadyChanged;
 
         /// <summary>
         /// Helper function for adding lines of text to a textblock
