@@ -3,7 +3,7 @@ using System.Diagnostics;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Calbedex.Shared.Geometry3D;
-using NordeBex.ClientLib;
+using UserLogin = NordeBex.ClientLib.UserLogin;
 using RevitPlugin.Bim.Wizard;
 using RevitPlugin.Forms;
 
