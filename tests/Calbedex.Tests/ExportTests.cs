@@ -1,0 +1,213 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Xml.Linq;
+using Autodesk.Revit.DB;
+using Autodesk.Revit.DB.Architecture;
+using Calbedex.Shared.Geometry3D;
+using RevitPlugin;
+using RevitPlugin.Bim.Wizard;
+using RevitPlugin.BuildingExplorer;
+using ServiceStandIn;
+using Xunit;
+using Operation = RevitPlugin.Bim.Wizard.PublishingOptions.SheetSelectionObject.UpdateOperation;
+
+namespace Calbedex.Tests
+{
+    /// <summary>
+    /// The Upload command's export run (DbeExporter), on a small model built through the Revit
+    /// stand-in, against the service stand-in.
+    /// </summary>
+    public class ExportTests : IDisposable
+    {
+        static readonly string Auth = "anna.berg@example.com:" + StandInServer.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
+
+        StandInServer server;
+        readonly Document doc = new Document();
+        readonly Level level1, level2;
+        readonly Room office;
+        readonly ViewPlan plan1, plan2;
+        readonly View3D view3D;
+        readonly ViewSheet sheet;
+        readonly Viewport port1, port2;
+        readonly FamilyInstance door;
+        readonly Dictionary<int, DbeFloorPlanElementsExport.FootPrint> footprints;
+
+        public ExportTests()
+        {
+            doc.Add(new ProjectInfo());
+            level1 = doc.Add(new Level { Name = "Level 1" });
+            level2 = doc.Add(new Level { Name = "Level 2", ProjectElevation = 10 });
+            office = doc.Add(new Room { Name = "Office", Number = "101", Area = 200, LevelId = level1.Id, Geometry = Geometry(Box(0, 0, 0, 20, 10, 10)) });
+            office.Parameters.Insert(new Parameter("Comments", "Corner"));
+            doc.Add(new Room { Name = "Store", Number = "201", Area = 100, LevelId = level2.Id, Geometry = Geometry(Box(0, 0, 10, 10, 10, 20)) });
+            doc.Add(new Element { Geometry = Geometry(Box(0, -1, 0, 20, 0, 20)) });
+            plan1 = doc.Add(new ViewPlan { Name = "Level 1", ViewType = ViewType.FloorPlan, GenLevel = level1, Outline = new BoundingBoxUV(-0.2, -0.1, 0.2, 0.1) });
+            plan2 = doc.Add(new ViewPlan { Name = "Level 2", ViewType = ViewType.FloorPlan, GenLevel = level2, Outline = new BoundingBoxUV(-0.1, -0.1, 0.1, 0.1) });
+            view3D = doc.Add(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD });
+            sheet = doc.Add(new ViewSheet { Name = "Plans", SheetNumber = "A101", ViewType = ViewType.DrawingSheet, Outline = new BoundingBoxUV(0, 0, 2.76, 1.95) });
+            port1 = doc.Add(new Viewport { ViewId = plan1.Id, SheetId = sheet.Id, BoxOutline = new Outline(new XYZ(0.1, 0.1, 0), new XYZ(0.5, 0.3, 0)) });
+            port2 = doc.Add(new Viewport { ViewId = plan2.Id, SheetId = sheet.Id, BoxOutline = new Outline(new XYZ(1, 0.1, 0), new XYZ(1.2, 0.3, 0)) });
+            sheet.Viewports.Add(port1.Id);
+            sheet.Viewports.Add(port2.Id);
+
+            // A door family whose plan view draws a leaf line and its swing between two reference planes 3 ft apart.
+            var family = doc.Add(new Family { Name = "Single door" });
+            var symbol = doc.Add(new FamilySymbol { Family = family, Category = doc.Settings.Categories[BuiltInCategory.OST_Doors] });
+            var fdoc = doc.EditFamily(family);
+            var fplan = fdoc.Add(new ViewPlan { ViewType = ViewType.FloorPlan });
+            fdoc.Add(new SymbolicCurve { OwnerViewId = fplan.Id, GeometryCurve = Line.CreateBound(new XYZ(-1.5, 0, 0), new XYZ(-1.5, 3, 0)) });
+            fdoc.Add(new SymbolicCurve { OwnerViewId = fplan.Id, GeometryCurve = Arc.Create(new XYZ(-1.5, 0, 0), 3, 0, Math.PI / 2, XYZ.BasisX, XYZ.BasisY) });
+            foreach (var side in new[] { 0, 2 })
+            {
+                var plane = fdoc.Add(new ReferencePlane { OwnerViewId = fplan.Id, BubbleEnd = new XYZ(side == 0 ? -1.5 : 1.5, 0, 0), Normal = XYZ.BasisX });
+                plane.Parameters.Insert(new Parameter("Reference", side, BuiltInParameter.GENERIC_REFERENCE_TYPE));
+            }
+            door = doc.Add(new FamilyInstance { Symbol = symbol, Category = symbol.Category, LevelId = level1.Id, Transform = Transform.CreateTranslation(new XYZ(10, 0, 0)),
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(8, -0.5, 0), Max = new XYZ(12, 0.5, 7) }, Geometry = Geometry(Box(8, -0.5, 0, 12, 0.5, 7)) });
+            door.Parameters.Insert(new Parameter("Width", 6.0, BuiltInParameter.FAMILY_WIDTH_PARAM));
+            footprints = DbeFloorPlanElementsExport.GetDoorFootprintsByFamilyId(doc);
+        }
+
+        public void Dispose()
+        {
+            server?.Stop();
+        }
+
+        /// <summary>
+        /// Starts the stand-in on its seed data, with site 1 allowing the given polygons.
+        /// </summary>
+        void StartServer(int maxPolygons = 500000)
+        {
+            var data = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
+            data.Root.Elements("Site").First().SetAttributeValue("MaxBuildingPolygons", maxPolygons);
+            string file = Path.GetTempFileName();
+            data.Save(file);
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            server = new StandInServer(file);
+            server.Start(port);
+        }
+
+        static Solid Box(double x0, double y0, double z0, double x1, double y1, double z1)
+        {
+            var c = Enumerable.Range(0, 8).Select(i => new XYZ((i & 1) == 0 ? x0 : x1, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? z0 : z1)).ToArray();
+            var solid = new Solid();
+            // Each side counter-clockwise seen from outside, the floor first.
+            foreach (var q in new[] { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } })
+            {
+                var mesh = new Mesh();
+                foreach (int i in q)
+                    mesh.Vertices.Add(c[i]);
+                mesh.Triangles.Add(new[] { 0, 1, 2 });
+                mesh.Triangles.Add(new[] { 0, 2, 3 });
+                solid.Faces.Insert(new PlanarFace { Mesh = mesh });
+            }
+            return solid;
+        }
+
+        static GeometryElement Geometry(Solid solid)
+        {
+            var g = new GeometryElement();
+            g.Objects.Add(solid);
+            return g;
+        }
+
+        /// <summary>
+        /// The options as the wizard leaves them for a new model of building 101: the plan of
+        /// level 1, the sheet aligned on the given viewport, both levels new.
+        /// </summary>
+        PublishingOptions WizardOptions(int? viewport)
+        {
+            var o = new PublishingOptions
+            {
+                Auth = Auth, CadEndpoint = server.BaseUrl + "CAD.aspx", SiteID = 1, BuildingID = 101, BuildingBaseID = 1101,
+                ExternalID = "5d0c7e62-1a2b-4c3d-8e9f-0a1b2c3d4e5f", ModelName = "Tower", SharedOrigin = new Double3(0, 0, 0),
+                LevelsAllowed = true, View3DID = view3D.Id.IntegerValue, View3DName = view3D.Name
+            };
+            o.Document = doc;
+            byte[] salt = Encoding.UTF8.GetBytes(o.ExternalID);
+            o.Views.Add(new PublishingOptions.SheetSelectionObject { ViewID = plan1.Id.IntegerValue, Name = plan1.Name, FragmentExternalID = plan1.UniqueId, DrawingUniqueID = DocumentHelper.HashGuid(plan1.UniqueId, salt) });
+            o.Sheets.Add(new PublishingOptions.SheetSelectionObject { ViewID = sheet.Id.IntegerValue, Name = sheet.Name, SheetNumber = "A101", FragmentExternalID = sheet.UniqueId,
+                DrawingUniqueID = DocumentHelper.HashGuid(sheet.UniqueId, salt), ActiveViewPortID = viewport });
+            o.LevelMappings.Add(new PublishingOptions.LevelMapping { RevitElementID = level1.Id.IntegerValue, NewName = "Level 1" });
+            o.LevelMappings.Add(new PublishingOptions.LevelMapping { RevitElementID = level2.Id.IntegerValue, NewName = "Level 2" });
+            return o;
+        }
+
+        static XElement Entry(ZipArchive zip, string name)
+        {
+            using (var s = zip.GetEntry(name).Open())
+                return XElement.Load(s);
+        }
+
+        [Fact]
+        public void ExportUploadsThePackageAndTheServerReportsModelAndDrawings()
+        {
+            StartServer();
+            var o = WizardOptions(port1.Id.IntegerValue);
+            var exporter = new DbeExporter(o, footprints, "Tower.rvt");
+
+            var result = exporter.Export();
+
+            Assert.Equal(ExportStatus.SUCCESS, result.Status);
+            Assert.Equal(new[] { ExportSteps.EXPORTROOMS, ExportSteps.EXPORTVIEWS, ExportSteps.EXPORT3D, ExportSteps.VALIDATION_COMPLEXITY, ExportSteps.EXPORTSHEETS,
+                ExportSteps.PACKAGING, ExportSteps.UPLOADING, ExportSteps.COMPLETE }, result.Steps.ToArray());
+            using (var zip = ZipFile.OpenRead(exporter.PackageFile))
+            {
+                var manifest = Entry(zip, "manifest.xml");
+                Assert.Equal("2", (string)manifest.Element("roomfile").Attribute("maxid"));
+                // Four boxes of twelve triangles: two rooms, the wall and the door.
+                Assert.Equal("48", (string)manifest.Element("dc3file").Attribute("polycount"));
+                Assert.Equal(new[] { "Level 1", "Plans" }, manifest.Elements("dwgfile").Select(d => (string)d.Attribute("viewname")));
+                Assert.Equal("<fragmentfile>", (string)manifest.Element("dwgfile").Attribute("filepath"));
+                var rooms = Entry(zip, "rooms.xml").Elements("Room").ToList();
+                Assert.Equal(new[] { "Office", "Store" }, rooms.Select(r => (string)r.Attribute("Name")));
+                Assert.Equal("18.581", (string)rooms[0].Attribute("Area"));
+                Assert.Equal("Corner", (string)rooms[0].Element("Property").Attribute("Value"));
+                Assert.Equal(6, ((string)rooms[0].Element("Triangles").Attribute("Coords")).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Length);
+                var data = new MemoryStream();
+                zip.GetEntry("model.dc3").Open().CopyTo(data);
+                using (var dc3 = new ZipArchive(data))
+                    Assert.Equal(48 * 3, Entry(dc3, "structure.xml").Descendants("TriangleIndices").Sum(t => (int)t.Attribute("entries")));
+                var doors = Entry(zip, "plan" + plan1.Id.IntegerValue + "/floorplaninfo.xml").Descendants("door").ToList();
+                Assert.Equal(door.UniqueId, (string)doors.Single().Attribute("guid"));
+            }
+
+            var cad = o.GetService();
+            var model = cad.GetBuildingModels(101).Single();
+            Assert.Equal(exporter.UploadResult.BuildingModelID, model.ID);
+            Assert.Equal(doc.ProjectInformation.UniqueId, model.MainUpload.ExternalID);
+            var drawings = cad.GetDrawingExportSettings(101, model.ID);
+            Assert.Equal(o.Views[0].DrawingUniqueID, drawings.Views.Single().ExternalID);
+            Assert.Equal("Plans", drawings.Sheets.Single().SheetName);
+
+            // The next export of the model, with the plan marked Delete, removes its drawing.
+            o.BuildingModelID = model.ID;
+            o.Views[0].Operation = Operation.Delete;
+            Assert.Equal(ExportStatus.SUCCESS, new DbeExporter(o, footprints, "Tower.rvt").Export().Status);
+            drawings = cad.GetDrawingExportSettings(101, model.ID);
+            Assert.Empty(drawings.Views);
+            Assert.Single(drawings.Sheets);
+        }
+
+        [Fact]
+        public void SiteLimitExceededStopsAtTheComplexityCheck()
+        {
+            StartServer(maxPolygons: 40);
+
+            var result = new DbeExporter(WizardOptions(null), footprints, "Tower.rvt").Export();
+
+            Assert.Equal(ExportStatus.FAILED, result.Status);
+            Assert.Equal(ExportSteps.VALIDATION_COMPLEXITY, result.Steps.Last());
+            Assert.Empty(new RevitClient(Auth, server.BaseUrl + "CAD.aspx").GetBuildingModels(101));
+        }
+    }
+}
