@@ -120,10 +120,11 @@ namespace Autodesk.Revit.DB
 
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
 
-        // Writes <folder>/<name>.dwfx as a plain package: one entry per view, holding its name, number and id.
+        // Writes (or overwrites) <folder>/<name>.dwfx as a plain package: one entry per view, holding its name, number and id.
         public bool Export(string folder, string name, ViewSet views, DWFXExportOptions options)
         {
             string path = System.IO.Path.Combine(folder, name.EndsWith(".dwfx", StringComparison.OrdinalIgnoreCase) ? name : name + ".dwfx");
+            System.IO.File.Delete(path);
             using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
                 foreach (View v in views)
                     using (var w = new System.IO.StreamWriter(zip.CreateEntry("view" + v.Id.IntegerValue + ".xml").Open()))

@@ -209,5 +209,70 @@ namespace Calbedex.Tests
             Assert.Equal(ExportSteps.VALIDATION_COMPLEXITY, result.Steps.Last());
             Assert.Empty(new RevitClient(Auth, server.BaseUrl + "CAD.aspx").GetBuildingModels(101));
         }
+    
+        static string TempDir()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
+        }
+
+        [Fact]
+        public void RoomsKeepTheirFloorTrianglesAndSkipOtherPhasesAndUnenclosedRooms()
+        {
+            var phase = doc.Add(new Phase { Name = "New Construction" });
+            office.Parameters.Insert(new Parameter("Phase", phase.Id, BuiltInParameter.ROOM_PHASE));
+            var old = doc.Add(new Room { Name = "Old", Area = 50, Geometry = Geometry(Box(30, 0, 0, 40, 10, 10)) });
+            old.Parameters.Insert(new Parameter("Phase", doc.Add(new Phase { Name = "Existing" }).Id, BuiltInParameter.ROOM_PHASE));
+            doc.Add(new Room { Name = "Open", Area = 0 });
+            string dir = TempDir();
+            var builder = new RoomHelper.DbeRoomBuilder(dir, "rooms.xml", null, "New Construction", new Dictionary<int, string>(), null);
+
+            RoomHelper.ExportRooms(doc, builder);
+            builder.Save();
+
+            var rooms = XElement.Load(Path.Combine(dir, "rooms.xml")).Elements("Room").ToList();
+            Assert.Equal(new[] { "Office", "Store" }, rooms.Select(r => (string)r.Attribute("Name")));
+            // The floor (Revit X 0-20 ft, Y 0-10 ft) as U = Y and V = -X in metres; walls and ceiling are dropped.
+            Assert.Equal("0,0 3.048,0 3.048,-6.096 0,0 3.048,-6.096 0,-6.096 ", (string)rooms[0].Element("Triangles").Attribute("Coords"));
+            Assert.Equal("3.048", (string)rooms[0].Attribute("MaxElevation"));
+            Assert.Contains("Redundant or unenclosed room: Open", builder.Warnings2D);
+        }
+
+        [Theory]
+        [InlineData(false, 1.8288)]
+        [InlineData(true, -1.8288)]
+        public void DoorFootprintIsScaledToTheDoorWidthAndMirrored(bool mirrored, double leafEndU)
+        {
+            door.Mirrored = mirrored;
+            var ids = new Element2ModelID();
+            ids.ConvertToModelID(door, true);
+            string dir = TempDir();
+            int failed;
+
+            DbeFloorPlanElementsExport.ExportFloorPlanElements(doc, null, dir, ids, plan1, new Double3(0, 0, 0), footprints, out failed);
+
+            var leaf = XElement.Load(Path.Combine(dir, "floorplaninfo.xml")).Descendants("Line").Single();
+            // The 3 ft leaf, drawn 1.5 ft left of the centre, doubles to 6 ft from 3 ft left of the door at X 10 ft.
+            var end = Calbedex.Shared.Geometry2D.Double2.Parse((string)leaf.Attribute("end"));
+            Assert.Equal(leafEndU, end.X, 4);
+            Assert.Equal(-7 * 0.3048, end.Y, 4);
+            Assert.Equal(0, failed);
+        }
+
+        [Fact]
+        public void SheetAlignsOnTheChosenViewportTheLargestOrNone()
+        {
+            string dir = TempDir();
+            Level level;
+            Func<int?, View> selected = id => SheetHelper.ExportSheet(doc, dir, "sheet.dwfx", sheet, null, id, "Plans", out level, true).Viewports.SingleOrDefault(v => v.Selected)?.Target;
+
+            Assert.Equal(plan2, selected(port2.Id.IntegerValue));
+            Assert.Equal(plan1, selected(null));
+            Assert.Null(selected(0));
+
+            // A larger viewport of a view that cannot be mapped still comes after the plans.
+            var axo = doc.Add(new View3D { Name = "Axonometric", ViewType = ViewType.ThreeD, Outline = new BoundingBoxUV(-1, -1, 1, 1) });
+            sheet.Viewports.Add(doc.Add(new Viewport { ViewId = axo.Id, SheetId = sheet.Id, BoxOutline = new Outline(new XYZ(0, 0.5, 0), new XYZ(2, 1.8, 0)) }).Id);
+            Assert.Equal(new View[] { plan1, plan2, axo }, SheetHelper.GetViewportsSimple(sheet, true).Select(v => v.View).ToArray());
+        }
     }
 }
