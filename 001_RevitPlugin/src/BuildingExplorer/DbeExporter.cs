@@ -142,7 +142,7 @@ namespace RevitPlugin.BuildingExplorer
             Steps.Add(ExportSteps.PACKAGING);
             var manifest = new XElement("manifest", contents.Select(c => c.CreateManifest(o.SharedOrigin)));
             manifest.Save(Path.Combine(OutputPath, "manifest.xml"));
-            PackageFile = Path.Combine(OutputPath, (string.IsNullOrEmpty(o.ModelName) ? "model" : o.ModelName) + ".daluxbim");
+            PackageFile = Path.Combine(OutputPath, "model.daluxbim");
             using (var zip = ZipHelper.CreateFile(PackageFile))
             {
                 foreach (var file in new[] { "manifest.xml" }.Concat(contents.Where(c => !c.IsPayload).Select(c => c.FilePath)))
