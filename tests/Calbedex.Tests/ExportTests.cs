@@ -25,7 +25,7 @@ namespace Calbedex.Tests
     /// </summary>
     public class ExportTests : IDisposable
     {
-        static readonly string Auth = "anna.berg@example.com:" + StandInServer.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
+        static readonly string Auth = "anna.berg@example.com:" + NordeBex.ClientLib.Login.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
 
         StandInServer server;
         readonly Document doc = new Document();
@@ -51,8 +51,8 @@ namespace Calbedex.Tests
             plan2 = doc.Add(new ViewPlan { Name = "Level 2", ViewType = ViewType.FloorPlan, GenLevel = level2, Outline = new BoundingBoxUV(-0.1, -0.1, 0.1, 0.1) });
             view3D = doc.Add(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD });
             sheet = doc.Add(new ViewSheet { Name = "Plans", SheetNumber = "A101", ViewType = ViewType.DrawingSheet, Outline = new BoundingBoxUV(0, 0, 2.76, 1.95) });
-            port1 = doc.Add(new Viewport { ViewId = plan1.Id, SheetId = sheet.Id, BoxOutline = new Outline(new XYZ(0.1, 0.1, 0), new XYZ(0.5, 0.3, 0)) });
-            port2 = doc.Add(new Viewport { ViewId = plan2.Id, SheetId = sheet.Id, BoxOutline = new Outline(new XYZ(1, 0.1, 0), new XYZ(1.2, 0.3, 0)) });
+            port1 = doc.Add(new Viewport { ViewId = plan1.Id, BoxOutline = new Outline(new XYZ(0.1, 0.1, 0), new XYZ(0.5, 0.3, 0)) });
+            port2 = doc.Add(new Viewport { ViewId = plan2.Id, BoxOutline = new Outline(new XYZ(1, 0.1, 0), new XYZ(1.2, 0.3, 0)) });
             sheet.Viewports.Add(port1.Id);
             sheet.Viewports.Add(port2.Id);
 
@@ -271,7 +271,7 @@ namespace Calbedex.Tests
 
             // A larger viewport of a view that cannot be mapped still comes after the plans.
             var axo = doc.Add(new View3D { Name = "Axonometric", ViewType = ViewType.ThreeD, Outline = new BoundingBoxUV(-1, -1, 1, 1) });
-            sheet.Viewports.Add(doc.Add(new Viewport { ViewId = axo.Id, SheetId = sheet.Id, BoxOutline = new Outline(new XYZ(0, 0.5, 0), new XYZ(2, 1.8, 0)) }).Id);
+            sheet.Viewports.Add(doc.Add(new Viewport { ViewId = axo.Id, BoxOutline = new Outline(new XYZ(0, 0.5, 0), new XYZ(2, 1.8, 0)) }).Id);
             Assert.Equal(new View[] { plan1, plan2, axo }, SheetHelper.GetViewportsSimple(sheet, true).Select(v => v.View).ToArray());
         }
     }
