@@ -84,7 +84,7 @@ namespace Calbedex.Tests
         /// </summary>
         void StartServer(int maxPolygons = 500000)
         {
-            var data = XDocument.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
+            var data = XDocument.Load(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
             data.Root.Elements("Site").First().SetAttributeValue("MaxBuildingPolygons", maxPolygons);
             string file = Path.GetTempFileName();
             data.Save(file);
