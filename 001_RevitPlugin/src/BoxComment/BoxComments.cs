@@ -72,7 +72,7 @@ namespace RevitPlugin.BoxComment
             if (!_Application.GetDockablePane(DockId).IsShown())
             {
                 //If it is the first time load the environment, if not the environment will previusly be set
-                var info = UserLogin.LoginUser("https://id.example/service.aspx", BuildingExplorerExport.EnvToUserServiceEndpoint(), Process.GetCurrentProcess().MainWindowHandle);
+                var info = UserLogin.LoginUser(new EndPoints().UserServiceEndpoint, BuildingExplorerExport.EnvToUserServiceEndpoint(), Process.GetCurrentProcess().MainWindowHandle);
                 // A null result means the login did not complete, so nothing is shown and no
                 // handlers are attached.
                 if (info == null)
@@ -82,13 +82,15 @@ namespace RevitPlugin.BoxComment
                 environment = info.Environment;
                 var endPoints = new EndPoints(environment);
 
-                // The handlers attached here are never removed on a second open of a hidden pane,
-                // so repeated logins add the same handlers again.
+                // Each handler is removed before it is attached, so a second open of a hidden pane
+                // does not add it again.
+                UserLogin.UserLoggedOutEvent -= OnUserLoggedOutEvent;
                 UserLogin.UserLoggedOutEvent += OnUserLoggedOutEvent;
                 revitFunctions = new BoxCommentExternals();
                 // The Auth setter writes a static field, so this replaces the token for every
                 // BoxCommentShared instance, including the one the form holds.
                 BoxCommentShared = new BoxCommentShared(environment, revitFunctions) { Auth = info.Auth };
+                application.ApplicationClosing -= Revit_OnApplicationClosing;
                 application.ApplicationClosing += Revit_OnApplicationClosing;
                 //If there is no project opened need to find one
                 if (!BoxCommentShared.ProjectID.HasValue)
@@ -119,7 +121,7 @@ namespace RevitPlugin.BoxComment
             }
 
             //Just update the form
-            _Form.Reload(application);
+            _Form?.Reload(application);
         }
         private static void OnUserLoggedOutEvent(object sender, bool e)
         {
@@ -131,8 +133,9 @@ namespace RevitPlugin.BoxComment
 
         private static void ShowBoxComments()
         {
-            // Depends on _Form being set by OnApplicationInitialized, which must run first.
-            _Form.OnShow(_Application);
+            // _Form is null when the pane was registered before this class set it; the pane is
+            // still shown.
+            _Form?.OnShow(_Application);
             ShowDockableWindow();
         }
 
@@ -160,8 +163,8 @@ namespace RevitPlugin.BoxComment
         {
             // The order matters: the form shuts down first, then the web views and their processes
             // close, then the pane is hidden and disposed.
-            _Form.OnShutdown();
-            BoxCommentShared.CloseWebViews();
+            _Form?.OnShutdown();
+            BoxCommentShared?.CloseWebViews();
             CloseDockableWindow();
         }
 
@@ -210,7 +213,7 @@ namespace RevitPlugin.BoxComment
             if(e.PaneId == DockId && _Application != null)
             {
                 DockablePane dockablePane = _Application.GetDockablePane(DockId);
-                _Form.SetDisplay(dockablePane.IsShown());
+                _Form?.SetDisplay(dockablePane.IsShown());
             }
         }
 

@@ -79,7 +79,8 @@ namespace RevitPlugin.Forms
 
         internal void SetDisplay(bool display)
         {
-            _WebView.Displaying = display;
+            // _WebView is null until the first OnShow, e.g. after a cancelled login.
+            if (_WebView != null) _WebView.Displaying = display;
         }
 
         private void OnError()
