@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Calbedex.Shared.Geometry3D;
-using Calbedex.Shared.IO.DBE;
 using Calbedex.Shared.Util;
 using System.IO;
 using System.Linq;
@@ -47,6 +46,12 @@ namespace RevitPlugin
         public bool RfaHttpService;
 
         public string tempDir;
+
+        /// <summary>
+        /// Base address of a server on this machine that EndPoints uses instead of its own
+        /// addresses, e.g. http://127.0.0.1:8080/; empty keeps them.
+        /// </summary>
+        public string LocalServer;
 
         protected Settings()
         {

@@ -102,6 +102,8 @@ namespace RevitPlugin.Bim.Wizard {
         var idbytes = utf8encoder.GetBytes(externalID);
 
         var exportSettings = svc.GetDrawingExportSettings(buildingID, modelID);
+        exportSettings.Sheets = exportSettings.Sheets ?? new List<ViewFragment>();
+        exportSettings.Views = exportSettings.Views ?? new List<ViewFragment>();
         var geom3d = "";
         if (exportSettings.BuildingModel?.MainUpload?.GeometrySelection != null) {
           geom3d = ViewSelection.StripExternalID(exportSettings.BuildingModel.MainUpload.GeometrySelection);
@@ -567,7 +569,7 @@ namespace RevitPlugin.Bim.Wizard {
         }
 
         // This call is outside the try block, so a server failure here escapes the worker thread.
-        Options.LevelsAllowed = svc.GetSiteRestrictions(building.BuildingID).LevelsAllowed;
+        Options.LevelsAllowed = svc.GetSiteRestrictions(building.BuildingID, null).LevelsAllowed;
 
         var items = new List<object>();
         object noNameItem = null;
