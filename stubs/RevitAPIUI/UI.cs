@@ -97,6 +97,8 @@ namespace Autodesk.Revit.UI
             tabs[tabName] = new List<RibbonPanel>();
         }
 
+        // Stand-in only: the tabs made, for the host program to show.
+        public ICollection<string> TabNames => tabs.Keys;
         public List<RibbonPanel> GetRibbonPanels(string tabName) => new List<RibbonPanel>(tabs[tabName]);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) { var p = new RibbonPanel(panelName); tabs[tabName].Add(p); return p; }
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => DockablePane.Register(id, title, provider);
@@ -131,7 +133,13 @@ namespace Autodesk.Revit.UI
 
     public class TaskDialog
     {
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) => TaskDialogResult.Ok;
+        // Stand-in only: the dialog is written to the console, and Ok is the answer.
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
+        {
+            Console.WriteLine("[" + title + "] " + mainInstruction);
+            return TaskDialogResult.Ok;
+        }
+        public static TaskDialogResult Show(string title, string mainInstruction) => Show(title, mainInstruction, TaskDialogCommonButtons.Close);
     }
 
     public class DockablePaneId
