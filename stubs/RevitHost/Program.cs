@@ -233,7 +233,7 @@ namespace RevitHost
 		}
 
 		/// <summary>
-		/// A box solid from two corners: six planar faces of two triangles each.
+		/// A box solid from two corners: six planar faces of two triangles each, counter-clockwise seen from outside.
 		/// </summary>
 		static GeometryElement Box(XYZ min, XYZ max)
 		{
@@ -251,9 +251,7 @@ namespace RevitHost
 					}
 					mesh.Triangles.Add(new[] { 0, 1, 2 });
 					mesh.Triangles.Add(new[] { 0, 2, 3 });
-					var normal = new double[3];
-					normal[axis] = side == 0 ? -1 : 1;
-					solid.Faces.Insert(new PlanarFace { Mesh = mesh, Origin = mesh.Vertices[0], FaceNormal = new XYZ(normal[0], normal[1], normal[2]) });
+					solid.Faces.Insert(new PlanarFace { Mesh = mesh });
 				}
 			var geometry = new GeometryElement { BoundingBox = new BoundingBoxXYZ { Min = min, Max = max } };
 			geometry.Objects.Add(solid);

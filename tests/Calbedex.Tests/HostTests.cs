@@ -1,0 +1,87 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using NordeBex.ClientLib.UserService;
+using RevitPlugin;
+using RevitPlugin.Box;
+using RevitPlugin.BuildingExplorer;
+using ServiceStandIn;
+using Xunit;
+
+namespace Calbedex.Tests
+{
+    /// <summary>
+    /// The add-in started by the Revit host stand-in, and the comment pane's server calls.
+    /// </summary>
+    public class HostTests
+    {
+        static string RunHost(string arguments, string typed)
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            var start = new ProcessStartInfo("mono", "RevitHost.exe " + arguments)
+            {
+                WorkingDirectory = dir,
+                UseShellExecute = false,
+                RedirectStandardInput = true,
+                RedirectStandardOutput = true,
+            };
+            using (var host = Process.Start(start))
+            {
+                host.StandardInput.Write(typed);
+                host.StandardInput.Close();
+                string output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                return output;
+            }
+        }
+
+        [Fact]
+        public void HostStartsTheAddInFromItsManifestAndRunsTypedCommands()
+        {
+            string refused = RunHost("--product Insight model.txt", "");
+            Assert.Contains("[Warning] Calbedex plugin is not supported by Revit Insight", refused);
+            Assert.Contains("OnStartup RevitPlugin.App: Failed", refused);
+
+            string output = RunHost("", "Calbedex print settings\n");
+            Assert.Contains("Opened model.txt: 1 ProjectInfo, 2 Level, 2 ViewPlan, 1 View3D, 1 ViewSheet, 1 Viewport, 2 Room", output);
+            Assert.Contains("RevitPlugin.ADSetPrintsettings: Succeeded", output);
+            Assert.Contains("1 Element, 1 PrintSetting", output);
+        }
+
+        [Fact]
+        public void CommentPaneFindsTheProjectChosenForItsUser()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new StandInServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
+            server.Start(port);
+            Settings.Instance.LocalServer = server.BaseUrl;
+            try
+            {
+                // auth = email:Hash(PasswordHash + Salt), with the seed values of data.xml
+                string auth = "anna.berg@example.com:" + StandInServer.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
+                // As OpenBoxComments: the user from the auth, then the project saved for that user; with none
+                // saved, the project chooser asks for the chosen one by id, which then comes back first.
+                var endPoints = new EndPoints(null);
+                ResponseLoginAuthentication user = new BackendServiceClient(endPoints.UserServiceEndpoint).GetUserFromAuth(auth);
+                var boxService = new BoxService(auth, 0, endPoints.BoxServiceEndpoint);
+                Assert.Null(boxService.GetBoxCommentInitialProjects(user.User.Guid));
+
+                BoxCommentProjectSetting chosen = boxService.GetBoxCommentProject(7);
+                Assert.Equal("Harbour handover", chosen.ProjectName);
+                Assert.Equal(1, chosen.SiteID);
+                Assert.Equal(7, boxService.GetBoxCommentInitialProjects(user.User.Guid).ProjectID);
+                Assert.Throws<BoxService.InvalidUserInputException>(() => boxService.GetBoxCommentProject(8));
+            }
+            finally
+            {
+                Settings.Instance.LocalServer = null;
+                server.Stop();
+            }
+        }
+    }
+}
