@@ -193,8 +193,13 @@ namespace RevitHost
 				foreach (string pair in line.Substring(colon + 1).Split(';'))
 				{
 					string[] kv = pair.Split(new[] { '=' }, 2);
-					var member = type.GetProperty(kv[0].Trim());
-					member.SetValue(element, Value(member.PropertyType, kv[1].Trim(), doc, byName));
+					var member = type.GetProperty(kv[0].Trim()) ?? throw new InvalidDataException(line + ": " + type.Name + " has no member " + kv[0]);
+					// A collection of ids that can't be set (a sheet's viewports) gets the named elements added.
+					if (!member.CanWrite && member.GetValue(element) is ICollection<ElementId> ids)
+						foreach (string name in kv[1].Split(','))
+							ids.Add(byName[name.Trim()].Id);
+					else
+						member.SetValue(element, Value(member.PropertyType, kv[1].Trim(), doc, byName));
 				}
 				doc.Add(element);
 				byName[element.Name] = element;

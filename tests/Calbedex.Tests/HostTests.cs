@@ -45,7 +45,7 @@ namespace Calbedex.Tests
             Assert.Contains("OnStartup RevitPlugin.App: Failed", refused);
 
             string output = RunHost("", "Calbedex print settings\n");
-            Assert.Contains("Opened model.txt: 1 ProjectInfo, 2 Level, 2 ViewPlan, 1 View3D, 1 ViewSheet, 1 Viewport, 2 Room", output);
+            Assert.Contains("Opened model.txt: 1 ProjectInfo, 2 Level, 2 ViewPlan, 1 View3D, 1 Viewport, 1 ViewSheet, 2 Room", output);
             Assert.Contains("RevitPlugin.ADSetPrintsettings: Succeeded", output);
             Assert.Contains("1 Element, 1 PrintSetting", output);
         }
@@ -63,7 +63,7 @@ namespace Calbedex.Tests
             try
             {
                 // auth = email:Hash(PasswordHash + Salt), with the seed values of data.xml
-                string auth = "anna.berg@example.com:" + StandInServer.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
+                string auth = "anna.berg@example.com:" + NordeBex.ClientLib.Login.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
                 // As OpenBoxComments: the user from the auth, then the project saved for that user; with none
                 // saved, the project chooser asks for the chosen one by id, which then comes back first.
                 var endPoints = new EndPoints(null);
