@@ -37,6 +37,8 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
         public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
+        // Stand-in only: the host program raises ApplicationClosing when it closes.
+        public void OnApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
         public DockablePane GetDockablePane(DockablePaneId id) => DockablePane.Get(id);
     }
 
@@ -90,6 +92,8 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; } = new Autodesk.Revit.ApplicationServices.ControlledApplication();
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<DockableFrameVisibilityChangedEventArgs> DockableFrameVisibilityChanged;
+        // Stand-in only: the host program raises ViewActivated when it opens a model's view.
+        public void OnViewActivated() => ViewActivated?.Invoke(this, new ViewActivatedEventArgs());
 
         public void CreateRibbonTab(string tabName)
         {

@@ -94,6 +94,7 @@ namespace RevitHost
 
 			Document doc = OpenModel(modelFile);
 			var uiApp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
+			Raise("ViewActivated", () => uiControlled.OnViewActivated());
 
 			string line;
 			while ((line = Console.In.ReadLine()) != null)
@@ -113,6 +114,7 @@ namespace RevitHost
 				Console.WriteLine("Model: " + Describe(doc));
 			}
 
+			Raise("ApplicationClosing", uiApp.OnApplicationClosing);
 			foreach (var app in started)
 			{
 				try
@@ -162,6 +164,21 @@ namespace RevitHost
 			catch (Exception ex)
 			{
 				Failure("External Tool Failure", "Revit could not complete the external command " + command.ClassName + ".", ex);
+			}
+		}
+
+		/// <summary>
+		/// Raises a Revit event to the add-in's handlers.
+		/// </summary>
+		static void Raise(string name, Action raise)
+		{
+			try
+			{
+				raise();
+			}
+			catch (Exception ex)
+			{
+				Failure("Revit", "A handler of " + name + " threw an exception.", ex);
 			}
 		}
 

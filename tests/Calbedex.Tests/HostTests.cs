@@ -71,11 +71,12 @@ namespace Calbedex.Tests
                 var boxService = new BoxService(auth, 0, endPoints.BoxServiceEndpoint);
                 Assert.Null(boxService.GetBoxCommentInitialProjects(user.User.Guid));
 
-                BoxCommentProjectSetting chosen = boxService.GetBoxCommentProject(7);
+                // The chooser sets the shared ProjectID before it asks, so its Box client carries the id.
+                BoxCommentProjectSetting chosen = new BoxService(auth, 7, endPoints.BoxServiceEndpoint).GetBoxCommentProject(7);
                 Assert.Equal("Harbour handover", chosen.ProjectName);
                 Assert.Equal(1, chosen.SiteID);
                 Assert.Equal(7, boxService.GetBoxCommentInitialProjects(user.User.Guid).ProjectID);
-                Assert.Throws<BoxService.InvalidUserInputException>(() => boxService.GetBoxCommentProject(8));
+                Assert.Throws<BoxService.InvalidUserInputException>(() => new BoxService(auth, 8, endPoints.BoxServiceEndpoint).GetBoxCommentProject(8));
             }
             finally
             {
