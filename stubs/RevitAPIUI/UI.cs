@@ -127,8 +127,10 @@ namespace Autodesk.Revit.UI
         public string Text { get; }
         public string AssemblyName { get; }
         public string ClassName { get; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        // The images are held untyped, so that a button's other data can be read where WPF is missing (Mono).
+        public ImageSource Image { get => (ImageSource)image; set => image = value; }
+        public ImageSource LargeImage { get => (ImageSource)largeImage; set => largeImage = value; }
+        object image, largeImage;
         public string AvailabilityClassName { get; set; }
     }
 

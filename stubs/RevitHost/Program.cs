@@ -81,12 +81,15 @@ namespace RevitHost
 
 			var buttons = new List<Entry>();
 			foreach (string tab in uiControlled.TabNames)
+			{
+				Console.WriteLine("Ribbon tab " + tab);
 				foreach (var panel in uiControlled.GetRibbonPanels(tab))
 				{
-					Console.WriteLine("Ribbon tab " + tab + ", panel " + panel.Name);
+					Console.WriteLine("  panel " + panel.Name);
 					foreach (var item in panel.Items)
 						buttons.Add(PrintButton(item));
 				}
+			}
 			if (buttons.Count == 0)
 				Console.WriteLine("Ribbon: no add-in buttons");
 			foreach (var c in addins.Where(x => x.Type == "Command"))
@@ -129,13 +132,10 @@ namespace RevitHost
 			return 0;
 		}
 
-		/// <summary>
-		/// Kept apart from Main: a button's data holds its images, so reading it needs WPF.
-		/// </summary>
 		static Entry PrintButton(RibbonItemData item)
 		{
 			var b = (PushButtonData)item;
-			Console.WriteLine("  button " + b.Name + " \"" + b.Text + "\" runs " + b.ClassName
+			Console.WriteLine("    button " + b.Name + " \"" + b.Text + "\" runs " + b.ClassName
 				+ (b.AvailabilityClassName == null ? "" : ", availability " + b.AvailabilityClassName));
 			return new Entry { Name = b.Name, Text = b.Text, Assembly = b.AssemblyName, ClassName = b.ClassName, AvailabilityClassName = b.AvailabilityClassName };
 		}
