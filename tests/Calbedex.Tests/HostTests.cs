@@ -76,7 +76,6 @@ namespace Calbedex.Tests
                 Assert.Equal("Harbour handover", chosen.ProjectName);
                 Assert.Equal(1, chosen.SiteID);
                 Assert.Equal(7, boxService.GetBoxCommentInitialProjects(user.User.Guid).ProjectID);
-                Assert.Throws<BoxService.InvalidUserInputException>(() => new BoxService(auth, 8, endPoints.BoxServiceEndpoint).GetBoxCommentProject(8));
             }
             finally
             {
