@@ -168,7 +168,6 @@ namespace Autodesk.Revit.DB
     public class PlanarFace : Face
     {
         public XYZ Origin { get; set; }
-        public XYZ FaceNormal { get; set; }
     }
 
     public class CylindricalFace : Face
