@@ -145,7 +145,7 @@ namespace Autodesk.Revit.UI
             Console.WriteLine("[" + title + "] " + mainInstruction);
             return TaskDialogResult.Ok;
         }
-        public static TaskDialogResult Show(string title, string mainInstruction) => Show(title, mainInstruction, TaskDialogCommonButtons.Ok);
+        public static TaskDialogResult Show(string title, string mainInstruction) => Show(title, mainInstruction, TaskDialogCommonButtons.Close);
     }
 
     public class DockablePaneId
