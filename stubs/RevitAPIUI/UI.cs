@@ -37,6 +37,8 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.Application Application { get; }
         public UIDocument ActiveUIDocument { get; set; }
         public event EventHandler<ApplicationClosingEventArgs> ApplicationClosing;
+        // Stand-in only: the host program raises ApplicationClosing when it closes.
+        public void OnApplicationClosing() => ApplicationClosing?.Invoke(this, new ApplicationClosingEventArgs());
         public DockablePane GetDockablePane(DockablePaneId id) => DockablePane.Get(id);
     }
 
@@ -90,6 +92,8 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.ControlledApplication ControlledApplication { get; } = new Autodesk.Revit.ApplicationServices.ControlledApplication();
         public event EventHandler<ViewActivatedEventArgs> ViewActivated;
         public event EventHandler<DockableFrameVisibilityChangedEventArgs> DockableFrameVisibilityChanged;
+        // Stand-in only: the host program raises ViewActivated when it opens a model's view.
+        public void OnViewActivated() => ViewActivated?.Invoke(this, new ViewActivatedEventArgs());
 
         public void CreateRibbonTab(string tabName)
         {
@@ -97,6 +101,8 @@ namespace Autodesk.Revit.UI
             tabs[tabName] = new List<RibbonPanel>();
         }
 
+        // Stand-in only: the tabs made, for the host program to show.
+        public ICollection<string> TabNames => tabs.Keys;
         public List<RibbonPanel> GetRibbonPanels(string tabName) => new List<RibbonPanel>(tabs[tabName]);
         public RibbonPanel CreateRibbonPanel(string tabName, string panelName) { var p = new RibbonPanel(panelName); tabs[tabName].Add(p); return p; }
         public void RegisterDockablePane(DockablePaneId id, string title, IDockablePaneProvider provider) => DockablePane.Register(id, title, provider);
@@ -121,8 +127,10 @@ namespace Autodesk.Revit.UI
         public string Text { get; }
         public string AssemblyName { get; }
         public string ClassName { get; }
-        public ImageSource Image { get; set; }
-        public ImageSource LargeImage { get; set; }
+        // The images are held untyped, so that a button's other data can be read where WPF is missing (Mono).
+        public ImageSource Image { get => (ImageSource)image; set => image = value; }
+        public ImageSource LargeImage { get => (ImageSource)largeImage; set => largeImage = value; }
+        object image, largeImage;
         public string AvailabilityClassName { get; set; }
     }
 
@@ -131,7 +139,13 @@ namespace Autodesk.Revit.UI
 
     public class TaskDialog
     {
-        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons) => TaskDialogResult.Ok;
+        // Stand-in only: the dialog is written to the console, and Ok is the answer.
+        public static TaskDialogResult Show(string title, string mainInstruction, TaskDialogCommonButtons buttons)
+        {
+            Console.WriteLine("[" + title + "] " + mainInstruction);
+            return TaskDialogResult.Ok;
+        }
+        public static TaskDialogResult Show(string title, string mainInstruction) => Show(title, mainInstruction, TaskDialogCommonButtons.Close);
     }
 
     public class DockablePaneId
