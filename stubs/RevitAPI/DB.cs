@@ -59,7 +59,7 @@ namespace Autodesk.Revit.DB
 
     public class ElementType : Element { }
 
-    public class Document
+    public partial class Document
     {
         readonly Dictionary<ElementId, Element> elements = new Dictionary<ElementId, Element>();
         int nextId = 1;
@@ -414,6 +414,7 @@ namespace Autodesk.Revit.DB
         public int Size => Items.Count;
         public bool IsEmpty => Items.Count == 0;
         public bool Insert(T item) { if (Items.Contains(item)) return false; Items.Add(item); return true; }
+        public bool Erase(T item) => Items.Remove(item);
         public bool Contains(T item) => Items.Contains(item);
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }

@@ -43,6 +43,7 @@ namespace RevitPlugin.Forms
             // ExportModels is created after InitializeComponent. Rows are then added to the same
             // instance so the view sees them through collection-change notifications.
             Context.ExportModels = new ObservableCollection<BatchViewModel.ModelItem>();
+            Datagrid.ItemsSource = Context.ExportModels;
 
             // Sample rows, only for the designer surface, so the status template can be previewed
             // without a real export.
@@ -124,9 +125,9 @@ namespace RevitPlugin.Forms
         }
 
         /// <summary>
-        /// Each tick checks only the row at ModelIndex. ModelIndex must be a valid index into
-        /// ExportModels, or the indexer throws. The guard relies on exportResults having the same
-        /// count as ExportModels.
+        /// Each tick checks the row at ModelIndex, then moves ModelIndex to the next row, so the
+        /// rows are checked in turn. The guard relies on exportResults having the same count as
+        /// ExportModels.
         /// </summary>
         private void Timer_Tick(object sender, EventArgs e)
         {
@@ -134,6 +135,7 @@ namespace RevitPlugin.Forms
             {
                 var index = Context.ModelIndex;
                 var model = Context.ExportModels[index];
+                Context.ModelIndex = (index + 1) % Context.ExportModels.Count;
                 Context.ExportModels[index].Success = model.Result.Status == ExportStatus.SUCCESS;
                 model.Processing = false;
 
@@ -233,7 +235,7 @@ namespace RevitPlugin.Forms
         }
 
         /// <summary>
-        /// This selects which row Timer_Tick checks. The default is 0, the first export.
+        /// This selects which row Timer_Tick checks next. The default is 0, the first export.
         /// </summary>
         public int ModelIndex
         {

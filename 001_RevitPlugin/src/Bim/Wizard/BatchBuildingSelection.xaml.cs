@@ -86,6 +86,8 @@ namespace RevitPlugin.Bim.Wizard
             Context.BuildingModelsEnabled = false;
             // Next depends only on whether files are queued, not on the model list.
             Context.NextEnabled = Context.ExportList.Count > 0;
+            // The building's models are loaded off the UI thread, so added files find their model.
+            ThreadPool.QueueUserWorkItem(Context.UpdateInternalBuildingModels);
             if (Context.BuildingModels.Count > 0)
             {
                 var firstCOnnectedModel = Context.BuildingModels.OfType<BuildingSelection.ViewModel.ModelListItem>()
@@ -117,7 +119,7 @@ namespace RevitPlugin.Bim.Wizard
             /// <summary>
             /// The collection of export items.
             /// </summary>
-            private ObservableItemCollection<ListElement> _ExportList;
+            private ObservableItemCollection<ListElement> _ExportList = new ObservableItemCollection<ListElement>(new List<ListElement>());
             public ObservableItemCollection<ListElement> ExportList
             {
                 get { return _ExportList; }
@@ -154,8 +156,8 @@ namespace RevitPlugin.Bim.Wizard
                 NextEnabled = ExportList.Count > 0;
             }
             /// <summary>
-            /// Files are queued only while the model list holds at least one ModelListItem; with an
-            /// empty model list nothing is added.
+            /// Queues the files, each linked to the building's model uploaded from a file of the same
+            /// name, or to none (a new model).
             /// </summary>
             internal void UpdateInternalModels(string[] files)
             {
@@ -163,28 +165,34 @@ namespace RevitPlugin.Bim.Wizard
                 //check if list empty
                 if (files.Length < 1) return;
 
-                // Each file is tried once per model, but AddListItem skips repeats, so a file ends
-                // up linked to the first model that reaches it.
                 foreach (string file in files)
                 {
                     var rvtFileName = System.IO.Path.GetFileName(file);
 
                     //Models in the combo box
-                    foreach (Object i in BuildingModels)
-                    {
-                        var item = i as ModelListItem;
+                    var item = BuildingModels.OfType<ModelListItem>().FirstOrDefault(m => m.Model?.FileName == rvtFileName);
 
-                        if (item != null)
-                        {
-                            // The document open in Revit is not queued through this path.
-                            if (Options?.Document.PathName != file)
-                            {
-                                AddListItem(file, item.Model);
-                            }
-                        }
+                    // The document open in Revit is not queued through this path.
+                    if (Options?.Document.PathName != file)
+                    {
+                        AddListItem(file, item?.Model);
                     }
                 }
                 NextEnabled = ExportList.Count > 0;
+            }
+
+            /// <summary>
+            /// Loads the selected building's models; a failed call leaves the list empty.
+            /// </summary>
+            internal void UpdateInternalBuildingModels(object state)
+            {
+                var building = SelectedBuilding as ViewBuilding;
+                try
+                {
+                    if (building != null)
+                        BuildingModels = Options.GetService().GetBuildingModels(building.BuildingID).Select(m => (object)new ModelListItem { Model = m, FileName = m.FileName, ModelName = m.Name }).ToList();
+                }
+                catch (Exception) { }
             }
 
             public class ListElement : ModelListItem, INotifyPropertyChanged
@@ -254,6 +262,7 @@ namespace RevitPlugin.Bim.Wizard
                 // Clears the export list before it is rebuilt, so repeated commits do not pile up
                 // entries.
                 Options.ExportModels.Clear();
+                Options.ModelCount = 0;
                 Options.SiteID = siteID;
                 Options.SiteProxyUrl = proxyUrl;
                 Options.AdminSiteRightsID = adminSiteRightsID;
@@ -261,8 +270,6 @@ namespace RevitPlugin.Bim.Wizard
                 Options.BuildingBaseID = buildingBaseID;
                 foreach (var listItem in Context.ExportList)
                 {
-                    // ModelCount is never reset here, so it keeps rising across commits; after a
-                    // first commit of 2 files, a second commit of 3 makes it 5.
                     Options.ModelCount++;
                     Options.ExportModels.Add(new PublishingOptions
                     {
@@ -271,11 +278,13 @@ namespace RevitPlugin.Bim.Wizard
                         SiteID = siteID,
                         AdminSiteRightsID = adminSiteRightsID,
                         BuildingID = buildingID,
-                        BuildingBaseID = buildingBaseID
+                        BuildingBaseID = buildingBaseID,
+                        // The file's building model, or a new model when it has none.
+                        BuildingModelID = listItem.Model?.ID ?? 0,
+                        ExternalID = listItem.Model?.ExternalID ?? Guid.NewGuid().ToString(),
+                        ModelName = listItem.Model?.Name ?? listItem.ModelName
                     });
                 }
-                // This check only stops an empty first commit, because ModelCount holds the total
-                // from earlier commits too.
                 if (Options.ModelCount == 0)
                 {
                     MessageBox.Show("No files were selected\nPlease select at least one file and try again", "No files", MessageBoxButton.OK);

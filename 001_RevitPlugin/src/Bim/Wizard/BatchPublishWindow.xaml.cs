@@ -46,8 +46,10 @@ namespace RevitPlugin.Bim.Wizard
                 foreach(var p in Pages)
                 {
                     // All pages get the same options object, so what one page writes the next page
-                    // can read.
+                    // can read; a committed page moves the wizard on.
                     p.Options = po;
+                    p.CommitComplete += OnCommitComplete;
+                    p.ReadyChanged += ReadyChanged;
                 }
             }
         }
