@@ -170,19 +170,25 @@ namespace RevitPlugin.Bim.Wizard
                     var rvtFileName = System.IO.Path.GetFileName(file);
 
                     //Models in the combo box
-                    var item = BuildingModels.OfType<ModelListItem>().FirstOrDefault(m => m.Model?.FileName == rvtFileName);
+                    var item = ModelOf(rvtFileName);
 
                     // The document open in Revit is not queued through this path.
                     if (Options?.Document.PathName != file)
                     {
-                        AddListItem(file, item?.Model);
+                        AddListItem(file, item);
                     }
                 }
                 NextEnabled = ExportList.Count > 0;
             }
 
+            private ViewBuildingModel ModelOf(string rvtFileName)
+            {
+                return BuildingModels.OfType<ModelListItem>().FirstOrDefault(m => m.Model?.FileName == rvtFileName)?.Model;
+            }
+
             /// <summary>
-            /// Loads the selected building's models; a failed call leaves the list empty.
+            /// Loads the selected building's models (a failed call leaves the list empty) and links
+            /// the files already queued to them.
             /// </summary>
             internal void UpdateInternalBuildingModels(object state)
             {
@@ -191,6 +197,8 @@ namespace RevitPlugin.Bim.Wizard
                 {
                     if (building != null)
                         BuildingModels = Options.GetService().GetBuildingModels(building.BuildingID).Select(m => (object)new ModelListItem { Model = m, FileName = m.FileName, ModelName = m.Name }).ToList();
+                    foreach (var element in ExportList)
+                        element.Model = ModelOf(System.IO.Path.GetFileName(element.FileName));
                 }
                 catch (Exception) { }
             }
