@@ -1,8 +1,9 @@
 // Stand-in for Revit's model files (.rvt) and for opening and closing them (Application.OpenDocumentFile,
 // Document.Close). A stand-in model file is text, one element a line, "Class: Member=Value; ...": Class is a type of
 // this stand-in, Member one of its properties. Lengths are in feet; a point is x,y,z; another element is named by its
-// Name; "box x,y,z x,y,z" is a solid from two corners; a room boundary is one loop of x,y points. The first view is
-// the active one. A file that is missing or that does not read throws, as Revit does for a file it cannot open.
+// Name (a list of them, comma-separated, for a sheet's viewports); "box x,y,z x,y,z" is a solid from two corners; a room
+// boundary is one loop of x,y points. The first view is the active one. A file that is missing or that does not read
+// throws, as Revit does for a file it cannot open.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -35,8 +36,13 @@ namespace Autodesk.Revit.ApplicationServices
                     foreach (string pair in line.Substring(colon + 1).Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
                     {
                         string[] kv = pair.Split(new[] { '=' }, 2);
-                        var member = type.GetProperty(kv[0].Trim());
-                        member.SetValue(element, Value(member.PropertyType, kv[1].Trim(), doc, byName));
+                        var member = type.GetProperty(kv[0].Trim()) ?? throw new InvalidDataException(type.Name + " has no member " + kv[0]);
+                        // A collection of ids that can't be set (a sheet's viewports) gets the named elements added.
+                        if (!member.CanWrite && member.GetValue(element) is ICollection<ElementId> ids)
+                            foreach (string name in kv[1].Split(','))
+                                ids.Add(byName[name.Trim()].Id);
+                        else
+                            member.SetValue(element, Value(member.PropertyType, kv[1].Trim(), doc, byName));
                     }
                     doc.Add(element);
                     byName[element.Name] = element;
