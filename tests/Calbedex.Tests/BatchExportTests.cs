@@ -35,7 +35,7 @@ Element: Name=Column; LevelId=Level 1; Geometry=box 2,2,0 3,3,10
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            server = new StandInServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
+            server = new StandInServer(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
             server.Start(port);
             ServiceConnection.UserServiceAddress = server.BaseUrl + "id/service.aspx";
             Directory.CreateDirectory(folder);
