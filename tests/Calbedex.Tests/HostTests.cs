@@ -19,7 +19,7 @@ namespace Calbedex.Tests
     {
         static string RunHost(string arguments, string typed)
         {
-            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            string dir = Path.GetDirectoryName(typeof(HostTests).Assembly.Location);
             var start = new ProcessStartInfo("mono", "RevitHost.exe " + arguments)
             {
                 WorkingDirectory = dir,
@@ -57,7 +57,7 @@ namespace Calbedex.Tests
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var server = new StandInServer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.xml"));
+            var server = new StandInServer(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
             server.Start(port);
             Settings.Instance.LocalServer = server.BaseUrl;
             try
