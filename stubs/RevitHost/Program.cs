@@ -7,7 +7,6 @@
 //   mono RevitHost.exe [--product Insight] [model.txt]
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -95,7 +94,8 @@ namespace RevitHost
 			foreach (var c in addins.Where(x => x.Type == "Command"))
 				Console.WriteLine("External Tools: " + c.Text + " (" + c.ClassName + ")");
 
-			Document doc = OpenModel(modelFile);
+			Document doc = new Application().OpenDocumentFile(modelFile);
+			Console.WriteLine("Opened " + Path.GetFileName(modelFile) + ": " + Describe(doc));
 			var uiApp = new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
 			Raise("ViewActivated", () => uiControlled.OnViewActivated());
 
@@ -190,94 +190,6 @@ namespace RevitHost
 			while (ex is TargetInvocationException && ex.InnerException != null)
 				ex = ex.InnerException;
 			TaskDialog.Show(title, text + " " + ex.GetType().FullName + ": " + ex.Message);
-		}
-
-		/// <summary>
-		/// Reads the model file: one element a line, "Class: Member=Value; ..." (see model.txt).
-		/// </summary>
-		static Document OpenModel(string file)
-		{
-			var doc = new Document { PathName = Path.GetFullPath(file), Title = Path.GetFileNameWithoutExtension(file) };
-			var byName = new Dictionary<string, Element>();
-			foreach (string raw in File.ReadAllLines(file))
-			{
-				string line = raw.Trim();
-				if (line.Length == 0 || line.StartsWith("#"))
-					continue;
-				int colon = line.IndexOf(':');
-				var type = typeof(Element).Assembly.GetTypes().First(t => t.Name == line.Substring(0, colon).Trim() && typeof(Element).IsAssignableFrom(t));
-				var element = (Element)Activator.CreateInstance(type);
-				foreach (string pair in line.Substring(colon + 1).Split(';'))
-				{
-					string[] kv = pair.Split(new[] { '=' }, 2);
-					var member = type.GetProperty(kv[0].Trim()) ?? throw new InvalidDataException(line + ": " + type.Name + " has no member " + kv[0]);
-					// A collection of ids that can't be set (a sheet's viewports) gets the named elements added.
-					if (!member.CanWrite && member.GetValue(element) is ICollection<ElementId> ids)
-						foreach (string name in kv[1].Split(','))
-							ids.Add(byName[name.Trim()].Id);
-					else
-						member.SetValue(element, Value(member.PropertyType, kv[1].Trim(), doc, byName));
-				}
-				doc.Add(element);
-				byName[element.Name] = element;
-				if (doc.ActiveView == null && element is View view)
-					doc.ActiveView = view;
-			}
-			Console.WriteLine("Opened " + Path.GetFileName(file) + ": " + Describe(doc));
-			return doc;
-		}
-
-		static object Value(Type type, string text, Document doc, Dictionary<string, Element> byName)
-		{
-			var nums = text.Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Skip(text.StartsWith("box ") ? 1 : 0)
-				.Select(n => double.TryParse(n, NumberStyles.Float, CultureInfo.InvariantCulture, out var d) ? d : 0).ToArray();
-			if (type == typeof(ElementId))
-				return byName[text].Id;
-			if (typeof(Element).IsAssignableFrom(type))
-				return byName[text];
-			if (type == typeof(Category))
-				return doc.Settings.Categories[(BuiltInCategory)Enum.Parse(typeof(BuiltInCategory), text)];
-			if (type == typeof(XYZ))
-				return new XYZ(nums[0], nums[1], nums[2]);
-			if (type == typeof(GeometryElement))
-				return Box(new XYZ(nums[0], nums[1], nums[2]), new XYZ(nums[3], nums[4], nums[5]));
-			if (type == typeof(IList<IList<BoundarySegment>>))
-			{
-				// One closed loop of x,y points at height 0.
-				var loop = new List<BoundarySegment>();
-				for (int i = 0; i < nums.Length; i += 2)
-					loop.Add(new BoundarySegment { Curve = Line.CreateBound(new XYZ(nums[i], nums[i + 1], 0), new XYZ(nums[(i + 2) % nums.Length], nums[(i + 3) % nums.Length], 0)) });
-				return new List<IList<BoundarySegment>> { loop };
-			}
-			if (type.IsEnum)
-				return Enum.Parse(type, text);
-			return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-		}
-
-		/// <summary>
-		/// A box solid from two corners: six planar faces of two triangles each, counter-clockwise seen from outside.
-		/// </summary>
-		static GeometryElement Box(XYZ min, XYZ max)
-		{
-			var solid = new Solid();
-			double[] xs = { min.X, max.X }, ys = { min.Y, max.Y }, zs = { min.Z, max.Z };
-			for (int axis = 0; axis < 3; axis++)
-				for (int side = 0; side < 2; side++)
-				{
-					var mesh = new Mesh();
-					foreach (var uv in new[] { new[] { 0, 0 }, new[] { 1, 0 }, new[] { 1, 1 }, new[] { 0, 1 } })
-					{
-						int[] c = new int[3];
-						c[axis] = side; c[(axis + 1) % 3] = uv[side == 0 ? 1 : 0]; c[(axis + 2) % 3] = uv[side == 0 ? 0 : 1];
-						mesh.Vertices.Add(new XYZ(xs[c[0]], ys[c[1]], zs[c[2]]));
-					}
-					mesh.Triangles.Add(new[] { 0, 1, 2 });
-					mesh.Triangles.Add(new[] { 0, 2, 3 });
-					solid.Faces.Insert(new PlanarFace { Mesh = mesh });
-				}
-			var geometry = new GeometryElement { BoundingBox = new BoundingBoxXYZ { Min = min, Max = max } };
-			geometry.Objects.Add(solid);
-			return geometry;
 		}
 
 		static string Describe(Document doc)
