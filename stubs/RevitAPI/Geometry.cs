@@ -141,6 +141,26 @@ namespace Autodesk.Revit.DB
         public BoundingBoxXYZ GetBoundingBox() => BoundingBox;
         public IEnumerator<GeometryObject> GetEnumerator() => Objects.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+
+        // Stand-in only: a box solid from two corners (x,y,z of each), as a model file gives it: six planar faces of two
+        // triangles each, counter-clockwise seen from outside.
+        public static GeometryElement Box(params double[] n)
+        {
+            var c = Enumerable.Range(0, 8).Select(i => new XYZ(n[(i & 1) == 0 ? 0 : 3], n[(i & 2) == 0 ? 1 : 4], n[(i & 4) == 0 ? 2 : 5])).ToArray();
+            var solid = new Solid();
+            foreach (var q in new[] { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } })
+            {
+                var mesh = new Mesh();
+                foreach (int i in q)
+                    mesh.Vertices.Add(c[i]);
+                mesh.Triangles.Add(new[] { 0, 1, 2 });
+                mesh.Triangles.Add(new[] { 0, 2, 3 });
+                solid.Faces.Insert(new PlanarFace { Mesh = mesh, Origin = c[q[0]] });
+            }
+            var geometry = new GeometryElement { BoundingBox = new BoundingBoxXYZ { Min = c[0], Max = c[7] } };
+            geometry.Objects.Add(solid);
+            return geometry;
+        }
     }
 
     public class GeometryInstance : GeometryObject

@@ -71,7 +71,7 @@ namespace Autodesk.Revit.ApplicationServices
             if (type == typeof(XYZ))
                 return new XYZ(nums()[0], nums()[1], nums()[2]);
             if (type == typeof(GeometryElement))
-                return Box(nums());
+                return GeometryElement.Box(nums());
             if (type == typeof(IList<IList<BoundarySegment>>))
             {
                 var n = nums();
@@ -83,27 +83,6 @@ namespace Autodesk.Revit.ApplicationServices
             if (type.IsEnum)
                 return Enum.Parse(type, text);
             return Convert.ChangeType(text, type, CultureInfo.InvariantCulture);
-        }
-
-        /// <summary>
-        /// A box solid from two corners: six planar faces of two triangles each, counter-clockwise seen from outside.
-        /// </summary>
-        static GeometryElement Box(double[] n)
-        {
-            var c = Enumerable.Range(0, 8).Select(i => new XYZ(n[(i & 1) == 0 ? 0 : 3], n[(i & 2) == 0 ? 1 : 4], n[(i & 4) == 0 ? 2 : 5])).ToArray();
-            var solid = new Solid();
-            foreach (var q in new[] { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } })
-            {
-                var mesh = new Mesh();
-                foreach (int i in q)
-                    mesh.Vertices.Add(c[i]);
-                mesh.Triangles.Add(new[] { 0, 1, 2 });
-                mesh.Triangles.Add(new[] { 0, 2, 3 });
-                solid.Faces.Insert(new PlanarFace { Mesh = mesh, Origin = c[q[0]] });
-            }
-            var geometry = new GeometryElement { BoundingBox = new BoundingBoxXYZ { Min = c[0], Max = c[7] } };
-            geometry.Objects.Add(solid);
-            return geometry;
         }
     }
 }

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitPlugin;
@@ -20,19 +17,11 @@ namespace Calbedex.Tests
     /// </summary>
     public class AddinClientTests : IDisposable
     {
-        // auth = email:Hash(PasswordHash + Salt), with the seed values of data.xml
-        static readonly string Auth = "anna.berg@example.com:" + NordeBex.ClientLib.Login.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
-
         readonly StandInServer server;
 
         public AddinClientTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new StandInServer(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
-            server.Start(port);
+            server = StandIn.Start();
         }
 
         public void Dispose()
@@ -40,7 +29,7 @@ namespace Calbedex.Tests
             server.Stop();
         }
 
-        RevitClient Cad(string auth = null) => new RevitClient(auth ?? Auth, server.BaseUrl + "CAD.aspx");
+        RevitClient Cad(string auth = null) => new RevitClient(auth ?? StandIn.Auth, server.BaseUrl + "CAD.aspx");
 
         [Fact]
         public void CadClientReadsBuildingStatus()
@@ -65,7 +54,7 @@ namespace Calbedex.Tests
         [Fact]
         public void BoxServiceReadsCommentProjectAndMapsInvalidUserInputOnly()
         {
-            var box = new BoxService(Auth, 7, server.BaseUrl + "BoxCADService.aspx");
+            var box = new BoxService(StandIn.Auth, 7, server.BaseUrl + "BoxCADService.aspx");
 
             Assert.Equal("Harbour handover", box.GetBoxCommentProject(7).ProjectName);
             Assert.Throws<BoxService.InvalidUserInputException>(() => box.GetBoxCommentProject(8));

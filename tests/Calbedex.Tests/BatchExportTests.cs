@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using NordeBex.ClientLib;
 using RevitPlugin;
 using RevitPlugin.Bim.Wizard;
@@ -31,12 +29,7 @@ Element: Name=Column; LevelId=Level 1; Geometry=box 2,2,0 3,3,10
 
         public BatchExportTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new StandInServer(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
-            server.Start(port);
+            server = StandIn.Start();
             ServiceConnection.UserServiceAddress = server.BaseUrl + "id/service.aspx";
             Directory.CreateDirectory(folder);
         }

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
@@ -25,8 +23,6 @@ namespace Calbedex.Tests
     /// </summary>
     public class ExportTests : IDisposable
     {
-        static readonly string Auth = "anna.berg@example.com:" + NordeBex.ClientLib.Login.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
-
         StandInServer server;
         readonly Document doc = new Document();
         readonly Level level1, level2;
@@ -43,10 +39,10 @@ namespace Calbedex.Tests
             doc.Add(new ProjectInfo());
             level1 = doc.Add(new Level { Name = "Level 1" });
             level2 = doc.Add(new Level { Name = "Level 2", ProjectElevation = 10 });
-            office = doc.Add(new Room { Name = "Office", Number = "101", Area = 200, LevelId = level1.Id, Geometry = Geometry(Box(0, 0, 0, 20, 10, 10)) });
+            office = doc.Add(new Room { Name = "Office", Number = "101", Area = 200, LevelId = level1.Id, Geometry = GeometryElement.Box(0, 0, 0, 20, 10, 10) });
             office.Parameters.Insert(new Parameter("Comments", "Corner"));
-            doc.Add(new Room { Name = "Store", Number = "201", Area = 100, LevelId = level2.Id, Geometry = Geometry(Box(0, 0, 10, 10, 10, 20)) });
-            doc.Add(new Element { Geometry = Geometry(Box(0, -1, 0, 20, 0, 20)) });
+            doc.Add(new Room { Name = "Store", Number = "201", Area = 100, LevelId = level2.Id, Geometry = GeometryElement.Box(0, 0, 10, 10, 10, 20) });
+            doc.Add(new Element { Geometry = GeometryElement.Box(0, -1, 0, 20, 0, 20) });
             plan1 = doc.Add(new ViewPlan { Name = "Level 1", ViewType = ViewType.FloorPlan, GenLevel = level1, Outline = new BoundingBoxUV(-0.2, -0.1, 0.2, 0.1) });
             plan2 = doc.Add(new ViewPlan { Name = "Level 2", ViewType = ViewType.FloorPlan, GenLevel = level2, Outline = new BoundingBoxUV(-0.1, -0.1, 0.1, 0.1) });
             view3D = doc.Add(new View3D { Name = "{3D}", ViewType = ViewType.ThreeD });
@@ -69,7 +65,7 @@ namespace Calbedex.Tests
                 plane.Parameters.Insert(new Parameter("Reference", side, BuiltInParameter.GENERIC_REFERENCE_TYPE));
             }
             door = doc.Add(new FamilyInstance { Symbol = symbol, Category = symbol.Category, LevelId = level1.Id, Transform = Transform.CreateTranslation(new XYZ(10, 0, 0)),
-                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(8, -0.5, 0), Max = new XYZ(12, 0.5, 7) }, Geometry = Geometry(Box(8, -0.5, 0, 12, 0.5, 7)) });
+                BoundingBox = new BoundingBoxXYZ { Min = new XYZ(8, -0.5, 0), Max = new XYZ(12, 0.5, 7) }, Geometry = GeometryElement.Box(8, -0.5, 0, 12, 0.5, 7) });
             door.Parameters.Insert(new Parameter("Width", 6.0, BuiltInParameter.FAMILY_WIDTH_PARAM));
             footprints = DbeFloorPlanElementsExport.GetDoorFootprintsByFamilyId(doc);
         }
@@ -84,40 +80,11 @@ namespace Calbedex.Tests
         /// </summary>
         void StartServer(int maxPolygons = 500000)
         {
-            var data = XDocument.Load(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
+            var data = XDocument.Load(StandIn.Data);
             data.Root.Elements("Site").First().SetAttributeValue("MaxBuildingPolygons", maxPolygons);
             string file = Path.GetTempFileName();
             data.Save(file);
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new StandInServer(file);
-            server.Start(port);
-        }
-
-        static Solid Box(double x0, double y0, double z0, double x1, double y1, double z1)
-        {
-            var c = Enumerable.Range(0, 8).Select(i => new XYZ((i & 1) == 0 ? x0 : x1, (i & 2) == 0 ? y0 : y1, (i & 4) == 0 ? z0 : z1)).ToArray();
-            var solid = new Solid();
-            // Each side counter-clockwise seen from outside, the floor first.
-            foreach (var q in new[] { new[] { 0, 2, 3, 1 }, new[] { 4, 5, 7, 6 }, new[] { 0, 1, 5, 4 }, new[] { 2, 6, 7, 3 }, new[] { 0, 4, 6, 2 }, new[] { 1, 3, 7, 5 } })
-            {
-                var mesh = new Mesh();
-                foreach (int i in q)
-                    mesh.Vertices.Add(c[i]);
-                mesh.Triangles.Add(new[] { 0, 1, 2 });
-                mesh.Triangles.Add(new[] { 0, 2, 3 });
-                solid.Faces.Insert(new PlanarFace { Mesh = mesh });
-            }
-            return solid;
-        }
-
-        static GeometryElement Geometry(Solid solid)
-        {
-            var g = new GeometryElement();
-            g.Objects.Add(solid);
-            return g;
+            server = StandIn.Start(file);
         }
 
         /// <summary>
@@ -128,7 +95,7 @@ namespace Calbedex.Tests
         {
             var o = new PublishingOptions
             {
-                Auth = Auth, CadEndpoint = server.BaseUrl + "CAD.aspx", SiteID = 1, BuildingID = 101, BuildingBaseID = 1101,
+                Auth = StandIn.Auth, CadEndpoint = server.BaseUrl + "CAD.aspx", SiteID = 1, BuildingID = 101, BuildingBaseID = 1101,
                 ExternalID = "5d0c7e62-1a2b-4c3d-8e9f-0a1b2c3d4e5f", ModelName = "Tower", SharedOrigin = new Double3(0, 0, 0),
                 LevelsAllowed = true, View3DID = view3D.Id.IntegerValue, View3DName = view3D.Name
             };
@@ -207,7 +174,7 @@ namespace Calbedex.Tests
 
             Assert.Equal(ExportStatus.FAILED, result.Status);
             Assert.Equal(ExportSteps.VALIDATION_COMPLEXITY, result.Steps.Last());
-            Assert.Empty(new RevitClient(Auth, server.BaseUrl + "CAD.aspx").GetBuildingModels(101));
+            Assert.Empty(new RevitClient(StandIn.Auth, server.BaseUrl + "CAD.aspx").GetBuildingModels(101));
         }
     
         static string TempDir()
@@ -220,7 +187,7 @@ namespace Calbedex.Tests
         {
             var phase = doc.Add(new Phase { Name = "New Construction" });
             office.Parameters.Insert(new Parameter("Phase", phase.Id, BuiltInParameter.ROOM_PHASE));
-            var old = doc.Add(new Room { Name = "Old", Area = 50, Geometry = Geometry(Box(30, 0, 0, 40, 10, 10)) });
+            var old = doc.Add(new Room { Name = "Old", Area = 50, Geometry = GeometryElement.Box(30, 0, 0, 40, 10, 10) });
             old.Parameters.Insert(new Parameter("Phase", doc.Add(new Phase { Name = "Existing" }).Id, BuiltInParameter.ROOM_PHASE));
             doc.Add(new Room { Name = "Open", Area = 0 });
             string dir = TempDir();

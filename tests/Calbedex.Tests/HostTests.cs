@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using NordeBex.ClientLib.UserService;
 using RevitPlugin;
 using RevitPlugin.Box;
@@ -53,17 +51,11 @@ namespace Calbedex.Tests
         [Fact]
         public void CommentPaneFindsTheProjectChosenForItsUser()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            var server = new StandInServer(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
-            server.Start(port);
+            var server = StandIn.Start();
             Settings.Instance.LocalServer = server.BaseUrl;
             try
             {
-                // auth = email:Hash(PasswordHash + Salt), with the seed values of data.xml
-                string auth = "anna.berg@example.com:" + NordeBex.ClientLib.Login.Hash("likBqNZhqaOkdiQhXOh2ZNQiM2dYc0+DFnlaLVU16DM=" + "q7Vx2mLk9PzR");
+                string auth = StandIn.Auth;
                 // As OpenBoxComments: the user from the auth, then the project saved for that user; with none
                 // saved, the project chooser asks for the chosen one by id, which then comes back first.
                 var endPoints = new EndPoints(null);

@@ -1,7 +1,4 @@
 using System;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using NordeBex.ClientLib;
 using NordeBex.ClientLib.UserService;
 using ServiceStandIn;
@@ -18,12 +15,7 @@ namespace Calbedex.Tests
 
         public LoginTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new StandInServer(Path.Combine(Path.GetDirectoryName(typeof(StandInServer).Assembly.Location), "data.xml"));
-            server.Start(port);
+            server = StandIn.Start();
             ServiceConnection.UserServiceAddress = server.BaseUrl + "id/service.aspx";
         }
 
