@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Calbedex.Shared.Geometry3D;
-using UserLogin = NordeBex.ClientLib.UserLogin;
 using RevitPlugin.Bim.Wizard;
 using RevitPlugin.Forms;
 
@@ -21,24 +19,18 @@ namespace RevitPlugin.BuildingExplorer
         public static void BatchExportUsingWizard(UIApplication application)
         {
             Document doc = application.ActiveUIDocument.Document;
-            var info = UserLogin.LoginUser(new EndPoints().UserServiceEndpoint, EnvToUserServiceEndpoint(), Process.GetCurrentProcess().MainWindowHandle);
+            var info = ShowWizard(endPoints =>
+            {
+                var wizard = new BatchExportWizard();
+                wizard.SetDocument(doc);
+                wizard.SetBindingConfiguration(endPoints.BIMServiceEndpoint, endPoints.BoxServiceEndpoint);
+                return (wizard, wizard.Options, wizard.BatchPWindow.Pages);
+            }, out var options);
             if (info == null)
                 return;
-            var endPoints = EndPoints = new EndPoints(info.Environment);
-
-            var wizard = new BatchExportWizard();
-            wizard.SetDocument(doc);
-            wizard.SetBindingConfiguration(endPoints.BIMServiceEndpoint, endPoints.BoxServiceEndpoint);
-            wizard.Options.Auth = info.Auth;
-            wizard.BatchPWindow.Pages[0].Activate();
-            ModalWindowHelper.Instance.ShowDialogCentered(wizard);
-            var options = wizard.Options;
-            if (!options.Publish)
-                return;
-            wizard.Close();
 
             var results = ExportModels(application.Application, options);
-            ModalWindowHelper.Instance.ShowDialogCentered(new BatchFormResult(results, info.Auth, options.BuildingID, endPoints));
+            ModalWindowHelper.Instance.ShowDialogCentered(new BatchFormResult(results, info.Auth, options.BuildingID, EndPoints));
         }
 
         /// <summary>

@@ -1,5 +1,7 @@
+using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Windows;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using Calbedex.Shared.Geometry3D;
@@ -19,29 +21,44 @@ namespace RevitPlugin.BuildingExplorer
         public static void ExportUsingWizard(UIApplication application, Dictionary<int, DbeFloorPlanElementsExport.FootPrint> doorFootprintsByFamilyId)
         {
             Document doc = application.ActiveUIDocument.Document;
-            var info = UserLogin.LoginUser(new EndPoints().UserServiceEndpoint, EnvToUserServiceEndpoint(), Process.GetCurrentProcess().MainWindowHandle);
+            var info = ShowWizard(endPoints =>
+            {
+                var wizard = new ExportWizard();
+                wizard.SetDocument(doc);
+                // The shared origin in metres, in the (Y, Z, X) order of the package.
+                var position = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
+                wizard.SetSharedOrigin(new Double3(MathUtils.ToMeter(position.NorthSouth), MathUtils.ToMeter(position.Elevation), MathUtils.ToMeter(position.EastWest)));
+                wizard.SetBindingConfiguration(endPoints.BIMServiceEndpoint, endPoints.BoxServiceEndpoint);
+                return (wizard, wizard.Options, wizard.PWindow.Pages);
+            }, out var options);
             if (info == null)
                 return;
-            var endPoints = EndPoints = new EndPoints(info.Environment);
-
-            var wizard = new ExportWizard();
-            wizard.SetDocument(doc);
-            // The shared origin in metres, in the (Y, Z, X) order of the package.
-            var position = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
-            wizard.SetSharedOrigin(new Double3(MathUtils.ToMeter(position.NorthSouth), MathUtils.ToMeter(position.Elevation), MathUtils.ToMeter(position.EastWest)));
-            wizard.SetBindingConfiguration(endPoints.BIMServiceEndpoint, endPoints.BoxServiceEndpoint);
-            wizard.Options.Auth = info.Auth;
-            wizard.PWindow.Pages[0].Activate();
-            ModalWindowHelper.Instance.ShowDialogCentered(wizard);
-            var options = wizard.Options;
-            if (!options.Publish)
-                return;
-            wizard.Close();
 
             var result = new DbeExporter(options, doorFootprintsByFamilyId, GetRvtBaseFileName(doc)).Export();
-            var form = new FormResult(info.Auth, options.BuildingID, endPoints);
+            var form = new FormResult(info.Auth, options.BuildingID, EndPoints);
             form.SetStatus(result);
             ModalWindowHelper.Instance.ShowDialogCentered(form);
+        }
+
+        /// <summary>
+        /// Signs in as the comments pane does, sets EndPoints for the signed-in environment and shows, from its first
+        /// page and with the sign-in's auth, the wizard that setUp makes for them. The sign-in and the wizard's
+        /// options, or null without a sign-in or a publish.
+        /// </summary>
+        static UserLogin.LoginInfo ShowWizard(Func<EndPoints, (Window wizard, PublishingOptions options, IPage[] pages)> setUp, out PublishingOptions options)
+        {
+            options = null;
+            var info = UserLogin.LoginUser(new EndPoints().UserServiceEndpoint, EnvToUserServiceEndpoint(), Process.GetCurrentProcess().MainWindowHandle);
+            if (info == null)
+                return null;
+            (var wizard, options, var pages) = setUp(EndPoints = new EndPoints(info.Environment));
+            options.Auth = info.Auth;
+            pages[0].Activate();
+            ModalWindowHelper.Instance.ShowDialogCentered(wizard);
+            if (!options.Publish)
+                return null;
+            wizard.Close();
+            return info;
         }
     }
 }
