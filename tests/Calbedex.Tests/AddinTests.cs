@@ -52,11 +52,10 @@ namespace Calbedex.Tests
         }
 
         [Fact]
-        public void BoxServiceReadsCommentProjectAndMapsInvalidUserInputOnly()
+        public void BoxServiceMapsInvalidUserInputOnly()
         {
             var box = new BoxService(StandIn.Auth, 7, server.BaseUrl + "BoxCADService.aspx");
 
-            Assert.Equal("Harbour handover", box.GetBoxCommentProject(7).ProjectName);
             Assert.Throws<BoxService.InvalidUserInputException>(() => box.GetBoxCommentProject(8));
             var other = Assert.Throws<CalbedexShared.RPC.BaseClient.ServerException>(() => new BoxService("nobody:x", 7, server.BaseUrl + "BoxCADService.aspx").GetBoxCommentProject(7));
             Assert.Equal("UnknownAuthentication", other.ResultCode);

@@ -69,7 +69,7 @@ namespace Calbedex.Tests
             "Mesh 0 255 100 1 4 5 0 0 4000 0 4000 4000 0 4000 4 0 1 2 3\n";
 
         [Fact]
-        public void RecordFile_GivesLayersAndScaledElementsInsideTheExtents()
+        public void RecordFiles_GiveLayersAndScaledElementsInsideTheExtents()
         {
             List<LoadDWG.DWGLayer> layers;
             var elements = Read(Write("plan.dwg", Records), out layers);
@@ -98,14 +98,9 @@ namespace Calbedex.Tests
             var line = Assert.Single(elements.OfType<Line>());
             Assert.Equal(new Double2(5, 5), line.end);
             Assert.Equal(1, line.layerid);
-        }
 
-        [Fact]
-        public void RecordFile_WithoutPolylines_ReadsTheirPartsAsLooseElements()
-        {
-            List<LoadDWG.DWGLayer> layers;
-            var elements = Read(Write("plan.dgn", Records), out layers, getPolylines: false);
-
+            // A DGN file, read without polylines, gives their parts as loose elements.
+            elements = Read(Write("plan.dgn", Records), out layers, getPolylines: false);
             Assert.Empty(elements.OfType<Polyline>());
             Assert.Equal(2, elements.OfType<Line>().Count());
             Assert.Single(elements.OfType<Arc>());

@@ -45,7 +45,7 @@ namespace Calbedex.Tests
         }
 
         [Fact]
-        public void ExportPDF_DvgFile_PageHoldsLinesAndTextOfShownLayers()
+        public void ExportPDF_DvgFile_PageHoldsLinesAndTextOfShownLayers_OptionsHideClipAndBlacken()
         {
             string content = ExportDvg(null);
 
@@ -54,15 +54,10 @@ namespace Calbedex.Tests
             Assert.Contains("(Hi)Tj", content);
             Assert.Contains("(Bee)Tj", content);
             Assert.DoesNotContain("(Off)Tj", content);
-        }
 
-        [Fact]
-        public void ExportPDF_Options_HideLayerClipAndBlack()
-        {
             var options = new PDFExporterOptions { HideLayer = (name, off) => name == "B", SetAllColorsBlack = true };
             options.Clip(new Double2(0, 0), 5, 5);
-
-            string content = ExportDvg(options);
+            content = ExportDvg(options);
 
             Assert.Contains("(Hi)Tj", content);
             Assert.Contains("(Off)Tj", content);
@@ -72,30 +67,14 @@ namespace Calbedex.Tests
             Assert.DoesNotContain("1 0 0 RG", content);
         }
 
-        [Fact]
-        public void WriteDrawing2PDF_DrawsIntoCallersPageArea()
-        {
-            var elements = new List<DWGElement> { new Line(new Double2(0, 0), new Double2(10, 10), 0, 0) };
-            var stream = new MemoryStream();
-            var document = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4);
-            var writer = PdfWriter.GetInstance(document, stream);
-            document.Open();
-
-            Exporter.WriteDrawing2PDF(elements, null, writer.DirectContent, writer, new AABS(new Double2(100, 100), new Double2(200, 200)));
-            document.Close();
-
-            string content = PageContent(stream.ToArray());
-            Assert.Contains("100 100 m\n200 200 l\nS", content);
-        }
-
         [Theory]
-        [InlineData(ZoomBehavior.Letterbox, 50, ScaleOrGrow.None, "500 0 l")]
-        [InlineData(ZoomBehavior.FixedScale, 50, ScaleOrGrow.None, "56.69 0 l")]
-        [InlineData(ZoomBehavior.FixedScale, 1, ScaleOrGrow.None, "2834.65 0 l")]
-        [InlineData(ZoomBehavior.FixedScale, 1, ScaleOrGrow.Scale, "500 0 l")]
-        public void WriteDrawing2PDF_ZoomBehaviorSetsScale(ZoomBehavior zoom, int fixedScale, ScaleOrGrow scaleOrGrow, string end)
+        [InlineData(ZoomBehavior.Letterbox, 50, ScaleOrGrow.None, "600 100 l")]
+        [InlineData(ZoomBehavior.FixedScale, 50, ScaleOrGrow.None, "156.69 100 l")]
+        [InlineData(ZoomBehavior.FixedScale, 1, ScaleOrGrow.None, "2934.65 100 l")]
+        [InlineData(ZoomBehavior.FixedScale, 1, ScaleOrGrow.Scale, "600 100 l")]
+        public void WriteDrawing2PDF_DrawsIntoCallersPageAreaAtTheZoomBehaviorsScale(ZoomBehavior zoom, int fixedScale, ScaleOrGrow scaleOrGrow, string end)
         {
-            // A 1000 mm line into a 500 pt square, placed bottom left.
+            // A 1000 mm line into a 500 pt square at (100, 100) on the caller's page, placed bottom left.
             var elements = new List<DWGElement> { new Line(new Double2(0, 0), new Double2(1000, 0), 0, 0) };
             var options = new PDFExporterOptions { ZoomBehavior = zoom, fixedScale = fixedScale, ScaleOrGrow = scaleOrGrow, Placement = Placement.BottomLeft };
             var stream = new MemoryStream();
@@ -103,10 +82,10 @@ namespace Calbedex.Tests
             var writer = PdfWriter.GetInstance(document, stream);
             document.Open();
 
-            Exporter.WriteDrawing2PDF(elements, null, writer.DirectContent, writer, new AABS(Double2.Zero, new Double2(500, 500)), options);
+            Exporter.WriteDrawing2PDF(elements, null, writer.DirectContent, writer, new AABS(new Double2(100, 100), new Double2(600, 600)), options);
             document.Close();
 
-            Assert.Contains("0 0 m\n" + end, PageContent(stream.ToArray()));
+            Assert.Contains("100 100 m\n" + end, PageContent(stream.ToArray()));
         }
     }
 }
