@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Globalization;
+using System.Threading;
 using System.Linq;
 using System.Xml.Linq;
 using Calbedex.Shared.DWG;
@@ -65,14 +67,19 @@ namespace Calbedex.Tests
             "Extents 0 0 10000 10000\n" +
             "Line 0 0 5000 5000 16711680 1\n" +
             "Line 0 0 50000 50000 16711680 1\n" +
-            "ClipPath 1 0 0 2000 0 2000 2000 0 2000\n" +
+            "ClipPath 1 0 0 2000.0 0 2000.0 2000.0 0 2000.0\n" +
             "Mesh 0 255 100 1 4 5 0 0 4000 0 4000 4000 0 4000 4 0 1 2 3\n";
 
         [Fact]
         public void RecordFiles_GiveLayersAndScaledElementsInsideTheExtents()
         {
             List<LoadDWG.DWGLayer> layers;
-            var elements = Read(Write("plan.dwg", Records), out layers);
+            List<DWGElement> elements;
+            // Records are read alike on a comma-decimal locale.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("nb-NO");
+            try { elements = Read(Write("plan.dwg", Records), out layers); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
 
             Assert.Equal(new[] { "Walls", "Hidden Things" }, layers.Select(l => l.name));
             Assert.Equal(new[] { false, true }, layers.Select(l => l.off));
@@ -115,6 +122,10 @@ namespace Calbedex.Tests
             Assert.Equal("Arial", Assert.Single(elements.OfType<Font>()).name);
             Assert.Equal("Arial", Assert.Single(elements.OfType<Text>()).fontname);
             Assert.Null(layers);
+
+            // Converted to DVG with no layers, and read back.
+            LoadDWG.DWG2DVG(Path.Combine(dir, "sheet.pdf"), Path.Combine(dir, "sheet.dvg"), false, true, false);
+            Assert.Equal("Hi", Assert.Single(Read(Path.Combine(dir, "sheet.dvg"), out layers).OfType<Text>()).text);
         }
 
         [Fact]
@@ -125,7 +136,7 @@ namespace Calbedex.Tests
                 "<Layer name=\"A\" off=\"False\"><Line start=\"0 0\" end=\"1 0\" rgb=\"255\"/></Layer>" +
                 "<Layer name=\"B\" off=\"True\"/>" +
                 "<Mesh rgb=\"0\" fillrgb=\"255\" linewidth=\"0.1\" vertices=\"0 0,1 0,1 1\" triangles=\"0,1,2\" lines=\"0,1,1,2\" layer=\"1\"/>" +
-                "<Text p=\"0.5 0.25\" rot=\"0\" scale=\"1\" alignment=\"-1\" txt=\"Hi\" layer=\"0\"/>" +
+                "<Text p=\"0.5 0.25\" rot=\"0\" scale=\"1\" align=\"True\" txt=\"Hi\" layer=\"0\"/>" +
                 "<Unknown layer=\"0\"/>" +
                 "</CalbedexVectorGraphics>");
             List<LoadDWG.DWGLayer> layers;
@@ -138,6 +149,7 @@ namespace Calbedex.Tests
             Assert.Equal(new Double2(1, 1), Assert.IsType<Mesh>(elements[1]).Vertices[2]);
             Assert.Equal(1, elements[1].layerid);
             Assert.Equal(new Double2(0.5, 0.25), Assert.IsType<Text>(elements[2]).pos);
+            Assert.Equal(Text.Alignment.Center, ((Text)elements[2]).align);
         }
 
         [Fact]
@@ -148,6 +160,7 @@ namespace Calbedex.Tests
             elements.Add(new EllipticArc(new Double2(1, 1), new Double2(2, 0), 0.5, 0, Math.PI, 7, 1));
             elements.Add(new CubicBezier(new Double2(0, 0), new Double2(0, 1), new Double2(1, 1), new Double2(1, 0), 8, 0));
             elements.Add(new Font("Mono", new byte[] { 1, 2, 3 }));
+            layers[1].name += " \U0001D11E";
 
             var dvg = XElement.Parse(LoadDWG.WriteDVG(elements, layers).ToString());
             List<LoadDWG.DWGLayer> readLayers;

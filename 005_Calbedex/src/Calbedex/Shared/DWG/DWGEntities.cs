@@ -137,7 +137,7 @@ namespace Calbedex.Shared.DWG
                     alignment = (Alignment)(int.Parse(node.Attribute("alignment").Value));
                 else
                     if (node.Attribute("align") != null)
-                    alignment = bool.Parse(node.Attribute("align").Value) ? Alignment.Left : Alignment.Center;
+                    alignment = bool.Parse(node.Attribute("align").Value) ? Alignment.Center : Alignment.Left;
                 // A missing or unparsable rgb leaves the colour at 0.
                 int rgb_ = 0;
                 if (node.Attribute("rgb") != null)

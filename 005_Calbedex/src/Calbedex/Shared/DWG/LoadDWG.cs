@@ -563,7 +563,7 @@ namespace Calbedex.Shared.DWG
                         clipPaths.Add(new List<Double2>());
                         j++;
                     }
-                    clipPaths[clipPaths.Count - 1].Add(new Double2(double.Parse(tokens[2 + j]), double.Parse(tokens[2 + j + 1])));
+                    clipPaths[clipPaths.Count - 1].Add(new Double2(double.Parse(tokens[2 + j], Globals.nfi), double.Parse(tokens[2 + j + 1], Globals.nfi)));
                 }
         }
         private static void CreateXRefImage(string[] tokens, string fileDir, string line, Dictionary<string, byte[]> images, List<DWGElement> result)
@@ -581,7 +581,7 @@ namespace Calbedex.Shared.DWG
                 int uvpos = 7 + nUVs * 2 + namelen + 1;
                 for (int j = 0; j < nUVs * 2; j += 2)
                 {
-                    m.UV.Add(new Double2(double.Parse(tokens[uvpos + j]), double.Parse(tokens[uvpos + j + 1])));
+                    m.UV.Add(new Double2(double.Parse(tokens[uvpos + j], Globals.nfi), double.Parse(tokens[uvpos + j + 1], Globals.nfi)));
                 }
                 var bytes = File.ReadAllBytes(path);
                 var md5 = MD5Tool.Calculate(bytes);
@@ -608,7 +608,7 @@ namespace Calbedex.Shared.DWG
             m.TextureFile = bytes;
             for (int j = 0; j < nUVs * 2; j += 2)
             {
-                m.UV.Add(new Double2(double.Parse(tokens[uvpos + j]), double.Parse(tokens[uvpos + j + 1])));
+                m.UV.Add(new Double2(double.Parse(tokens[uvpos + j], Globals.nfi), double.Parse(tokens[uvpos + j + 1], Globals.nfi)));
             }
             result.Add(m);
         }
@@ -663,7 +663,7 @@ namespace Calbedex.Shared.DWG
                 var bs = GetBoundingSquare(elements, false);
                 x.Add(new XAttribute("bs_min", bs.Min.X.ToString(Globals.nfi) + " " + bs.Min.Y.ToString(Globals.nfi)));
                 x.Add(new XAttribute("bs_max", bs.Max.X.ToString(Globals.nfi) + " " + bs.Max.Y.ToString(Globals.nfi)));
-                foreach (var l in layers)
+                foreach (var l in layers ?? new List<DWGLayer>())
                 {
                     x.Add(l.WriteXml());
                 }
@@ -706,7 +706,7 @@ namespace Calbedex.Shared.DWG
 
         public static string XmlSafe(string value, string replacement)
         {
-            string invalidXmlPattern = @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD\u10000-\u10FFFF]";
+            string invalidXmlPattern = @"[^\x09\x0A\x0D\x20-\uD7FF\uE000-\uFFFD\uD800-\uDFFF]|[\uD800-\uDBFF](?![\uDC00-\uDFFF])|(?<![\uD800-\uDBFF])[\uDC00-\uDFFF]";
             return Regex.Replace(value, invalidXmlPattern, replacement);
         }
     }
