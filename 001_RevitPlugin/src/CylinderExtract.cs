@@ -113,9 +113,7 @@ namespace RevitPlugin {
             var end = bb.Max[1];
             var transformedStart = MathUtils.ToMeter(t.OfPoint(c.Origin + c.Axis * start));
             var transformedEnd = MathUtils.ToMeter(t.OfPoint(c.Origin + c.Axis * end));
-            // The radius vector is transformed as a point, so any translation in t also changes
-            // the length.
-            var transformedRadius = MathUtils.ToMeter(t.OfPoint(c.get_Radius(0)).GetLength());
+            var transformedRadius = MathUtils.ToMeter(t.OfVector(c.get_Radius(0)).GetLength());
 
             // Axes are reordered to (Y, Z, X) for the export coordinate system before the meter
             // offset is added.
@@ -145,7 +143,7 @@ namespace RevitPlugin {
                             origins.Add(MathUtils.ToMeter( transform.OfPoint(plane.Origin)));
                         } else if (face is CylindricalFace) {
                             cyls.Add(face as CylindricalFace);
-                            radii.Add(MathUtils.ToMeter(transform.OfPoint((face as CylindricalFace).get_Radius(0))).GetLength());
+                            radii.Add(MathUtils.ToMeter(transform.OfVector((face as CylindricalFace).get_Radius(0))).GetLength());
                         }
                         else {
                             // Any face that is neither planar nor cylindrical means the solid is

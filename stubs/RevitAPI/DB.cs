@@ -230,7 +230,6 @@ namespace Autodesk.Revit.DB
         TransactionStatus status = TransactionStatus.Uninitialized;
         public Transaction(Document document, string name) { this.document = document; Name = name; }
         public string Name { get; }
-        public TransactionStatus GetStatus() => status;
 
         public TransactionStatus Start()
         {
@@ -481,7 +480,6 @@ namespace Autodesk.Revit.DB
 
     public abstract class Location { }
     public class LocationPoint : Location { public XYZ Point { get; set; } }
-    public class LocationCurve : Location { public Curve Curve { get; set; } }
 
     public class ProjectInfo : Element { }
 

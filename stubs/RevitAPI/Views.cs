@@ -77,7 +77,6 @@ namespace Autodesk.Revit.DB
     public class Viewport : Element
     {
         public ElementId ViewId { get; set; } = ElementId.InvalidElementId;
-        public ElementId SheetId { get; set; } = ElementId.InvalidElementId;
         public ViewportRotation Rotation { get; set; }
         public Outline BoxOutline { get; set; } = new Outline(XYZ.Zero, XYZ.Zero);
         public Outline GetBoxOutline() => BoxOutline;

@@ -65,7 +65,6 @@ namespace Autodesk.Revit.UI
         readonly IExternalEventHandler handler;
         ExternalEvent(IExternalEventHandler handler) { this.handler = handler; }
         public static ExternalEvent Create(IExternalEventHandler handler) => new ExternalEvent(handler);
-        public bool IsPending { get { lock (pending) return pending.Contains(this); } }
 
         public ExternalEventRequest Raise()
         {

@@ -406,8 +406,8 @@ namespace RevitPlugin.Forms
             if (defaultVisible) //model ids are included
             {
                 visibleElements =
-                    isolationIFCGuids.Where(g => !elemsByGuid.Contains(g))
-                    .Select(g => elemsByGuid[g].First())
+                    elemsByGuid.Where(g => !isolationIFCGuids.Contains(g.Key))
+                    .Select(g => g.First())
                     .ToList();
             }
             else // model ids are excluded
