@@ -102,8 +102,6 @@ namespace RevitPlugin.Bim.Wizard {
         var idbytes = utf8encoder.GetBytes(externalID);
 
         var exportSettings = svc.GetDrawingExportSettings(buildingID, modelID);
-        exportSettings.Sheets = exportSettings.Sheets ?? new List<ViewFragment>();
-        exportSettings.Views = exportSettings.Views ?? new List<ViewFragment>();
         var geom3d = "";
         if (exportSettings.BuildingModel?.MainUpload?.GeometrySelection != null) {
           geom3d = ViewSelection.StripExternalID(exportSettings.BuildingModel.MainUpload.GeometrySelection);
@@ -636,6 +634,9 @@ namespace RevitPlugin.Bim.Wizard {
         public ViewBuildingModel Model;
         public string FileName { get; set; }
         public string ModelName { get; set; }
+
+        // The file combo shows the file name, with the model name UpdateFileName adds.
+        public override string ToString() { return FileName; }
       }
 
     }
@@ -702,7 +703,7 @@ namespace RevitPlugin.Bim.Wizard {
       ModalWindowHelper.Instance.ShowDialogCentered(form);
 
       if (modelItem!=null) {
-        if (form.DialogResult.HasValue) {
+        if (form.DialogResult == true) {
           modelItem.ModelName = form.ModelName;
           modelItem.Surroundings = form.Surroundings;
           BuildingSelection.ViewModel.UpdateFileName(modelItem);

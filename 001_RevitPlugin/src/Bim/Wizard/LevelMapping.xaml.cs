@@ -465,7 +465,7 @@ namespace RevitPlugin.Bim.Wizard
 				{ 
 					existing = data.Levels.ToArray();
 				}
-				foreach (ResponseLevelsElevationMapping eM in data.ElevationMappings ?? new List<ResponseLevelsElevationMapping>())
+				foreach (ResponseLevelsElevationMapping eM in data.ElevationMappings)
 				{
 					dict[eM.Elevation] = eM.ExternalID;
 				}

@@ -8,6 +8,11 @@ namespace RevitPlugin.Bim.Wizard
     {
         public string Message;
 
+        /// <summary>
+        /// The text, where a combo shows its items' Name (a site's or a building's).
+        /// </summary>
+        public string Name { get { return Message; } }
+
         public ServerMessage(string message)
         {
             Message = message;

@@ -713,14 +713,11 @@ namespace RevitPlugin.Bim.Wizard
                 #region Propagating changes
                 {
                     var response = Options.GetService().GetDrawingExportSettings(Options.BuildingID,Options.BuildingModelID);
-                    // The reply may leave either list null, for a model with nothing uploaded.
-                    response.Sheets = response.Sheets ?? new List<ViewFragment>();
-                    response.Views = response.Views ?? new List<ViewFragment>();
                     // Only uploads of the current kind (sheets or views) count as existing, keyed
-                    // by ExternalID.
+                    // by ExternalID; a duplicate ExternalID in the reply would make Add throw.
                     foreach (var r in SheetMode ? response.Sheets : response.Views)
                     {
-                        existing_uploads[r.ExternalID] = r.SheetName;
+                        existing_uploads.Add(r.ExternalID, r.SheetName);
                     }
                     foreach (var r in response.Sheets)
                     {
