@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
-using Calbedex.Shared.Geometry3D;
 using RevitPlugin.Bim.Wizard;
 using RevitPlugin.Forms;
 
@@ -51,8 +50,7 @@ namespace RevitPlugin.BuildingExplorer
                     o.Document = doc;
                     o.Auth = options.Auth;
                     o.CadEndpoint = options.CadEndpoint;
-                    var position = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
-                    o.SharedOrigin = new Double3(MathUtils.ToMeter(position.NorthSouth), MathUtils.ToMeter(position.Elevation), MathUtils.ToMeter(position.EastWest));
+                    o.SharedOrigin = SharedOrigin(doc);
                     o.View3DID = DocumentHelper.Get3DViews(doc).FirstOrDefault(v => v.Name == "{3D}")?.Id.IntegerValue;
                     results.Add(new DbeExporter(o, DbeFloorPlanElementsExport.GetDoorFootprintsByFamilyId(doc), GetRvtBaseFileName(doc)).Export());
                 }

@@ -25,9 +25,7 @@ namespace RevitPlugin.BuildingExplorer
             {
                 var wizard = new ExportWizard();
                 wizard.SetDocument(doc);
-                // The shared origin in metres, in the (Y, Z, X) order of the package.
-                var position = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
-                wizard.SetSharedOrigin(new Double3(MathUtils.ToMeter(position.NorthSouth), MathUtils.ToMeter(position.Elevation), MathUtils.ToMeter(position.EastWest)));
+                wizard.SetSharedOrigin(SharedOrigin(doc));
                 wizard.SetBindingConfiguration(endPoints.BIMServiceEndpoint, endPoints.BoxServiceEndpoint);
                 return (wizard, wizard.Options, wizard.PWindow.Pages);
             }, out var options);
@@ -38,6 +36,15 @@ namespace RevitPlugin.BuildingExplorer
             var form = new FormResult(info.Auth, options.BuildingID, EndPoints);
             form.SetStatus(result);
             ModalWindowHelper.Instance.ShowDialogCentered(form);
+        }
+
+        /// <summary>
+        /// The document's shared origin in metres, in the (Y, Z, X) order of the package.
+        /// </summary>
+        internal static Double3 SharedOrigin(Document doc)
+        {
+            var position = doc.ActiveProjectLocation.GetProjectPosition(XYZ.Zero);
+            return new Double3(MathUtils.ToMeter(position.NorthSouth), MathUtils.ToMeter(position.Elevation), MathUtils.ToMeter(position.EastWest));
         }
 
         /// <summary>

@@ -32,6 +32,7 @@ namespace RevitPlugin.BuildingExplorer
         private readonly List<string> deleted = new List<string>();
         private readonly List<ViewPlan> plans = new List<ViewPlan>();
         private List<LevelInfo> levels;
+        private Dictionary<int, string> levelMapping;
         private int roomCount, polyCount;
         private string boundingVolume;
 
@@ -82,11 +83,12 @@ namespace RevitPlugin.BuildingExplorer
         private void Run()
         {
             levels = GetLevels();
+            levelMapping = o.GetSimpleLevelMapping();
             var offset = new XYZ(o.SharedOrigin.X, o.SharedOrigin.Y, o.SharedOrigin.Z);
             if (o.ExportRooms && !o.SurroundingsOnly)
             {
                 Steps.Add(ExportSteps.EXPORTROOMS);
-                var builder = new RoomHelper.DbeRoomBuilder(OutputPath, "rooms.xml", salt, o.RoomPhase, o.GetSimpleLevelMapping(), o.DesignOption);
+                var builder = new RoomHelper.DbeRoomBuilder(OutputPath, "rooms.xml", salt, o.RoomPhase, levelMapping, o.DesignOption);
                 RoomHelper.ExportRooms(doc, builder, offset);
                 contents.Add(builder.Save());
                 WarningsRooms = builder.Warnings2D;
@@ -262,7 +264,7 @@ namespace RevitPlugin.BuildingExplorer
 
             string levelId = null;
             if (level != null)
-                o.GetSimpleLevelMapping().TryGetValue(level.Id.IntegerValue, out levelId);
+                levelMapping.TryGetValue(level.Id.IntegerValue, out levelId);
             DrawingTypeEnum type;
             if (!Enum.TryParse(view.ViewType.ToString(), out type))
                 type = sheet != null ? DrawingTypeEnum.Sheet : DrawingTypeEnum.Drawing;
@@ -330,7 +332,8 @@ namespace RevitPlugin.BuildingExplorer
 
         /// <summary>
         /// The sheet name formats of SheetConfiguration ("Name", "Number", "Number - Name",
-        /// "Name - Number"); a view has no number and keeps its name.
+        /// "Name - Number"); a view has no number and keeps its name. SheetConfiguration.GetCalbedexName
+        /// does the same, but that class is a WPF page, which the export must not load.
         /// </summary>
         internal static string GetCalbedexName(string name, string number, int formatindex)
         {
