@@ -129,7 +129,17 @@ namespace Autodesk.Revit.DB
                             new System.Xml.Linq.XAttribute("UniqueId", v.UniqueId), new System.Xml.Linq.XAttribute("Type", v.ViewType)).Save(w);
             return true;
         }
-        public void ExportImage(ImageExportOptions options) { }
+        // No renderer: writes a blank white image of PixelSize square where Revit writes the view's
+        // picture, at FilePath with the extension of the asked file type.
+        public void ExportImage(ImageExportOptions options)
+        {
+            using (var image = new System.Drawing.Bitmap(options.PixelSize, options.PixelSize))
+            {
+                using (var g = System.Drawing.Graphics.FromImage(image))
+                    g.Clear(System.Drawing.Color.White);
+                image.Save(System.IO.Path.ChangeExtension(options.FilePath, "." + options.HLRandWFViewsFileType.ToString().ToLowerInvariant()), System.Drawing.Imaging.ImageFormat.Png);
+            }
+        }
         public void SaveAs(string filepath, SaveAsOptions options) { PathName = filepath; }
     }
 
