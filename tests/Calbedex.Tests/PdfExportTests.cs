@@ -67,6 +67,38 @@ namespace Calbedex.Tests
             Assert.DoesNotContain("1 0 0 RG", content);
         }
 
+        [Fact]
+        public void ExportPDF_EmbeddedImage_IsDrawnAsTheImageOnItsMesh_AlsoFromTheDvgWrittenOfIt()
+        {
+            // A one-pixel PNG on a 20 x 10 mesh whose corner (0, 10) has UV (0, 0), the image's top left.
+            const string png = "89504E470D0A1A0A0000000D4948445200000001000000010802000000907753DE0000000C4944415478DA63F8CFC0000003010100F70341430000000049454E44AE426082";
+            string dir = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            string dwg = Path.Combine(dir, "plan.dwg"), dvg = Path.Combine(dir, "plan.dvg"), pdf = Path.Combine(dir, "plan.pdf");
+            Directory.CreateDirectory(dir);
+            try
+            {
+                File.WriteAllText(dwg, "EmbeddedImage 0 0 0 0 4 5 0 0 20 0 20 10 0 10 4 0 1 2 3 4 0 1 1 1 1 0 0 0 " + png);
+                LoadDWG.DWG2DVG(dwg, dvg, false, true, false);
+                foreach (var file in new[] { dwg, dvg })
+                {
+                    Exporter.ExportPDF(file, pdf, new PDFExporterOptions { Rectangle = new AABS(new Double2(100, 100), new Double2(300, 300)) });
+                    var reader = new PdfReader(pdf);
+                    string content = Encoding.ASCII.GetString(reader.GetPageContent(1));
+
+                    // Clipped to the mesh, the image's unit square goes upright onto the mesh's 200 x 100 at (100, 150); nothing is filled.
+                    Assert.Contains("W\nn\nq 200 0 0 100 100 150 cm /img0 Do Q", content);
+                    Assert.DoesNotContain("f\n", content);
+                    var image = reader.GetPageN(1).GetAsDict(PdfName.Resources).GetAsDict(PdfName.Xobject).GetAsStream(new PdfName("img0"));
+                    Assert.Equal(PdfName.Image, image.GetAsName(PdfName.Subtype));
+                    reader.Close();
+                }
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
+
         [Theory]
         [InlineData(ZoomBehavior.Letterbox, 50, ScaleOrGrow.None, "600 100 l")]
         [InlineData(ZoomBehavior.FixedScale, 50, ScaleOrGrow.None, "156.69 100 l")]

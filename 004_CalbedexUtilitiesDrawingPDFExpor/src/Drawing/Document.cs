@@ -187,7 +187,9 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             var mesh = e as Mesh;
             if (mesh != null)
             {
-                if (!options.IgnoreFills && mesh.Triangles.Count >= 3)
+                if (mesh.TextureFile != null && mesh.UV.Count > 0 && mesh.Triangles.Count >= 3)
+                    DrawImage(c, mesh);
+                else if (!options.IgnoreFills && mesh.Triangles.Count >= 3)
                 {
                     Colour(c, mesh.FillRGB, true);
                     for (int i = 0; i + 2 < mesh.Triangles.Count; i += 3)
@@ -218,6 +220,28 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             for (int i = 0; i + 1 < lines.Count; i += 2)
                 Path(c, new[] { Map(map, lines[i]), Map(map, lines[i + 1]) }, false);
             c.Stroke();
+        }
+
+        /// <summary>
+        /// The mesh's image, clipped to its triangles and placed by the vertices and UVs of the first
+        /// one. UV (0, 0) is the image's top left and v runs down, as the readers give it; PDF image
+        /// space is (u, 1 - v).
+        /// </summary>
+        private void DrawImage(PdfContentByte c, Mesh mesh)
+        {
+            var t = mesh.Triangles;
+            c.SaveState();
+            for (int i = 0; i + 2 < t.Count; i += 3)
+                Path(c, new[] { Map(map, mesh.Vertices[t[i]]), Map(map, mesh.Vertices[t[i + 1]]), Map(map, mesh.Vertices[t[i + 2]]) }, true);
+            c.Clip();
+            c.NewPath();
+            Double2 p0 = Map(map, mesh.Vertices[t[0]]), p1 = Map(map, mesh.Vertices[t[1]]) - p0, p2 = Map(map, mesh.Vertices[t[2]]) - p0;
+            Double2 uv = mesh.UV[t[0]], d1 = mesh.UV[t[1]] - uv, d2 = mesh.UV[t[2]] - uv;
+            double n = d1.X * d2.Y - d2.X * d1.Y, a = (p1.X * d2.Y - p2.X * d1.Y) / n, b = (p1.Y * d2.Y - p2.Y * d1.Y) / n;
+            double x = (p1.X * d2.X - p2.X * d1.X) / n, y = (p1.Y * d2.X - p2.Y * d1.X) / n;
+            c.AddImage(iTextSharp.text.Image.GetInstance(mesh.TextureFile), (float)a, (float)b, (float)x, (float)y,
+                (float)(p0.X - a * uv.X - x * (1 - uv.Y)), (float)(p0.Y - b * uv.X - y * (1 - uv.Y)));
+            c.RestoreState();
         }
 
         /// <summary>

@@ -467,10 +467,12 @@ namespace Calbedex.Shared.DWG
                         new XAttribute("triangles", GetStringList(this.Triangles)),
                         new XAttribute("lines", GetStringList(this.Lines)),
                         addLayer ? new XAttribute("layer", this.layerid.ToString()) : null);
-                // The texture is stored as Base64 only when present, and ReadXml restores it only
-                // when the attribute exists.
+                // The texture (as Base64) and its UVs are stored only when present, and ReadXml
+                // restores them only when the attributes exist.
                 if (this.TextureFile != null)
                     node.Add(new XAttribute("texturefile", Convert.ToBase64String(this.TextureFile)));
+                if (this.UV.Count > 0)
+                    node.Add(new XAttribute("uv", GetStringList(this.UV)));
                 return node;
             }
 
@@ -494,6 +496,9 @@ namespace Calbedex.Shared.DWG
                 var texture = node.Attribute("texturefile");
                 if (texture != null)
                     e.TextureFile = Convert.FromBase64String(texture.Value);
+                var uv = node.Attribute("uv");
+                if (uv != null)
+                    e.UV = uv.Value.Split(',').Select(x => Double2.Parse(x)).ToList();
                 return e;
             }
         }
