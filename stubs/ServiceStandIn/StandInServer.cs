@@ -424,14 +424,15 @@ namespace ServiceStandIn
         }
 
         /// <summary>
-        /// The given model of the building, or its latest one when modelID is null
+        /// The given model of the building, or its latest one when modelID is null; none for model
+        /// id 0, a model still to be made
         /// </summary>
         static XElement Model(XElement building, int? modelID)
         {
             if (modelID == null)
                 return building.Elements("Model").LastOrDefault();
             XElement model = building.Elements("Model").FirstOrDefault(m => (int)m.Attribute("ID") == modelID);
-            if (model == null)
+            if (model == null && modelID != 0)
                 throw new Fault("InvalidInput", "Unknown building model " + modelID);
             return model;
         }
@@ -631,6 +632,9 @@ namespace ServiceStandIn
                     new XAttribute("IsMainFile", Str(fragment, "IsMainFile") ?? "false"), new XAttribute("PackagePath", ""), new XAttribute("Size", payloads[fragment].Length));
                 foreach (string member in new[] { "GeometrySelection", "BoundingVolume", "RoomCount", "PolygonCount" })
                     stored.SetAttributeValue(member, Str(fragment, member));
+                // The main file is listed under the file name the upload call is given.
+                if (Str(fragment, "IsMainFile") == "true")
+                    stored.SetAttributeValue("FileName", Str(command, "originalFileName"));
                 if (drawing != null)
                 {
                     int id = NewID();
