@@ -118,15 +118,20 @@ namespace Autodesk.Revit.DB
         public ProjectLocation ActiveProjectLocation { get; set; } = new ProjectLocation();
 
         // Writes (or overwrites) <folder>/<name>.dwfx as a plain package: one entry per view, holding its name, number and id.
+        // Entries carry a fixed time, so unchanged views export the same bytes.
         public bool Export(string folder, string name, ViewSet views, DWFXExportOptions options)
         {
             string path = System.IO.Path.Combine(folder, name.EndsWith(".dwfx", StringComparison.OrdinalIgnoreCase) ? name : name + ".dwfx");
             System.IO.File.Delete(path);
             using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
                 foreach (View v in views)
-                    using (var w = new System.IO.StreamWriter(zip.CreateEntry("view" + v.Id.IntegerValue + ".xml").Open()))
+                {
+                    var entry = zip.CreateEntry("view" + v.Id.IntegerValue + ".xml");
+                    entry.LastWriteTime = new DateTimeOffset(2000, 1, 1, 0, 0, 0, TimeSpan.Zero);
+                    using (var w = new System.IO.StreamWriter(entry.Open()))
                         new System.Xml.Linq.XElement("View", new System.Xml.Linq.XAttribute("Name", v.Name), new System.Xml.Linq.XAttribute("Number", (v as ViewSheet)?.SheetNumber ?? ""),
                             new System.Xml.Linq.XAttribute("UniqueId", v.UniqueId), new System.Xml.Linq.XAttribute("Type", v.ViewType)).Save(w);
+                }
             return true;
         }
         public void ExportImage(ImageExportOptions options) { }

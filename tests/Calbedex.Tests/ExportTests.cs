@@ -165,6 +165,56 @@ namespace Calbedex.Tests
             Assert.Single(drawings.Sheets);
         }
 
+        /// <summary>
+        /// The calls page 0 (BuildingSelection) makes for the open file in building 101, with the
+        /// values its code-behind computes, and the later pages' calls with the model id it
+        /// leaves: the model whose main upload carries the file name, else 0 for "&lt;new file&gt;".
+        /// </summary>
+        int PageZero(PublishingOptions o)
+        {
+            var cad = o.GetService();
+            string fileID = doc.ProjectInformation.UniqueId, file = BuildingExplorerExport.GetRvtBaseFileName(doc);
+            cad.GetExportSettings(0, fileID, file, 0);
+            var model = cad.GetBuildingModels(101).FirstOrDefault(m => m.MainUpload?.FileName == file);
+            int id = model?.ID ?? 0;
+            o.LevelsAllowed = cad.GetSiteRestrictions(101, null).LevelsAllowed;
+            cad.GetExportSettings(1, fileID, file, id);
+            Assert.Equal(model == null ? null : o.ExternalID, cad.ValidateBuildingModelSelection(1, 101, id, fileID, file).BuildingModelExternalId);
+            cad.GetDrawingExportSettings(101, id);
+            cad.GetSiteRestrictions(101, id);
+            cad.GetLevels(101, id);
+            return id;
+        }
+
+        [Fact]
+        public void NewModelPublishesAndARepublishFindsItKeepsTheViewportAndLeavesUnchangedDrawingsOut()
+        {
+            StartServer();
+            doc.PathName = Path.Combine(Path.GetTempPath(), "Tower.rvt");
+            string file = BuildingExplorerExport.GetRvtBaseFileName(doc);
+            var o = WizardOptions(port2.Id.IntegerValue);
+            Assert.Equal(0, o.BuildingModelID = PageZero(o));
+            Assert.Equal(ExportStatus.SUCCESS, new DbeExporter(o, footprints, file).Export().Status);
+
+            o.BuildingModelID = PageZero(o);
+            var cad = o.GetService();
+            Assert.Equal(cad.GetBuildingModels(101).Single().ID, o.BuildingModelID);
+            // SheetConfiguration takes the part before the SelectionInfo as the viewport chosen last time.
+            string stored = cad.GetDrawingExportSettings(101, o.BuildingModelID).Sheets.Single().GeometrySelection;
+            Assert.Equal(port2.Id.IntegerValue, SheetHelper.GetViewportsSimple(sheet, false)
+                .Single(v => DocumentHelper.HashElementGuid(doc, v.ElementID, Encoding.UTF8.GetBytes(o.ExternalID)) == stored.Substring(0, stored.IndexOf('<'))).ElementID);
+
+            // The renamed plan exports another file; the sheet's file is unchanged.
+            plan1.Name = "Ground floor";
+            var exporter = new DbeExporter(o, footprints, file);
+            Assert.Equal(ExportStatus.SUCCESS, exporter.Export().Status);
+            Assert.Equal(new[] { o.Views[0].DrawingUniqueID }, exporter.UploadResult.Drawings.Select(d => d.ExternalID));
+            o.ExcludeUnchangedDrawings = false;
+            exporter = new DbeExporter(o, footprints, file);
+            Assert.Equal(ExportStatus.SUCCESS, exporter.Export().Status);
+            Assert.Equal(new[] { o.Views[0].DrawingUniqueID, o.Sheets[0].DrawingUniqueID }, exporter.UploadResult.Drawings.Select(d => d.ExternalID));
+        }
+
         [Fact]
         public void SiteLimitExceededStopsAtTheComplexityCheck()
         {

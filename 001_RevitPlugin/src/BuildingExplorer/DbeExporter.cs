@@ -7,6 +7,7 @@ using System.Text;
 using System.Xml.Linq;
 using Autodesk.Revit.DB;
 using Calbedex.Shared.Geometry3D;
+using Calbedex.Shared.Util;
 using RevitPlugin.Bim.Wizard;
 using RevitPlugin.Box;
 using RevitPlugin.CADService;
@@ -150,21 +151,33 @@ namespace RevitPlugin.BuildingExplorer
                 foreach (var file in new[] { "manifest.xml" }.Concat(contents.Where(c => !c.IsPayload).Select(c => c.FilePath)))
                     ZipHelper.AddFile(zip, Path.Combine(OutputPath, file), new Uri("/" + file, UriKind.Relative), "application/octet-stream", CompressionOption.Normal);
             }
+            string geometry = view3D == null ? "" : DocumentHelper.HashGuid(view3D.UniqueId, salt);
             var main = new FragmentInfo
             {
                 FileID = doc.ProjectInformation.UniqueId,
-                GeometrySelection = (view3D == null ? "" : DocumentHelper.HashGuid(view3D.UniqueId, salt)) + o.PackSelectionInfo(null),
+                GeometrySelection = geometry + o.PackSelectionInfo(null),
                 BoundingVolume = boundingVolume,
                 RoomCount = roomCount,
                 PolygonCount = polyCount,
                 IsMainFile = true
             };
-            foreach (var d in drawings)
-                d.GeometrySelection = main.GeometrySelection;
 
             Steps.Add(ExportSteps.UPLOADING);
             var service = o.GetService();
-            var all = new[] { main }.Concat(drawings).ToList();
+            var published = o.ExcludeUnchangedDrawings ? service.GetDrawingExportSettings(o.BuildingID, o.BuildingModelID) : null;
+            var all = new List<FragmentInfo> { main };
+            foreach (var d in drawings)
+            {
+                // A sheet carries the viewport it is aligned on, a view the main file's 3D view;
+                // each drawing stores the MD5 of its file, and one whose MD5 was stored for it at
+                // the last publish is left out while ExcludeUnchangedDrawings is on.
+                string md5 = MD5Tool.Calculate(File.ReadAllBytes(Path.Combine(OutputPath, drawingFiles[d])));
+                d.GeometrySelection = (d.GeometrySelection ?? geometry) + o.PackSelectionInfo(md5);
+                var last = new PublishingOptions();
+                last.UnpackSelectionInfo(published?.Sheets.Concat(published.Views).FirstOrDefault(f => f.ExternalID == d.FileID)?.GeometrySelection);
+                if (last.UnpackedMd5Hash != md5)
+                    all.Add(d);
+            }
             var slots = service.CreateUploadSlots(all.Count, o.SiteID);
             var uploader = new ExtendedBinaryUploadClient(UploadEndpoint);
             for (int i = 0; i < all.Count; i++)
@@ -243,9 +256,12 @@ namespace RevitPlugin.BuildingExplorer
             string name = GetCalbedexName(view.Name, sheet?.SheetNumber, sheet == null ? 0 : o.NameFormatIndex);
             DbeDwgFile file;
             Level level = null;
+            string geometry = null;
             if (sheet != null)
             {
                 file = SheetHelper.ExportSheet(doc, OutputPath, fileName, sheet, salt, so.ActiveViewPortID ?? 0, name, out level, o.LevelsAllowed);
+                // As SheetConfiguration reads the chosen viewport back from the stored selection.
+                geometry = DocumentHelper.HashElementGuid(doc, ((DbeSheetFile)file).Viewports.FirstOrDefault(v => v.Selected)?.VP.Id.IntegerValue ?? 0, salt) ?? "";
             }
             else
             {
@@ -271,6 +287,7 @@ namespace RevitPlugin.BuildingExplorer
             var fragment = new FragmentInfo
             {
                 FileID = id,
+                GeometrySelection = geometry,
                 IsMainFile = false,
                 Drawing = new DrawingInfo
                 {

@@ -117,6 +117,7 @@ namespace RevitPlugin.Bim.Wizard
 
         public bool Publish = false;
         public bool ExcludeUnchangedDrawings = true;
+        public string UnpackedMd5Hash;
         public Dictionary<string, string> UnpackedBoxSelections = new Dictionary<string, string>();
         public Dictionary<string, string> PackedBoxSelections = new Dictionary<string, string>();
         public Dictionary<string, string> ExistingUploads = new Dictionary<string, string>();
@@ -177,8 +178,8 @@ namespace RevitPlugin.Bim.Wizard
 
         /// <summary>
         /// Persists only the parameter mappings, the extra parameters, the local format and path,
-        /// the name format index and PackedBoxSelections. UnpackSelectionInfo reads the same
-        /// element and attribute names, so a rename must be made in both.
+        /// the name format index, PackedBoxSelections and a drawing's md5Hash. UnpackSelectionInfo
+        /// reads the same element and attribute names, so a rename must be made in both.
         /// </summary>
         public string PackSelectionInfo(string md5Hash)
         {
@@ -261,6 +262,7 @@ namespace RevitPlugin.Bim.Wizard
                     s = s.Substring(idx);
 
                     XDocument doc = XDocument.Parse(s);
+                    UnpackedMd5Hash = (string)doc.Root.Attribute("md5Hash");
                     foreach (XElement evpe in doc.Root.Elements("ViewExtra"))
                         ExtraViewParameters.Add(evpe.Attribute("name").Value);
 
