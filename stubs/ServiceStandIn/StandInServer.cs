@@ -613,8 +613,11 @@ namespace ServiceStandIn
             {
                 model = new XElement("Model", new XAttribute("ID", NewID()));
                 building.Add(model);
+                // Selections of this building's model still to be made now name the new model.
+                foreach (XElement selection in selections.Values.Where(v => (string)v.Attribute("Building") == building.Attribute("ID").Value && (int)v.Attribute("Model") == 0))
+                    selection.SetAttributeValue("Model", model.Attribute("ID").Value);
             }
-            model.SetAttributeValue("Name", Str(command, "modelName"));
+            model.SetAttributeValue("Name", Str(command, "modelName") ?? "");
             model.SetAttributeValue("ExternalID", Str(command, "externalID"));
             model.SetAttributeValue("Surroundings", Str(command, "surroundings"));
             model.SetAttributeValue("FileName", Str(command, "originalFileName"));

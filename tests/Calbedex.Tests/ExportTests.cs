@@ -174,9 +174,10 @@ namespace Calbedex.Tests
         {
             var cad = o.GetService();
             string fileID = doc.ProjectInformation.UniqueId, file = BuildingExplorerExport.GetRvtBaseFileName(doc);
-            cad.GetExportSettings(0, fileID, file, 0);
+            var settings = cad.GetExportSettings(0, fileID, file, 0);
             var model = cad.GetBuildingModels(101).FirstOrDefault(m => m.MainUpload?.FileName == file);
             int id = model?.ID ?? 0;
+            Assert.Equal(id, settings.SelectedModelID);
             o.LevelsAllowed = cad.GetSiteRestrictions(101, null).LevelsAllowed;
             cad.GetExportSettings(1, fileID, file, id);
             Assert.Equal(model == null ? null : o.ExternalID, cad.ValidateBuildingModelSelection(1, 101, id, fileID, file).BuildingModelExternalId);
