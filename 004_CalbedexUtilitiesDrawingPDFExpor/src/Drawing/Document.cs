@@ -192,8 +192,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
                 else if (!options.IgnoreFills && mesh.Triangles.Count >= 3)
                 {
                     Colour(c, mesh.FillRGB, true);
-                    for (int i = 0; i + 2 < mesh.Triangles.Count; i += 3)
-                        Path(c, new[] { Map(map, mesh.Vertices[mesh.Triangles[i]]), Map(map, mesh.Vertices[mesh.Triangles[i + 1]]), Map(map, mesh.Vertices[mesh.Triangles[i + 2]]) }, true);
+                    TrianglePaths(c, mesh);
                     c.Fill();
                 }
                 width = Math.Max(width, mesh.LineWidth * pointsPerUnit);
@@ -231,8 +230,7 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
         {
             var t = mesh.Triangles;
             c.SaveState();
-            for (int i = 0; i + 2 < t.Count; i += 3)
-                Path(c, new[] { Map(map, mesh.Vertices[t[i]]), Map(map, mesh.Vertices[t[i + 1]]), Map(map, mesh.Vertices[t[i + 2]]) }, true);
+            TrianglePaths(c, mesh);
             c.Clip();
             c.NewPath();
             Double2 p0 = Map(map, mesh.Vertices[t[0]]), p1 = Map(map, mesh.Vertices[t[1]]) - p0, p2 = Map(map, mesh.Vertices[t[2]]) - p0;
@@ -242,6 +240,15 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             c.AddImage(iTextSharp.text.Image.GetInstance(mesh.TextureFile), (float)a, (float)b, (float)x, (float)y,
                 (float)(p0.X - a * uv.X - x * (1 - uv.Y)), (float)(p0.Y - b * uv.X - y * (1 - uv.Y)));
             c.RestoreState();
+        }
+
+        /// <summary>
+        /// One closed path a triangle of the mesh, for a fill or a clip.
+        /// </summary>
+        private void TrianglePaths(PdfContentByte c, Mesh mesh)
+        {
+            for (int i = 0; i + 2 < mesh.Triangles.Count; i += 3)
+                Path(c, new[] { Map(map, mesh.Vertices[mesh.Triangles[i]]), Map(map, mesh.Vertices[mesh.Triangles[i + 1]]), Map(map, mesh.Vertices[mesh.Triangles[i + 2]]) }, true);
         }
 
         /// <summary>
