@@ -26,14 +26,14 @@ namespace RevitPlugin {
                     result = Result.Succeeded;
                     t.Commit();
                 }
-                // This is skipped when the export throws, so the temporary print settings stay in
-                // the document on failure.
                 BuildingExplorerExport.DeletePrintSettings(doc);
 
             }
             catch (Exception ex) {
                 msg = ex.Message + "\n\n" + ex.StackTrace;
                 result = Result.Failed;
+                // The temporary print settings do not stay in the document when the export fails.
+                BuildingExplorerExport.DeletePrintSettings(doc);
             }
             
             return result;

@@ -82,15 +82,14 @@ namespace RevitPlugin {
                     if (pe.GetCategories().Contains(e.Category.Id)) {
                         overrides = currentView.GetFilterOverrides(pe.Id);
                         
-                        // A filter with no rules matches every element in its categories.
+                        // A filter with no rules matches every element in its categories; otherwise
+                        // the element must pass all of its rules.
                         if (pe.GetRules().Count > 0) {
-                            foreach (FilterRule r in pe.GetRules()) {
-                                if (r.ElementPasses(e)) {
-                                    if (IsColorPropertiesFilled(color)) {
-                                        return color;
-                                    }
-                                    color = ExtractColor(doc, overrides, color);
+                            if (pe.GetRules().All(r => r.ElementPasses(e))) {
+                                if (IsColorPropertiesFilled(color)) {
+                                    return color;
                                 }
+                                color = ExtractColor(doc, overrides, color);
                             }
                         } else {
                             color = ExtractColor(doc, overrides, color);
@@ -138,9 +137,11 @@ namespace RevitPlugin {
                 }
             }
             // A transparency above 0 is recorded even without a colour, which yields an
-            // OverrideColor with a null Color.
+            // OverrideColor with a null Color; one set by an earlier source is kept.
             if (overrideSettings.Transparency > 0 && overrideColor != null) {
-                overrideColor.Transparency = overrideSettings.Transparency;
+                if (overrideColor.Transparency == 0) {
+                    overrideColor.Transparency = overrideSettings.Transparency;
+                }
             } else if (overrideSettings.Transparency > 0) {
                 overrideColor = new OverrideColor { Transparency = overrideSettings.Transparency };
             }
@@ -211,7 +212,7 @@ namespace RevitPlugin {
             if (a?.Color == null || b?.Color == null ||a.Color.IsValid != b.Color.IsValid) {
                 return false;
             }
-            bool colorValueEquals = a.Color.Red == b.Color.Red && a.Color.Green == b.Color.Green && a.Color.Blue == b.Color.Blue;
+            bool colorValueEquals = !a.Color.IsValid || a.Color.Red == b.Color.Red && a.Color.Green == b.Color.Green && a.Color.Blue == b.Color.Blue;
             bool trans = a.Transparency == b.Transparency;
 
             return colorValueEquals && trans;

@@ -470,6 +470,7 @@ namespace RevitPlugin
             BuiltInParameterGroup group, string groupname, bool shared, bool inst, Guid guid)
         {
             DefinitionGroup pg;
+            string origpath = null, temppath = null;
             if (shared)
             {
                 pg = app.Application.OpenSharedParameterFile().Groups[groupname];
@@ -478,16 +479,14 @@ namespace RevitPlugin
             else
             {
                 // For a project-only parameter, the definition is created in a throwaway shared
-                // parameter file. The original file name is restored before the temporary file is
-                // deleted, so the user's file is left untouched.
-                string origpath = app.Application.SharedParametersFilename;
-                string temppath = System.IO.Path.GetTempFileName() + ".txt";
+                // parameter file. The original file name is restored, and the temporary files
+                // deleted, once the definition is created, so the user's file is left untouched.
+                origpath = app.Application.SharedParametersFilename;
+                temppath = System.IO.Path.GetTempFileName() + ".txt";
                 using (System.IO.File.Create(temppath)) ;
                 app.Application.SharedParametersFilename = temppath;
                 pg = app.Application.OpenSharedParameterFile().Groups[groupname];
                 if (pg == null) pg = app.Application.OpenSharedParameterFile().Groups.Create(groupname);
-                app.Application.SharedParametersFilename = origpath;
-                System.IO.File.Delete(temppath);
             }
 
             ExternalDefinitionCreationOptions pdef_opt = new ExternalDefinitionCreationOptions(name, type);
@@ -499,7 +498,20 @@ namespace RevitPlugin
                 pdef_opt.GUID = guid;
             }
 
-            ExternalDefinition pdef = pg.Definitions.Create(pdef_opt) as ExternalDefinition;
+            ExternalDefinition pdef;
+            try
+            {
+                pdef = pg.Definitions.Create(pdef_opt) as ExternalDefinition;
+            }
+            finally
+            {
+                if (!shared)
+                {
+                    app.Application.SharedParametersFilename = origpath;
+                    System.IO.File.Delete(temppath);
+                    System.IO.File.Delete(System.IO.Path.ChangeExtension(temppath, null));
+                }
+            }
             Autodesk.Revit.DB.Binding bind;
             if (inst)
             {
@@ -687,17 +699,23 @@ namespace RevitPlugin
         }
 
         /// <summary>
-        /// EditFamily opens a separate family document, and the parameter is added there; nothing
-        /// is loaded back into the project here.
+        /// EditFamily opens a separate family document, and the parameter is added there, in a
+        /// transaction of that document; nothing is loaded back into the project here.
         /// </summary>
         public static FamilyParameter GetOrCreateFamilyParameter(Document document, Family fam, string pname,
             ParameterType ptype, BuiltInParameterGroup group, bool inst)
         {
-            FamilyManager fm = document.EditFamily(fam).FamilyManager;
+            Document familyDocument = document.EditFamily(fam);
+            FamilyManager fm = familyDocument.FamilyManager;
             FamilyParameter param = fm.get_Parameter(pname);
             if (param == null)
             {
-                param = fm.AddParameter(pname, group, ptype, inst);
+                using (var t = new Transaction(familyDocument, "Add family parameter"))
+                {
+                    t.Start();
+                    param = fm.AddParameter(pname, group, ptype, inst);
+                    t.Commit();
+                }
             }
             return param;
         }

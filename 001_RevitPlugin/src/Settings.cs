@@ -133,17 +133,19 @@ namespace RevitPlugin
                     try
                     {
                         var reader = new XmlSerializer(type);
-                        StreamReader file = new StreamReader(settingsfilename);
-                        // An empty file, or one that fails to deserialize, yields the freshly
-                        // built instance with field-initializer defaults. The other file is not
-                        // tried.
-                        if (file != null && !file.EndOfStream)
+                        using (StreamReader file = new StreamReader(settingsfilename))
                         {
-                            var conf = reader.Deserialize(file) as Settings;
-                            file.Close();
-                            if (conf != null)
+                            // An empty file, or one that fails to deserialize, yields the freshly
+                            // built instance with field-initializer defaults. The other file is not
+                            // tried.
+                            if (file != null && !file.EndOfStream)
                             {
-                                return conf;
+                                var conf = reader.Deserialize(file) as Settings;
+                                file.Close();
+                                if (conf != null)
+                                {
+                                    return conf;
+                                }
                             }
                         }
                     }

@@ -9,6 +9,7 @@ namespace RevitPlugin
     public class TxtDump
     {
         static string path;
+        static readonly object sync = new object();
 
         /// <summary>
         /// You *must* call SetPath first.
@@ -45,13 +46,14 @@ namespace RevitPlugin
 
         public static void WriteLine(string line)
         {
-            if (path == null)
+            // One lock over the default setup and the write, so a second first line cannot
+            // delete the file the first one was written to.
+            lock (sync)
             {
-                SetPath(null);
-            }
-
-            lock (path)
-            {
+                if (path == null)
+                {
+                    SetPath(null);
+                }
                 File.AppendAllText(path, DateTime.Now + " " + line + "\r\n");
             }
         }

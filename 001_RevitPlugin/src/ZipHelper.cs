@@ -42,11 +42,13 @@ namespace RevitPlugin
         internal static void AddFile(ZipPackage zip, string filePath, System.Uri packagePath,
             string mimeType, CompressionOption compressionOption)
         {
-            var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read);
-            // CreatePart throws if packagePath already exists in the package.
-            var packagePart = zip.CreatePart(packagePath, mimeType, compressionOption);
-            CopyStream(fileStream, packagePart.GetStream());
-            fileStream.Close();
+            using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+            {
+                // CreatePart throws if packagePath already exists in the package.
+                var packagePart = zip.CreatePart(packagePath, mimeType, compressionOption);
+                using (var partStream = packagePart.GetStream())
+                    CopyStream(fileStream, partStream);
+            }
         }
     }
 }

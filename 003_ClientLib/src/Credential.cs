@@ -26,7 +26,7 @@ class Credential
 	internal Credential(NativeCode.NativeCredential ncred)
 	{
 		CredentialBlobSize = ncred.CredentialBlobSize;
-		if (ncred.CredentialBlobSize > 2)
+		if (ncred.CredentialBlobSize > 0)
 		{
 			CredentialBlob = System.Runtime.InteropServices.Marshal.PtrToStringUni(ncred.CredentialBlob, (int)ncred.CredentialBlobSize / 2);
 		}

@@ -166,9 +166,10 @@ namespace RevitPlugin
                 // given view must not be null.
                 foreach (var areaplan in DocumentHelper.GetViews<ViewPlan>(doc, ViewType.AreaPlan).Where(p => p.GenLevel.Id.IntegerValue == view.GenLevel.Id.IntegerValue))
                 {
-                    // No area-scheme filter is applied here, so every Area in the plan reaches
-                    // CollectGrossAreas.
-                    var areas = new FilteredElementCollector(doc, areaplan.Id).OfClass(typeof(SpatialElement));
+                    // Only areas of a gross building scheme reach CollectGrossAreas, as in the
+                    // whole-model export.
+                    var areas = new FilteredElementCollector(doc, areaplan.Id).OfClass(typeof(SpatialElement))
+                        .Where(a => a is Area && (a as Area).AreaScheme.IsGrossBuildingArea);
                     CollectGrossAreas(doc, builder, " (View: " + view.Name + ")", transform, areas, areaplan, vertexOffset);
                 }
             }

@@ -24,7 +24,10 @@ namespace Autodesk.Revit.DB
         public ICollection<ElementId> GetFilters() => Filters;
         public bool GetCategoryHidden(ElementId categoryId) => HiddenCategories.Contains(categoryId);
         public OverrideGraphicSettings GetElementOverrides(ElementId elementId) => new OverrideGraphicSettings();
-        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId) => new OverrideGraphicSettings();
+        // Stand-in only: the overrides set per filter.
+        public IDictionary<ElementId, OverrideGraphicSettings> FilterOverrides { get; } = new Dictionary<ElementId, OverrideGraphicSettings>();
+        public OverrideGraphicSettings GetFilterOverrides(ElementId filterElementId)
+            => FilterOverrides.TryGetValue(filterElementId, out var settings) ? settings : new OverrideGraphicSettings();
         public OverrideGraphicSettings GetCategoryOverrides(ElementId categoryId) => new OverrideGraphicSettings();
         // Temporary hide/isolate: null while no isolation is on.
         HashSet<ElementId> isolated;
@@ -191,7 +194,12 @@ namespace Autodesk.Revit.DB
         public int Transparency { get; set; }
     }
 
-    public class FilterRule { public bool ElementPasses(Element element) => false; }
+    public class FilterRule
+    {
+        // Stand-in only: the test the rule makes of an element.
+        public Func<Element, bool> Test { get; set; }
+        public bool ElementPasses(Element element) => Test != null && Test(element);
+    }
 
     public class ParameterFilterElement : Element
     {

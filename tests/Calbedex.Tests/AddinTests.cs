@@ -81,6 +81,17 @@ namespace Calbedex.Tests
         static UIApplication Revit(Document doc) => new UIApplication(doc.Application) { ActiveUIDocument = new UIDocument(doc) };
 
         [Fact]
+        public void BinaryDecoderFindsALabelAnywhereInTheFileAndReportsAMissingFile()
+        {
+            string file = System.IO.Path.GetTempFileName(), error;
+            System.IO.File.WriteAllBytes(file, new byte[300].Concat(System.Text.Encoding.Unicode.GetBytes("Unique Document GUID: 1234-abcd\nBuild: 2020")).ToArray());
+
+            Assert.Equal("1234-abcd", new RevitPlugin.Bim.RevitBinaryDecoder(file).DecodeRevitBuildBinaries(RevitPlugin.Bim.RevitBinaryDecoder.DOCUMENT_UNIQUE_ID, 80, out error));
+            Assert.Null(new RevitPlugin.Bim.RevitBinaryDecoder(file + ".missing").DecodeRevitBuildBinaries("Build", 20, out error));
+            Assert.StartsWith("File: ", error);
+        }
+
+        [Fact]
         public void SetPrintSettingsSavesACentredZoomedPrintSetting()
         {
             var doc = new Document();

@@ -255,6 +255,65 @@ namespace Calbedex.Tests
             Assert.Contains("Redundant or unenclosed room: Open", builder.Warnings2D);
         }
 
+        [Fact]
+        public void GrossAreasCarryTheirLevelAndAViewExportsOnlyGrossSchemes()
+        {
+            var scheme = doc.Add(new AreaScheme { IsGrossBuildingArea = true });
+            doc.Add(new Area { Name = "Upper", Area = 100, LevelId = level2.Id, AreaScheme = scheme, Geometry = GeometryElement.Box(0, 0, 10, 10, 10, 20) });
+            doc.Add(new ViewPlan { Name = "Gross 2", ViewType = ViewType.AreaPlan, GenLevel = level2 });
+            string dir = TempDir();
+            var transform = new DbeDwgFile("", "", new BoundingBoxUV(), new XYZ(0, 0, 0), new XYZ(1, 0, 0), new XYZ(0, 0, -1), null);
+            Func<Action<RoomHelper.DbeRoomBuilder>, List<XElement>> areas = export =>
+            {
+                var builder = new RoomHelper.DbeRoomBuilder(dir, "rooms.xml", null, null, new Dictionary<int, string> { { level2.Id.IntegerValue, "L2" } }, null);
+                export(builder);
+                builder.Save();
+                return XElement.Load(Path.Combine(dir, "rooms.xml")).Elements("GrossArea").ToList();
+            };
+
+            var area = areas(b => RoomHelper.ExportRooms(doc, b)).Single();
+            Assert.Equal(new[] { "Upper", "L2", "3.048" }, new[] { "Name", "LevelPermanentID", "Elevation" }.Select(n => (string)area.Attribute(n)));
+            Assert.Single(areas(b => RoomHelper.ExportRooms(doc, plan2, transform, b)));
+            scheme.IsGrossBuildingArea = false;
+            Assert.Empty(areas(b => RoomHelper.ExportRooms(doc, plan2, transform, b)));
+        }
+
+        [Fact]
+        public void ViewFilterColoursOnlyElementsThatPassAllItsRules()
+        {
+            var solid = doc.Add(new FillPatternElement { FillPattern = new FillPattern { IsSolidFill = true } });
+            var filter = doc.Add(new ParameterFilterElement());
+            filter.Categories.Add(door.Category.Id);
+            filter.Rules.Add(new FilterRule { Test = e => true });
+            filter.Rules.Add(new FilterRule { Test = e => false });
+            view3D.FilterOverrides[filter.Id] = new OverrideGraphicSettings { ProjectionFillColor = new Color(200, 0, 0), ProjectionFillPatternId = solid.Id };
+            Func<OverrideColor> colour = () => Conversions.GetElementOverrideColor(doc, view3D, new List<ParameterFilterElement> { filter }, door);
+
+            Assert.Null(colour());
+            filter.Rules.RemoveAt(1);
+            Assert.Equal(200, colour().Color.Red);
+        }
+
+        [Fact]
+        public void CylinderRadiiAreNotMovedByTheInstanceTranslation()
+        {
+            var solid = new Solid();
+            solid.Faces.Insert(new PlanarFace { Origin = XYZ.Zero });
+            solid.Faces.Insert(new PlanarFace { Origin = new XYZ(0, 0, 10) });
+            // The two halves of one cylinder of radius 1 ft.
+            foreach (var radius in new[] { XYZ.BasisX, XYZ.BasisY })
+            {
+                var half = new CylindricalFace { Origin = XYZ.Zero, Axis = XYZ.BasisZ, BoundingBox = new BoundingBoxUV(0, 0, 3, 10) };
+                half.Radius[0] = radius;
+                solid.Faces.Insert(half);
+            }
+            var cylinders = new CylinderExtract(null);
+
+            cylinders.TryAddCylinder(1, solid, Transform.CreateTranslation(new XYZ(100, 0, 0)));
+
+            Assert.Equal("0 0 30.48 0 3.048 30.48 0.3048", cylinders.GetCylinderString(1));
+        }
+
         [Theory]
         [InlineData(false, 1.8288)]
         [InlineData(true, -1.8288)]

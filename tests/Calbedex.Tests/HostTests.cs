@@ -51,6 +51,9 @@ namespace Calbedex.Tests
         [Fact]
         public void CommentPaneFindsTheProjectChosenForItsUser()
         {
+            // Without LocalServer, the services that get the auth are reached over HTTPS in every environment.
+            foreach (string environment in new[] { null, "peek", "dev" })
+                Assert.All(new[] { new EndPoints(environment).UserServiceEndpoint, new EndPoints(environment).BIMServiceEndpoint }, url => Assert.StartsWith("https://", url));
             var server = StandIn.Start();
             Settings.Instance.LocalServer = server.BaseUrl;
             try

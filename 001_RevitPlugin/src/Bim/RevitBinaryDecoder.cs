@@ -18,8 +18,9 @@ namespace RevitPlugin.Bim
     {
         public RevitBinaryDecoder(string file)
         {
-            // ReadBinaries returns null on any read failure, so every later search on rbytes
-            // depends on the file having opened.
+            // ReadBinaries returns null on any read failure and keeps the error, which every later
+            // decode call reports.
+            this.file = file;
             rbytes = ReadBinaries(file);
         }
 
@@ -27,6 +28,7 @@ namespace RevitPlugin.Bim
         public const string DOCUMENT_BUILD_VERSION = "Build";
         private string file;
         private byte[] rbytes;
+        private Exception readError;
 
         /// <summary>
         /// Returns the decoded text after the keyword, the GUID part for DOCUMENT_UNIQUE_ID, or
@@ -40,6 +42,8 @@ namespace RevitPlugin.Bim
                 // Encoding.Unicode is UTF-16 little-endian, so "Build" becomes 10 bytes, two per
                 // character.
                 byte[] bytearray = Encoding.Unicode.GetBytes(kwarg);
+                if (rbytes == null)
+                    throw readError;
                 int position = ByteSearch(rbytes, bytearray);
                 // A match at byte 0 is treated as not found, the same as -1.
                 if (position > 0)
@@ -102,14 +106,12 @@ namespace RevitPlugin.Bim
             {
                 using (BinaryReader breader = new BinaryReader(File.Open(file, FileMode.Open, FileAccess.Read)))
                 {
-                    // Read() returns one decoded character as an int, or -1 at end of stream, and
-                    // that value decides how many bytes ReadBytes takes next.
-                    int v = breader.Read();
-                    return breader.ReadBytes(v);
+                    return breader.ReadBytes((int)breader.BaseStream.Length);
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                readError = ex;
                 return null;
             }
         }

@@ -599,7 +599,8 @@ namespace RevitPlugin.DC3
                     // For small transforms the instance geometry is fetched at 0.04 scale and the
                     // outer transform is scaled by 25, which cancels out (0.04 × 25 = 1). If the
                     // unscaled geometry's box is under ten times the scaled one, the unscaled
-                    // geometry is used and the transform is scaled back by 0.04.
+                    // geometry is used and the transform is scaled back by 0.04. Without that
+                    // prescaling the geometry is kept as fetched.
                     if (transform.Scale < 20)
                     {
                         it = it.ScaleBasis(0.04);
@@ -615,7 +616,7 @@ namespace RevitPlugin.DC3
                             // The bounding box diagonal must lie between 0.03 and 10,000,000
                             // before the unscaled geometry is compared. Otherwise the scaled
                             // geometry is kept.
-                            if (bblen > 0.03 && bblen < 10000000)
+                            if (transform.Scale < 20 && bblen > 0.03 && bblen < 10000000)
                             {
                                 var gi0 = geomInstance.GetInstanceGeometry(Transform.Identity);
                                 if (gi0 != null)

@@ -21,7 +21,7 @@ namespace RevitPlugin.BuildingExplorer
 			switch (environment)
 			{
 				case "peek":
-					BIMServiceEndpoint = "http://legacy.service.example/bimserver/servicestage/CAD.aspx";
+					BIMServiceEndpoint = "https://legacy.service.example/bimserver/servicestage/CAD.aspx";
 					UserServiceEndpoint = "https://id.service.example/service.aspx";
 					BoxServiceEndpoint = "https://dev.service.example/build/peek/public/service/EntryPoints/BoxCAD/BoxCADService.aspx";
 					FieldAngularClient = "https://dev.service.example/build/peek/public/client/";
@@ -29,8 +29,8 @@ namespace RevitPlugin.BuildingExplorer
 					Redirection = "https://dev.service.example/build/trunkdev/public/service/Redirection.aspx";
 					break;
 				case "dev":
-					BIMServiceEndpoint = "http://legacy.service.example/bimserver/service/CAD.aspx";
-					UserServiceEndpoint = "http://legacy.service.example/id/service.aspx";
+					BIMServiceEndpoint = "https://legacy.service.example/bimserver/service/CAD.aspx";
+					UserServiceEndpoint = "https://legacy.service.example/id/service.aspx";
 					BoxServiceEndpoint = "https://dev.service.example/build/trunkdev/public/service/EntryPoints/BoxCAD/BoxCADService.aspx";
 					FieldAngularClient = "https://dev.service.example/build/trunkdev/public/client/";
 					Redirection = "https://dev.service.example/build/trunkdev/public/service/Redirection.aspx";

@@ -14,7 +14,7 @@ namespace NordeBex.ClientLib
 		/// <summary>
 		/// The address of the current NordeBex service
 		/// </summary>
-		public static string UserServiceAddress = "http://2016.service.example/id/service.aspx";
+		public static string UserServiceAddress = "https://2016.service.example/id/service.aspx";
 
 		/// <summary>
 		/// Create and return the user service client object

@@ -184,7 +184,8 @@ namespace NordeBex.ClientLib
                 {
                     PollingEnvironment = environment;
                     HasWindowBeenClosed = false;
-                    IsPollingForAuth += 1;
+                    Interlocked.Increment(ref _isPollingForAuth);
+                    OnPropertyChanged("IsPollingForAuth");
                     // The poll runs on a pool thread because AwaitAuthFromTemporarySessionToken
                     // blocks until the browser login completes or the call throws. count gives 10
                     // attempts in all.
@@ -228,9 +229,9 @@ namespace NordeBex.ClientLib
                                     ExternalLoginMessage = "Didn't register a Microsoft session, try again.";
                             }
                         }
-                        // This decrement is not synchronized with the increment, which runs on the
-                        // calling thread.
-                        IsPollingForAuth -= 1;
+                        // Interlocked, as the increment runs on the calling thread.
+                        Interlocked.Decrement(ref _isPollingForAuth);
+                        OnPropertyChanged("IsPollingForAuth");
                     });
                 }
             }
@@ -505,9 +506,10 @@ namespace NordeBex.ClientLib
                         ExternalLink.RaiseEvent(new RoutedEventArgs(System.Windows.Controls.Primitives.ButtonBase.ClickEvent));
                         emailButton.IsEnabled = false;
                         Timer.Interval = 3000;
-                        // Each call adds another Tick handler and none is removed. After several
-                        // submits, one tick runs all of them.
-                        Timer.Tick += ((object sender2, EventArgs e2) => timer_Tick(sender, e, emailButton));
+                        // The Tick handler removes itself, so handlers do not pile up over submits.
+                        System.EventHandler tick = null;
+                        tick = (object sender2, EventArgs e2) => { Timer.Tick -= tick; timer_Tick(sender, e, emailButton); };
+                        Timer.Tick += tick;
                         Timer.Start();
                         return;
                     }
@@ -623,7 +625,9 @@ namespace NordeBex.ClientLib
                     Context.Message = "Unknown user.";
             }
             Timer.Interval = 3000;
-            Timer.Tick += ((object sender2, EventArgs e2) => timer_Tick(sender, e, ExternalLink));
+            System.EventHandler externalTick = null;
+            externalTick = (object sender2, EventArgs e2) => { Timer.Tick -= externalTick; timer_Tick(sender, e, ExternalLink); };
+            Timer.Tick += externalTick;
             Timer.Start();
         }
 
