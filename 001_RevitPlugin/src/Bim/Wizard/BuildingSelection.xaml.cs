@@ -560,14 +560,13 @@ namespace RevitPlugin.Bim.Wizard {
         var svc = Options.GetService();
 
         List<ViewBuildingModel> list;
+        // A failure of either call shows the server placeholder instead of the models.
         try {
           list = svc.GetBuildingModels(building.BuildingID);
+          Options.LevelsAllowed = svc.GetSiteRestrictions(building.BuildingID, null).LevelsAllowed;
         } catch {
           list = null;
         }
-
-        // This call is outside the try block, so a server failure here escapes the worker thread.
-        Options.LevelsAllowed = svc.GetSiteRestrictions(building.BuildingID, null).LevelsAllowed;
 
         var items = new List<object>();
         object noNameItem = null;

@@ -280,8 +280,10 @@ namespace RevitPlugin.Bim.Wizard
                     this.LinkWarningVisible = new FilteredElementCollector(Options.Document).OfCategory(BuiltInCategory.OST_RvtLinks).OfClass(typeof(RevitLinkType)).Count() > 0;
 
                     // find an preselect previously selected
-                    // Fetch prev selected from cloud
-                    var prevGuid = GetPreviousGuid(Options);
+                    // Fetch prev selected from cloud; a failed call counts as nothing uploaded
+                    // before.
+                    string prevGuid = null;
+                    try { prevGuid = GetPreviousGuid(Options); } catch (Exception) { }
                     // The search starts at 1 to skip the placeholder. "{3D}" is picked only when
                     // no active view was found. A match with the previous upload overrides both,
                     // and the last match wins.

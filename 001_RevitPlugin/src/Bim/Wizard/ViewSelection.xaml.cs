@@ -712,7 +712,17 @@ namespace RevitPlugin.Bim.Wizard
                 var active_guid = "";
                 #region Propagating changes
                 {
-                    var response = Options.GetService().GetDrawingExportSettings(Options.BuildingID,Options.BuildingModelID);
+                    DrawingExportSettings response;
+                    try
+                    {
+                        response = Options.GetService().GetDrawingExportSettings(Options.BuildingID,Options.BuildingModelID);
+                    }
+                    catch (Exception)
+                    {
+                        // Next stays disabled; the page can be left with Previous.
+                        MessageBox.Show("Error communicating with server");
+                        return;
+                    }
                     // Only uploads of the current kind (sheets or views) count as existing, keyed
                     // by ExternalID; a duplicate ExternalID in the reply would make Add throw.
                     foreach (var r in SheetMode ? response.Sheets : response.Views)
