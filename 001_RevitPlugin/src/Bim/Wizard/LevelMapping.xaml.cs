@@ -172,8 +172,8 @@ namespace RevitPlugin.Bim.Wizard
 			{
 				// Choosing another server level in FM mode also takes over its level type and
 				// reloads the drawing choices for its elevation, keeping the old list when none
-				// lies within 2 mm.
-				if(list.CalbedexLevelIndex != index && Context.Options.IsRevitFM)
+				// lies within 2 mm. A cleared selection (-1) is left to the reset below.
+				if(index >= 0 && list.CalbedexLevelIndex != index && Context.Options.IsRevitFM)
 				{
 					ViewModel.ListElement.CalbedexLevelElement daluxlevel = list.CalbedexLevelList[index];
 					list.LevelUserType = daluxlevel.LevelUserType;
@@ -460,7 +460,17 @@ namespace RevitPlugin.Bim.Wizard
 				var dict = new Dictionary<double, string>();
 				// Runs on a thread-pool thread, so the server call does not block the UI; only the
 				// Revit document access and the List assignment are marshalled to the dispatcher.
-				var data = Options.GetService().GetLevels(Options.BuildingID, Options.BuildingModelID);
+				// A failed call is shown and leaves Next disabled.
+				CADService.LevelMapping data;
+				try
+				{
+					data = Options.GetService().GetLevels(Options.BuildingID, Options.BuildingModelID);
+				}
+				catch (Exception)
+				{
+					MessageBox.Show("Error communicating with server");
+					return;
+				}
 				if(data.Levels != null && data.Levels.Count > 0)
 				{ 
 					existing = data.Levels.ToArray();
@@ -545,8 +555,8 @@ namespace RevitPlugin.Bim.Wizard
 						{
 							// Elevations are rounded to 3 decimals in metres so keys from the
 							// model match keys from the server, e.g. 3.00049 m and 3.0004 m both
-							// become 3.0.
-							var tmp = Math.Round(MathUtils.ToMeter(v.GenLevel.ProjectElevation),3);
+							// become 3.0; like the rows' elevations they include the shared origin.
+							var tmp = Math.Round(MathUtils.ToMeter(v.GenLevel.ProjectElevation) + Options.SharedOrigin.Y,3);
 							if(DefaultDrawingList.ContainsKey(Math.Round(tmp, 3)) == false)
 							{
 								DefaultDrawingList[tmp] = new List<DefaultDrawingElement>{ levelcut };
