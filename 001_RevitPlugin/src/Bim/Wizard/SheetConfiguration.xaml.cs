@@ -293,7 +293,17 @@ namespace RevitPlugin.Bim.Wizard
 
                                     Dictionary<string, ViewFragment> existing = new Dictionary<string, ViewFragment>();
 
-                                    DrawingExportSettings drawing = Options.GetService().GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
+                                    DrawingExportSettings drawing;
+                                    try
+                                    {
+                                        drawing = Options.GetService().GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
+                                    }
+                                    catch (Exception)
+                                    {
+                                        // Next stays disabled; the page can be left with Previous.
+                                        System.Windows.MessageBox.Show("Error communicating with server");
+                                        return;
+                                    }
 
                                     if (drawing.Sheets != null)
                                         foreach (ViewFragment f in drawing.Sheets)
@@ -394,12 +404,12 @@ namespace RevitPlugin.Bim.Wizard
 
                             // A configured parameter missing from this sheet leaves Discipline at
                             // "". The constant is used only when no parameter is configured at
-                            // all.
+                            // all (null or "").
                             if (Options.SheetMapping.DisciplineParameter != null && sheet.ParametersMap.Contains(Options.SheetMapping.DisciplineParameter))
                             {
                                 le.Discipline = DocumentHelper.GetParameterValue(sheet.ParametersMap[Options.SheetMapping.DisciplineParameter], Options.Document);
                             }
-                            else if (Options.SheetMapping.DisciplineParameter == null)
+                            else if (String.IsNullOrEmpty(Options.SheetMapping.DisciplineParameter))
                             {
                                 le.Discipline = Options.SheetMapping.ConstantDiscipline;
                             }
