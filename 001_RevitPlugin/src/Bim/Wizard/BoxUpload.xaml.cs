@@ -887,15 +887,19 @@ namespace RevitPlugin.Bim.Wizard
 				}
 				catch (Exception ex)
 				{
-					// Only user-input errors are shown. All other failures just leave Next
-					// disabled.
+					// User-input errors are shown as they are, other failures as a general message;
+					// Next stays disabled. Columns is dropped, as the property list it needs may be
+					// missing or left from an earlier load.
+					TxtDump.WriteLine("Could not load Box upload data " + ex.Message);
 					if (ex is BoxService.InvalidUserInputException)
 						MessageBox.Show(ex.Message);
+					else
+						MessageBox.Show("An error occurred while loading the Box upload data.");
+					Columns = null;
 					ok = false;
 				}
 
-				// Raised even after a failure, so columns are rebuilt with whatever Columns holds
-				// at that point.
+				// Raised even after a failure; the custom columns are then only cleared.
 				if (GotColumns != null)
 				{
 					GotColumns(this, null);
@@ -1257,8 +1261,10 @@ namespace RevitPlugin.Bim.Wizard
 			ModalWindowHelper.Instance.ShowDialogCentered(folderTree, null, null);
 			var folderPath = folderTree.GetSelectedFolderPath();
 			var folderID = folderTree.SelecteFolderItem?.ID;
-			// Only rows new to the service can move to another folder. When the dialog is
-			// cancelled with nothing selected, folderID is null and the path comes back empty.
+			// Only rows new to the service can move to another folder. When the dialog is closed
+			// with nothing selected, folderID is null and the rows keep their folder.
+			if (folderID == null)
+				return;
 			foreach (var element in SelectedElements.Where(se => se.NewToBox))
 			{
 				element.FolderID = folderID;
@@ -1326,7 +1332,7 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					if (ItemsLoaded)
 					{
-						string headerString = (selectedComboBox == -1) ? "File Name" : Context.Columns[selectedComboBox].Name;
+						string headerString = (selectedComboBox == -1) ? "File Name" : Context.Properties[selectedComboBox].PropertyName;
 						if (MessageBox.Show("Revert '" + headerString + "' to existing Box data?", "Revert...", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
 						{
 							RestoreOldData = true;
@@ -1473,7 +1479,7 @@ namespace RevitPlugin.Bim.Wizard
 
 						if (ItemsLoaded)
 						{
-							if (MessageBox.Show("'" + selectedPropertyValue + "' did not correspond to a '" + Context.Columns[selectedComboBox].Name + "' property for one or more files.\n\nProceed and edit the missing properties in '[User Input]'?", "Error getting property values from Revit.", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+							if (MessageBox.Show("'" + selectedPropertyValue + "' did not correspond to a '" + Context.Properties[selectedComboBox].PropertyName + "' property for one or more files.\n\nProceed and edit the missing properties in '[User Input]'?", "Error getting property values from Revit.", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
 							{
 								int i = 0;
 								foreach (ViewModel.ListElement eachListElement in Context.List)
@@ -1495,7 +1501,7 @@ namespace RevitPlugin.Bim.Wizard
 						{
 							comboBox.SelectedIndex = 0;
 							ErrorComboBoxes.Add(comboBox);
-							ErrorMessageOnLoad = ErrorMessageOnLoad + "'" + selectedPropertyValue + "' did not correspond to a '" + Context.Columns[selectedComboBox].Name + "' property for one or more files.\n";
+							ErrorMessageOnLoad = ErrorMessageOnLoad + "'" + selectedPropertyValue + "' did not correspond to a '" + Context.Properties[selectedComboBox].PropertyName + "' property for one or more files.\n";
 						}
 					}
 				}
@@ -1674,12 +1680,14 @@ namespace RevitPlugin.Bim.Wizard
 				return ColumnCreatorHelper.TextPropertyColumn(column, propertyIndex, ComboBox_Loaded, ComboBox_SelectionChanged);
 
 				case PropertyTypeEnum.Date:
+				case PropertyTypeEnum.DateTime:
 				return ColumnCreatorHelper.DateDataGridColumnPropertyColumn(column, propertyIndex, ComboBox_Loaded, ComboBox_SelectionChanged);
 
 				case PropertyTypeEnum.Enum:
 				return ColumnCreatorHelper.EnumPropertyColumn(column, propertyIndex, ComboBox_Loaded, ComboBox_SelectionChanged);
 			}
-			// Date-time columns get no case here, so null is returned for them.
+			// Date-time columns use the date picker too, as Pack sends both as ticks; other
+			// types give null.
 			return null;
 		}
 
@@ -1760,7 +1768,7 @@ namespace RevitPlugin.Bim.Wizard
 				var boxColumn = new DataGridTemplateColumn();
 				// The header width is read before the width is set, so it comes from the column's
 				// default width.
-				boxColumn.Header = CustomHeaderTemplate("Path", (int)Math.Max(100, (int)boxColumn.Width.Value), 0, false, null, null, 0, 0);
+				boxColumn.HeaderTemplate = CustomHeaderTemplate("Path", (int)Math.Max(100, (int)boxColumn.Width.Value), 0, false, null, null, 0, 0);
 				boxColumn.Width = (double)250;
 				var template = new DataTemplate();
 				{
