@@ -159,6 +159,7 @@ namespace RevitPlugin.Bim.Wizard
             /// </summary>
             public void ValidateCredentials(Object context)
             {
+                var storedAuth = SettingsBIM.Instance.Auth;
                 try
                 {
                     string decrypt = null;
@@ -168,7 +169,8 @@ namespace RevitPlugin.Bim.Wizard
                         // the password.
                         decrypt = new EncryptionUtilities().DecryptString(SettingsBIM.Instance.Auth);
                     }
-                    // Cleared before signing in, so a failed attempt leaves no stored token. A new
+                    // Cleared before signing in, so a rejected attempt leaves no stored token; a
+                    // network failure puts it back below, so a retry signs in with it again. A new
                     // one is saved only on success.
                     SettingsBIM.Instance.Auth = null;
 
@@ -187,6 +189,7 @@ namespace RevitPlugin.Bim.Wizard
                         user = NordeBex.ClientLib.Login.GetUser(Email, Password);
                     }
 
+                    ResetMessages();
                     Message = "";
                     // Options, settings and CommitComplete are updated on the UI thread.
                     // LoginEnabled is set to true again at the end of the method, but the setter
@@ -235,6 +238,7 @@ namespace RevitPlugin.Bim.Wizard
                 {
                     ResetMessages();
                     Message = "Server is busy. Try again later.";
+                    SettingsBIM.Instance.Auth = storedAuth;
 
                     //Let's log this too.. it's nice to know
                     try
@@ -290,14 +294,28 @@ namespace RevitPlugin.Bim.Wizard
 
         private void ResetPassword(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show("An e-mail has been sent to " + Context.Email);
-            NordeBex.ClientLib.Login.RequestResetPassword(Context.Email);
+            try
+            {
+                NordeBex.ClientLib.Login.RequestResetPassword(Context.Email);
+                MessageBox.Show("An e-mail has been sent to " + Context.Email);
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("Server is busy. Try again later.");
+            }
         }
 
         private void ResendValidation(object sender, RoutedEventArgs e)
         {
-            MessageBox.Show("A validation e-mail has been sent to " + Context.Email);
-            NordeBex.ClientLib.Login.RequestResendValidation("", Context.Email);
+            try
+            {
+                NordeBex.ClientLib.Login.RequestResendValidation("", Context.Email);
+                MessageBox.Show("A validation e-mail has been sent to " + Context.Email);
+            }
+            catch (Exception)
+            {
+                MessageBox.Show("Server is busy. Try again later.");
+            }
         }
 
         public UserLogin()
