@@ -90,9 +90,7 @@ namespace RevitPlugin.Bim.Wizard
                     if (value != _SelectedDesignOptionIndex)
                     {
                         _SelectedDesignOptionIndex = value;
-                        // This setter raises the change notification under the room-phase name, so
-                        // a binding to SelectedDesignOptionIndex gets no notification from it.
-                        OnPropertyChanged("SelectedRoomPhaseIndex");
+                        OnPropertyChanged("SelectedDesignOptionIndex");
                     }
                 }
             }

@@ -135,7 +135,7 @@ namespace RevitPlugin.Bim.Wizard
                 else if (prevGuid != null)
                 {
                     AddText(tbDelete, "3D", true, true);
-                    if (autoRenameString != null) AddText(tbDelete, autoRenameString, true, false);
+                    if (autoRenameString != "") AddText(tbDelete, autoRenameString, true, false);
                 }
             }
             // Each name is followed by ", " and the last two characters are cut off. For example,

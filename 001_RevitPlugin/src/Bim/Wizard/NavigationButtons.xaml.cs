@@ -9,12 +9,12 @@ namespace RevitPlugin.Bim.Wizard
     public partial class NavigationButtons : UserControl, System.ComponentModel.INotifyPropertyChanged
     {
         /// <summary>
-        /// Registered with a default of false, but the NextEnabled and PreviousEnabled properties
-        /// below keep their values in plain fields, and those fields are what the XAML bindings
-        /// read.
+        /// Registered with a default of false. The NextEnabled and PreviousEnabled properties
+        /// below keep their values in plain fields, which the XAML bindings read; a value set on
+        /// these properties, as a host's binding does, is copied into them.
         /// </summary>
-        public static readonly DependencyProperty NextEnabledProperty = DependencyProperty.Register("NextEnabled", typeof(bool), typeof(NavigationButtons), new PropertyMetadata(false));
-        public static readonly DependencyProperty PreviousEnabledProperty = DependencyProperty.Register("PreviousEnabled", typeof(bool), typeof(NavigationButtons), new PropertyMetadata(false));
+        public static readonly DependencyProperty NextEnabledProperty = DependencyProperty.Register("NextEnabled", typeof(bool), typeof(NavigationButtons), new PropertyMetadata(false, (d, e) => ((NavigationButtons)d).NextEnabled = (bool)e.NewValue));
+        public static readonly DependencyProperty PreviousEnabledProperty = DependencyProperty.Register("PreviousEnabled", typeof(bool), typeof(NavigationButtons), new PropertyMetadata(false, (d, e) => ((NavigationButtons)d).PreviousEnabled = (bool)e.NewValue));
 
         /// <summary>
         /// Both events pass the clicked Button as sender, not this control.
@@ -69,9 +69,9 @@ namespace RevitPlugin.Bim.Wizard
         public NavigationButtons()
         {
             InitializeComponent();
-            // The XAML binds IsEnabled to this control's own properties, so the control must be
-            // its own DataContext.
-            DataContext = this;
+            // The XAML binds IsEnabled to this control's own properties, so the control is its
+            // content's DataContext; its own DataContext stays the host's, for the host's bindings.
+            ((FrameworkElement)Content).DataContext = this;
         }
     }
 }
