@@ -14,7 +14,7 @@ namespace RevitPlugin {
         /// Field order and sizes must match the native OSVERSIONINFOEX layout, because
         /// RtlGetVersion fills it in place.
         /// </summary>
-        [StructLayout(LayoutKind.Sequential)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         internal struct OSVERSIONINFOEX {
             internal int OSVersionInfoSize;
             internal int MajorVersion;
@@ -22,8 +22,8 @@ namespace RevitPlugin {
             internal int BuildNumber;
             internal int PlatformId;
             /// <summary>
-            /// 128 characters are marshalled inline, so the struct size that Marshal.SizeOf reports
-            /// includes this buffer.
+            /// 128 UTF-16 characters are marshalled inline, so the struct size that Marshal.SizeOf
+            /// reports includes this buffer.
             /// </summary>
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)]
             internal string CSDVersion;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using Autodesk.Revit.DB;
 using Autodesk.Revit.UI;
 using RevitPlugin;
@@ -110,6 +111,13 @@ namespace Calbedex.Tests
 
             Assert.Same(previous, new FilteredElementCollector(doc).OfClass(typeof(PrintSetting)).Single());
             Assert.Same(previous, doc.PrintManager.PrintSetup.CurrentPrintSetting);
+        }
+
+        [Fact]
+        public void CommentsVersionCheckGivesTheNativeStructItsSize()
+        {
+            // OSVERSIONINFOEXW: five ints, 128 UTF-16 characters, three shorts and two bytes.
+            Assert.Equal(284, Marshal.SizeOf(typeof(BoxComments.OSVERSIONINFOEX)));
         }
 
         [Fact]
