@@ -91,9 +91,7 @@ namespace RevitPlugin.BoxComment
 
             _WebView.AddInitializeScript("eval(window['plugin'] = true)");
 
-            // This init script is not valid JavaScript as written, so pluginVersion is also
-            // assigned again in the NavigationStarting handler.
-            _WebView.AddInitializeScript("eval(window['pluginVersion'] = 4.5.1 )");
+            _WebView.AddInitializeScript("window['pluginVersion'] = \"4.5.1\"");
 
             _WebView.EndInit();
         }

@@ -156,5 +156,14 @@ namespace RevitPlugin.Forms
             };
             OnClosed(closedEvent);
         }
+
+        /// <summary>
+        /// DataWindow_OnClosing raises Closed with the BoxCommentClosedArgs; the window's own raise
+        /// with plain arguments that follows is dropped, so subscribers hear of the close once.
+        /// </summary>
+        protected override void OnClosed(EventArgs e)
+        {
+            if (e is BoxCommentClosedArgs) base.OnClosed(e);
+        }
     }
 }

@@ -189,8 +189,8 @@ namespace RevitPlugin.Forms
         {
             // Setting a fixed size and then restoring NaN (auto) forces two layout passes, which
             // makes the hosted view recompute its bounds.
-            Grid.Width = Grid.ActualHeight - 1;
-            Grid.Height = Grid.ActualWidth - 1;
+            Grid.Width = Math.Max(0, Grid.ActualWidth - 1);
+            Grid.Height = Math.Max(0, Grid.ActualHeight - 1);
             UpdateLayout();
 
             Grid.Width = Double.NaN;
