@@ -356,15 +356,20 @@ namespace RevitPlugin.BoxComment
                 catch (ArgumentException)
                 {
                 }
+                finally
+                {
+                    revitProcess?.Dispose();
+                }
 
                 Process webProcess = null;
                 try
                 {
                     webProcess = System.Diagnostics.Process.GetProcessById(webPID);
-                    // Compares a lowercased name with a mixed-case literal.
-                    if (webProcess != null && webProcess.ProcessName.ToLower().Contains("WWAHost"))
+                    // A web view host that is still running keeps its entry.
+                    if (webProcess != null && webProcess.ProcessName.ToLower().Contains("wwahost"))
                     {
                         newData[c.Key] = c.Value;
+                        webProcess.Dispose();
                         continue;
                     }
                 }
@@ -380,6 +385,10 @@ namespace RevitPlugin.BoxComment
                 }
                 catch (Exception)
                 {
+                }
+                finally
+                {
+                    webProcess?.Dispose();
                 }
             }
             byte[] dest = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(newData));
