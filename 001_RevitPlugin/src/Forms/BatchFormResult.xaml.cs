@@ -99,10 +99,12 @@ namespace RevitPlugin.Forms
             Auth = auth;
             this.buildingID = buildingid;
 
-            // The first check runs five seconds after the window opens, not immediately.
+            // The first check runs five seconds after the window opens, not immediately; checks
+            // end when the window closes.
             Timer.Interval = new TimeSpan(0, 0, 5);
             Timer.Tick += Timer_Tick;
             Timer.Start();
+            Closed += (sender, e) => Timer.Stop();
         }
 
         /// <summary>

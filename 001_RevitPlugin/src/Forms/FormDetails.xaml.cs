@@ -52,12 +52,14 @@ namespace RevitPlugin.Forms
 
         private void MailTo_Click(object sender, RoutedEventArgs e)
         {
-            string body = HttpUtility.UrlPathEncode("\r\n\r\n" +
+            // UrlEncode escapes &, # and ? too; the + it gives a space would stay a plus in a mailto
+            // body, so spaces go as %20.
+            string body = HttpUtility.UrlEncode("\r\n\r\n" +
                                      "----------------------------\r\n" +
                                      "Message:\r\n" +
                                      Text + "\r\n\r\n" +
                                      "Log:\r\n" + 
-                                     TxtDump.GetLog());   
+                                     TxtDump.GetLog()).Replace("+", "%20");   
             
             // Process.Start hands the mailto URI to the default mail handler and throws if none is
             // registered.

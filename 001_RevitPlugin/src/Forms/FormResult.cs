@@ -16,8 +16,8 @@ namespace RevitPlugin.Forms
     public partial class FormResult : Window
     {
         /// <summary>
-        /// Ticks on the UI thread every five seconds once started in the constructor, so Timer_Tick
-        /// can write bound properties directly.
+        /// Ticks on the UI thread every five seconds once started in the constructor, until the
+        /// window closes, so Timer_Tick can write bound properties directly.
         /// </summary>
         private DispatcherTimer Timer = new DispatcherTimer();
         private string Auth;
@@ -75,6 +75,7 @@ namespace RevitPlugin.Forms
             Timer.Interval = new TimeSpan(0, 0, 5);
             Timer.Tick += Timer_Tick;
             Timer.Start();
+            Closed += (sender, e) => Timer.Stop();
 
             Context.PreviewReady = false;
             Context.Processing = true;
@@ -133,11 +134,13 @@ namespace RevitPlugin.Forms
                             Context.PreviewReady = true;
                         }
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
-                        // A failed request also ends polling, and ProcessingText keeps its last
-                        // value.
-                        Context.PreviewReady = true;
+                        // A failed request ends polling and shows the error; the browser button
+                        // stays disabled, as the preview and its site rights are not known.
+                        Context.Processing = false;
+                        Context.ProcessingText = "Failed: " + ex.Message;
+                        Timer.Stop();
                     }
                 }
             }

@@ -30,11 +30,11 @@ namespace RevitPlugin.Forms.Converters
             // throws.
             if (parameterString.EndsWith("*"))
             {
-                return new GridLength(Double.Parse(parameterString.Substring(0, parameterString.Length - 1)), GridUnitType.Star);
+                return new GridLength(Double.Parse(parameterString.Substring(0, parameterString.Length - 1), CultureInfo.InvariantCulture), GridUnitType.Star);
             }
 
             // A plain number such as "40" is a fixed size in pixels.
-            return new GridLength(Double.Parse(parameterString));
+            return new GridLength(Double.Parse(parameterString, CultureInfo.InvariantCulture));
         }
 
         public Object ConvertBack(Object value, Type targetType, Object parameter, CultureInfo culture)

@@ -31,13 +31,14 @@ namespace RevitPlugin.Forms.Converters
    {
       /// <summary>
       /// Walks up the visual tree until it finds a column header or an element named "tb1".
-      /// Reaching the root without a match passes null on, and the next call then throws.
+      /// Reaching the root without a match returns null.
       /// </summary>
       public static Visual TryFindParent<T>(this Visual child)
       {
          //get parent item
          
          var parentObject = VisualTreeHelper.GetParent(child) as Visual;
+         if (parentObject == null) return null;
 
          var parent = parentObject as FrameworkElement;
          if (parent != null)
