@@ -126,6 +126,8 @@ namespace Calbedex.Tests
             // Converted to DVG with no layers, and read back.
             LoadDWG.DWG2DVG(Path.Combine(dir, "sheet.pdf"), Path.Combine(dir, "sheet.dvg"), false, true, false);
             Assert.Equal("Hi", Assert.Single(Read(Path.Combine(dir, "sheet.dvg"), out layers).OfType<Text>()).text);
+            LoadDWG.WriteDVGToFile(elements, null, Path.Combine(dir, "file.dvg"));
+            Assert.Equal("Hi", Assert.Single(Read(Path.Combine(dir, "file.dvg"), out layers).OfType<Text>()).text);
         }
 
         [Fact]
@@ -185,7 +187,10 @@ namespace Calbedex.Tests
                 };
                 add("DWFDocumentSequence.dwfseq", "<DWFDocumentSequence><ManifestReference Source=\"/m.xml\"/></DWFDocumentSequence>");
                 add("m.xml", "<dwf:Manifest xmlns:dwf=\"urn:dwf\"><dwf:Section type=\"com.autodesk.dwf.ePlot\"><dwf:Toc>" +
+                    "<dwf:Resource role=\"descriptor\" href=\"/d.xml\"/>" +
                     "<dwf:Resource role=\"2d streaming graphics\" href=\"/p.fpage\"/></dwf:Toc></dwf:Section></dwf:Manifest>");
+                add("d.xml", "<Descriptor><Resources><FontResource title=\"f\" logfontName=\"Arial\" href=\"/f.ttf\"><Properties/></FontResource></Resources></Descriptor>");
+                add("f.ttf", "font");
                 add("p.fpage", "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"960\" Height=\"960\">" +
                     "<Canvas RenderTransform=\"1,0,0,1,96,0\">" +
                     "<Path Data=\"F 1 M 0,0 L 96,0 96,96 0,96 Z M 24,24 L 72,24 72,72 24,72 Z\" Fill=\"#FF0000FF\"/>" +
@@ -206,6 +211,38 @@ namespace Calbedex.Tests
             Assert.Equal(0x00FF00, text.rgb);
             Assert.Equal(inch, text.pos.X, 9);
             Assert.Equal(-inch, text.pos.Y, 9);
+            // The descriptor's font resource has a child element; its attributes are still read.
+            Assert.Equal("Arial", Assert.Single(elements.OfType<Font>()).name);
+            Assert.Equal("Arial", text.fontname);
+
+            // Converted to DVG (with no arguments), and read back.
+            LoadDWG.DWG2DVG(file, Path.Combine(dir, "sheet.dvg"), false, true, false);
+            Assert.Equal("Room 1", Assert.Single(Read(Path.Combine(dir, "sheet.dvg"), out layers).OfType<Text>()).text);
+
+            // A package that cannot be read fails the load.
+            Assert.Throws<FileNotFoundException>(() => Read(Path.Combine(dir, "none.dwfx"), out layers));
+        }
+
+        [Fact]
+        public void UnpackedDwfxFolder_KeepsItsFilesWhenImagesAreScaled()
+        {
+            var folder = Path.Combine(dir, "unpacked.dwfx");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "DWFDocumentSequence.dwfseq"), "<DWFDocumentSequence><ManifestReference Source=\"/m.xml\"/></DWFDocumentSequence>");
+            File.WriteAllText(Path.Combine(folder, "m.xml"), "<dwf:Manifest xmlns:dwf=\"urn:dwf\"><dwf:Section type=\"com.autodesk.dwf.ePlot\"><dwf:Toc>" +
+                "<dwf:Resource role=\"2d streaming graphics\" href=\"/p.fpage\"/></dwf:Toc></dwf:Section></dwf:Manifest>");
+            File.WriteAllText(Path.Combine(folder, "p.fpage"), "<FixedPage xmlns=\"http://schemas.microsoft.com/xps/2005/06\" Width=\"96\" Height=\"96\">" +
+                "<Path Data=\"M 0,0 L 9.6,0 9.6,9.6 0,9.6 Z\"><Path.Fill><ImageBrush ImageSource=\"/i.png\"/></Path.Fill></Path></FixedPage>");
+            // 150 pixels over a tenth of an inch: 1500 pixels per inch, scaled down to 600.
+            using (var image = new System.Drawing.Bitmap(150, 150))
+                image.Save(Path.Combine(folder, "i.png"), System.Drawing.Imaging.ImageFormat.Png);
+            List<LoadDWG.DWGLayer> layers;
+            var elements = LoadDWG.GetDWGData(folder, false, false, true, out layers, true, true, new Dictionary<string, string[]>(), false, true);
+
+            Assert.NotNull(Assert.Single(elements.OfType<Mesh>()).TextureFile);
+            Assert.True(File.Exists(Path.Combine(folder, "p.fpage")));
+            using (var image = System.Drawing.Image.FromFile(Path.Combine(folder, "i.png")))
+                Assert.Equal(60, image.Width);
         }
 
         [Fact]

@@ -62,14 +62,11 @@ namespace Calbedex.Shared.DWG
                 res = ParseUnpackedDWFx(path, out layers, arguments);
 
                 int scaledPNGs = scaleImages ? ScaleLargeImages(path, res) : 0;
-                if (scaledPNGs > 0)
+                if (scaledPNGs > 0 && path != fileName)
                 {
                     PackDWFx(path, fileName);
                 }
 
-            }
-            catch (Exception)
-            {
             }
             finally
             {
@@ -833,7 +830,7 @@ namespace Calbedex.Shared.DWG
 
                 return xElement;
             }
-            return new XElement(xmlDocument.Name.LocalName, xmlDocument.Elements().Select(el => RemoveAllNamespaces(el)));
+            return new XElement(xmlDocument.Name.LocalName, xmlDocument.Attributes(), xmlDocument.Elements().Select(el => RemoveAllNamespaces(el)));
         }
 
 
@@ -844,7 +841,7 @@ namespace Calbedex.Shared.DWG
             Double3 u = new Double3(0, 0, 1);
             Double3 v = new Double3(-1, 0, 0);
 
-            foreach (var arg in arguments)
+            foreach (var arg in arguments ?? new Dictionary<string, string[]>())
             {
                 switch (arg.Key.ToUpper())
                 {

@@ -633,7 +633,7 @@ namespace Calbedex.Shared.DWG
 
                 fos.Write("<?xml version=\"1.0\" encoding=\"utf-8\"?>");
                 fos.Write("<CalbedexVectorGraphics Version=\"2\" bs_min=\"" + bs.Min.X.ToString(Globals.nfi) + " " + bs.Min.Y.ToString(Globals.nfi) + "\" bs_max=\"" + bs.Max.X.ToString(Globals.nfi) + " " + bs.Max.Y.ToString(Globals.nfi) + "\">");
-                foreach (var l in layers)
+                foreach (var l in layers ?? new List<DWGLayer>())
                 {
                     fos.Write(new XElement(l.WriteXml()).ToString());
                 }
