@@ -106,6 +106,9 @@ namespace Calbedex.Shared.DWG
                     int endIdx = pos + "txt=\"".Length;
                     sb.Append(content, from, endIdx - from);
                     int nextEqOr = content.IndexOf("\" />", endIdx, StringComparison.Ordinal);
+                    // A value with no "\" />" after it is left as it stands.
+                    if (nextEqOr == -1)
+                        nextEqOr = endIdx;
                     string value = content.Substring(endIdx, nextEqOr - endIdx).Replace("\"", string.Empty);
                     value = value.Replace("<", string.Empty);
                     value = value.Replace(">", string.Empty);

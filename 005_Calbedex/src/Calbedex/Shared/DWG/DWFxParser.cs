@@ -205,8 +205,8 @@ namespace Calbedex.Shared.DWG
             if (identicalPNGs.TryGetValue(entry.Key, out value))
             {
                 using (var ms = new MemoryStream(resizedBytes))
+                using (var img = new Bitmap(ms))
                 {
-                    var img = new Bitmap(ms);
                     ReplaceImage(files[value.index], img);
                 }
 
@@ -375,6 +375,7 @@ namespace Calbedex.Shared.DWG
 
             if (!found)
             {
+                reader.Close();
                 throw new Exception("No valid ePlot found in dwfx");
             }
 
@@ -744,7 +745,7 @@ namespace Calbedex.Shared.DWG
 
         static ObjectDefinitions ParseObjectDefinitions(string objectDefinitionPath)
         {
-            XmlTextReader reader = new XmlTextReader(objectDefinitionPath) { DtdProcessing = DtdProcessing.Ignore };
+            using XmlTextReader reader = new XmlTextReader(objectDefinitionPath) { DtdProcessing = DtdProcessing.Ignore };
             ObjectDefinitions od = new ObjectDefinitions();
 
             Dictionary<string, string> AllProps = null;

@@ -160,12 +160,12 @@ namespace Calbedex.Shared.DWG
                 return e;
             }
 
-            // Removes the first formatting command of the form \code...;
+            // Removes every formatting command of the form \code...;
             private static string StripCode(string s, string code)
             {
                 var i = s.IndexOf(@"\" + code);
                 if (i >= 0 && s.IndexOf(";", i) >= 0)
-                    return s.Substring(0, i) + s.Substring(s.IndexOf(";", i) + 1);
+                    return StripCode(s.Substring(0, i) + s.Substring(s.IndexOf(";", i) + 1), code);
                 else
                     return s;
             }
@@ -197,8 +197,8 @@ namespace Calbedex.Shared.DWG
                 // This one escape is replaced by its character before the general escape handling
                 // below.
                 s = s.Replace(@"\U+2082", "₂");
-                // Each call removes only the first occurrence of that code, up to and including
-                // its semicolon.
+                // Each call removes every occurrence of that code, up to and including its
+                // semicolon.
                 s = StripCode(s, "f");
                 s = StripCode(s, "F");
                 s = StripCode(s, "W");
@@ -582,10 +582,11 @@ namespace Calbedex.Shared.DWG
             }
 
             /// <summary>
-            /// Scaling does not change the coordinate system.
+            /// The origin is scaled with the drawing; the axes are directions and are left unchanged.
             /// </summary>
             public override void Scale(double s)
             {
+                o *= s;
             }
 
             public override void UpdateBS(AABS aabs)
