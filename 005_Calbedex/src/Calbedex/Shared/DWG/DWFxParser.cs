@@ -62,14 +62,11 @@ namespace Calbedex.Shared.DWG
                 res = ParseUnpackedDWFx(path, out layers, arguments);
 
                 int scaledPNGs = scaleImages ? ScaleLargeImages(path, res) : 0;
-                if (scaledPNGs > 0)
+                if (scaledPNGs > 0 && path != fileName)
                 {
                     PackDWFx(path, fileName);
                 }
 
-            }
-            catch (Exception)
-            {
             }
             finally
             {
@@ -208,8 +205,8 @@ namespace Calbedex.Shared.DWG
             if (identicalPNGs.TryGetValue(entry.Key, out value))
             {
                 using (var ms = new MemoryStream(resizedBytes))
+                using (var img = new Bitmap(ms))
                 {
-                    var img = new Bitmap(ms);
                     ReplaceImage(files[value.index], img);
                 }
 
@@ -378,6 +375,7 @@ namespace Calbedex.Shared.DWG
 
             if (!found)
             {
+                reader.Close();
                 throw new Exception("No valid ePlot found in dwfx");
             }
 
@@ -747,7 +745,7 @@ namespace Calbedex.Shared.DWG
 
         static ObjectDefinitions ParseObjectDefinitions(string objectDefinitionPath)
         {
-            XmlTextReader reader = new XmlTextReader(objectDefinitionPath) { DtdProcessing = DtdProcessing.Ignore };
+            using XmlTextReader reader = new XmlTextReader(objectDefinitionPath) { DtdProcessing = DtdProcessing.Ignore };
             ObjectDefinitions od = new ObjectDefinitions();
 
             Dictionary<string, string> AllProps = null;
@@ -833,7 +831,7 @@ namespace Calbedex.Shared.DWG
 
                 return xElement;
             }
-            return new XElement(xmlDocument.Name.LocalName, xmlDocument.Elements().Select(el => RemoveAllNamespaces(el)));
+            return new XElement(xmlDocument.Name.LocalName, xmlDocument.Attributes(), xmlDocument.Elements().Select(el => RemoveAllNamespaces(el)));
         }
 
 
@@ -844,7 +842,7 @@ namespace Calbedex.Shared.DWG
             Double3 u = new Double3(0, 0, 1);
             Double3 v = new Double3(-1, 0, 0);
 
-            foreach (var arg in arguments)
+            foreach (var arg in arguments ?? new Dictionary<string, string[]>())
             {
                 switch (arg.Key.ToUpper())
                 {
