@@ -68,6 +68,11 @@ namespace Calbedex.Shared.DWG
                 }
 
             }
+            catch (Exception)
+            {
+                // A failed load reaches the caller, after the cleanup below.
+                throw;
+            }
             finally
             {
                 if (path != fileName)
