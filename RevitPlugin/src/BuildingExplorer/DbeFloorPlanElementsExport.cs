@@ -215,18 +215,18 @@ namespace RevitPlugin.BuildingExplorer
 
 			if (total.Elements().Any())
 			{
-				XDocument document1 = new XDocument();
+				XDocument floorPlanXml = new XDocument();
 				XElement root = new XElement("root");
 				root.SetAttributeValue("version", "2");
 				root.SetAttributeValue("origin", "Revit");
 
-				document1.Add(root);
+				floorPlanXml.Add(root);
 
 				root.Add(total);
 
 				string filename = "floorplaninfo.xml";
 
-				document1.Save(System.IO.Path.Combine(outputpath, filename));
+				floorPlanXml.Save(System.IO.Path.Combine(outputpath, filename));
 
 				return new DbeFloorPlanInfoReference(filename);
 			}
@@ -239,7 +239,7 @@ namespace RevitPlugin.BuildingExplorer
 		/// </summary>
 		private static Calbedex.Shared.DWG.Elements.Arc Arc2DWG(Autodesk.Revit.DB.Arc arc, Transform transformation, Double2 offset, bool mirrored)
 		{
-			XYZ start = arc.Center;
+			XYZ center = arc.Center;
 			XYZ end = arc.GetEndPoint(0);
 			XYZ end2 = arc.GetEndPoint(1);
 
@@ -247,7 +247,7 @@ namespace RevitPlugin.BuildingExplorer
 			{
 				end = new XYZ(end.X, -end.Y, end.Z);
 				end2 = new XYZ(end2.X, -end2.Y, end2.Z);
-				start = new XYZ(start.X, -start.Y, start.Z);
+				center = new XYZ(center.X, -center.Y, center.Z);
 			}
 
 			// A mirrored arc with an upward normal, or an unmirrored arc with a downward normal,
@@ -261,14 +261,14 @@ namespace RevitPlugin.BuildingExplorer
 
 			end = MathUtils.ToMeter(transformation.OfPoint(end));
 			end2 = MathUtils.ToMeter(transformation.OfPoint(end2));
-			start = MathUtils.ToMeter(transformation.OfPoint(start));
-			Double2 start2d = new Double2(start.X, start.Y) + offset;
+			center = MathUtils.ToMeter(transformation.OfPoint(center));
+			Double2 center2d = new Double2(center.X, center.Y) + offset;
 			Double2 end2d = new Double2(end.X, end.Y) + offset;
 			Double2 end22d = new Double2(end2.X, end2.Y) + offset;
 
 			// Each point (x, y) is written as (y, -x), a quarter turn clockwise; the endpoints
 			// come first and the centre last.
-			return new Calbedex.Shared.DWG.Elements.Arc(new Double2(end2d.Y, -end2d.X), new Double2(end22d.Y, -end22d.X), new Double2(start2d.Y, -start2d.X), 0, 0);
+			return new Calbedex.Shared.DWG.Elements.Arc(new Double2(end2d.Y, -end2d.X), new Double2(end22d.Y, -end22d.X), new Double2(center2d.Y, -center2d.X), 0, 0);
 		}
 
 		private static Calbedex.Shared.DWG.Elements.Line Line2DWG(Autodesk.Revit.DB.Line line, Transform transformation, Double2 offset, bool mirrored)
