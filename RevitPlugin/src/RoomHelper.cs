@@ -334,7 +334,6 @@ namespace RevitPlugin
                     // Unbound curves are not added and do not advance prev and curr.
                     if (GetCurve(boundaries[i]).IsBound)
                     {
-                        var end = curr[0];
                         // The last point of each segment is left out because it is the start point
                         // of the following segment.
                         for (int j = 0; j < curr.Count - 1; j++)
@@ -432,7 +431,7 @@ namespace RevitPlugin
             private string path;
             private string fileName;
             private string phasefilter;
-            private string designoption;
+            private string designOptionFilter;
             private byte[] guidsalt;
             Dictionary<int, string> LevelMappings;
 
@@ -457,7 +456,7 @@ namespace RevitPlugin
             /// <param name="fileName"></param>
             public DbeRoomBuilder(string path, string fileName, byte[] guidsalt, string phasefilter, Dictionary<int, string> levelMapping, string designoption)
             {
-                this.designoption = designoption;
+                this.designOptionFilter = designoption;
                 this.guidsalt = guidsalt;
                 this.path = path;
                 this.fileName = fileName;
@@ -516,14 +515,14 @@ namespace RevitPlugin
                                 return;
                         }
                     }
-                    if (room.DesignOption != null && designoption != null)
+                    if (room.DesignOption != null && designOptionFilter != null)
                     {
                         var refdesign = room.get_Parameter(BuiltInParameter.DESIGN_OPTION_METADATA_OPTION_REFERENCE);
                         if (refdesign != null && refdesign.AsElementId() == ElementId.InvalidElementId)
                             return;
 
                         designOption = room.Document.GetElement(refdesign.AsElementId()) as Autodesk.Revit.DB.DesignOption;
-                        if (designOption != null && designOption.Name != designoption)
+                        if (designOption != null && designOption.Name != designOptionFilter)
                             return;
                     }
                 }
@@ -559,9 +558,9 @@ namespace RevitPlugin
 
                     if (prop.Type != null)
                     {
-                        var a = prop.Type;
-                        a = DocumentHelper.CatchChar(a);
-                        xp.SetAttributeValue("Type", a);
+                        var type = prop.Type;
+                        type = DocumentHelper.CatchChar(type);
+                        xp.SetAttributeValue("Type", type);
                     }
 
                     xr.Add(xp);
@@ -597,14 +596,14 @@ namespace RevitPlugin
 
             public void AppendGrossArea(string permanentID, string name, int levelElementID, double elevation, List<PropertyX> parameters, List<TriangleX> triangles)
             {
-                string levelpermanentedID;
+                string levelPermanentID;
                 // Level ids without a mapping get an empty LevelPermanentID rather than failing.
-                if (!LevelMappings.TryGetValue(levelElementID, out levelpermanentedID))
-                    levelpermanentedID = "";
+                if (!LevelMappings.TryGetValue(levelElementID, out levelPermanentID))
+                    levelPermanentID = "";
 
                 var xr = new XElement("GrossArea");
                 xr.SetAttributeValue("PermanentID", permanentID);
-                xr.SetAttributeValue("LevelPermanentID", levelpermanentedID);
+                xr.SetAttributeValue("LevelPermanentID", levelPermanentID);
                 xr.SetAttributeValue("Elevation", elevation.ToString("0.0##", MathUtils.nfi));
                 xr.SetAttributeValue("Name", name);
 
