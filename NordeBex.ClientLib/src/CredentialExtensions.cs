@@ -19,16 +19,15 @@ static class CredentialExtensions
 		string password = cred.CredentialBlob;
 		if (!string.IsNullOrEmpty(cred.UserName))
 		{
-			string tmpUserName = cred.UserName;
 			StringBuilder userName = new StringBuilder(cred.UserName.Length + 2);
 			StringBuilder domainName = new StringBuilder(cred.UserName.Length + 2);
-			NativeCode.CredentialUIReturnCodes invalidParameter = NativeCode.CredUIParseUserName(tmpUserName, userName, userName.Capacity, domainName, domainName.Capacity);
+			NativeCode.CredentialUIReturnCodes parseResult = NativeCode.CredUIParseUserName(cred.UserName, userName, userName.Capacity, domainName, domainName.Capacity);
 			int error = System.Runtime.InteropServices.Marshal.GetLastWin32Error();
-			if (invalidParameter == NativeCode.CredentialUIReturnCodes.InvalidAccountName)
+			if (parseResult == NativeCode.CredentialUIReturnCodes.InvalidAccountName)
 			{
-				userName.Append(tmpUserName);
+				userName.Append(cred.UserName);
 			}
-			else if (invalidParameter != NativeCode.CredentialUIReturnCodes.NoError)
+			else if (parseResult != NativeCode.CredentialUIReturnCodes.NoError)
 			{
 				throw new System.ComponentModel.Win32Exception(error, string.Format("CredUIParseUserName throw an error (Error code: {0})", error));
 			}

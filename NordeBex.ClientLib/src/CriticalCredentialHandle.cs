@@ -19,8 +19,7 @@ sealed class CriticalCredentialHandle : CriticalHandleZeroOrMinusOneIsInvalid
 		if (!IsInvalid)
 		{
 			NativeCode.NativeCredential ncred = (NativeCode.NativeCredential)Marshal.PtrToStructure(handle, typeof(NativeCode.NativeCredential));
-			Credential cred = new Credential(ncred);
-			return cred;
+			return new Credential(ncred);
 		}
 		else
 		{
