@@ -174,9 +174,9 @@ namespace NordeBex.ClientLib
 
 			var srv = ServiceConnection.GetService();
 
-			var salt1 = srv.GetSalt(email);
-			salt = salt1.Salt;
-			return Hash(newpass + salt1.Salt, salt1.HashCount);
+			var emailSalt = srv.GetSalt(email);
+			salt = emailSalt.Salt;
+			return Hash(newpass + emailSalt.Salt, emailSalt.HashCount);
 		}
 
 		/// <summary>
@@ -196,25 +196,25 @@ namespace NordeBex.ClientLib
 				superid = login.Substring(idx + 1);
 			}
 
-			var salt1 = srv.GetSalt(email);
+			var emailSalt = srv.GetSalt(email);
 			string auth;
 
 			// Regular login
 			if (superid == null)
 			{
-				auth = email + ":" + Hash(Hash(password + salt1.Salt, salt1.HashCount) + salt1.Salt, 1);
+				auth = email + ":" + Hash(Hash(password + emailSalt.Salt, emailSalt.HashCount) + emailSalt.Salt, 1);
 			}
 			// Superuser login
 			else
 			{
-				var salt2 = srv.GetSalt(superid);
+				var superuserSalt = srv.GetSalt(superid);
 
-				if (salt2.Result != RemoteResponseExecutionResultEnum.Success)
+				if (superuserSalt.Result != RemoteResponseExecutionResultEnum.Success)
 				{
-					throw new LoginNetworkException(salt2.Message);
+					throw new LoginNetworkException(superuserSalt.Message);
 				}
 
-				auth = email + ":" + superid + ":" + Hash(Hash(password + salt2.Salt, salt2.HashCount) + salt1.Salt, 1);
+				auth = email + ":" + superid + ":" + Hash(Hash(password + superuserSalt.Salt, superuserSalt.HashCount) + emailSalt.Salt, 1);
 			}
 
 			return auth;
