@@ -201,8 +201,7 @@ namespace NordeBex.ClientLib
                             count -= 1;
                             try
                             {
-                                ResponseAuth response = null;
-                                response = backendServiceClient.AwaitAuthFromTemporarySessionToken(guid);
+                                ResponseAuth response = backendServiceClient.AwaitAuthFromTemporarySessionToken(guid);
                                 success = true;
                                 // The array layout must match what ValidateCredentials reads:
                                 // [sender, type, endpoint, key, environment, forcedExternalLogin].
@@ -330,7 +329,7 @@ namespace NordeBex.ClientLib
         #region UserLogin
         public delegate void EventHandler();
 
-        private static string AssemblyName;
+        private static string AssemblyPath;
         public static event EventHandler<LoginInfo> UserLoggedInEvent;
         public static event EventHandler<bool> UserLoggedOutEvent;
         /// <summary>
@@ -383,8 +382,7 @@ namespace NordeBex.ClientLib
 
             if (!DesignerProperties.GetIsInDesignMode(this))
             {
-                var context = new ViewModel();
-                Context = context;
+                Context = new ViewModel();
 
                 Context.UserLoggedInEvent += (object sender, LoginInfo e) =>
                 {
@@ -413,7 +411,7 @@ namespace NordeBex.ClientLib
             // The calling assembly's path is the credential store key. It is kept static, so later
             // Logout, SetAuth and GetAuth calls use the same entry even when called from another
             // assembly.
-            AssemblyName = System.Reflection.Assembly.GetCallingAssembly().Location;
+            AssemblyPath = System.Reflection.Assembly.GetCallingAssembly().Location;
 
             LoginInfo loginInfo = null;
 
@@ -631,12 +629,12 @@ namespace NordeBex.ClientLib
             Timer.Start();
         }
 
-        static bool AutoSignIn(string password, string environment, string userServiceEndpoint)
+        static bool AutoSignIn(string storedAuth, string environment, string userServiceEndpoint)
         {
             try
             {
                 var backendServiceClient = new BackendServiceClient(userServiceEndpoint);
-                string auth = backendServiceClient.GetUserFromAuth(password).Auth;
+                string auth = backendServiceClient.GetUserFromAuth(storedAuth).Auth;
                 UserLoggedInEvent(null, new LoginInfo(auth, environment));
                 return true;
             }
@@ -660,15 +658,15 @@ namespace NordeBex.ClientLib
         {
             try
             {
-                // An empty AssemblyName means LoginUser has not run in this process. The caller's
+                // An empty AssemblyPath means LoginUser has not run in this process. The caller's
                 // own assembly path is then used as the key.
-                if (String.IsNullOrEmpty(AssemblyName))
+                if (String.IsNullOrEmpty(AssemblyPath))
                 {
                     CredentialManager.RemoveCredentials(System.Reflection.Assembly.GetCallingAssembly().Location);
                 }
                 else
                 {
-                    CredentialManager.RemoveCredentials(AssemblyName);
+                    CredentialManager.RemoveCredentials(AssemblyPath);
                 }
                 UserLoggedOutEvent?.Invoke(null, true);
             }
@@ -683,13 +681,13 @@ namespace NordeBex.ClientLib
             try
             {
                 NetworkCredential theNetworkCredential = new NetworkCredential(environment, auth);
-                if (String.IsNullOrEmpty(AssemblyName))
+                if (String.IsNullOrEmpty(AssemblyPath))
                 {
                     CredentialManager.SaveCredentials(System.Reflection.Assembly.GetCallingAssembly().Location, theNetworkCredential);
                 }
                 else
                 {
-                    CredentialManager.SaveCredentials(AssemblyName, theNetworkCredential);
+                    CredentialManager.SaveCredentials(AssemblyPath, theNetworkCredential);
                 }
             }
             catch
@@ -706,11 +704,11 @@ namespace NordeBex.ClientLib
         {
             try
             {
-                if (String.IsNullOrEmpty(AssemblyName))
+                if (String.IsNullOrEmpty(AssemblyPath))
                 {
                     return CredentialManager.GetCredentials(System.Reflection.Assembly.GetCallingAssembly().Location, CredentialManager.CredentialType.Generic);
                 }
-                return CredentialManager.GetCredentials(AssemblyName, CredentialManager.CredentialType.Generic);
+                return CredentialManager.GetCredentials(AssemblyPath, CredentialManager.CredentialType.Generic);
             }
             catch
             {
