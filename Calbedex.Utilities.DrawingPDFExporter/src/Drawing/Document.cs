@@ -97,16 +97,16 @@ namespace Calbedex.Utilities.DrawingPDFExporter.Drawing
             fit.Scale(s, s);
             fit.Translate(-from.X, -from.Y);
             map.PreConcatenate(fit);
-            var m = new double[6];
-            map.GetMatrix(m);
-            pointsPerUnit = Math.Sqrt(Math.Abs(m[0] * m[3] - m[1] * m[2]));
+            var matrix = new double[6];
+            map.GetMatrix(matrix);
+            pointsPerUnit = Math.Sqrt(Math.Abs(matrix[0] * matrix[3] - matrix[1] * matrix[2]));
 
             content.SaveState();
             if (options.Clipping)
             {
-                var mm = options.clippingPosition * PointsPerMM;
+                var clipOffset = options.clippingPosition * PointsPerMM;
                 var box = !options.clippingSet ? Corners(drawingBB, null)
-                    : options.ClippingMM ? Corners(new AABS(drawingBB.Min + mm, drawingBB.Min + mm + new Double2(options.clippingWidth, options.clippingHeight) * PointsPerMM), null)
+                    : options.ClippingMM ? Corners(new AABS(drawingBB.Min + clipOffset, drawingBB.Min + clipOffset + new Double2(options.clippingWidth, options.clippingHeight) * PointsPerMM), null)
                     : Corners(options.ClippingBox, map);
                 Path(content, box, true);
                 content.Clip();
