@@ -142,14 +142,14 @@ namespace RevitPlugin.BoxComment
             return _AngularClient + _AngularPath + "/" + WebLoader_Method + "/";
         }
 
-        internal void HandleError(string customMessage, bool showUserError = true, string aditionalUserMsg = "", Exception e = null, bool isCritical = true)
+        internal void HandleError(string customMessage, bool showUserError = true, string additionalUserMsg = "", Exception e = null, bool isCritical = true)
         {
             string userMsg = "";
             if (showUserError)
             {
                 // The user message is recorded even when empty, so the report shows whether the
                 // user saw a dialog.
-                userMsg = (String.IsNullOrEmpty(aditionalUserMsg) ? "An error occured." : aditionalUserMsg) + "\nPlease reload the Calbedex Add-in and try again.";
+                userMsg = (String.IsNullOrEmpty(additionalUserMsg) ? "An error occured." : additionalUserMsg) + "\nPlease reload the Calbedex Add-in and try again.";
                 MessageBox.Show(userMsg);
             }
 
@@ -265,16 +265,16 @@ namespace RevitPlugin.BoxComment
                 byte[] source = System.IO.File.ReadAllBytes(filePath);
                 data = JObject.Parse(System.Text.Encoding.UTF8.GetString(source));
             }
-            bool keepSamePid = true;
+            bool isNewEntry = true;
             // Skips the write only when this exact PID pair is already recorded. The same web view
             // PID under another Revit PID is overwritten, because keys are unique.
-            foreach (var pid in data)
+            foreach (var entry in data)
             {
                 // If the file holds a key or value that is not a number, Parse throws and the
                 // entry is not recorded.
-                keepSamePid = keepSamePid && !(uint.Parse(pid.Key) == webViewPID && int.Parse(pid.Value.ToString()) == RevitProcess.Id);
+                isNewEntry = isNewEntry && !(uint.Parse(entry.Key) == webViewPID && int.Parse(entry.Value.ToString()) == RevitProcess.Id);
             }
-            if (keepSamePid)
+            if (isNewEntry)
             {
                 // Add a new PID
                 data[webViewPID.ToString()] = RevitProcess.Id;
@@ -304,12 +304,12 @@ namespace RevitPlugin.BoxComment
 
             // Second step: update the file by removing the matching entry
             JObject newData = new JObject();
-            foreach (var c in data)
+            foreach (var entry in data)
             {
                 // Entries that belong to other Revit sessions are copied over unchanged.
-                if (!(uint.Parse(c.Key) == webViewPID.GetValueOrDefault() && int.Parse(c.Value.ToString()) == RevitProcess.Id))
+                if (!(uint.Parse(entry.Key) == webViewPID.GetValueOrDefault() && int.Parse(entry.Value.ToString()) == RevitProcess.Id))
                 {
-                    newData[c.Key] = c.Value;
+                    newData[entry.Key] = entry.Value;
                 }
             }
             byte[] dest = System.Text.Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(newData));
@@ -334,12 +334,12 @@ namespace RevitPlugin.BoxComment
             byte[] source = System.IO.File.ReadAllBytes(filePath);
             JObject data = JObject.Parse(System.Text.Encoding.UTF8.GetString(source));
             JObject newData = new JObject();
-            foreach(var c in data)
+            foreach(var entry in data)
             {
                 // Convert.ToInt32 throws OverflowException for a PID above int.MaxValue, which
                 // aborts the whole cleanup.
-                int webPID = Convert.ToInt32(uint.Parse(c.Key));
-                int revitPID = int.Parse(c.Value.ToString());
+                int webPID = Convert.ToInt32(uint.Parse(entry.Key));
+                int revitPID = int.Parse(entry.Value.ToString());
 
                 Process revitProcess = null;
                 try
@@ -349,7 +349,7 @@ namespace RevitPlugin.BoxComment
                     // to an unrelated process that reused the number.
                     if (revitProcess != null && revitProcess.ProcessName.ToLower().Contains("revit"))
                     {
-                        newData[c.Key] = c.Value;
+                        newData[entry.Key] = entry.Value;
                         continue;
                     }
                 }
@@ -368,7 +368,7 @@ namespace RevitPlugin.BoxComment
                     // A web view host that is still running keeps its entry.
                     if (webProcess != null && webProcess.ProcessName.ToLower().Contains("wwahost"))
                     {
-                        newData[c.Key] = c.Value;
+                        newData[entry.Key] = entry.Value;
                         webProcess.Dispose();
                         continue;
                     }

@@ -21,7 +21,7 @@ namespace RevitPlugin.BoxComment
 
         private bool _InitCompleted;
 
-        private bool _NavigationetupCompleted;
+        private bool _NavigationSetupCompleted;
 
         private readonly BoxCommentShared _BoxCommentShared;
 
@@ -67,7 +67,7 @@ namespace RevitPlugin.BoxComment
         {
             _InitCompleted = false;
 
-            _NavigationetupCompleted = false;
+            _NavigationSetupCompleted = false;
 
             State = WebViewState.Initializing;
 
@@ -196,7 +196,7 @@ namespace RevitPlugin.BoxComment
         /// </summary>
         private void SendReadyIfNeeded()
         {
-            if (_InitCompleted && _NavigationetupCompleted)
+            if (_InitCompleted && _NavigationSetupCompleted)
             {
                 State = WebViewState.Ready;
 
@@ -331,7 +331,7 @@ namespace RevitPlugin.BoxComment
 
         private void Handle_NavigationInit()
         {
-            _NavigationetupCompleted = true;
+            _NavigationSetupCompleted = true;
 
             SendReadyIfNeeded();
         }
