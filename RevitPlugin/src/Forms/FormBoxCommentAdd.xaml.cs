@@ -48,8 +48,8 @@ namespace RevitPlugin.Forms
                     return;
                 case BoxCommentWebView.WebViewState.Undefined:
                 case BoxCommentWebView.WebViewState.Error:
-                    var title = $"An error occured in refresh for {_Method}";
-                    _BoxCommentShared.HandleError(title, true);
+                    var errorMessage = $"An error occured in refresh for {_Method}";
+                    _BoxCommentShared.HandleError(errorMessage, true);
                     Close();
                     break;
                 case BoxCommentWebView.WebViewState.Ready:
@@ -75,8 +75,8 @@ namespace RevitPlugin.Forms
                 case BoxCommentWebView.WebViewState.Undefined:
                 case BoxCommentWebView.WebViewState.Initializing:
                 case BoxCommentWebView.WebViewState.Error:
-                    var title = $"An error occured in ready for '{_Method}', webViewState: {Enum.GetName(typeof(BoxCommentWebView.WebViewState), state)}";
-                    _BoxCommentShared.HandleError(title, true);
+                    var errorMessage = $"An error occured in ready for '{_Method}', webViewState: {Enum.GetName(typeof(BoxCommentWebView.WebViewState), state)}";
+                    _BoxCommentShared.HandleError(errorMessage, true);
                     Close();
                     return;
                 case BoxCommentWebView.WebViewState.Ready:
@@ -106,8 +106,8 @@ namespace RevitPlugin.Forms
                     break;
                 // An unknown command is reported, but the window stays open.
                 default:
-                    var title = $"Unknown command: {e.Command} in method: {_Method}";
-                    _BoxCommentShared.HandleError(title, true);
+                    var errorMessage = $"Unknown command: {e.Command} in method: {_Method}";
+                    _BoxCommentShared.HandleError(errorMessage, true);
                     break;
             }
         }

@@ -43,8 +43,8 @@ namespace RevitPlugin.Forms
                     return;
                 case BoxCommentWebView.WebViewState.Undefined:
                 case BoxCommentWebView.WebViewState.Error:
-                    var title = $"An error occured in refresh for {_Method}";
-                    _BoxCommentShared.HandleError(title, true);
+                    var errorMessage = $"An error occured in refresh for {_Method}";
+                    _BoxCommentShared.HandleError(errorMessage, true);
                     Close();
                     break;
                 // If the view is already Ready, no state-change event will arrive for that state,
@@ -68,8 +68,8 @@ namespace RevitPlugin.Forms
                 case BoxCommentWebView.WebViewState.Undefined:
                 case BoxCommentWebView.WebViewState.Initializing:
                 case BoxCommentWebView.WebViewState.Error:
-                    var title = $"An error occured in ready for '{_Method}', webViewState: {Enum.GetName(typeof(BoxCommentWebView.WebViewState), state)}";
-                    _BoxCommentShared.HandleError(title, true);
+                    var errorMessage = $"An error occured in ready for '{_Method}', webViewState: {Enum.GetName(typeof(BoxCommentWebView.WebViewState), state)}";
+                    _BoxCommentShared.HandleError(errorMessage, true);
                     Close();
                     return;
                 case BoxCommentWebView.WebViewState.Ready:
@@ -98,8 +98,8 @@ namespace RevitPlugin.Forms
                     Handle_ProjectSelected(projectID);
                     break;
                 default:
-                    var title = $"Unknown command: {e.Command} in method: {_Method}";
-                    _BoxCommentShared.HandleError(title, true);
+                    var errorMessage = $"Unknown command: {e.Command} in method: {_Method}";
+                    _BoxCommentShared.HandleError(errorMessage, true);
                     break;
             }
         }

@@ -42,8 +42,7 @@ namespace RevitPlugin.Forms
 
         private void Refresh()
         {
-            WebViewState webViewState = this._WebView.State;
-            switch (webViewState)
+            switch (this._WebView.State)
             {
                 case WebViewState.Undefined:
                 case WebViewState.Error:

@@ -360,13 +360,13 @@ namespace RevitPlugin.Forms
         {
             var doc = _Application.ActiveUIDocument.Document;
 
-            var filter1 = new ElementIsElementTypeFilter(false);
-            var filter2 = new ElementIsElementTypeFilter(true);
+            var elementTypeFilter = new ElementIsElementTypeFilter(false);
+            var notElementTypeFilter = new ElementIsElementTypeFilter(true);
 
             // An element is either a type or not, so OR-ing both filters collects every element in
             // the document.
-            var typeFilter = new LogicalOrFilter(filter1, filter2);
-            var elements = (new FilteredElementCollector(doc)).WherePasses(typeFilter);
+            var allElementsFilter = new LogicalOrFilter(elementTypeFilter, notElementTypeFilter);
+            var elements = (new FilteredElementCollector(doc)).WherePasses(allElementsFilter);
 
             //add missing items to cache
             var missingKeys = elements.ToElements()
@@ -433,10 +433,10 @@ namespace RevitPlugin.Forms
                 return;
             }
 
-            AddViewSheet(commentID, viewPoint, direction, upVector, visibleElements, selectedElements, name);
+            Create3dView(commentID, viewPoint, direction, upVector, visibleElements, selectedElements, name);
         }
 
-        private void AddViewSheet(
+        private void Create3dView(
             int commentID, 
             Double3 viewPoint, Double3 direction, Double3 upVector,
             List<ElementId> isolationElements, 
@@ -477,7 +477,6 @@ namespace RevitPlugin.Forms
             vals[4] = (ulong)bytes[10] * 0x10000 + (ulong)bytes[11] * 0x100 + (ulong)bytes[12];
             vals[5] = (ulong)bytes[13] * 0x10000 + (ulong)bytes[14] * 0x100 + (ulong)bytes[15];
 
-            var s_ConversionTable_2X = FormBoxComments.s_ConversionTable_2X;
             char[] cstr64 = new char[22];
             int encodedIndex = 0;
             for (int i = 0; i < 6; i++)
