@@ -15,7 +15,7 @@ namespace RevitPlugin.Forms
     public partial class FormBoxFolderTree : Window
     {
         public IEnumerable<TreeViewItem> Collection { get; set; }
-        public BoxCADFolder SelecteFolderItem { get; set; }
+        public BoxCADFolder SelectedFolderItem { get; set; }
         private IEnumerable<BoxCADFolder> Folders { get; set; }
 
         /// <summary>
@@ -52,23 +52,23 @@ namespace RevitPlugin.Forms
 
         /// <summary>
         /// Only a folder with write permission becomes the selection. Picking any other node clears
-        /// it, so SelecteFolderItem is either null or writable.
+        /// it, so SelectedFolderItem is either null or writable.
         /// </summary>
         private void TreeView1_OnSelectedItemChanged(object sender, RoutedPropertyChangedEventArgs<object> e)
         {
-            var viewModel = e.NewValue as ViewModel.ListElement;
+            var element = e.NewValue as ViewModel.ListElement;
 
-            var folder = viewModel?.Folder ;
+            var folder = element?.Folder ;
 
             var isValidSelection = folder != null && folder.HasWritePermission;
 
             if (isValidSelection)
             {
-                SelecteFolderItem = folder;
+                SelectedFolderItem = folder;
             }
             else
             {
-                SelecteFolderItem = null;
+                SelectedFolderItem = null;
             }
         }
 
@@ -78,12 +78,10 @@ namespace RevitPlugin.Forms
         /// </summary>
         public string GetSelectedFolderPath()
         {
-            if (SelecteFolderItem == null)
+            if (SelectedFolderItem == null)
                 return null;
 
-            var paths = FolderPathHelper.GetFolderPath(SelecteFolderItem, Folders);
-
-            return paths;
+            return FolderPathHelper.GetFolderPath(SelectedFolderItem, Folders);
         }
 
         /// <summary>
@@ -96,10 +94,10 @@ namespace RevitPlugin.Forms
             if (item == null || !item.IsSelected)
                 return;
 
-            var folder = item.DataContext as ViewModel.ListElement;
-            // Reference comparison works because the tree and SelecteFolderItem hold the same
+            var element = item.DataContext as ViewModel.ListElement;
+            // Reference comparison works because the tree and SelectedFolderItem hold the same
             // BoxCADFolder instances from the input list.
-            if(ReferenceEquals(folder?.Folder, SelecteFolderItem))
+            if(ReferenceEquals(element?.Folder, SelectedFolderItem))
             {
                 Close();
             }

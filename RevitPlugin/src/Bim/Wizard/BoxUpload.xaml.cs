@@ -1260,7 +1260,7 @@ namespace RevitPlugin.Bim.Wizard
 			var folderTree = new FormBoxFolderTree(Context.Folders);
 			ModalWindowHelper.Instance.ShowDialogCentered(folderTree, null, null);
 			var folderPath = folderTree.GetSelectedFolderPath();
-			var folderID = folderTree.SelecteFolderItem?.ID;
+			var folderID = folderTree.SelectedFolderItem?.ID;
 			// Only rows new to the service can move to another folder. When the dialog is closed
 			// with nothing selected, folderID is null and the rows keep their folder.
 			if (folderID == null)
