@@ -16,14 +16,14 @@ namespace RevitPlugin.Forms.Converters
       {
          // true gives Visible and false gives Hidden, which keeps the space the cell takes up;
          // Inverse flips the input first.
-         var toBeHidden = Inverse ? !(bool)value : (bool)value;
-         return toBeHidden ? Visibility.Visible : Visibility.Hidden;
+         var toBeVisible = Inverse ? !(bool)value : (bool)value;
+         return toBeVisible ? Visibility.Visible : Visibility.Hidden;
       }
 
       public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
       {
-         var toBeHidden = (Visibility)value == Visibility.Visible;
-         return Inverse ? !toBeHidden : toBeHidden;
+         var toBeVisible = (Visibility)value == Visibility.Visible;
+         return Inverse ? !toBeVisible : toBeVisible;
       }
    }
 
