@@ -102,11 +102,11 @@ namespace RevitPlugin.Forms
 
                     try
                     {
-                        RevitClient cs = new RevitClient(this.Auth, BuildingExplorerExport.CADServiceEndpoint);
-                        CADService.BuildingStatus bs = cs.GetBuildingStatus(this.buildingID);
+                        RevitClient revitClient = new RevitClient(this.Auth, BuildingExplorerExport.CADServiceEndpoint);
+                        CADService.BuildingStatus status = revitClient.GetBuildingStatus(this.buildingID);
                         // Kept for the browser link. It stays 0 until a status call returns.
-                        siteRightsID = bs.SiteRightsID;
-                        switch (bs.Status)
+                        siteRightsID = status.SiteRightsID;
+                        switch (status.Status)
                         {
                             case CADService.BuildingStatusEnum.ProcessingModels:
                                 Context.ProcessingText = "Processing drawings";
@@ -118,7 +118,7 @@ namespace RevitPlugin.Forms
                                 Context.ProcessingText = "Processing full";
                                 break;
                             case CADService.BuildingStatusEnum.Failed:
-                                Context.ProcessingText = "Failed: " + bs.StatusDetail;
+                                Context.ProcessingText = "Failed: " + status.StatusDetail;
                                 break;
                             default:
                                 Context.ProcessingText = "";
@@ -127,8 +127,8 @@ namespace RevitPlugin.Forms
 
                         // Any status other than the two early stages, including Failed and
                         // ProcessingFull, ends polling and enables the browser button.
-                        if (bs.Status != CADService.BuildingStatusEnum.ProcessingModels &&
-                            bs.Status != CADService.BuildingStatusEnum.ProcessingPreview)
+                        if (status.Status != CADService.BuildingStatusEnum.ProcessingModels &&
+                            status.Status != CADService.BuildingStatusEnum.ProcessingPreview)
                         {
                             Context.Processing = false;
                             Context.PreviewReady = true;
@@ -323,14 +323,14 @@ namespace RevitPlugin.Forms
 
         private void Hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            var h = sender as Hyperlink;
-            if (null == h) return;
+            var hyperlink = sender as Hyperlink;
+            if (null == hyperlink) return;
             // Tag is bound to the row's Detail text in the XAML template.
-            var s = h.Tag as string;
-            var f = new FormDetails();
-            f.Text = s;
-            f.MailToVisible = true;
-            ModalWindowHelper.Instance.ShowDialogCentered(f);
+            var detail = hyperlink.Tag as string;
+            var form = new FormDetails();
+            form.Text = detail;
+            form.MailToVisible = true;
+            ModalWindowHelper.Instance.ShowDialogCentered(form);
         }
 
         private void Button_Click(object sender, RoutedEventArgs e)
