@@ -7,7 +7,7 @@ namespace RevitPlugin {
     [Regeneration(RegenerationOption.Manual)]
     [Transaction(TransactionMode.Manual)]
     public class ADSetPrintsettings : IExternalCommand {
-        internal static PrintSetting ADExample(Document doc) {
+        internal static PrintSetting CreateCenteredPrintSetting(Document doc) {
             // The random suffix keeps the saved name from clashing with a print setting that
             // already exists in the document.
             var myPrintName 		= "new_printsettings" + new Random().Next() ;
@@ -45,7 +45,7 @@ namespace RevitPlugin {
         public Result Execute(ExternalCommandData cmdData, ref string msg, ElementSet elems) {
             try {
                 var doc = cmdData.Application.ActiveUIDocument.Document;
-                ADExample(doc);
+                CreateCenteredPrintSetting(doc);
                 return Result.Succeeded;
             }
             catch (Exception e) {

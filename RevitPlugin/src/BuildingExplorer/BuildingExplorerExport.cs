@@ -76,7 +76,7 @@ namespace RevitPlugin.BuildingExplorer
         public static void FixPrintSettings(Document doc)
         {
             _PreviousPrintSetting = doc.PrintManager.PrintSetup.CurrentPrintSetting;
-            _TempPrintSettingId = ADSetPrintsettings.ADExample(doc).Id;
+            _TempPrintSettingId = ADSetPrintsettings.CreateCenteredPrintSetting(doc).Id;
         }
 
         /// <summary>
