@@ -278,11 +278,11 @@ namespace RevitPlugin
             }
             else
             {
-                return GetTypelement(e, doc);
+                return GetTypeElement(e, doc);
             }
         }
 
-        public static ElementType GetTypelement(Element e, Document doc)
+        public static ElementType GetTypeElement(Element e, Document doc)
         {
             if (e is ElementType elementType)
             {
@@ -592,7 +592,7 @@ namespace RevitPlugin
                     {
                         if (instanceparam)
                         {
-                            SetSetAllowVaryBetweenGroups(document, testdef, true);
+                            SetAllowVaryBetweenGroups(document, testdef, true);
                         }
 
                         return testdef;
@@ -632,7 +632,7 @@ namespace RevitPlugin
 
             if (instanceparam)
             {
-                SetSetAllowVaryBetweenGroups(document, def, true);
+                SetAllowVaryBetweenGroups(document, def, true);
             }
 
             return def;
@@ -644,7 +644,7 @@ namespace RevitPlugin
         /// <param name="document"></param>
         /// <param name="defInput"></param>
         /// <param name="varies"></param>
-        public static void SetSetAllowVaryBetweenGroups(Document document, Definition defInput, bool varies)
+        public static void SetAllowVaryBetweenGroups(Document document, Definition defInput, bool varies)
         {
             // Find the internal definition
             InternalDefinition def = null;
@@ -879,15 +879,15 @@ namespace RevitPlugin
         /// </summary>
         private static HashSet<string> GetProjectParameter(Autodesk.Revit.DB.Document doc)
         {
-            List<ProjectParameterData> projects = GetProjectParameterDatas(doc);
+            List<ProjectParameterData> parameters = GetProjectParameterDatas(doc);
 
             HashSet<string> projectNames = new HashSet<string>();
 
-            if (projects != null && projects.Count > 0)
+            if (parameters != null && parameters.Count > 0)
             {
-                foreach (ProjectParameterData project in projects)
+                foreach (ProjectParameterData parameter in parameters)
                 {
-                    projectNames.Add(project.Name);
+                    projectNames.Add(parameter.Name);
                 }
             }
 
