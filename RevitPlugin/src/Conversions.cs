@@ -39,10 +39,10 @@ namespace RevitPlugin {
         }
 
         /// <summary>
-        /// Despite the name, the material comes from the graphics style category, not from the
+        /// The material comes from the graphics style category, not from the
         /// face; the result is null when there is no style, category or material.
         /// </summary>
-        public static Material GetMaterialByFace(Document doc, GeometryObject obj) {
+        public static Material GetGraphicsStyleMaterial(Document doc, GeometryObject obj) {
             var style = doc.GetElement(obj.GraphicsStyleId) as GraphicsStyle;
             if (style?.GraphicsStyleCategory != null) {
                 var category = style.GraphicsStyleCategory;
@@ -213,9 +213,9 @@ namespace RevitPlugin {
                 return false;
             }
             bool colorValueEquals = !a.Color.IsValid || a.Color.Red == b.Color.Red && a.Color.Green == b.Color.Green && a.Color.Blue == b.Color.Blue;
-            bool trans = a.Transparency == b.Transparency;
+            bool transparencyEquals = a.Transparency == b.Transparency;
 
-            return colorValueEquals && trans;
+            return colorValueEquals && transparencyEquals;
         }
 
         public override string ToString() {
