@@ -79,7 +79,7 @@ namespace RevitPlugin.DC3
             }
         }
 
-        public int WriteFile(Document document, string dc3FileName, bool mirrored, bool regenrateDoc, View currentView, out double transparentarea,
+        public int WriteFile(Document document, string dc3FileName, bool mirrored, bool regenerateDoc, View currentView, out double transparentarea,
                             List<XYZ> VertexExtents = null, float VertexExtentsTolerance = 1, XYZ offset = null, CylinderExtract outCylinders = null)
         {
             Warnings = null;
@@ -88,7 +88,7 @@ namespace RevitPlugin.DC3
             export3DView = currentView;
 
             TxtDump.WriteLine("  Extracting");
-            if (regenrateDoc)
+            if (regenerateDoc)
                 document.Regenerate();
 
             mirror = mirrored;
@@ -151,7 +151,7 @@ namespace RevitPlugin.DC3
                 : new FilteredElementCollector(document);
 
             var materials = new List<MeshNode>();
-            int show = 0;
+            int nodeNumber = 0;
 
             var lights = new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_LightingFixtures)
                            .UnionWith(new FilteredElementCollector(document).OfCategory(BuiltInCategory.OST_LightingDevices)
@@ -297,7 +297,7 @@ namespace RevitPlugin.DC3
 
             // The offset components are rotated to Z, X, Y, so that after the Y, Z, X order used
             // on output they come back in X, Y, Z order.
-            var offsoff = offset != null ? new XYZ(offset.Z, offset.X, offset.Y) : new XYZ();
+            var rotatedOffset = offset != null ? new XYZ(offset.Z, offset.X, offset.Y) : new XYZ();
             System.GC.Collect();
             foreach (var m in materials)
             {
@@ -320,7 +320,7 @@ namespace RevitPlugin.DC3
                 for (int i = 0; i < m.Indices.Count; i++)
                 {
                     var oldIndex = m.Indices[i];
-                    var v = m.Vertices[oldIndex] + offsoff;
+                    var v = m.Vertices[oldIndex] + rotatedOffset;
 
                     // Triangle area counts toward transparentarea only for nodes with a valid
                     // colour and A > 0. The area is half the length of the cross product of two
@@ -346,7 +346,7 @@ namespace RevitPlugin.DC3
 
                 if (m.Name == "")
                 {
-                    m.Name = "node" + (show++);
+                    m.Name = "node" + (nodeNumber++);
                 }
 
                 WriteGeometry(m, rootNode, bws);
@@ -461,11 +461,11 @@ namespace RevitPlugin.DC3
             return count;
         }
 
-        public bool IsGeometryCategoryHidden(Document document, GeometryObject geomSolid)
+        public bool IsGeometryCategoryHidden(Document document, GeometryObject geomObject)
         {
             try
             {
-                var elementid = geomSolid?.GraphicsStyleId;
+                var elementid = geomObject?.GraphicsStyleId;
 
                 if (elementid == null || elementid == ElementId.InvalidElementId) return false;
 
@@ -676,8 +676,7 @@ namespace RevitPlugin.DC3
 
                     var node = LookupMesh(meshes, graphicMat, overrideColor);
                     
-                    int res = ReadMesh(geomObject as Mesh, GetModelID, node.Vertices, node.Indices, node.PolygonIds, transform, true);
-                    count += res;
+                    count += ReadMesh(geomObject as Mesh, GetModelID, node.Vertices, node.Indices, node.PolygonIds, transform, true);
                 }
                 else if (geomObject is Curve) { continue; }
                 else
@@ -891,7 +890,7 @@ namespace RevitPlugin.DC3
                     if (shortindices)
                         bws[idx].BW.Write((short)array[i]);
                     else
-                        bws[idx].BW.Write((int)array[i]);
+                        bws[idx].BW.Write(array[i]);
                 }
             }
         }
@@ -991,12 +990,12 @@ namespace RevitPlugin.DC3
             }
             catch (Exception e)
             {
-                string index = "";
+                string lengths = "";
                 for (int i = 0; i < datas.Length; i++)
                 {
-                    index += " " + datas[i].Length;
+                    lengths += " " + datas[i].Length;
                 }
-                throw new Exception(structure.Length + index + " " + e.StackTrace.Substring(Math.Max(e.StackTrace.Length - 350, 0)));
+                throw new Exception(structure.Length + lengths + " " + e.StackTrace.Substring(Math.Max(e.StackTrace.Length - 350, 0)));
             }
         }
 
@@ -1064,7 +1063,7 @@ namespace RevitPlugin.DC3
                 mnode.Add(parms);
 
                 Int4 col = mesh.Color;
-                int r = mesh.Shininess;
+                int shininess = mesh.Shininess;
                 int power = mesh.Smoothness;
                 int diff_r = 0xcc, diff_g = 0xcc, diff_b = 0xcc;
                 string error = null;
@@ -1106,7 +1105,7 @@ namespace RevitPlugin.DC3
 
                 parms.SetAttributeValue("ambient", ambi_r + " " + ambi_g + " " + ambi_b);
                 parms.SetAttributeValue("diffuse", diff_r + " " + diff_g + " " + diff_b);
-                parms.SetAttributeValue("specular", r + " " + r + " " + r);
+                parms.SetAttributeValue("specular", shininess + " " + shininess + " " + shininess);
                 parms.SetAttributeValue("power", power);
                 // A runs from 0 to 100 as a transparency percent, so it is scaled to the range 0
                 // to 1 and written with the en-US format so the decimal separator is always a dot.
