@@ -38,9 +38,9 @@ namespace RevitPlugin
         {
             var vpcleansimplelist = new List<ViewportSimple>();
             var allVpIds = sheet.GetAllViewports().ToArray();
-            foreach (var _vpId in allVpIds)
+            foreach (var vpId in allVpIds)
             {
-                var vp = sheet.Document.GetElement(_vpId) as Viewport;
+                var vp = sheet.Document.GetElement(vpId) as Viewport;
                 if (vp == null) continue;
 
                 var viewportView = sheet.Document.GetElement(vp.ViewId) as View;
@@ -58,8 +58,7 @@ namespace RevitPlugin
             {
                 foreach (var vpcleansimple in vpcleansimplelist)
                 {
-                    var v = vpcleansimple;
-                    var o = v.Viewport.GetBoxOutline();
+                    var o = vpcleansimple.Viewport.GetBoxOutline();
                     // box, left lower, right upper corner
                     var diag = o.MaximumPoint - o.MinimumPoint;
                     // Squared diagonal of the box in sheet feet, used only for ordering. A 2 by 1
@@ -183,8 +182,8 @@ namespace RevitPlugin
                 var outline = vp.GetBoxOutline();
                 // Convert box to match viewbox size of target view i.e. perspective/uniformly zoomed out so all points of the view are within,
                 // which it isn't by default (oddly)
-                var min = new UV(outline.MinimumPoint.X * 0.3048 + 0.003048, outline.MinimumPoint.Y * 0.3048 + 0.003048);
-                var max = new UV(outline.MaximumPoint.X * 0.3048 - 0.003048, outline.MaximumPoint.Y * 0.3048 - 0.003048);
+                var min = new UV(outline.MinimumPoint.X * MathUtils.FeetToMeter + 0.003048, outline.MinimumPoint.Y * MathUtils.FeetToMeter + 0.003048);
+                var max = new UV(outline.MaximumPoint.X * MathUtils.FeetToMeter - 0.003048, outline.MaximumPoint.Y * MathUtils.FeetToMeter - 0.003048);
 
                 // view.Outline is in paper units, and multiplying by Scale gives the model extent.
                 // For example, 0.2 m of paper at scale 100 covers 20 m.
@@ -299,7 +298,7 @@ namespace RevitPlugin
             var bb = MathUtils.ToMeter(sheet.Outline); // no point, no transform
             var size = bb.Max - bb.Min;
             // Longer sheet side in meters, which sets the paper format below.
-            var s = Math.Max(size.U, size.V);
+            var longerSide = Math.Max(size.U, size.V);
 
             // copied from Sheet panel for DBE docs
             var collector = new FilteredElementCollector(doc, sheet.Id).OfCategory(BuiltInCategory.OST_TitleBlocks).OfClass(typeof(FamilyInstance));
@@ -364,12 +363,12 @@ namespace RevitPlugin
 
             // Later checks override earlier ones. Rounding shifts the limits: a 0.841 m side
             // rounds to 0.84 and stays E1, 0.85 m gives E0, and 0.5944 m stays Custom.
-            if (Math.Round(s, 3) > 0.594)
+            if (Math.Round(longerSide, 3) > 0.594)
             {
                 dwfxoptions.PaperFormat = ExportPaperFormat.E1;
             }
 
-            if (Math.Round(s, 2) > 0.84)
+            if (Math.Round(longerSide, 2) > 0.84)
             {
                 dwfxoptions.PaperFormat = ExportPaperFormat.E0;
             }
