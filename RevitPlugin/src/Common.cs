@@ -16,8 +16,7 @@ namespace RevitPlugin {
             }
 
             string file = resources.First();
-            Stream s = assembly.GetManifestResourceStream(file);
-            return s;
+            return assembly.GetManifestResourceStream(file);
         }
 
         public static ImageSource GetEmbeddedImage(Assembly assembly, string embeddedfile) {

@@ -165,11 +165,11 @@ namespace RevitPlugin {
             if (origins.Count != 2 || origins[0] == origins[1]) {
                 return null;
             }
-            double treshold = 0.000010; // compare value
+            double threshold = 0.000010; // compare value
 
             // All radii must be within 1e-5 m of the first one, and at least one cylindrical face
             // is required.
-            if (radii.Count == 0 || !radii.Aggregate(true, (acc, next) => acc && System.Math.Abs(radii[0] - next) < treshold)) {
+            if (radii.Count == 0 || !radii.Aggregate(true, (acc, next) => acc && System.Math.Abs(radii[0] - next) < threshold)) {
                 return null;
             }
             

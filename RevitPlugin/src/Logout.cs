@@ -9,11 +9,9 @@ namespace RevitPlugin {
     public class Logout : IExternalCommand {
         public Result Execute(ExternalCommandData cmdData, ref string msg, ElementSet elems) {
             // Always reports success; any exception from Logout propagates to Revit.
-            Result result = Result.Succeeded;
-
             UserLogin.Logout();
 
-            return result;
+            return Result.Succeeded;
         }
     }
 }

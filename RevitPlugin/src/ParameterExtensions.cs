@@ -16,7 +16,7 @@ namespace RevitPlugin
             if (parameters == null || parameters.IsEmpty)
                 return null;
 
-            return parameters.Cast<Parameter>().Select(p => p).OrderByDescending(selector).ToList();
+            return parameters.Cast<Parameter>().OrderByDescending(selector).ToList();
         }
     }
 }
