@@ -779,10 +779,10 @@ namespace RevitPlugin
         {
             if (salt == null) return uniqueid;
 
-            byte[] bufferascii = Encoding.UTF8.GetBytes(uniqueid);
-            var buffer = new byte[salt.Length + bufferascii.Length];
+            byte[] idBytes = Encoding.UTF8.GetBytes(uniqueid);
+            var buffer = new byte[salt.Length + idBytes.Length];
             salt.CopyTo(buffer, 0);
-            bufferascii.CopyTo(buffer, salt.Length);
+            idBytes.CopyTo(buffer, salt.Length);
             var hash = md5.ComputeHash(buffer);
 
             return Convert.ToBase64String(hash).TrimEnd(new char[] { '=' });
