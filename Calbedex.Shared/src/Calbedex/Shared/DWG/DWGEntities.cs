@@ -288,27 +288,27 @@ namespace Calbedex.Shared.DWG
             public static new Mesh Parse(string[] tokens)
             {
                 Mesh m = new Mesh(int.Parse(tokens[1]), int.Parse(tokens[2]), double.Parse(tokens[3], Globals.nfi), int.Parse(tokens[4]));
-                int c = 5;
-                int c2 = 6;
-                int c1 = int.Parse(tokens[c]);
-                int c22 = int.Parse(tokens[c2]);
-                for (int i = 0; i < c1; i++)
-                    m.Vertices.Add(new Double2(double.Parse(tokens[c + 2 + i * 2], Globals.nfi), double.Parse(tokens[c + 3 + i * 2], Globals.nfi)));
+                int vertexCountToken = 5;
+                int dataCountToken = 6;
+                int vertexCount = int.Parse(tokens[vertexCountToken]);
+                int dataCount = int.Parse(tokens[dataCountToken]);
+                for (int i = 0; i < vertexCount; i++)
+                    m.Vertices.Add(new Double2(double.Parse(tokens[vertexCountToken + 2 + i * 2], Globals.nfi), double.Parse(tokens[vertexCountToken + 3 + i * 2], Globals.nfi)));
 
-                // Polygon data starts after the two count tokens and the c1 coordinate pairs. For
-                // example, with c1 = 4 it starts at token 6 + 1 + 8 = 15. c22 counts the data
-                // tokens, headers included.
-                int pos = 0, dstart = c2 + 1 + c1 * 2;
+                // Polygon data starts after the two count tokens and the vertexCount coordinate
+                // pairs. For example, with vertexCount = 4 it starts at token 6 + 1 + 8 = 15.
+                // dataCount counts the data tokens, headers included.
+                int pos = 0, dstart = dataCountToken + 1 + vertexCount * 2;
 
                 var polygon = new List<List<Double2>>() { new List<Double2>() };
 
-                while (c22 > pos)
+                while (dataCount > pos)
                 {
                     // The record header is a vertex count. Its sign is ignored, and a count of
                     // exactly 3 is stored directly as one triangle without tessellation.
-                    int drectype = int.Parse(tokens[dstart + pos++]);
-                    drectype = Math.Abs(drectype);
-                    if (drectype == 3)
+                    int recordVertexCount = int.Parse(tokens[dstart + pos++]);
+                    recordVertexCount = Math.Abs(recordVertexCount);
+                    if (recordVertexCount == 3)
                     {
                         m.Triangles.Add(int.Parse(tokens[dstart + pos++]));
                         m.Triangles.Add(int.Parse(tokens[dstart + pos++]));
@@ -319,20 +319,20 @@ namespace Calbedex.Shared.DWG
                         // The single polygon list is reused for every record, so it is cleared
                         // first to stop the previous record's points leaking in.
                         polygon[0].Clear();
-                        var t = new int[drectype];
-                        for (int i = 0; i < drectype; i++)
+                        var vertexIndices = new int[recordVertexCount];
+                        for (int i = 0; i < recordVertexCount; i++)
                         {
-                            t[i] = int.Parse(tokens[dstart + pos++]);
-                            polygon[0].Add(m.Vertices[t[i]]);
+                            vertexIndices[i] = int.Parse(tokens[dstart + pos++]);
+                            polygon[0].Add(m.Vertices[vertexIndices[i]]);
                         }
 
                         // Each polygon record is triangulated on its own. The returned indices
-                        // point into the local polygon list, so t maps them back to mesh vertex
-                        // indices.
+                        // point into the local polygon list, so vertexIndices maps them back to mesh
+                        // vertex indices.
                         var tris = Mesher2DLibTess.Triangulate(polygon, LibTessDotNet.WindingRule.EvenOdd);
 
                         foreach (var e in tris)
-                            m.Triangles.Add(t[e]);
+                            m.Triangles.Add(vertexIndices[e]);
                     }
 
                 }
