@@ -99,14 +99,14 @@ namespace Calbedex.Shared.DWG
                 int p = line.IndexOf(":") + 1;
                 // Any nonzero token becomes Center and zero becomes Left, so Right is never
                 // produced by this parser.
-                int align = int.Parse(tokens[5]) != 0 ? (int)Alignment.Center : (int)Alignment.Left;
+                Alignment align = int.Parse(tokens[5]) != 0 ? Alignment.Center : Alignment.Left;
                 string mtext = DecodeText(line.Substring(p));
 
                 return new Text(
                       new Double2(double.Parse(tokens[1], Globals.nfi), double.Parse(tokens[2], Globals.nfi)),
                       float.Parse(tokens[3], Globals.nfi),
                       float.Parse(tokens[4], Globals.nfi),
-                      (Alignment)align, int.Parse(tokens[6]), mtext, int.Parse(tokens[7]), font);
+                      align, int.Parse(tokens[6]), mtext, int.Parse(tokens[7]), font);
             }
 
             public override XElement WriteXml(bool addLayer)
@@ -285,7 +285,7 @@ namespace Calbedex.Shared.DWG
             /// The token layout is: type, line colour, fill colour, line width, layer, vertex
             /// count, data token count, vertex coordinates, then polygon records.
             /// </summary>
-            public static new Mesh Parse(string[] tokens)
+            public static Mesh Parse(string[] tokens)
             {
                 Mesh m = new Mesh(int.Parse(tokens[1]), int.Parse(tokens[2]), double.Parse(tokens[3], Globals.nfi), int.Parse(tokens[4]));
                 int vertexCountToken = 5;
@@ -510,9 +510,9 @@ namespace Calbedex.Shared.DWG
             /// Endpoint
             /// </summary>
             public Double2 pos;
-            public EndPoint(Double2 a)
+            public EndPoint(Double2 pos)
             {
-                this.pos = a;
+                this.pos = pos;
             }
 
             public override String ToString()
@@ -561,11 +561,11 @@ namespace Calbedex.Shared.DWG
             public Double2 o; // origin
             public Double2 x; // x-axis
             public Double2 y; // y-axis
-            public UCS(Double2 ot, Double2 xt, Double2 yt)
+            public UCS(Double2 origin, Double2 xAxis, Double2 yAxis)
             {
-                this.o = ot;
-                this.x = xt;
-                this.y = yt;
+                this.o = origin;
+                this.x = xAxis;
+                this.y = yAxis;
             }
 
             public override String ToString()
@@ -598,7 +598,7 @@ namespace Calbedex.Shared.DWG
             }
 
 
-            public static new UCS Parse(String[] tokens)
+            public static UCS Parse(String[] tokens)
             {
                 return new UCS(
                       new Double2(double.Parse(tokens[1], Globals.nfi), double.Parse(tokens[2], Globals.nfi)),
