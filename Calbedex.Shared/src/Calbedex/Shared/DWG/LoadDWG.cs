@@ -78,12 +78,12 @@ namespace Calbedex.Shared.DWG
             if (bounds.Size.X / bounds.Size.Y > 1)
             {
                 width = 32;
-                height = Math.Min(32, Math.Max(1, (int)(((float)32 / bounds.Size.X) * bounds.Size.Y)));
+                height = Math.Min(32, Math.Max(1, (int)((32 / bounds.Size.X) * bounds.Size.Y)));
             }
             else
             {
                 height = 32;
-                width = Math.Min(32, Math.Max(1, (int)(((float)32 / bounds.Size.Y) * bounds.Size.X)));
+                width = Math.Min(32, Math.Max(1, (int)((32 / bounds.Size.Y) * bounds.Size.X)));
             }
             var distribution = new float[width, height];
             foreach (var element in list)
@@ -108,7 +108,7 @@ namespace Calbedex.Shared.DWG
             }
             var area = width * height;
             var numempty = 0f;
-            var rl = new List<DWGElement>();
+            var denseElements = new List<DWGElement>();
             bool hasDense = false;
             for (int x = 0; x < width; x++)
             {
@@ -127,14 +127,14 @@ namespace Calbedex.Shared.DWG
                             AABS bound = new AABS();
                             element.UpdateBS(bound);
                             if (Math.Abs(center.X - bound.Center.X) < limit.X && Math.Abs(center.Y - bound.Center.Y) < limit.Y)
-                                rl.Add(element);
+                                denseElements.Add(element);
                         }
                         hasDense = true;
                     }
                 }
             }
             if (numempty / area > 0.9 && hasDense)
-                return rl;
+                return denseElements;
 
             return list;
         }
@@ -187,16 +187,16 @@ namespace Calbedex.Shared.DWG
                     var points = new List<Double2>();
                     var indexes = new List<int>();
                     ell.AddLines(ref points, ref indexes, null);
-                    bool parse = points.Count > 0;
+                    bool allInside = points.Count > 0;
                     foreach (var point in points)
                     {
                         if (!cullBox.Contains(point))
                         {
-                            parse = false;
+                            allInside = false;
                             break;
                         }
                     }
-                    if (parse)
+                    if (allInside)
                         culledGeometry.Add(ell);
                 }
                 else if (element is Mesh)
@@ -237,7 +237,7 @@ namespace Calbedex.Shared.DWG
         /// <param name="arguments">External command line arguments</param>
         public static List<DWGElement> GetDWGData(string fileName, bool includepoints, bool ignoreUnitScaling, bool getPolylines, bool vectorized, Dictionary<string, string[]> arguments)
         {
-            var layers = new List<DWGLayer>();
+            List<DWGLayer> layers;
 
             return GetDWGData(fileName, includepoints, ignoreUnitScaling, false, out layers, getPolylines, vectorized, arguments);
         }
@@ -274,7 +274,7 @@ namespace Calbedex.Shared.DWG
                 _instream = DWGLoaderWrapper.LoadVectorizedGeometry(fileName, includeAllLayers, false, simplifycurves, false);
             else
             {
-                _instream = (DWGLoaderWrapper.LoadGeometry(fileName, includeAllLayers ? 1 : 0));
+                _instream = DWGLoaderWrapper.LoadGeometry(fileName, includeAllLayers ? 1 : 0);
             }
 
             
@@ -355,10 +355,10 @@ namespace Calbedex.Shared.DWG
                                 break;
                             case "Text":
                                 {
-                                    string ff = null;
+                                    string fontName = null;
                                     if (pdf)
-                                        ff = fonts[int.Parse(tokens[8])];
-                                    Text txt = Text.Parse(tokens, line, ff);
+                                        fontName = fonts[int.Parse(tokens[8])];
+                                    Text txt = Text.Parse(tokens, line, fontName);
                                     if (!Inside(min, max, txt.pos))
                                         break;
                                     drawlist.Add(txt);
