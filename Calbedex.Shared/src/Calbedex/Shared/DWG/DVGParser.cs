@@ -16,7 +16,7 @@ namespace Calbedex.Shared.DWG
         /// id. Top-level non-layer elements must carry a numeric "layer" attribute. Returns null
         /// when dvg is null, with layers left empty.
         /// </summary>
-        internal static List<DWGElement> GetDVGData(XElement dvg, out List<DWGLayer> layers, Dictionary<string, string[]> arguments, Func<string, bool> ElementTypeMatcher = null)
+        internal static List<DWGElement> GetDVGData(XElement dvg, out List<DWGLayer> layers, Dictionary<string, string[]> arguments, Func<string, bool> elementTypeMatcher = null)
         {
             List<DWGElement> elements = new List<DWGElement>();
             layers = new List<DWGLayer>();
@@ -24,25 +24,24 @@ namespace Calbedex.Shared.DWG
             if (dvg == null)
                 return null;
 
-            var graphics = dvg;
-            foreach (var descendant in graphics.Elements())
+            foreach (var child in dvg.Elements())
             {
-                if (descendant.NodeType == XmlNodeType.Element)
+                if (child.NodeType == XmlNodeType.Element)
                 {
-                    if (descendant.Name == "Layer")
+                    if (child.Name == "Layer")
                     {
                         var layer = new DWGLayer();
                         layer.id = layers.Count();
-                        layer.name = descendant.Attribute("name").Value;
-                        layer.off = Boolean.Parse(descendant.Attribute("off").Value);
+                        layer.name = child.Attribute("name").Value;
+                        layer.off = Boolean.Parse(child.Attribute("off").Value);
                         layers.Add(layer);
                         // Descendants, not Elements, so elements nested at any depth inside a
                         // layer are collected.
-                        var elementsInLayer = descendant.Descendants().ToList();
+                        var elementsInLayer = child.Descendants().ToList();
 
                         foreach (var el in elementsInLayer)
                         {
-                            if (ElementTypeMatcher == null || ElementTypeMatcher(el.Name.LocalName))
+                            if (elementTypeMatcher == null || elementTypeMatcher(el.Name.LocalName))
                             {
                                 // ReadXmlNode may return null; those nodes are dropped.
                                 var newObject = DWGElement.ReadXmlNode(el, layer.id);
@@ -53,10 +52,10 @@ namespace Calbedex.Shared.DWG
                     }
                     else
                     {
-                        if (ElementTypeMatcher == null || ElementTypeMatcher(descendant.Name.LocalName))
+                        if (elementTypeMatcher == null || elementTypeMatcher(child.Name.LocalName))
                         {
-                            var layerID = Int32.Parse(descendant.Attribute("layer").Value);
-                            var newObject = DWGElement.ReadXmlNode(descendant, layerID);
+                            var layerID = Int32.Parse(child.Attribute("layer").Value);
+                            var newObject = DWGElement.ReadXmlNode(child, layerID);
                             if (newObject != null)
                                 elements.Add(newObject);
                         }
@@ -103,18 +102,18 @@ namespace Calbedex.Shared.DWG
                 int pos = content.IndexOf("txt=\"", from, StringComparison.Ordinal);
                 while (pos != -1)
                 {
-                    int endIdx = pos + "txt=\"".Length;
-                    sb.Append(content, from, endIdx - from);
-                    int nextEqOr = content.IndexOf("\" />", endIdx, StringComparison.Ordinal);
+                    int valueStart = pos + "txt=\"".Length;
+                    sb.Append(content, from, valueStart - from);
+                    int valueEnd = content.IndexOf("\" />", valueStart, StringComparison.Ordinal);
                     // A value with no "\" />" after it is left as it stands.
-                    if (nextEqOr == -1)
-                        nextEqOr = endIdx;
-                    string value = content.Substring(endIdx, nextEqOr - endIdx).Replace("\"", string.Empty);
+                    if (valueEnd == -1)
+                        valueEnd = valueStart;
+                    string value = content.Substring(valueStart, valueEnd - valueStart).Replace("\"", string.Empty);
                     value = value.Replace("<", string.Empty);
                     value = value.Replace(">", string.Empty);
                     sb.Append(value);
                     // Copying resumes at the closing quote, which keeps the attribute closed.
-                    from = nextEqOr;
+                    from = valueEnd;
                     pos = content.IndexOf("txt=\"", from, StringComparison.Ordinal);
                 }
                 sb.Append(content, from, content.Length - from);
@@ -124,8 +123,7 @@ namespace Calbedex.Shared.DWG
                 }
             }
 
-            var convertedDvg = GetDVGData(dvg, out layers, arguments);
-            return convertedDvg;
+            return GetDVGData(dvg, out layers, arguments);
         }
     }
 }
