@@ -237,11 +237,11 @@ namespace Calbedex.Shared.DWG
             double yMeters = Math.Abs(aabb.Max.Y - aabb.Min.Y);
             double xMeters = Math.Abs(aabb.Max.X - aabb.Min.X);
 
-            double Pxheight = Math.Sqrt(pxheight * pxheight + pxwidth * pxwidth);
-            double Ymeter = Math.Sqrt(yMeters * yMeters + xMeters * xMeters) / 0.0254;
+            double diagonalPixels = Math.Sqrt(pxheight * pxheight + pxwidth * pxwidth);
+            double diagonalInches = Math.Sqrt(yMeters * yMeters + xMeters * xMeters) / 0.0254;
 
 
-            return Pxheight / Ymeter;
+            return diagonalPixels / diagonalInches;
         }
 
         protected static string GetUnpackedPath(string fileName)
@@ -423,9 +423,9 @@ namespace Calbedex.Shared.DWG
             reader.Close();
 
 
-            foreach (var x in fonts.Values)
+            foreach (var font in fonts.Values)
             {
-                res.Add(new Elements.Font(x.FamilyName, x.TTFFile));
+                res.Add(new Elements.Font(font.FamilyName, font.TTFFile));
             }
             if(streamingGraphicsPath != null)
             {
@@ -762,8 +762,7 @@ namespace Calbedex.Shared.DWG
                 {
                     continue;
                 }
-                string EltName = reader.Name;
-                switch (EltName)
+                switch (reader.Name)
                 {
                     case "Instance":
                         {
@@ -805,7 +804,7 @@ namespace Calbedex.Shared.DWG
             return od;
         }
 
-        static Dictionary<string, string> ParseObjectPropeties(XmlReader reader)
+        static Dictionary<string, string> ParseObjectProperties(XmlReader reader)
         {
             Dictionary<string, string> PropDic = new Dictionary<string, string>();
 
@@ -892,11 +891,11 @@ namespace Calbedex.Shared.DWG
                 
                 // check if minimum
                 double minPen = Double.MaxValue;
-                foreach( var ixz in xps )
+                foreach( var xpsElement in xps )
                 {
-                    if( ixz is XpsDataParser.XpsPath )
+                    if( xpsElement is XpsDataParser.XpsPath )
                     {
-                        var sw = ((XpsDataParser.XpsPath)ixz).StrokeWidth;
+                        var sw = ((XpsDataParser.XpsPath)xpsElement).StrokeWidth;
                         if(sw.HasValue && sw.Value < minPen )
                         {
                             minPen = sw.Value;
