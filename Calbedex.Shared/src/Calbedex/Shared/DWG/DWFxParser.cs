@@ -1026,12 +1026,11 @@ namespace Calbedex.Shared.DWG
 
         public static byte[] ResizeImage(byte[] original, int width, int height, ImageFormat format)
         {
-            byte[] output = null;
             ImageConverter _imageConverter = new ImageConverter();
             using (System.Drawing.Image image = (System.Drawing.Image)_imageConverter.ConvertFrom(original))
             {
-                double ratioX = (double)width / (double)image.Width;
-                double ratioY = (double)height / (double)image.Height;
+                double ratioX = (double)width / image.Width;
+                double ratioY = (double)height / image.Height;
                 double ratio = Math.Min(ratioX, ratioY);
 
 
@@ -1047,8 +1046,7 @@ namespace Calbedex.Shared.DWG
                         using (var ms = new MemoryStream())
                         {
                             newImage.Save(ms, format);
-                            output = ms.ToArray();
-                            return output;
+                            return ms.ToArray();
                         }
                     }
                 }
