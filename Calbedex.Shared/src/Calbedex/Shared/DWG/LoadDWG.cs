@@ -185,8 +185,8 @@ namespace Calbedex.Shared.DWG
                 {
                     var ell = element as EllipticArc;
                     var points = new List<Double2>();
-                    var indexes = new List<int>();
-                    ell.AddLines(ref points, ref indexes, null);
+                    var colors = new List<int>();
+                    ell.AddLines(ref points, ref colors, null);
                     bool allInside = points.Count > 0;
                     foreach (var point in points)
                     {
@@ -368,8 +368,8 @@ namespace Calbedex.Shared.DWG
                                 {
                                     EllipticArc ell = EllipticArc.Parse(tokens);
                                     var points = new List<Double2>();
-                                    var indexes = new List<int>();
-                                    ell.AddLines(ref points, ref indexes, null);
+                                    var colors = new List<int>();
+                                    ell.AddLines(ref points, ref colors, null);
                                     foreach (var point in points)
                                     {
                                         if (Inside(min, max, point))
@@ -391,8 +391,8 @@ namespace Calbedex.Shared.DWG
                                 {
                                 var curve = CubicBezier.Parse(tokens);
                                 var points = new List<Double2>();
-                                var indexes = new List<int>();
-                                curve.AddLines(ref points, ref indexes, null);
+                                var colors = new List<int>();
+                                curve.AddLines(ref points, ref colors, null);
                                 foreach (var point in points)
                                 {
                                     if (Inside(min, max, point))
