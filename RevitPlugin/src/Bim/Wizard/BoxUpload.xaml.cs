@@ -1794,10 +1794,8 @@ namespace RevitPlugin.Bim.Wizard
 
 			public static DataGridColumn TextPropertyColumn(BoxCADColumn columnData, int propertyIndex, RoutedEventHandler loadedEventHandler, SelectionChangedEventHandler eventHandler)
 			{
-				// The local names are swapped: drawingFileTypeID is true for Model and
-				// modelFileTypeID for Drawing. The visibility branches below depend on this.
-				var drawingFileTypeID = columnData.Types.Contains(AssetTypeEnum.Model);
-				var modelFileTypeID = columnData.Types.Contains(AssetTypeEnum.Drawing);
+				var forModels = columnData.Types.Contains(AssetTypeEnum.Model);
+				var forDrawings = columnData.Types.Contains(AssetTypeEnum.Drawing);
 
 				var boxColumn = new DataGridTemplateColumn
 				{
@@ -1842,9 +1840,9 @@ namespace RevitPlugin.Bim.Wizard
 				textBoxStyle.Triggers.Add(textBoxStyle_DataTrigger2);
 				textBox_Factory.SetValue(StyleProperty, textBoxStyle);
 
-				if (modelFileTypeID && drawingFileTypeID) { textBox_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
-				else if (modelFileTypeID) { textBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
-				else if (drawingFileTypeID) { textBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				if (forDrawings && forModels) { textBox_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
+				else if (forDrawings) { textBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				else if (forModels) { textBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
 				else { textBox_Factory.SetValue(VisibilityProperty, Visibility.Hidden); }
 
 				template.VisualTree = textBox_Factory;
@@ -1854,8 +1852,8 @@ namespace RevitPlugin.Bim.Wizard
 
 			public static DataGridColumn DateDataGridColumnPropertyColumn(BoxCADColumn columnData, int propertyIndex, RoutedEventHandler loadedEventHandler, SelectionChangedEventHandler eventHandler)
 			{
-				var drawingFileTypeID = columnData.Types.Contains(AssetTypeEnum.Model);
-				var modelFileTypeID = columnData.Types.Contains(AssetTypeEnum.Drawing);
+				var forModels = columnData.Types.Contains(AssetTypeEnum.Model);
+				var forDrawings = columnData.Types.Contains(AssetTypeEnum.Drawing);
 
 				var boxColumn = new DataGridTemplateColumn
 				{
@@ -1905,9 +1903,9 @@ namespace RevitPlugin.Bim.Wizard
 				dataPickerStyle.Triggers.Add(dataPickerStyle_MultiDataTrigger3);
 				dataPicker_Factory.SetValue(StyleProperty, dataPickerStyle);
 
-				if (modelFileTypeID && drawingFileTypeID) { dataPicker_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
-				else if (modelFileTypeID) { dataPicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
-				else if (drawingFileTypeID) { dataPicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				if (forDrawings && forModels) { dataPicker_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
+				else if (forDrawings) { dataPicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				else if (forModels) { dataPicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
 				else { dataPicker_Factory.SetValue(VisibilityProperty, Visibility.Hidden); }
 
 				template.VisualTree = dataPicker_Factory;
@@ -1918,8 +1916,8 @@ namespace RevitPlugin.Bim.Wizard
 
 			public static DataGridColumn EnumPropertyColumn(BoxCADColumn columnData, int propertyIndex, RoutedEventHandler loadedEventHandler, SelectionChangedEventHandler eventHandler)
 			{
-				var drawingFileTypeID = columnData.Types.Contains(AssetTypeEnum.Model);
-				var modelFileTypeID = columnData.Types.Contains(AssetTypeEnum.Drawing);
+				var forModels = columnData.Types.Contains(AssetTypeEnum.Model);
+				var forDrawings = columnData.Types.Contains(AssetTypeEnum.Drawing);
 
 				var boxColumn = new DataGridTemplateColumn
 				{
@@ -1945,9 +1943,9 @@ namespace RevitPlugin.Bim.Wizard
 				comboBox_Factory.SetBinding(IsEnabledProperty, new Binding { Path = readOnlybinding, Converter = new BoolInvertConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
 				comboBox_Factory.SetValue(VerticalContentAlignmentProperty, VerticalAlignment.Center);
 
-				if (modelFileTypeID && drawingFileTypeID) { comboBox_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
-				else if (modelFileTypeID) { comboBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
-				else if (drawingFileTypeID) { comboBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				if (forDrawings && forModels) { comboBox_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
+				else if (forDrawings) { comboBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				else if (forModels) { comboBox_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
 				else { comboBox_Factory.SetValue(VisibilityProperty, Visibility.Hidden); }
 
 				template.VisualTree = comboBox_Factory;
