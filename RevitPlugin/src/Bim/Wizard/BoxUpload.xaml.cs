@@ -88,8 +88,8 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					var views = Context.Options.Views;
 					var sheets = Context.Options.Sheets;
-					var i3dView = Context.Options.Export3D;
-					if (!views.Any(v => v.Operation != (PublishingOptions.SheetSelectionObject.UpdateOperation.Delete)) && !sheets.Any(s => s.Operation != (PublishingOptions.SheetSelectionObject.UpdateOperation.Delete)) && !i3dView)
+					var export3D = Context.Options.Export3D;
+					if (!views.Any(v => v.Operation != (PublishingOptions.SheetSelectionObject.UpdateOperation.Delete)) && !sheets.Any(s => s.Operation != (PublishingOptions.SheetSelectionObject.UpdateOperation.Delete)) && !export3D)
 					{
 						return true;
 					}
@@ -745,7 +745,7 @@ namespace RevitPlugin.Bim.Wizard
 					// These fixed entries come first, so their indices 0 to 5 are the selection
 					// codes used by ComboBox_SelectionChanged: 0 user input, 1 revert, 2 to 5 the
 					// name/number formats. Parameter names start at index 6.
-					List<string> ComboBoxItemsSlash1 = new List<string>()
+					List<string> fileNameItems = new List<string>()
 					{
 						"[User Input]",
 						"<Revert...>",
@@ -754,21 +754,21 @@ namespace RevitPlugin.Bim.Wizard
 						"[Number - Name]",
 						"[Name - Number]",
 					};
-					ComboBoxItemsSlash1.AddRange(ComboBoxItems);
-					this.ComboBoxItems = ComboBoxItemsSlash1;
+					fileNameItems.AddRange(ComboBoxItems);
+					this.ComboBoxItems = fileNameItems;
 
-					List<string> ComboBoxItemsSlash2 = new List<string>()
+					List<string> propertyItems = new List<string>()
 					{
 						"[User Input]",
 						"<Revert...>",
 					};
-					ComboBoxItemsSlash2.AddRange(ComboBoxItems);
-					this.ComboBoxItems2 = ComboBoxItemsSlash2;
+					propertyItems.AddRange(ComboBoxItems);
+					this.ComboBoxItems2 = propertyItems;
 				});
 
 				var elements = new List<ListElement>();
 
-				var eez = new List<KeyValueStringString>();
+				var drawingNames = new List<KeyValueStringString>();
 				DUIDtoFEID.Clear();
 				foreach (PublishingOptions.SheetSelectionObject sheet in Options.Sheets.Concat(Options.Views))
 				{
@@ -777,7 +777,7 @@ namespace RevitPlugin.Bim.Wizard
 					if (sheet.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.New ||
 						sheet.Operation == PublishingOptions.SheetSelectionObject.UpdateOperation.Update)
 					{						
-						eez.Add(new KeyValueStringString
+						drawingNames.Add(new KeyValueStringString
 						{
 							Key = sheet.DrawingUniqueID,
 							Value = SheetConfiguration.GetCalbedexName(sheet.Name, sheet.SheetNumber, Options.NameFormatIndex)
@@ -785,22 +785,22 @@ namespace RevitPlugin.Bim.Wizard
 					}
 				}
 
-				var m = eez.ToDictionary(x => x.Key, x => x.Value);
+				var drawingNameByID = drawingNames.ToDictionary(x => x.Key, x => x.Value);
 
 				// Base name for the model row: the Revit file name without ".rvt", followed by "_"
 				// and the 3D view name with any "<...>" part removed, or followed by "_{no3D}".
 				// For example, "Tower.rvt" with view "{3D} <Default>" gives "Tower_{3D}".
-				var luz = Path.GetFileName(RevitFilePathName).Replace(".rvt", "");
+				var modelTitle = Path.GetFileName(RevitFilePathName).Replace(".rvt", "");
 
 				if (!String.IsNullOrWhiteSpace(Options.View3DName))
 				{
 					var reg = @"\<.*\>";
 					var view3dName = Regex.Replace(Options.View3DName, reg, "").Trim();				
-					luz = luz + "_" + view3dName;
+					modelTitle = modelTitle + "_" + view3dName;
 				}
 				else
 				{
-					luz = luz + "_{no3D}";
+					modelTitle = modelTitle + "_{no3D}";
 				}
 
 				bool ok = true;
@@ -808,7 +808,7 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					// A zero BuildingModelID is sent as null.
 					var buildingModelID = Options.BuildingModelID != 0 ? Options.BuildingModelID : default(int?);
-					var uploadData = BoxService.GetUploadData2(eez, Options.Export3D, luz, buildingModelID, Options.BuildingBaseID);
+					var uploadData = BoxService.GetUploadData2(drawingNames, Options.Export3D, modelTitle, buildingModelID, Options.BuildingBaseID);
 					Folders = uploadData.Folders;
 					Columns = uploadData.Columns;
 					foreach (var f in uploadData.Files)
@@ -826,7 +826,7 @@ namespace RevitPlugin.Bim.Wizard
 						{
 							elements.Add(new ListElement
 							{
-								Title = luz,
+								Title = modelTitle,
 								FileName = f.Name,
 								BoxFileName = f.ExistingBoxName,
 								ExternalID = f.ExternalID,
@@ -849,7 +849,7 @@ namespace RevitPlugin.Bim.Wizard
 							// added or updated sheets; the catch below then disables Next.
 							elements.Add(new ListElement
 							{
-								Title = m[f.ExternalID],
+								Title = drawingNameByID[f.ExternalID],
 								FileName = f.Name,
 								BoxFileName = f.ExistingBoxName,
 								ExternalID = f.ExternalID,
@@ -1291,7 +1291,7 @@ namespace RevitPlugin.Bim.Wizard
 			if (Context.NextEnabled && e.AddedItems.Count > 0 && Context.ComboBoxSelectedIndex >= 0)
 			{
 				string[] tag = comboBox.Tag.ToString().Split('_');
-				int selectedComboBox = Convert.ToInt32(tag[0]);
+				int propertyIndex = Convert.ToInt32(tag[0]);
 				int dataType = Convert.ToInt32(tag[1]);
 				Regex pattern = new Regex("[/\\:*?\"<>|]");
 				List<string> restorePropertyList = new List<string>();
@@ -1301,7 +1301,7 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					foreach (ViewModel.ListElement eachListElement in Context.List)
 					{
-						restorePropertyList.Add(eachListElement.Properties[selectedComboBox].DisplayValue);
+						restorePropertyList.Add(eachListElement.Properties[propertyIndex].DisplayValue);
 					}
 				}
 				// Property combo boxes use ComboBoxItems2, which lacks the four name/number
@@ -1313,11 +1313,11 @@ namespace RevitPlugin.Bim.Wizard
 				}
 				if (Context.ComboBoxSelectedIndex == 0) //Custom input
 				{
-					if (selectedComboBox != -1)
+					if (propertyIndex != -1)
 					{
 						foreach (ViewModel.ListElement eachListElement in Context.List)
 						{
-							eachListElement.Properties[selectedComboBox].IsReadOnly = false;
+							eachListElement.Properties[propertyIndex].IsReadOnly = false;
 						}
 					}
 					else
@@ -1332,7 +1332,7 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					if (ItemsLoaded)
 					{
-						string headerString = (selectedComboBox == -1) ? "File Name" : Context.Properties[selectedComboBox].PropertyName;
+						string headerString = (propertyIndex == -1) ? "File Name" : Context.Properties[propertyIndex].PropertyName;
 						if (MessageBox.Show("Revert '" + headerString + "' to existing Box data?", "Revert...", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
 						{
 							RestoreOldData = true;
@@ -1344,24 +1344,24 @@ namespace RevitPlugin.Bim.Wizard
 							return;
 						}
 					}
-					if (selectedComboBox != -1)
+					if (propertyIndex != -1)
 					{
 						foreach (ViewModel.ListElement eachListElement in Context.List)
 						{
 							if (dataType == 1)
 							{
-								eachListElement.Properties[selectedComboBox].Date = eachListElement.Properties[selectedComboBox].BoxDate;
-								eachListElement.Properties[selectedComboBox].IsReadOnly = false;
+								eachListElement.Properties[propertyIndex].Date = eachListElement.Properties[propertyIndex].BoxDate;
+								eachListElement.Properties[propertyIndex].IsReadOnly = false;
 							}
 							else
 							{
-								if (eachListElement.Properties[selectedComboBox].BoxDisplayValue == null)
+								if (eachListElement.Properties[propertyIndex].BoxDisplayValue == null)
 								{
-									UpdateItemProperty(eachListElement, selectedComboBox, dataType, "", pattern, false);
+									UpdateItemProperty(eachListElement, propertyIndex, dataType, "", pattern, false);
 								}
 								else
 								{
-									UpdateItemProperty(eachListElement, selectedComboBox, dataType, eachListElement.Properties[selectedComboBox].BoxDisplayValue, pattern, false);
+									UpdateItemProperty(eachListElement, propertyIndex, dataType, eachListElement.Properties[propertyIndex].BoxDisplayValue, pattern, false);
 								}
 							}
 						}
@@ -1385,7 +1385,7 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					foreach (ViewModel.ListElement eachListElement in Context.List)
 					{
-						ClearItemProperty(eachListElement, selectedComboBox, dataType);
+						ClearItemProperty(eachListElement, propertyIndex, dataType);
 						var drawingNumber = "";
 						var drawingName = "";
 						// Retrieve the drawingNumber of the sheet
@@ -1407,7 +1407,7 @@ namespace RevitPlugin.Bim.Wizard
 						var parameterValue = GetCalbedexName(drawingName, drawingNumber, Context.ComboBoxSelectedIndex - 2);
 						if (!String.IsNullOrEmpty(parameterValue))
 						{
-							UpdateItemProperty(eachListElement, selectedComboBox, dataType, parameterValue, pattern, true);
+							UpdateItemProperty(eachListElement, propertyIndex, dataType, parameterValue, pattern, true);
 						}
 
 					}
@@ -1416,7 +1416,7 @@ namespace RevitPlugin.Bim.Wizard
 				{
 					foreach (ViewModel.ListElement eachListElement in Context.List)
 					{
-						ClearItemProperty(eachListElement, selectedComboBox, dataType);
+						ClearItemProperty(eachListElement, propertyIndex, dataType);
 						if (!eachListElement.ModelFile)
 						{
 							// The view parameter is read from the view whose UniqueId is the row's
@@ -1437,7 +1437,7 @@ namespace RevitPlugin.Bim.Wizard
 												Context.Options.Document);
 											if (parameterValue != null && parameterValue != "")
 											{
-												UpdateItemProperty(eachListElement, selectedComboBox, dataType, parameterValue, pattern, true);
+												UpdateItemProperty(eachListElement, propertyIndex, dataType, parameterValue, pattern, true);
 											}
 											break;
 										}
@@ -1454,7 +1454,7 @@ namespace RevitPlugin.Bim.Wizard
 								string parameterValue = parameterMap[Context.ComboBoxItems[Context.ComboBoxSelectedIndex]].AsString();
 								if (parameterValue != null && parameterValue != "")
 								{
-									UpdateItemProperty(eachListElement, selectedComboBox, dataType, parameterValue, pattern, true);
+									UpdateItemProperty(eachListElement, propertyIndex, dataType, parameterValue, pattern, true);
 								}
 							}
 						}
@@ -1468,7 +1468,7 @@ namespace RevitPlugin.Bim.Wizard
 					bool showError = false;
 					foreach (ViewModel.ListElement eachListElement in Context.List)
 					{
-						if (eachListElement.Properties[selectedComboBox].DisplayValue == null)
+						if (eachListElement.Properties[propertyIndex].DisplayValue == null)
 						{
 							showError = true;
 						}
@@ -1479,12 +1479,12 @@ namespace RevitPlugin.Bim.Wizard
 
 						if (ItemsLoaded)
 						{
-							if (MessageBox.Show("'" + selectedPropertyValue + "' did not correspond to a '" + Context.Properties[selectedComboBox].PropertyName + "' property for one or more files.\n\nProceed and edit the missing properties in '[User Input]'?", "Error getting property values from Revit.", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
+							if (MessageBox.Show("'" + selectedPropertyValue + "' did not correspond to a '" + Context.Properties[propertyIndex].PropertyName + "' property for one or more files.\n\nProceed and edit the missing properties in '[User Input]'?", "Error getting property values from Revit.", MessageBoxButton.OKCancel) != MessageBoxResult.OK)
 							{
 								int i = 0;
 								foreach (ViewModel.ListElement eachListElement in Context.List)
 								{
-									eachListElement.Properties[selectedComboBox].DisplayValue = restorePropertyList[i];
+									eachListElement.Properties[propertyIndex].DisplayValue = restorePropertyList[i];
 									i++;
 								}
 
@@ -1501,7 +1501,7 @@ namespace RevitPlugin.Bim.Wizard
 						{
 							comboBox.SelectedIndex = 0;
 							ErrorComboBoxes.Add(comboBox);
-							ErrorMessageOnLoad = ErrorMessageOnLoad + "'" + selectedPropertyValue + "' did not correspond to a '" + Context.Properties[selectedComboBox].PropertyName + "' property for one or more files.\n";
+							ErrorMessageOnLoad = ErrorMessageOnLoad + "'" + selectedPropertyValue + "' did not correspond to a '" + Context.Properties[propertyIndex].PropertyName + "' property for one or more files.\n";
 						}
 					}
 				}
@@ -1516,15 +1516,15 @@ namespace RevitPlugin.Bim.Wizard
 		/// Index -1 clears the file name. Otherwise it clears the property at that index, and the
 		/// Date too for date columns. The value becomes read-only until a new one is written.
 		/// </summary>
-		private void ClearItemProperty(ViewModel.ListElement item, int comboBox, int dataType)
+		private void ClearItemProperty(ViewModel.ListElement item, int propertyIndex, int dataType)
 		{
-			if (comboBox != -1)
+			if (propertyIndex != -1)
 			{
-				item.Properties[comboBox].DisplayValue = null;
-				item.Properties[comboBox].IsReadOnly = true;
+				item.Properties[propertyIndex].DisplayValue = null;
+				item.Properties[propertyIndex].IsReadOnly = true;
 				if (dataType == 1)
 				{
-					item.Properties[comboBox].Date = null;
+					item.Properties[propertyIndex].Date = null;
 				}
 			}
 			else
@@ -1539,16 +1539,16 @@ namespace RevitPlugin.Bim.Wizard
 		/// extension is added from the row kind. Dates must parse as "MM/dd/yy" and dropdown values
 		/// must be one of the allowed choices; otherwise the property stays as it was.
 		/// </summary>
-		private void UpdateItemProperty(ViewModel.ListElement item, int selectedComboBox, int dataType, string parameterValue, Regex pattern, bool readOnly)
+		private void UpdateItemProperty(ViewModel.ListElement item, int propertyIndex, int dataType, string parameterValue, Regex pattern, bool readOnly)
 		{
-			if (item.ModelFile && selectedComboBox == -1)
+			if (item.ModelFile && propertyIndex == -1)
 			{
 				parameterValue = pattern.Replace(parameterValue, "-");
 				item.FileName = parameterValue + ".daluxbim";
 				item.IsReadOnly = readOnly;
 				return;
 			}
-			else if (selectedComboBox == -1)
+			else if (propertyIndex == -1)
 			{
 				parameterValue = pattern.Replace(parameterValue, "-");
 				item.FileName = parameterValue + ".pdf";
@@ -1557,25 +1557,25 @@ namespace RevitPlugin.Bim.Wizard
 			} 
 			else if (dataType == 0)
 			{
-				item.Properties[selectedComboBox].DisplayValue = parameterValue;
-				item.Properties[selectedComboBox].IsReadOnly = readOnly;
+				item.Properties[propertyIndex].DisplayValue = parameterValue;
+				item.Properties[propertyIndex].IsReadOnly = readOnly;
 			}
 			else if (dataType == 1)
 			{
 				DateTime convertedDate;
 				if (DateTime.TryParseExact(parameterValue, "MM/dd/yy", CultureInfo.CurrentCulture, DateTimeStyles.None, out convertedDate))
 				{
-					item.Properties[selectedComboBox].Date = convertedDate;
-					item.Properties[selectedComboBox].IsReadOnly = readOnly;
+					item.Properties[propertyIndex].Date = convertedDate;
+					item.Properties[propertyIndex].IsReadOnly = readOnly;
 				}
 
 			}
 			else if (dataType == 2)
 			{
-				if (item.Properties[selectedComboBox].DropdownValues.Contains(parameterValue))
+				if (item.Properties[propertyIndex].DropdownValues.Contains(parameterValue))
 				{
-					item.Properties[selectedComboBox].DisplayValue = parameterValue;
-					item.Properties[selectedComboBox].IsReadOnly = readOnly;
+					item.Properties[propertyIndex].DisplayValue = parameterValue;
+					item.Properties[propertyIndex].IsReadOnly = readOnly;
 				}
 			}
 		}
