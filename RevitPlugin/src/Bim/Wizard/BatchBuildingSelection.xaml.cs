@@ -39,8 +39,7 @@ namespace RevitPlugin.Bim.Wizard
             // control is only being drawn.
             if (!DesignerProperties.GetIsInDesignMode(this))
             {
-                var ctx = new ViewModel();
-                DataContext = ctx;
+                DataContext = new ViewModel();
                 // Forwards readiness changes from the view model to this page's own ReadyChanged
                 // event, so listeners of the page see them.
                 Context.ReadyChanged += ContextReadyChanged;
@@ -90,9 +89,9 @@ namespace RevitPlugin.Bim.Wizard
             ThreadPool.QueueUserWorkItem(Context.UpdateInternalBuildingModels);
             if (Context.BuildingModels.Count > 0)
             {
-                var firstCOnnectedModel = Context.BuildingModels.OfType<BuildingSelection.ViewModel.ModelListItem>()
+                var firstConnectedModel = Context.BuildingModels.OfType<BuildingSelection.ViewModel.ModelListItem>()
                     .Where(m => m.Model?.ExternalID == Options?.Document.ProjectInformation.UniqueId).Select(m => m.Model).FirstOrDefault();
-                Context.AddListItem(Options.Document.PathName, firstCOnnectedModel);
+                Context.AddListItem(Options.Document.PathName, firstConnectedModel);
             }
 
         }

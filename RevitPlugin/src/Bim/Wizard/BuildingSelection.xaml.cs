@@ -25,8 +25,8 @@ namespace RevitPlugin.Bim.Wizard {
   public partial class BuildingSelection : UserControl, IPage {
     
     public PublishingOptions Options {
-      get { return ((ViewModel)this.Context).Options; }
-      set { ((ViewModel)this.Context).Options = value; }
+      get { return this.Context.Options; }
+      set { this.Context.Options = value; }
     }
 
     public string Title { get { return "Building Selection"; } }
@@ -35,15 +35,14 @@ namespace RevitPlugin.Bim.Wizard {
       InitializeComponent();
 
       if (!System.ComponentModel.DesignerProperties.GetIsInDesignMode(this)) {
-        var vm = new ViewModel();
-        this.DataContext = vm;
+        this.DataContext = new ViewModel();
         this.Context.ReadyChanged += ContextReadyChanged;
       }
     }
 
     public event VoidEventHandler CommitComplete;
     public event EventHandler ReadyChanged;
-    public bool NextEnabled { get { return ((ViewModel)this.Context).NextEnabled; } }
+    public bool NextEnabled { get { return this.Context.NextEnabled; } }
 
     void ContextReadyChanged(object sender, EventArgs e) {
       ReadyChanged?.Invoke(sender, e);
@@ -416,9 +415,9 @@ namespace RevitPlugin.Bim.Wizard {
         // The list is never empty here, since every path adds a placeholder or at least one site.
         var selectedSite = sites[0];
         if (exportSettings != null && exportSettings.SelectedSiteID != 0) {
-          foreach (var site0 in sites) {
-            if (site0 is ViewSite) {
-              var site = site0 as ViewSite;
+          foreach (var entry in sites) {
+            if (entry is ViewSite) {
+              var site = entry as ViewSite;
               if (site.ID == exportSettings.SelectedSiteID) {
                 selectedSite = site;
                 break;
@@ -427,16 +426,16 @@ namespace RevitPlugin.Bim.Wizard {
           }
         }
 
-        foreach (var site0 in sites) {
-          var site = site0 as ViewSite;
+        foreach (var entry in sites) {
+          var site = entry as ViewSite;
           if (site != null) {
             var sb = new System.Text.StringBuilder();
             foreach (var type in site.Applications.Distinct()) {
               if (sb.Length>0) sb.Append(", ");
               // Each site name gets a prefix of its distinct application types with display names,
               // for example "Calbedex Field, Calbedex Project: " followed by the name.
-              var type1 = type.ToString().Replace("CalbedexQA", "Calbedex Field").Replace("CalbedexBP", "Calbedex Project").Replace("CalbedexFreeBIM", "Calbedex BIM Viewer");
-              sb.Append(type1);
+              var typeName = type.ToString().Replace("CalbedexQA", "Calbedex Field").Replace("CalbedexBP", "Calbedex Project").Replace("CalbedexFreeBIM", "Calbedex BIM Viewer");
+              sb.Append(typeName);
             }
             if (sb.Length>0) site.Name = sb.ToString() + ": "+site.Name;
           }
@@ -573,7 +572,7 @@ namespace RevitPlugin.Bim.Wizard {
         if (list == null)
           items.Add(new ServerMessage("<server not responding>"));
         else {
-          var list2 = new List<BuildingSelection.ViewModel.ModelListItem>();
+          var models = new List<BuildingSelection.ViewModel.ModelListItem>();
           foreach (var item in list) {
             var model = new BuildingSelection.ViewModel.ModelListItem() {
               Model = item,
@@ -592,16 +591,16 @@ namespace RevitPlugin.Bim.Wizard {
 
             UpdateFileName(model, false);
 
-            list2.Add(model);
+            models.Add(model);
           }
-          if (list2.Count > 0) items.Add(new ServerMessage("<select>"));
+          if (models.Count > 0) items.Add(new ServerMessage("<select>"));
 
           // "<new file>" is offered only when no listed model already carries this document's file
           // name.
-          if (!list2.Any(c => c.FileName == Filename)) {
+          if (!models.Any(c => c.FileName == Filename)) {
             items.Add(new BuildingSelection.ViewModel.ModelListItem() { FileName = "<new file>", ModelName = null, Surroundings = false, Model = null });
           }
-          items.AddRange(list2);
+          items.AddRange(models);
         }
 
         // The fallback is entry 0, which may be "<select>", "<new file>" or the server
@@ -682,9 +681,9 @@ namespace RevitPlugin.Bim.Wizard {
         parent = VisualTreeHelper.GetParent(parent);
 
       // This cast assumes a real building is selected; a placeholder entry would throw here.
-      var buildingID = (int?)((ViewBuilding)((ViewModel)Context).SelectedBuilding).BuildingID;
+      var buildingID = (int?)((ViewBuilding)Context.SelectedBuilding).BuildingID;
       FormNewModel form;
-      var modelItem = ((ViewModel)Context).SelectedModelItem as ViewModel.ModelListItem;
+      var modelItem = Context.SelectedModelItem as ViewModel.ModelListItem;
       bool hasPhasing = false;
       if (modelItem != null && buildingID != null) {
         try {
