@@ -44,7 +44,7 @@ namespace RevitPlugin.Bim.Wizard
             }
         }
 
-        private void DisplayUpdated(object a, object b)
+        private void DisplayUpdated(object sender, object e)
         {
             ReadyChanged(null, null);
         }
