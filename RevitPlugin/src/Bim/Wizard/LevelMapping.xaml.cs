@@ -527,8 +527,7 @@ namespace RevitPlugin.Bim.Wizard
 				// stored for DefaultDrawingExternalID lookups to hit.
 				byte[] salt = Encoding.UTF8.GetBytes(Options.ExternalID);
 				Dictionary<int, ViewModel.ListElement> levels = new Dictionary<int, ViewModel.ListElement>();
-				Dispatcher odisp = (Dispatcher) odispatcher;
-				odisp.Invoke((System.Windows.Forms.MethodInvoker)delegate()
+				((Dispatcher)odispatcher).Invoke((System.Windows.Forms.MethodInvoker)delegate()
 				{
 					List<Autodesk.Revit.DB.View> views = new List<Autodesk.Revit.DB.View>();
 					if (Options.ExportViews)
@@ -556,17 +555,17 @@ namespace RevitPlugin.Bim.Wizard
 							// Elevations are rounded to 3 decimals in metres so keys from the
 							// model match keys from the server, e.g. 3.00049 m and 3.0004 m both
 							// become 3.0; like the rows' elevations they include the shared origin.
-							var tmp = Math.Round(MathUtils.ToMeter(v.GenLevel.ProjectElevation) + Options.SharedOrigin.Y,3);
-							if(DefaultDrawingList.ContainsKey(Math.Round(tmp, 3)) == false)
+							var planElevation = Math.Round(MathUtils.ToMeter(v.GenLevel.ProjectElevation) + Options.SharedOrigin.Y,3);
+							if(DefaultDrawingList.ContainsKey(Math.Round(planElevation, 3)) == false)
 							{
-								DefaultDrawingList[tmp] = new List<DefaultDrawingElement>{ levelcut };
+								DefaultDrawingList[planElevation] = new List<DefaultDrawingElement>{ levelcut };
 							}
 							// A plan view is added to every elevation bucket within 2 mm, not only
 							// its exact key, and is skipped when its hashed id is already in the
 							// bucket.
 							foreach (var item in DefaultDrawingList)
 							{
-								if (HasMinimalDifference(item.Key, tmp, 0.002) &&
+								if (HasMinimalDifference(item.Key, planElevation, 0.002) &&
 								    !item.Value.Any(d => d.DefaultDrawingExternalID == DocumentHelper.HashGuid(v.UniqueId, salt)))
 								{
 									DefaultDrawingList[item.Key].Add(new DefaultDrawingElement
@@ -605,8 +604,8 @@ namespace RevitPlugin.Bim.Wizard
 						double mindiff = 0.01;
 						string foundID = null;
 						foreach (KeyValuePair<double, string> kv in dict)
-						{ 	if (Math.Abs(kv.Key - (double)list.Elevation) < mindiff)
-							{ 	mindiff = Math.Abs(kv.Key - (double)list.Elevation);
+						{ 	if (Math.Abs(kv.Key - list.Elevation) < mindiff)
+							{ 	mindiff = Math.Abs(kv.Key - list.Elevation);
 								foundID = kv.Value;
 							}
 						}
