@@ -140,17 +140,17 @@ namespace RevitPlugin.Bim.Wizard
             }
             // Each name is followed by ", " and the last two characters are cut off. For example,
             // "L1, L2, " is shown as "L1, L2".
-            var newa = new StringBuilder();
+            var newLevels = new StringBuilder();
             foreach (var l in Options.LevelMappings)
             {
                 // A mapping with no external ID is treated as a new level, so only those appear
                 // under Add.
-                if (l.CalbedexExternalID == null) newa.Append(l.NewName + ", ");
+                if (l.CalbedexExternalID == null) newLevels.Append(l.NewName + ", ");
             }
-            if (newa.Length > 0)
+            if (newLevels.Length > 0)
             {
                 AddText(tbAdd, $"Levels:", true, true);
-                AddText(tbAdd, newa.ToString(0, newa.Length - 2), true, false);
+                AddText(tbAdd, newLevels.ToString(0, newLevels.Length - 2), true, false);
             }
 
             // These two arrays are matched by position: Views use the "Views:" label and Sheets

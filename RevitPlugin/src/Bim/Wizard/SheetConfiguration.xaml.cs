@@ -325,7 +325,7 @@ namespace RevitPlugin.Bim.Wizard
 
                     // Key bytes for HashElementGuid, so a stored selection written as a hash of
                     // the viewport guid still matches here.
-                    byte[] book = System.Text.Encoding.UTF8.GetBytes(Options.ExternalID);
+                    byte[] salt = System.Text.Encoding.UTF8.GetBytes(Options.ExternalID);
                     foreach (PublishingOptions.SheetSelectionObject sso in Options.Sheets)
                     {
                         if (sso.Operation != PublishingOptions.SheetSelectionObject.UpdateOperation.Delete)
@@ -387,7 +387,7 @@ namespace RevitPlugin.Bim.Wizard
                                     // A stored selection can be either the raw UniqueId or the
                                     // keyed hash, so both forms are compared. If several match,
                                     // the last one wins.
-                                    if (Options.Document.GetElement(new ElementId(viewport.ElementID)).UniqueId == existingsolo || DocumentHelper.HashElementGuid(Options.Document, viewport.ElementID, book) == existingsolo)
+                                    if (Options.Document.GetElement(new ElementId(viewport.ElementID)).UniqueId == existingsolo || DocumentHelper.HashElementGuid(Options.Document, viewport.ElementID, salt) == existingsolo)
                                     {
                                         le.SelectedViewPortIndex = le.ViewPortList.Count - 1;
                                     }
