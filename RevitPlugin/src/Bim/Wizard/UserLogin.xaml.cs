@@ -329,7 +329,7 @@ namespace RevitPlugin.Bim.Wizard
                 if (SettingsBIM.Instance.Auth != null && SettingsBIM.Instance.Auth != "")
                 {
                     // Fills the password field with the decrypted stored token, which
-                    // ValidateCredentials recognises at line 743.
+                    // ValidateCredentials recognises.
                     model.Password = new EncryptionUtilities().DecryptString(SettingsBIM.Instance.Auth);
                 }
 
