@@ -50,13 +50,13 @@ namespace RevitPlugin.Bim
                 {
                     UnicodeEncoding decoder = new UnicodeEncoding();
                     //Takes N-bytes of the content after the found position
-                    byte[] bradius = rbytes.Skip(position).Take(offset).ToArray();
+                    byte[] window = rbytes.Skip(position).Take(offset).ToArray();
                     // The unique ID text is cut down to its value, while other keywords return the
                     // raw decoded window.
                     if (kwarg == DOCUMENT_UNIQUE_ID)
-                        return ExtractGUID(decoder.GetString(bradius));
+                        return ExtractGUID(decoder.GetString(window));
                     else
-                        return decoder.GetString(bradius);
+                        return decoder.GetString(window);
                 }
                 return null;
             }
@@ -121,8 +121,8 @@ namespace RevitPlugin.Bim
             if (decodeBytes == null) return null;
             // Keeps only the first line and takes the text after its first colon, so "Unique
             // Document GUID: x\n..." gives "x".
-            string[] b = decodeBytes.Split('\n')[0].Split(':');
-            return b[1].Trim();
+            string[] parts = decodeBytes.Split('\n')[0].Split(':');
+            return parts[1].Trim();
         }
 
         /**
