@@ -140,20 +140,20 @@ namespace RevitPlugin.Bim.Wizard
 				// Mappings are rebuilt from the grid on every commit, so earlier commits leave
 				// nothing behind.
 				Context.Options.LevelMappings.Clear();
-				foreach (ViewModel.ListElement list in Context.List)
+				foreach (ViewModel.ListElement row in Context.List)
 				{
 					var level = new PublishingOptions.LevelMapping
 					            	{
-					            		RevitElementID = list.LevelElementID,
-					            		CalbedexExternalID = list.CalbedexLevelIndex >= 0 ? list.CalbedexLevelList[list.CalbedexLevelIndex].ExternalID : null,
-					            		NewName = list.NewLevelText,
+					            		RevitElementID = row.LevelElementID,
+					            		CalbedexExternalID = row.CalbedexLevelIndex >= 0 ? row.CalbedexLevelList[row.CalbedexLevelIndex].ExternalID : null,
+					            		NewName = row.NewLevelText,
 					            	};
 					if (Options.IsRevitFM)
 					{
 						// In FM mode every row must have a valid DefaultDrawingIndex into a
 						// non-null DefaultDrawingList here; UpdateSettings sets both for each row.
-						level.DefaultDrawingID = list.DefaultDrawingList[list.DefaultDrawingIndex].DefaultDrawingExternalID;
-						level.LevelType	       = list.LevelUserType;
+						level.DefaultDrawingID = row.DefaultDrawingList[row.DefaultDrawingIndex].DefaultDrawingExternalID;
+						level.LevelType	       = row.LevelUserType;
 					}
 					Context.Options.LevelMappings.Add(level);
 				}
@@ -164,7 +164,7 @@ namespace RevitPlugin.Bim.Wizard
 
 		private void ComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			ViewModel.ListElement list = (sender as ComboBox).DataContext as ViewModel.ListElement;
+			ViewModel.ListElement row = (sender as ComboBox).DataContext as ViewModel.ListElement;
 			ComboBox              box  = (ComboBox) sender;
 			int                   index= box.SelectedIndex;
 
@@ -173,11 +173,11 @@ namespace RevitPlugin.Bim.Wizard
 				// Choosing another server level in FM mode also takes over its level type and
 				// reloads the drawing choices for its elevation, keeping the old list when none
 				// lies within 2 mm. A cleared selection (-1) is left to the reset below.
-				if(index >= 0 && list.CalbedexLevelIndex != index && Context.Options.IsRevitFM)
+				if(index >= 0 && row.CalbedexLevelIndex != index && Context.Options.IsRevitFM)
 				{
-					ViewModel.ListElement.CalbedexLevelElement daluxlevel = list.CalbedexLevelList[index];
-					list.LevelUserType = daluxlevel.LevelUserType;
-					list.OnPropertyChanged("LevelUserType");
+					ViewModel.ListElement.CalbedexLevelElement daluxlevel = row.CalbedexLevelList[index];
+					row.LevelUserType = daluxlevel.LevelUserType;
+					row.OnPropertyChanged("LevelUserType");
 					List<DefaultDrawingElement> newdefaultlist = null;
 					if(daluxlevel.Elevation.HasValue)
 					{
@@ -187,38 +187,38 @@ namespace RevitPlugin.Bim.Wizard
 					if(newdefaultlist != null)
 					{
 						
-						list.DefaultDrawingList           = newdefaultlist; 
+						row.DefaultDrawingList           = newdefaultlist; 
 					}
-					list.OnPropertyChanged("DefaultDrawingList");
+					row.OnPropertyChanged("DefaultDrawingList");
 
-					int newdrawingindex = list.DefaultDrawingList.IndexOf(daluxlevel.DefaultDrawing);
+					int newdrawingindex = row.DefaultDrawingList.IndexOf(daluxlevel.DefaultDrawing);
 					if(newdrawingindex >= 0)
 					{
-						list.DefaultDrawingIndex = newdrawingindex;
+						row.DefaultDrawingIndex = newdrawingindex;
 					}
 					else
 					{
-						list.DefaultDrawingIndex = 0;
+						row.DefaultDrawingIndex = 0;
 					}
-					list.OnPropertyChanged("DefaultDrawingIndex");
+					row.OnPropertyChanged("DefaultDrawingIndex");
 				}
-				list.CalbedexLevelIndex = index;
+				row.CalbedexLevelIndex = index;
 				// Only negative indices are reset to 0.
-				if(list.CalbedexLevelIndex >= 0)
+				if(row.CalbedexLevelIndex >= 0)
 				{
-					list.CalbedexLevelText  = list.CalbedexLevelList[list.CalbedexLevelIndex].Name;
+					row.CalbedexLevelText  = row.CalbedexLevelList[row.CalbedexLevelIndex].Name;
 				}
 				else
 				{
-					list.CalbedexLevelIndex = 0;
+					row.CalbedexLevelIndex = 0;
 				}
-				list.OnPropertyChanged("CalbedexLevelIndex");
-				list.OnPropertyChanged("NewLevelNameVisibility");
+				row.OnPropertyChanged("CalbedexLevelIndex");
+				row.OnPropertyChanged("NewLevelNameVisibility");
 			}
 
 			if(Context.IsRevitFM && box.Name == "DefaultLevelCombo")
 			{
-				list.DefaultDrawingIndex = box.SelectedIndex;
+				row.DefaultDrawingIndex = box.SelectedIndex;
 			}
 
 			if(Context.IsRevitFM && box.Name == "LevelTypeCombo")
@@ -226,7 +226,7 @@ namespace RevitPlugin.Bim.Wizard
 				// LevelUserTypes omits the first enum value, so combo index 0 maps to enum value
 				// 1; this relies on the enum's values being 0, 1, 2 and so on in declaration
 				// order.
-				list.LevelUserType       = (LevelUserTypeEnum) (box.SelectedIndex+1);
+				row.LevelUserType       = (LevelUserTypeEnum) (box.SelectedIndex+1);
 			}
 		}
 
@@ -578,9 +578,9 @@ namespace RevitPlugin.Bim.Wizard
 						}
 
 						// Filter and adding levels from views
-						if (v.GenLevel != null && !levels.TryGetValue(v.GenLevel.Id.IntegerValue, out var list))
+						if (v.GenLevel != null && !levels.TryGetValue(v.GenLevel.Id.IntegerValue, out var row))
 						{
-							list = new ViewModel.ListElement
+							row = new ViewModel.ListElement
 							{
 								LevelElementID = v.GenLevel.Id.IntegerValue,
 								CalbedexLevelIndex = -1,
@@ -591,21 +591,21 @@ namespace RevitPlugin.Bim.Wizard
 								Name = v.GenLevel.Name,
 								NewLevelText = v.GenLevel.Name
 							};
-							list.CalbedexLevelList.AddRange(daluxlist);
-							list.RevitLevel = list.Name + " [" + list.Elevation.ToString("0.##", CultureInfo.InvariantCulture) + "m]";
-							levels.Add(list.LevelElementID, list);
+							row.CalbedexLevelList.AddRange(daluxlist);
+							row.RevitLevel = row.Name + " [" + row.Elevation.ToString("0.##", CultureInfo.InvariantCulture) + "m]";
+							levels.Add(row.LevelElementID, row);
 						}
 					} //END FOREACH VIEW
 
 					// Populate CalbedexLevelList for each ListElement
-					foreach (ViewModel.ListElement list in levels.Values.OrderBy(x => x.Elevation))
+					foreach (ViewModel.ListElement row in levels.Values.OrderBy(x => x.Elevation))
 					{
 						// Find the external ID mapped to the current Level elevation
 						double mindiff = 0.01;
 						string foundID = null;
 						foreach (KeyValuePair<double, string> kv in dict)
-						{ 	if (Math.Abs(kv.Key - list.Elevation) < mindiff)
-							{ 	mindiff = Math.Abs(kv.Key - list.Elevation);
+						{ 	if (Math.Abs(kv.Key - row.Elevation) < mindiff)
+							{ 	mindiff = Math.Abs(kv.Key - row.Elevation);
 								foundID = kv.Value;
 							}
 						}
@@ -615,7 +615,7 @@ namespace RevitPlugin.Bim.Wizard
 						// server levels at 3.00 m and 3.40 m picks 3.00 m.
 						double minDiff = 0.2;
 						for(int i=0; i < existing.Length; i++)
-						{ double diff = Math.Abs(existing[i].Elevation.Value - list.Elevation);
+						{ double diff = Math.Abs(existing[i].Elevation.Value - row.Elevation);
 							if (diff < minDiff)
 							{ minIndex = i;
 								minDiff = diff;
@@ -624,33 +624,33 @@ namespace RevitPlugin.Bim.Wizard
 							// level is more than 20 cm away; the nearest-level result only fills
 							// in when no mapping matched.
 							if(existing[i].ExternalID == foundID)
-							{ 	list.CalbedexLevelIndex = i;
+							{ 	row.CalbedexLevelIndex = i;
 							}
 						}
 						if (minIndex >= 0)
 						{   // Update CalbedexLevelIndex
-							if(list.CalbedexLevelIndex < 0)
-							{ 	list.CalbedexLevelIndex = minIndex;
+							if(row.CalbedexLevelIndex < 0)
+							{ 	row.CalbedexLevelIndex = minIndex;
 							}
 							// Valid because every row's CalbedexLevelList was copied from
 							// daluxlist in the same order as existing, so indices into existing
 							// index this list too.
-							var daluxlevel		= list.CalbedexLevelList[list.CalbedexLevelIndex];
+							var daluxlevel		= row.CalbedexLevelList[row.CalbedexLevelIndex];
 							if (Options.IsRevitFM)
 							{
-								list.DefaultDrawingList	= DefaultDrawingList[(double)daluxlevel.Elevation];
-								list.LevelUserType		= daluxlevel.LevelUserType;
-								string ddeid			= list.CalbedexLevelList[list.CalbedexLevelIndex].DefaultDrawing.DefaultDrawingExternalID;
-								for (int i = 0; i < list.DefaultDrawingList.Count; i++)
+								row.DefaultDrawingList	= DefaultDrawingList[(double)daluxlevel.Elevation];
+								row.LevelUserType		= daluxlevel.LevelUserType;
+								string ddeid			= row.CalbedexLevelList[row.CalbedexLevelIndex].DefaultDrawing.DefaultDrawingExternalID;
+								for (int i = 0; i < row.DefaultDrawingList.Count; i++)
 								{
-									if (list.DefaultDrawingList[i].DefaultDrawingExternalID == ddeid)
+									if (row.DefaultDrawingList[i].DefaultDrawingExternalID == ddeid)
 									{
-										list.DefaultDrawingIndex = i;
+										row.DefaultDrawingIndex = i;
 									}
 								}
 								// When the server's default drawing is not in the bucket, the
 								// first entry, "<Level Cut>", is selected.
-								list.DefaultDrawingIndex = list.DefaultDrawingIndex < 0 ? 0: list.DefaultDrawingIndex;
+								row.DefaultDrawingIndex = row.DefaultDrawingIndex < 0 ? 0: row.DefaultDrawingIndex;
 							}
 						}
 						else
@@ -658,25 +658,25 @@ namespace RevitPlugin.Bim.Wizard
 							// With no server level nearby, a "<create new>" entry with a null
 							// ExternalID is appended; a null ExternalID is what makes the new-name
 							// text box visible and sends a null CalbedexExternalID on commit.
-							list.CalbedexLevelList.Add(new ViewModel.ListElement.CalbedexLevelElement { Name = "<create new>", ExternalID = null, Elevation = null, LevelUserType = LevelUserTypeEnum.Unknown});
-							if(list.CalbedexLevelIndex < 0)
-								list.CalbedexLevelIndex = list.CalbedexLevelList.Count - 1;
+							row.CalbedexLevelList.Add(new ViewModel.ListElement.CalbedexLevelElement { Name = "<create new>", ExternalID = null, Elevation = null, LevelUserType = LevelUserTypeEnum.Unknown});
+							if(row.CalbedexLevelIndex < 0)
+								row.CalbedexLevelIndex = row.CalbedexLevelList.Count - 1;
 							if (Options.IsRevitFM)
 							{
-								double lvl = Math.Round(list.Elevation,3);
+								double lvl = Math.Round(row.Elevation,3);
 								if(DefaultDrawingList.ContainsKey(lvl))
 								{
-									list.DefaultDrawingList = DefaultDrawingList[lvl];
+									row.DefaultDrawingList = DefaultDrawingList[lvl];
 								}
 								else
 								{
-									list.DefaultDrawingList = DefaultDrawingList[-1];
+									row.DefaultDrawingList = DefaultDrawingList[-1];
 								}
-								list.LevelUserType       = LevelUserTypeEnum.Unknown;
-								list.DefaultDrawingIndex = 0;
+								row.LevelUserType       = LevelUserTypeEnum.Unknown;
+								row.DefaultDrawingIndex = 0;
 							}
 						}
-						list.CalbedexLevelText = list.CalbedexLevelList[list.CalbedexLevelIndex].Name;
+						row.CalbedexLevelText = row.CalbedexLevelList[row.CalbedexLevelIndex].Name;
 					}
 					// Assigned inside the dispatcher call so the DataGrid is bound on the UI
 					// thread.
