@@ -306,25 +306,25 @@ namespace RevitPlugin.Bim.Wizard
                 RevitClient client = Options.GetService();
                 try
                 {
-                    var buildingObj = client.GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
+                    var exportSettings = client.GetDrawingExportSettings(Options.BuildingID, Options.BuildingModelID);
 
-                    LastMainUpload = buildingObj.BuildingModel == null || buildingObj.BuildingModel.MainUpload == null ? (DateTime?)null : buildingObj.BuildingModel.MainUpload.UploadedDate;
+                    LastMainUpload = exportSettings.BuildingModel == null || exportSettings.BuildingModel.MainUpload == null ? (DateTime?)null : exportSettings.BuildingModel.MainUpload.UploadedDate;
                     if (LastMainUpload.HasValue)
                     {
                         // If only the main model was ever uploaded, with no sheets or views, the
                         // base model is preselected.
-                        geometryChecked = (buildingObj.Sheets.Count == 0 && buildingObj.Views.Count == 0);
+                        geometryChecked = (exportSettings.Sheets.Count == 0 && exportSettings.Views.Count == 0);
                         var latestUpload = LastMainUpload.Value;
-                        var lastSheet = buildingObj.Sheets.Count == 0 ? (DateTime?)null : buildingObj.Sheets.Max(x => x.UploadedDate);
-                        var lastView = buildingObj.Views.Count == 0 ? (DateTime?)null : buildingObj.Views.Max(x => x.UploadedDate);
+                        var lastSheet = exportSettings.Sheets.Count == 0 ? (DateTime?)null : exportSettings.Sheets.Max(x => x.UploadedDate);
+                        var lastView = exportSettings.Views.Count == 0 ? (DateTime?)null : exportSettings.Views.Max(x => x.UploadedDate);
                         if (lastSheet.HasValue && lastSheet.Value > latestUpload)
                             latestUpload = lastSheet.Value;
                         if (lastView.HasValue && lastView.Value > latestUpload)
                             latestUpload = lastView.Value;
                         // Sheets and views are prechecked only when their latest upload is at
                         // least as recent as every other upload.
-                        SheetsChecked = buildingObj.Sheets.Count > 0 && lastSheet.Value >= latestUpload && Options.HasAnySheets;
-                        ViewsChecked = buildingObj.Views.Count > 0 && lastView.Value >= latestUpload && Options.HasAnyViews;
+                        SheetsChecked = exportSettings.Sheets.Count > 0 && lastSheet.Value >= latestUpload && Options.HasAnySheets;
+                        ViewsChecked = exportSettings.Views.Count > 0 && lastView.Value >= latestUpload && Options.HasAnyViews;
                     }
                 }
                 catch { }
