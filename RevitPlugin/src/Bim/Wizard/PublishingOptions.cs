@@ -215,10 +215,10 @@ namespace RevitPlugin.Bim.Wizard
             }
 
             {
-                XElement locale = new XElement("Local");
-                locale.SetAttributeValue("format", FileFormat);
-                locale.SetAttributeValue("path", LocalPath);
-                root.Add(locale);
+                XElement localElement = new XElement("Local");
+                localElement.SetAttributeValue("format", FileFormat);
+                localElement.SetAttributeValue("path", LocalPath);
+                root.Add(localElement);
             }
 
             root.SetAttributeValue("nameformatidx", NameFormatIndex.ToString());
@@ -288,11 +288,11 @@ namespace RevitPlugin.Bim.Wizard
                     }
 
                     {
-                        XElement locale = doc.Root.Element("Local");
-                        if (locale != null)
+                        XElement localElement = doc.Root.Element("Local");
+                        if (localElement != null)
                         {
-                            XAttribute format = locale.Attribute("format");
-                            XAttribute path = locale.Attribute("path");
+                            XAttribute format = localElement.Attribute("format");
+                            XAttribute path = localElement.Attribute("path");
                             // These are overwritten only when a Local element exists. A missing
                             // attribute becomes "", never null.
                             FileFormat = format == null ? "" : format.Value;
