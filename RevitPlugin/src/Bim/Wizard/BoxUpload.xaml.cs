@@ -1768,7 +1768,7 @@ namespace RevitPlugin.Bim.Wizard
 				var boxColumn = new DataGridTemplateColumn();
 				// The header width is read before the width is set, so it comes from the column's
 				// default width.
-				boxColumn.HeaderTemplate = CustomHeaderTemplate("Path", (int)Math.Max(100, (int)boxColumn.Width.Value), 0, false, null, null, 0, 0);
+				boxColumn.HeaderTemplate = CustomHeaderTemplate("Path", Math.Max(100, (int)boxColumn.Width.Value), 0, false, null, null, 0, 0);
 				boxColumn.Width = (double)250;
 				var template = new DataTemplate();
 				{
@@ -1800,7 +1800,7 @@ namespace RevitPlugin.Bim.Wizard
 				var boxColumn = new DataGridTemplateColumn
 				{
 					HeaderTemplate = CustomHeaderTemplate(columnData.Name, 
-					 			(int)Math.Max(100, columnData.ColumnWidth), columnData.PropertyDefinitionMasterID, true, loadedEventHandler, eventHandler, propertyIndex, 0),
+					 			Math.Max(100, columnData.ColumnWidth), columnData.PropertyDefinitionMasterID, true, loadedEventHandler, eventHandler, propertyIndex, 0),
 					Width = (double)Math.Max(100, columnData.ColumnWidth)
 				};
 				var template = new DataTemplate();
@@ -1857,7 +1857,7 @@ namespace RevitPlugin.Bim.Wizard
 
 				var boxColumn = new DataGridTemplateColumn
 				{
-					HeaderTemplate = CustomHeaderTemplate(columnData.Name, (int)Math.Max(100, columnData.ColumnWidth), columnData.PropertyDefinitionMasterID, true, loadedEventHandler, eventHandler, propertyIndex, 1),
+					HeaderTemplate = CustomHeaderTemplate(columnData.Name, Math.Max(100, columnData.ColumnWidth), columnData.PropertyDefinitionMasterID, true, loadedEventHandler, eventHandler, propertyIndex, 1),
 					Width = (double)Math.Max(100, columnData.ColumnWidth)
 				};
 				var template = new DataTemplate();
@@ -1921,7 +1921,7 @@ namespace RevitPlugin.Bim.Wizard
 
 				var boxColumn = new DataGridTemplateColumn
 				{
-					HeaderTemplate = CustomHeaderTemplate(columnData.Name, (int)Math.Max(100, columnData.ColumnWidth), columnData.PropertyDefinitionMasterID, true, loadedEventHandler, eventHandler, propertyIndex, 2),
+					HeaderTemplate = CustomHeaderTemplate(columnData.Name, Math.Max(100, columnData.ColumnWidth), columnData.PropertyDefinitionMasterID, true, loadedEventHandler, eventHandler, propertyIndex, 2),
 					Width = (double)Math.Max(100, columnData.ColumnWidth)
 				};
 				var template = new DataTemplate();
@@ -1957,7 +1957,7 @@ namespace RevitPlugin.Bim.Wizard
 			{
 				var boxColumn = new DataGridTemplateColumn();
 				boxColumn.Width = (double)250;
-				boxColumn.HeaderTemplate = CustomHeaderTemplate("Status", (int)Math.Max(100, (int)boxColumn.Width.Value), 0, false, null, null, 0, 0);
+				boxColumn.HeaderTemplate = CustomHeaderTemplate("Status", Math.Max(100, (int)boxColumn.Width.Value), 0, false, null, null, 0, 0);
 
 				var template = new DataTemplate();
 
