@@ -373,8 +373,7 @@ namespace RevitPlugin.Bim.Wizard
         public void Commit()
         {
             // We have a username and password now
-            string username = txtUsername.Text;
-            Context.Email = username;
+            Context.Email = txtUsername.Text;
             Context.Password = txtPassword.Password;
 
             // Holds Next off while the background check runs. ValidateCredentials sets it back to
