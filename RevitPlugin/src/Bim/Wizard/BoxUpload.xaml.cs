@@ -1871,44 +1871,44 @@ namespace RevitPlugin.Bim.Wizard
 				const string IsDrawing = "Drawing";
 				var drawingBinding = new PropertyPath(String.Format("{0}[{1}].{2}", enclosingPropertyName, propertyIndex, IsDrawing));
 
-				var dataPicker_Factory = new FrameworkElementFactory(typeof(DatePicker));
-				dataPicker_Factory.SetBinding(DatePicker.SelectedDateProperty, new Binding { Path = selectedDateBinding, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-				dataPicker_Factory.SetBinding(DatePicker.IsHitTestVisibleProperty, new Binding { Path = isReadOnlyBinding, Converter = new BoolInvertConverter(), Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-				dataPicker_Factory.SetValue(DatePicker.IsTodayHighlightedProperty, true);
-				dataPicker_Factory.SetValue(VerticalContentAlignmentProperty, VerticalAlignment.Center);
-				var dataPickerStyle = new Style();
-				dataPickerStyle.TargetType = typeof(DatePicker);
+				var datePicker_Factory = new FrameworkElementFactory(typeof(DatePicker));
+				datePicker_Factory.SetBinding(DatePicker.SelectedDateProperty, new Binding { Path = selectedDateBinding, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+				datePicker_Factory.SetBinding(DatePicker.IsHitTestVisibleProperty, new Binding { Path = isReadOnlyBinding, Converter = new BoolInvertConverter(), Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+				datePicker_Factory.SetValue(DatePicker.IsTodayHighlightedProperty, true);
+				datePicker_Factory.SetValue(VerticalContentAlignmentProperty, VerticalAlignment.Center);
+				var datePickerStyle = new Style();
+				datePickerStyle.TargetType = typeof(DatePicker);
 
-				var dataPickerStyle_MultiDataTrigger1 = new MultiDataTrigger();
-				var dataPickerStyle_MultiDataTrigger1_Condition1 = new Condition { Binding = new Binding { Path = isReadOnlyBinding, Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Value = "true" };
+				var datePickerStyle_MultiDataTrigger1 = new MultiDataTrigger();
+				var datePickerStyle_MultiDataTrigger1_Condition1 = new Condition { Binding = new Binding { Path = isReadOnlyBinding, Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Value = "true" };
 				// The trigger matches the read-only text "true" and a null date.
-				var dataPickerStyle_MultiDataTrigger1_Condition2 = new Condition { Binding = new Binding { Path = selectedDateBinding, Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Value = null };
-				dataPickerStyle_MultiDataTrigger1.Conditions.Add(dataPickerStyle_MultiDataTrigger1_Condition1);
-				dataPickerStyle_MultiDataTrigger1.Conditions.Add(dataPickerStyle_MultiDataTrigger1_Condition2);
-				dataPickerStyle_MultiDataTrigger1.Setters.Add(new Setter(TextBox.ForegroundProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#ffffffff"))));
+				var datePickerStyle_MultiDataTrigger1_Condition2 = new Condition { Binding = new Binding { Path = selectedDateBinding, Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Value = null };
+				datePickerStyle_MultiDataTrigger1.Conditions.Add(datePickerStyle_MultiDataTrigger1_Condition1);
+				datePickerStyle_MultiDataTrigger1.Conditions.Add(datePickerStyle_MultiDataTrigger1_Condition2);
+				datePickerStyle_MultiDataTrigger1.Setters.Add(new Setter(TextBox.ForegroundProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#ffffffff"))));
 
-				var dataPickerStyle_MultiDataTrigger2 = new MultiDataTrigger();
-				var dataPickerStyle_MultiDataTrigger2_Condition1 = dataPickerStyle_MultiDataTrigger1_Condition1;
-				dataPickerStyle_MultiDataTrigger2.Conditions.Add(dataPickerStyle_MultiDataTrigger2_Condition1);
-				dataPickerStyle_MultiDataTrigger2.Setters.Add(new Setter(TextBox.BorderBrushProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#ffffffff"))));
+				var datePickerStyle_MultiDataTrigger2 = new MultiDataTrigger();
+				var datePickerStyle_MultiDataTrigger2_Condition1 = datePickerStyle_MultiDataTrigger1_Condition1;
+				datePickerStyle_MultiDataTrigger2.Conditions.Add(datePickerStyle_MultiDataTrigger2_Condition1);
+				datePickerStyle_MultiDataTrigger2.Setters.Add(new Setter(TextBox.BorderBrushProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#ffffffff"))));
 
-				var dataPickerStyle_MultiDataTrigger3 = new MultiDataTrigger();
-				var dataPickerStyle_MultiDataTrigger3_Condition1 = new Condition { Binding = new Binding { Path = isReadOnlyBinding, Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Value = "false" };
-				dataPickerStyle_MultiDataTrigger3.Conditions.Add(dataPickerStyle_MultiDataTrigger3_Condition1);
-				dataPickerStyle_MultiDataTrigger3.Setters.Add(new Setter(TextBox.ForegroundProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#000000"))));
-				dataPickerStyle_MultiDataTrigger3.Setters.Add(new Setter(TextBox.BorderBrushProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#aaaaaa"))));
+				var datePickerStyle_MultiDataTrigger3 = new MultiDataTrigger();
+				var datePickerStyle_MultiDataTrigger3_Condition1 = new Condition { Binding = new Binding { Path = isReadOnlyBinding, Mode = BindingMode.OneWay, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }, Value = "false" };
+				datePickerStyle_MultiDataTrigger3.Conditions.Add(datePickerStyle_MultiDataTrigger3_Condition1);
+				datePickerStyle_MultiDataTrigger3.Setters.Add(new Setter(TextBox.ForegroundProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#000000"))));
+				datePickerStyle_MultiDataTrigger3.Setters.Add(new Setter(TextBox.BorderBrushProperty, (System.Windows.Media.SolidColorBrush)(new System.Windows.Media.BrushConverter().ConvertFrom("#aaaaaa"))));
 
-				dataPickerStyle.Triggers.Add(dataPickerStyle_MultiDataTrigger1);
-				dataPickerStyle.Triggers.Add(dataPickerStyle_MultiDataTrigger2);
-				dataPickerStyle.Triggers.Add(dataPickerStyle_MultiDataTrigger3);
-				dataPicker_Factory.SetValue(StyleProperty, dataPickerStyle);
+				datePickerStyle.Triggers.Add(datePickerStyle_MultiDataTrigger1);
+				datePickerStyle.Triggers.Add(datePickerStyle_MultiDataTrigger2);
+				datePickerStyle.Triggers.Add(datePickerStyle_MultiDataTrigger3);
+				datePicker_Factory.SetValue(StyleProperty, datePickerStyle);
 
-				if (forDrawings && forModels) { dataPicker_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
-				else if (forDrawings) { dataPicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
-				else if (forModels) { dataPicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
-				else { dataPicker_Factory.SetValue(VisibilityProperty, Visibility.Hidden); }
+				if (forDrawings && forModels) { datePicker_Factory.SetValue(VisibilityProperty, Visibility.Visible); }
+				else if (forDrawings) { datePicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter(), UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				else if (forModels) { datePicker_Factory.SetBinding(VisibilityProperty, new Binding { Path = drawingBinding, Converter = new BoolToVisibilityConverter { Inverse = true }, UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged }); }
+				else { datePicker_Factory.SetValue(VisibilityProperty, Visibility.Hidden); }
 
-				template.VisualTree = dataPicker_Factory;
+				template.VisualTree = datePicker_Factory;
 				boxColumn.CellTemplate = template;
 
 				return boxColumn;
