@@ -687,10 +687,10 @@ namespace RevitPlugin.Bim.Wizard {
       bool hasPhasing = false;
       if (modelItem != null && buildingID != null) {
         try {
-          var engineSettings = Options.GetService().GetDrawingExportSettings(buildingID.Value, modelItem.Model.ID);
+          var exportSettings = Options.GetService().GetDrawingExportSettings(buildingID.Value, modelItem.Model.ID);
           // Existing exported sheets count as phasing for the form. Any server error leaves this
           // false.
-          hasPhasing = engineSettings.Sheets.Count > 0;
+          hasPhasing = exportSettings.Sheets.Count > 0;
         }
         catch {
         }
