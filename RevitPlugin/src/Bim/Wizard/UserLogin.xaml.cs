@@ -329,7 +329,7 @@ namespace RevitPlugin.Bim.Wizard
                 if (SettingsBIM.Instance.Auth != null && SettingsBIM.Instance.Auth != "")
                 {
                     // Fills the password field with the decrypted stored token, which
-                    // ValidateCredentials recognises at line 743.
+                    // ValidateCredentials recognises.
                     model.Password = new EncryptionUtilities().DecryptString(SettingsBIM.Instance.Auth);
                 }
 
@@ -373,8 +373,7 @@ namespace RevitPlugin.Bim.Wizard
         public void Commit()
         {
             // We have a username and password now
-            string username = txtUsername.Text;
-            Context.Email = username;
+            Context.Email = txtUsername.Text;
             Context.Password = txtPassword.Password;
 
             // Holds Next off while the background check runs. ValidateCredentials sets it back to
